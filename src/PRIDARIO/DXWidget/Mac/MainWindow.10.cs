@@ -1,0 +1,495 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Strings;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Core;
+using DxSpots;
+
+namespace PRIDARIO.DXWidget.Mac;
+
+public partial class MainWindow : Window
+{
+    private sealed partial class OptionsContext
+    {
+        /// <summary>
+        /// Handles activation from the options dialog: it prompts for input, activates with the
+        /// checkbox value, then reloads the owner.
+        /// </summary>
+        internal async Task RefreshAsync()
+        {
+            // When already active, only the status is refreshed and no prompt is shown; activation
+            // runs only from the inactive state.
+            if (AppState.IsActive)
+            {
+                UpdateStatus();
+                return;
+            }
+            string input = await Owner.ShowPromptAsync(
+                (int)Owner.language == 0 ? StringTable.hes() : StringTable.her(),
+                (int)Owner.language == 0 ? StringTable.heu() : StringTable.het(),
+                string.Empty,
+                (int)Owner.language == 0 ? StringTable.hev() : StringTable.LookupString438(),
+                220.0,
+                54.0);
+            // A null result means the prompt was dismissed, so nothing is attempted and the status
+            // text is left untouched.
+            if (input == null)
+            {
+                return;
+            }
+            try
+            {
+                StatusText.Text = (int)Owner.language == 0 ? StringTable.hex() : StringTable.hew();
+                StatusText.Foreground = Brush.Parse(StringTable.dgd());
+                await AppState.cxr(input, ToggleCheckBox.IsChecked.GetValueOrDefault());
+                // The keep-alive interval follows the preview flag set during activation: 4
+                // seconds with preview on, 15 seconds otherwise.
+                Owner.keepAliveTimer.Interval = TimeSpan.FromSeconds(AppState.PreviewEnabled ? 4 : 15);
+                await Owner.ReloadAsync();
+                // The checkbox value has already been passed to activation, so it is locked until
+                // StartAsync enables it again.
+                ToggleCheckBox.IsEnabled = false;
+                UpdateStatus();
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.cep(ex);
+                string text;
+                string message = ex.Message;
+                // Errors are matched by exact message text against known strings; any other
+                // message falls through to the generic text in the last branch.
+                if (message == StringTable.haw())
+                {
+                    text = (int)Owner.language == 0 ? StringTable.hfc() : StringTable.hfb();
+                }
+                else if (message == StringTable.hey())
+                {
+                    text = (int)Owner.language == 0 ? StringTable.hfe() : StringTable.hfd();
+                }
+                else if (message == StringTable.hez())
+                {
+                    text = (int)Owner.language == 0 ? StringTable.hfg() : StringTable.hff();
+                }
+                else if (message == StringTable.hfa())
+                {
+                    text = (int)Owner.language == 0 ? StringTable.hfi() : StringTable.hfh();
+                }
+                else
+                {
+                    text = (int)Owner.language == 0 ? StringTable.hfk() : StringTable.hfj();
+                }
+                StatusText.Text = text;
+                StatusText.Foreground = Brush.Parse(StringTable.hfl());
+            }
+        }
+
+        internal async Task StartAsync()
+        {
+            try
+            {
+                await AppState.cxr();
+                // Starting always resets the keep-alive interval to 15 seconds, whatever the
+                // preview flag was, and unlocks the checkbox.
+                Owner.keepAliveTimer.Interval = TimeSpan.FromSeconds(15);
+                ToggleCheckBox.IsEnabled = true;
+                UpdateStatus();
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.cep(ex);
+                StatusText.Text = (int)Owner.language == 0 ? StringTable.hfn() : StringTable.hfm();
+                StatusText.Foreground = Brush.Parse(StringTable.dgd());
+            }
+        }
+
+        internal Task CloseWindowAsync()
+        {
+            Window6.Close();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class LoadResultsContext
+    {
+        public TextBlock StatusText;
+        public MainWindow Owner;
+        public List<TextBlock> ResultTexts;
+        public Window Window7;
+
+        internal async Task StartAsync()
+        {
+            // Every result line is reset before the checks run, so lines with no matching result
+            // keep the placeholder text instead of old output.
+            StatusText.Foreground = Brush.Parse(StringTable.ggy());
+            StatusText.Text = (int)Owner.language == 0 ? StringTable.gpp() : StringTable.gpo();
+            foreach (TextBlock line in ResultTexts)
+            {
+                line.Foreground = Brush.Parse(StringTable.dil());
+                line.Text = StringTable.dfl();
+            }
+            List<ValidationResult> results = await ProfileStore.byl(Owner.language);
+            // Pairs results with lines by index up to the shorter list; extra results are dropped
+            // and extra lines keep the placeholder.
+            for (int i = 0; i < ResultTexts.Count && i < results.Count; i++)
+            {
+                ValidationResult result = results[i];
+                ResultTexts[i].Foreground = Brush.Parse(result.Ok ? StringTable.dgc() : StringTable.dgo());
+                ResultTexts[i].Text = $"{(result.Ok ? StringTable.LookupString686() : StringTable.hfo())}{StringTable.fqf()}{result.Name}{StringTable.LookupString592()}{result.Message}";
+            }
+            // For example, three results with one failure show "1" followed by the failure suffix;
+            // zero failures use the all-passed text and colour.
+            int failed = results.Count(r => !r.Ok);
+            StatusText.Foreground = Brush.Parse(failed == 0 ? StringTable.dgc() : StringTable.ggy());
+            string statusText;
+            if (failed != 0)
+            {
+                statusText = (int)Owner.language != 0
+                    ? $"{failed}{StringTable.hfp()}"
+                    : $"{failed}{StringTable.hfq()}";
+            }
+            else
+            {
+                statusText = (int)Owner.language == 0 ? StringTable.hfs() : StringTable.hfr();
+            }
+            StatusText.Text = statusText;
+        }
+
+        internal Task CloseAndPost()
+        {
+            Window7.Close();
+            // The self-test is posted to the UI thread rather than run here, so it starts only
+            // after this close has been handled.
+            Dispatcher.UIThread.Post(RefreshWindows);
+            return Task.CompletedTask;
+        }
+
+        internal void RefreshWindows()
+        {
+            // The returned task is not awaited; any failure in the self-test does not reach this
+            // method.
+            Owner.RunSelfTestAsync();
+        }
+
+        internal Task CloseWindowAsync()
+        {
+            Window7.Close();
+            return Task.CompletedTask;
+        }
+
+        internal void StartLoad()
+        {
+            // Fire-and-forget start of the checks; exceptions from StartAsync are not observed
+            // here.
+            StartAsync();
+        }
+    }
+
+    private sealed class ConfirmDialogContext
+    {
+        public Window Window8;
+        public CheckBox FirstOption;
+        public CheckBox SecondOption;
+        public TextBlock ResultText;
+        public MainWindow Owner;
+        public ImageExport Result;
+        public ComboBox ModeCombo;
+        public TextBox NameBox;
+        public TextBox CodeBox;
+        public TextBox SecretBox;
+        public TextBlock ErrorText;
+        public Button SubmitButton;
+        public bool Succeeded;
+
+        internal Task CloseAsync()
+        {
+            Window8.Close();
+            return Task.CompletedTask;
+        }
+
+        internal void OnPreviewClick(object sender, RoutedEventArgs e)
+        {
+            bool includeFirst = FirstOption.IsChecked.GetValueOrDefault();
+            // The second option counts only while it is enabled, so a checked but disabled box is
+            // ignored.
+            bool includeSecond = SecondOption.IsChecked.GetValueOrDefault() && SecondOption.IsEnabled;
+            // With neither option selected no capture is attempted and the previous Result is
+            // kept.
+            if (!includeFirst && !includeSecond)
+            {
+                ResultText.Foreground = Brush.Parse(StringTable.dgo());
+                ResultText.Text = (int)Owner.language == 0 ? StringTable.ftj() : StringTable.fti();
+                return;
+            }
+            try
+            {
+                Result = Owner.CaptureImageExport(Window8, includeFirst, includeSecond);
+                ResultText.Foreground = Brush.Parse(StringTable.dgc());
+                string text;
+                if ((int)Owner.language != 0)
+                {
+                    // The plural suffix is added only when more than one window was captured, for
+                    // example 2 windows takes the suffix and 1 takes the empty string.
+                    text = $"{StringTable.ftk()}{Result.WindowCount}{StringTable.ftl()}{(Result.WindowCount > 1 ? StringTable.ftm() : StringTable.dcb())}{StringTable.LookupString421()}{Result.SizeText}{StringTable.djv()}";
+                }
+                else
+                {
+                    text = $"{StringTable.ftn()}{Result.WindowCount}{StringTable.fto()}{(Result.WindowCount > 1 ? StringTable.ftm() : StringTable.dcb())}{StringTable.LookupString421()}{Result.SizeText}{StringTable.djv()}";
+                }
+                ResultText.Text = text;
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.cep(ex);
+                // Result is cleared on failure so a later submit cannot send an earlier capture.
+                Result = null;
+                ResultText.Foreground = Brush.Parse(StringTable.dgo());
+                ResultText.Text = (int)Owner.language == 0 ? StringTable.ftq() : StringTable.ftp();
+            }
+        }
+
+        internal void OnClearClick(object sender, RoutedEventArgs e)
+        {
+            Result = null;
+            ResultText.Foreground = Brush.Parse(StringTable.dgp());
+            ResultText.Text = (int)Owner.language == 0 ? StringTable.fts() : StringTable.ftr();
+        }
+
+        /// <summary>
+        /// async void because this is an event handler; exceptions after the await are handled in
+        /// the catch below.
+        /// </summary>
+        internal async void OnSubmitClick(object sender, RoutedEventArgs e)
+        {
+            SubmissionForm form = new SubmissionForm(
+                ModeCombo.SelectedIndex == 1 ? StringTable.hfu() : StringTable.hft(),
+                (NameBox.Text ?? StringTable.dcb()).Trim().ToUpperInvariant(),
+                (CodeBox.Text ?? StringTable.dcb()).Trim(),
+                (SecretBox.Text ?? StringTable.dcb()).Trim(),
+                Owner.language,
+                Result);
+            string error = Owner.ValidateSubmission(form);
+            if (!string.IsNullOrWhiteSpace(error))
+            {
+                ErrorText.Foreground = Brush.Parse(StringTable.dgo());
+                ErrorText.Text = error;
+                return;
+            }
+            // The button stays disabled during the request to block a second submission, and is
+            // enabled again only on failure.
+            SubmitButton.IsEnabled = false;
+            ErrorText.Foreground = Brush.Parse(StringTable.ggy());
+            ErrorText.Text = (int)Owner.language == 0 ? StringTable.hfw() : StringTable.hfv();
+            try
+            {
+                await ApiClient.bzi(form);
+                // Succeeded is set before Close so that code reacting to the close can read it.
+                Succeeded = true;
+                Window8.Close();
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.cep(ex);
+                SubmitButton.IsEnabled = true;
+                ErrorText.Foreground = Brush.Parse(StringTable.dgo());
+                // The server message is mapped to localized text by ApiClient rather than shown
+                // raw.
+                ErrorText.Text = ApiClient.bzi(ex.Message, Owner.language);
+            }
+        }
+    }
+
+    private sealed class WindowFilterContext
+    {
+        public MainWindow Owner;
+        public Window Window9;
+
+        internal bool IsOtherWindow(Window window)
+        {
+            // Excludes the main window and this dialog itself, leaving only other usable windows.
+            return window != Owner && window != Window9 && IsWindowUsable(window);
+        }
+    }
+
+    private sealed class ClosePanelContext
+    {
+        public MainWindow Owner;
+        public TextBlock StatusText;
+        public Window Window10;
+
+        internal Task CloseAsync()
+        {
+            Window10.Close();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class OpacityUpdateContext
+    {
+        public int Level;
+        public ClosePanelContext Parent;
+
+        internal Task ApplyOpacity()
+        {
+            // The level is stored first and the opacity then read back from the settings, so the
+            // window shows the value the settings hold.
+            AlertSettings.cno(Level);
+            Parent.Owner.Opacity = AlertSettings.cnp();
+            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{AlertSettings.cno()}{StringTable.djj()}";
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class ChoiceDialogData
+    {
+        public Window Window11;
+
+        internal Task CloseAsync()
+        {
+            Window11.Close();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class ExitContext
+    {
+        public Window Window12;
+
+        internal Task CloseAsync()
+        {
+            Window12.Close();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class UrlOpenContext
+    {
+        public (string, string, string, string) Details;
+
+        internal Task OpenLinkAsync()
+        {
+            OpenUrl(Details.Item3);
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class ButtonBarContext
+    {
+        public Window Window13;
+        public Canvas ButtonCanvas;
+        public MainWindow Owner;
+        public TextBlock StatusText;
+        public List<(string, Button)> Buttons;
+
+        internal Task CloseAsync()
+        {
+            Window13.Close();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Each button gets its own action object holding its value, so the handler selects the
+        /// value of the button that was clicked.
+        /// </summary>
+        internal void AddButton(double left, string text, string value)
+        {
+            ButtonActionContext action = new ButtonActionContext();
+            action.Parent = this;
+            action.Label = value;
+            Button button = AddActionButton(ButtonCanvas, left, 62.0, 112.0, text, new Func<Task>(action.SelectAsync));
+            button.Height = 34.0;
+            Buttons.Add((action.Label, button));
+        }
+
+        internal void RefreshHighlight()
+        {
+            string current = Counter.cnt();
+            foreach ((string value, Button button) in Buttons)
+            {
+                // The current value is compared ignoring case, so exactly the matching button is
+                // highlighted and all the others get the default background.
+                button.Background = Brush.Parse(value.Equals(current, StringComparison.OrdinalIgnoreCase) ? StringTable.ftv() : StringTable.dhp());
+                button.Foreground = Brush.Parse(StringTable.dhj());
+                button.BorderBrush = Brush.Parse(StringTable.dhq());
+            }
+        }
+    }
+
+    private sealed class ButtonActionContext
+    {
+        public string Label;
+        public ButtonBarContext Parent;
+
+        internal Task SelectAsync()
+        {
+            // The value is stored before resizing and saving so that both use the new selection;
+            // the highlight is refreshed last.
+            Counter.cnt(Label);
+            Parent.Owner.ApplyScaledSize();
+            Parent.Owner.SaveLayout();
+            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), Counter.cnt(Parent.Owner.language));
+            Parent.RefreshHighlight();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class LoginContext
+    {
+        public MainWindow Owner;
+        public bool IsSkipped;
+        public TextBox InputBox;
+        public string Target;
+        public Window Window14;
+
+        internal Task OpenAuthorizeUrl()
+        {
+            string languageCode = (int)Owner.language == 0 ? StringTable.fez() : StringTable.fie();
+            // Both the client id and the footer value are URI-escaped before being placed in the
+            // query string.
+            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(FooterProvider.cnd()) + StringTable.fty() + languageCode);
+            return Task.CompletedTask;
+        }
+
+        internal async Task SubmitAsync()
+        {
+            // When skipped, submitting does nothing and the window stays open.
+            if (IsSkipped)
+            {
+                return;
+            }
+            // The licence is saved even if the input is empty; a null text box value is replaced
+            // with a fallback string.
+            ConnectionState state = LicenseManager.SaveLicense(InputBox.Text ?? StringTable.dcb());
+            Owner.UpdateConnectionStatus();
+            string message = state.IsActive
+                ? ((int)Owner.language == 0 ? string.Concat(StringTable.hga(), Owner.GetConnectionText(state)) : string.Concat(StringTable.hfz(), Owner.GetConnectionText(state)))
+                : ((int)Owner.language == 0 ? string.Concat(StringTable.hfy(), state.Message) : string.Concat(StringTable.hfx(), state.Message));
+            await Owner.ShowMessageAsync(Target, message);
+            // The window closes only after the message has been dismissed, and only on success, so
+            // a failed entry can be corrected and retried.
+            if (state.IsActive)
+            {
+                Window14.Close();
+            }
+        }
+
+        internal Task CloseAsync()
+        {
+            Window14.Close();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed partial class ContentResizer
+    {
+        public Window Window15;
+        public bool IsCompact;
+        public double Width2;
+        public double Height2;
+        public string Title2;
+    }
+}
