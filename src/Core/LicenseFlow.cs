@@ -53,7 +53,7 @@ internal static class LicenseFlow
                 // used.
                 if (TryGetDate(root, "server_time_utc", out var serverTimeUtc))
                 {
-                    ClockGuard.UpdateServerTime(serverTimeUtc);
+                    ClockGuard.SaveTrustedTime(serverTimeUtc);
                 }
 
                 var status = GetString(root, "status");
@@ -135,7 +135,7 @@ internal static class LicenseFlow
         }
         catch (Exception ex)
         {
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
             if (hadPendingAccount)
             {
                 await OpenLinkAsync(owner, pendingUrl);
@@ -193,7 +193,7 @@ internal static class LicenseFlow
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                ErrorLog.LogError(ex);
             }
         }
     }
@@ -284,7 +284,7 @@ internal static class LicenseFlow
         }
         catch (Exception ex)
         {
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
         }
     }
 
@@ -302,7 +302,7 @@ internal static class LicenseFlow
         }
         catch (Exception ex)
         {
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
             return StringTable.EmptyText();
         }
     }
@@ -334,7 +334,7 @@ internal static class LicenseFlow
         }
         catch (Exception ex)
         {
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
         }
     }
 
@@ -358,7 +358,7 @@ internal static class LicenseFlow
         }
         catch (Exception ex)
         {
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
             return true;
         }
     }

@@ -31,6 +31,11 @@ static class AppConfig
 
     const string MacUpdateBaseUrl = "https://radio-widget.example/widget-mac/";
 
+    /// <summary>
+    /// The version check: the escaped client id is appended, and the reply is the latest version.
+    /// </summary>
+    public static string Url => MacVersionUrl + "?clientId=";
+
     public static string DisplayVersion => Version + StringTable.LookupString932();
 
     /// <summary>

@@ -34,7 +34,7 @@ internal static class TextFileStore
 		}
 		catch (Exception ex)
 		{
-			ErrorLog.Log(ex);
+			ErrorLog.LogError(ex);
 		}
 	}
 }
@@ -75,7 +75,7 @@ internal static class ConfigFileStore
 		}
 		catch (Exception ex)
 		{
-			ErrorLog.Log(ex);
+			ErrorLog.LogError(ex);
 		}
 	}
 
@@ -93,7 +93,7 @@ internal static class ConfigFileStore
 		}
 		catch (Exception ex)
 		{
-			ErrorLog.Log(ex);
+			ErrorLog.LogError(ex);
 			return 2;
 		}
 	}
@@ -107,7 +107,7 @@ internal static class ConfigFileStore
 		}
 		catch (Exception ex)
 		{
-			ErrorLog.Log(ex);
+			ErrorLog.LogError(ex);
 		}
 	}
 

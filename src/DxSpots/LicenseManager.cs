@@ -53,7 +53,7 @@ internal static class LicenseManager
         {
             // Read failures are logged and treated as no licence, so callers never see an
             // exception.
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
             return StringTable.EmptyText();
         }
     }
@@ -99,7 +99,7 @@ internal static class LicenseManager
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
             return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseSaveFailedMessage());
         }
 
@@ -137,7 +137,7 @@ internal static class LicenseManager
     /// scope, expiry. The first failure decides the message. Any exception yields an inactive
     /// result rather than propagating.
     /// </summary>
-    private static ConnectionState EvaluateLicenseText(string licenseText)
+    internal static ConnectionState EvaluateLicenseText(string licenseText)
     {
         try
         {
@@ -214,7 +214,7 @@ internal static class LicenseManager
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
             return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseCheckFailedMessage());
         }
     }
@@ -246,7 +246,7 @@ internal static class LicenseManager
                 installedVersion = AppConfig.Version
             }), Encoding.UTF8, StringTable.JsonMediaType());
 
-            using var response = ApiHost.Client.PostAsync(StringTable.LicenseEndpoint(), body).GetAwaiter().GetResult();
+            using var response = ApiHost.Http.PostAsync(StringTable.LicenseEndpoint(), body).GetAwaiter().GetResult();
             using var serverDocument = JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
             var server = serverDocument.RootElement;
 
@@ -254,7 +254,7 @@ internal static class LicenseManager
             // it even when the rest of the reply fails.
             if (server.TryGetProperty(StringTable.ServerTimeProperty(), out var serverTime) && DateTime.TryParse(serverTime.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedServerTime))
             {
-                Clock.SetServerAnchor(parsedServerTime);
+                Clock.SaveTrustedTime(parsedServerTime);
             }
 
             // Revocation is honoured even on a non-success status code, because it is checked
@@ -288,7 +288,7 @@ internal static class LicenseManager
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
             return cached;
         }
     }
@@ -385,7 +385,7 @@ internal static class LicenseManager
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
         }
 
         return !wasRevoked;
@@ -404,7 +404,7 @@ internal static class LicenseManager
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
         }
     }
 

@@ -32,7 +32,7 @@ internal static class ReportBuilder
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
             return await LoadXmlReport(mode);
         }
     }
@@ -41,7 +41,7 @@ internal static class ReportBuilder
     {
         try
         {
-            string xmlContent = await ApiHost.cfk.GetStringAsync(StringTable.gvv());
+            string xmlContent = await ApiHost.Http.GetStringAsync(StringTable.gvv());
             XDocument document = XDocument.Parse(xmlContent);
 
             XmlHolder holder = default(XmlHolder);
@@ -73,8 +73,8 @@ internal static class ReportBuilder
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
-            return SolarData.cah(mode);
+            ErrorLog.LogError(ex);
+            return SolarData.CreateDefault(mode);
         }
     }
 
@@ -82,7 +82,7 @@ internal static class ReportBuilder
     {
         Conditions conditions = BuildConditions(solarFlux, sunspots, aIndex, kIndex, xray, mode);
         IReadOnlyList<BandCondition> indices = BuildIndicators(solarFlux, sunspots, aIndex, kIndex, xray, mode);
-        return new SolarData(solarFlux, sunspots, aIndex, kIndex, xray, conditions.Summary, conditions.Color, conditions.SfiState, conditions.SnState, conditions.AState, conditions.KState, conditions.XrayState, source, DateTime.Now.ToString(StringTable.LookupString379(), CultureInfo.InvariantCulture), SolarData.cah(solarFlux, sunspots), indices);
+        return new SolarData(solarFlux, sunspots, aIndex, kIndex, xray, conditions.Summary, conditions.Color, conditions.SfiState, conditions.SnState, conditions.AState, conditions.KState, conditions.XrayState, source, DateTime.Now.ToString(StringTable.LookupString379(), CultureInfo.InvariantCulture), SolarData.ComputeConditionScore(solarFlux, sunspots), indices);
     }
 
     private static async Task<string> ReadFirstValue(string[] uris, string[] keys, int decimals = 0)
@@ -92,7 +92,7 @@ internal static class ReportBuilder
         {
             try
             {
-                using JsonDocument doc = await ApiHost.cfl(uri);
+                using JsonDocument doc = await ApiHost.GetJsonAsync(uri);
                 foreach (JsonElement item in EnumerateRows(doc.RootElement).Reverse())
                 {
                     foreach (string member in keys)
@@ -106,7 +106,7 @@ internal static class ReportBuilder
             }
             catch (Exception ex)
             {
-                ErrorLog.cep(ex);
+                ErrorLog.LogError(ex);
             }
         }
         return StringTable.dfl();
@@ -119,7 +119,7 @@ internal static class ReportBuilder
         {
             try
             {
-                using JsonDocument doc = await ApiHost.cfl(uri);
+                using JsonDocument doc = await ApiHost.GetJsonAsync(uri);
                 foreach (JsonElement item in EnumerateRows(doc.RootElement).Reverse())
                 {
                     if (TryGetText(item, StringTable.guw(), out var text) && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
@@ -130,7 +130,7 @@ internal static class ReportBuilder
             }
             catch (Exception ex)
             {
-                ErrorLog.cep(ex);
+                ErrorLog.LogError(ex);
             }
         }
         return StringTable.dfl();

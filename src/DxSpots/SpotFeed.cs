@@ -134,7 +134,7 @@ internal static class SpotFeed
         }
         catch (Exception ex)
         {
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
             return Array.Empty<Spot>();
         }
     }
@@ -179,7 +179,7 @@ internal static class SpotFeed
         // A failed write is logged and swallowed. Reading still goes ahead and simply gets
         // whatever the server sends.
         try { byte[] data=Encoding.ASCII.GetBytes("PRIDARIO\r\n"); await stream.WriteAsync(data); await stream.FlushAsync(); }
-        catch (Exception ex) {ErrorLog.Write(ex);}
+        catch (Exception ex) {ErrorLog.LogError(ex);}
     }
 
     /// <summary>

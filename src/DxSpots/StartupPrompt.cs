@@ -111,7 +111,7 @@ internal static class StartupPrompt
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
         }
     }
 }

@@ -39,11 +39,11 @@ internal static class Telemetry
             using var body = new StringContent(json, Encoding.UTF8, StringTable.JsonMediaType());
             // The response is not inspected. Any network error is only logged, so callers can
             // safely discard the task.
-            using var response = await ApiHost.Client.PostAsync(StringTable.LicenseEndpoint(), body);
+            using var response = await ApiHost.Http.PostAsync(StringTable.LicenseEndpoint(), body);
         }
         catch (Exception exception)
         {
-            ErrorLog.Log(exception);
+            ErrorLog.LogError(exception);
         }
     }
 }

@@ -89,7 +89,7 @@ internal static class ActivationClient
 				trialHardwareProofs = ClientIdentity.TrialHardwareProofs,
 				purchaseCode = Constants.fmy(),
 				device = Constants.fmz(),
-				appVersion = PlatformInfo.bwb
+				appVersion = PlatformInfo.Version
 			}), Encoding.UTF8, Constants.fna());
 			using HttpResponseMessage response = WebJson.Http.PostAsync(Constants.fnb(), content).GetAwaiter().GetResult();
 			using JsonDocument document = JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
@@ -106,9 +106,9 @@ internal static class ActivationClient
 			if (string.IsNullOrWhiteSpace(license)) return new ActivationResult(false, Constants.fnf());
 			// The license is verified locally before being stored, so one that doesn't verify
 			// never replaces the saved license.
-			SubscriptionStatus verification = LicenseParser.cuj(license);
+			SubscriptionStatus verification = LicenseParser.EvaluateLicenseText(license);
 			if (!verification.IsActive) return new ActivationResult(false, Constants.fng() + verification.Message + Constants.fnh() + verification.Message);
-			KeyStore.cva(license).GetAwaiter().GetResult();
+			LicenseParser.SaveLicense(license);
 			return new ActivationResult(true, Constants.fni());
 		}
 		catch (Exception ex)

@@ -48,10 +48,10 @@ internal static class ColorSettingsStore
             Directory.CreateDirectory(AppLog.LogFolder);
             // Values are normalized again before writing, so the file only ever holds accepted
             // colours or the defaults.
-            var normalized = new
+            var normalized = new Dictionary<string, object>
             {
-                UtcColor = Normalize(palette.UtcColor, Default.UtcColor),
-                CallsignColor = Normalize(palette.CallsignColor, Default.CallsignColor)
+                [Constants.UtcColorKey()] = Normalize(palette.UtcColor, Default.UtcColor),
+                [Constants.CallsignColorKey()] = Normalize(palette.CallsignColor, Default.CallsignColor)
             };
 
             File.WriteAllText(_filePath, JsonSerializer.Serialize(normalized, new JsonSerializerOptions

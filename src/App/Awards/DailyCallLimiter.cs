@@ -17,7 +17,7 @@ internal static class DailyCallLimiter
     public static bool IsBelowDailyLimit(string call)
     {
         string operatorCallsign = Normalize(call);
-        int limit = AppOptions.ReadLevel();
+        int limit = DxSpots.ConfigFileStore.LoadLevel();
         int value;
         // A blank call is never below the limit, and level 0 means unlimited. Example: at level 5,
         // a call recorded five times today returns false.

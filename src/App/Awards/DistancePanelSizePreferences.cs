@@ -79,14 +79,14 @@ internal static class LayoutStore
             }
 
             Directory.CreateDirectory(AppLog.LogFolder);
-            var payload = new
+            var payload = new Dictionary<string, object>
             {
-                SchemaVersion,
-                X = point.X,
-                Y = point.Y,
-                Width = width,
-                Height = height,
-                Language = language == DisplayLanguage.German ? Constants.GermanCode() : Constants.EnglishCode()
+                [nameof(SchemaVersion)] = SchemaVersion,
+                [Constants.XKey()] = point.X,
+                [Constants.YKey()] = point.Y,
+                [Constants.WidthKey()] = width,
+                [Constants.HeightKey()] = height,
+                [Constants.LanguageKey()] = language == DisplayLanguage.German ? Constants.GermanCode() : Constants.EnglishCode()
             };
 
             File.WriteAllText(_filePath, JsonSerializer.Serialize(payload, new JsonSerializerOptions

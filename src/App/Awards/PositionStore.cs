@@ -51,11 +51,11 @@ internal static class PositionStore
         {
             // The folder is created first, since writing fails if it is absent.
             Directory.CreateDirectory(AppLog.LogFolder);
-            var payload = new
+            var payload = new Dictionary<string, object>
             {
-                SchemaVersion,
-                X = point.X,
-                Y = point.Y
+                [nameof(SchemaVersion)] = SchemaVersion,
+                [Constants.XKey()] = point.X,
+                [Constants.YKey()] = point.Y
             };
 
             File.WriteAllText(StorageFile(owner), JsonSerializer.Serialize(payload, new JsonSerializerOptions

@@ -31,9 +31,9 @@ internal static class SelfUpdater
         {
             string latestVersion = (await WebJson.Http.GetStringAsync(PlatformInfo.Url + Uri.EscapeDataString(ClientIdentity.ClientId))).Trim();
             // Only a strictly newer remote version continues. An equal or older one returns.
-            if (!CompareVersions(latestVersion, PlatformInfo.CurrentVersion))
+            if (!CompareVersions(latestVersion, PlatformInfo.Version))
             {
-                if (force) { AppLog.AppendLog("Manual startup update check completed; no newer bundle update is pending. Current=" + PlatformInfo.CurrentVersion + ", latest=" + latestVersion); }
+                if (force) { AppLog.AppendLog("Manual startup update check completed; no newer bundle update is pending. Current=" + PlatformInfo.Version + ", latest=" + latestVersion); }
                 return;
             }
 
@@ -56,7 +56,7 @@ internal static class SelfUpdater
             ZipFile.ExtractToDirectory(zipPath, extractPath);
             string? newAppPath = FindAppBundle(extractPath);
             if (string.IsNullOrWhiteSpace(newAppPath)) { throw new FileNotFoundException("The update ZIP does not contain an application bundle."); }
-            string helperPath = CreateApplyHelper(stagingPath, newAppPath, appBundlePath, PlatformInfo.CurrentVersion, latestVersion, ClientIdentity.ClientId);
+            string helperPath = CreateApplyHelper(stagingPath, newAppPath, appBundlePath, PlatformInfo.Version, latestVersion, ClientIdentity.ClientId);
             ProcessStartInfo startInfo = new() { FileName = "/bin/sh", UseShellExecute = false, CreateNoWindow = true };
             startInfo.ArgumentList.Add(helperPath);
             // The helper polls for up to 120 seconds until no process runs from the old bundle.

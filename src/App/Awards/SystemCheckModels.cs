@@ -62,7 +62,7 @@ internal static class ConditionsService
 	/// </summary>
 	public static string[] BuildEndpoints(DisplayLanguage language) => new[]
     {
-        AppServices.UpdateUrl,
+        PlatformInfo.MacVersionUrl,
         WeatherUrl,
         SpaceWeatherUrl,
         language == DisplayLanguage.Fr

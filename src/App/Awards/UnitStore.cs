@@ -44,10 +44,10 @@ internal static class UnitStore
         try
         {
             Directory.CreateDirectory(AppLog.LogFolder);
-            var payload = new
+            var payload = new Dictionary<string, object>
             {
-                TemperatureUnit = temperatureUnit.Equals(Constants.TemperatureFahrenheit(), StringComparison.OrdinalIgnoreCase) ? Constants.TemperatureFahrenheit() : Constants.TemperatureCelsius(),
-                DistanceUnit = distanceUnit.Equals(Constants.DistanceImperial(), StringComparison.OrdinalIgnoreCase) ? Constants.DistanceImperial() : Constants.DistanceMetric()
+                [Constants.TemperatureUnitKey()] = temperatureUnit.Equals(Constants.TemperatureFahrenheit(), StringComparison.OrdinalIgnoreCase) ? Constants.TemperatureFahrenheit() : Constants.TemperatureCelsius(),
+                [Constants.DistanceUnitKey()] = distanceUnit.Equals(Constants.DistanceImperial(), StringComparison.OrdinalIgnoreCase) ? Constants.DistanceImperial() : Constants.DistanceMetric()
             };
 
             File.WriteAllText(_filePath, JsonSerializer.Serialize(payload, new JsonSerializerOptions

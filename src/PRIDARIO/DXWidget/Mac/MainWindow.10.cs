@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ErrorLog.cep(ex);
+                ErrorLog.LogError(ex);
                 string text;
                 string message = ex.Message;
                 // Errors are matched by exact message text against known strings; any other
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ErrorLog.cep(ex);
+                ErrorLog.LogError(ex);
                 StatusText.Text = (int)Owner.language == 0 ? StringTable.hfn() : StringTable.hfm();
                 StatusText.Foreground = Brush.Parse(StringTable.dgd());
             }
@@ -244,7 +244,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ErrorLog.cep(ex);
+                ErrorLog.LogError(ex);
                 // Result is cleared on failure so a later submit cannot send an earlier capture.
                 Result = null;
                 ResultText.Foreground = Brush.Parse(StringTable.dgo());
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ErrorLog.cep(ex);
+                ErrorLog.LogError(ex);
                 SubmitButton.IsEnabled = true;
                 ErrorText.Foreground = Brush.Parse(StringTable.dgo());
                 // The server message is mapped to localized text by ApiClient rather than shown

@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
         }
         finally
         {
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
         }
         finally
         {
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
         }
     }
 
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
             return null;
         }
     }
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
 
             string callsign =
                 CallsignService.cjk();
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
 
             return Array.Empty<Spot>();
         }

@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         {
             // Any failure in the chosen loader is logged and goes no further, so a bad startup
             // action never stops the window.
-            ErrorLog.cep(ex);
+            ErrorLog.LogError(ex);
         }
     }
 

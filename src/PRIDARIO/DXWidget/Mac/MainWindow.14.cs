@@ -211,7 +211,7 @@ public partial class MainWindow : Window
         {
             // Network, parse and serialisation failures are only logged. Execution falls through
             // to OpenUrl, so the user still gets the fallback page.
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
         }
         OpenUrl(url);
     }

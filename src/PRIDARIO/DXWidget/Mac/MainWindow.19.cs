@@ -43,7 +43,7 @@ namespace PRIDARIO.DXWidget.Mac
                     await process.WaitForExitAsync();
                 }
             }
-            catch (Exception ex) { ErrorLog.cep(ex); }
+            catch (Exception ex) { ErrorLog.LogError(ex); }
         }
 
         private async Task ProcessRequestAsync(Spot entry)

@@ -389,7 +389,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             // Errors are logged and not rethrown, so the caller always gets a list.
-            ErrorLog.Write(ex);
+            ErrorLog.LogError(ex);
         }
 
         filterState.slots = CollectLabelledBlocks().Where(DelegateCache.Instance.GetItemRegion).ToList();

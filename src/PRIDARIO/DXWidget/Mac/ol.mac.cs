@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            ErrorLog.cep(exception);
+            ErrorLog.LogError(exception);
             return false;
         }
     }
