@@ -1,21 +1,45 @@
 // The program's code names several of its types under two names: the DxSpots, Core and window
 // files use one, the App.Awards files hold the type under another. These aliases join each caller's
 // name to the one type that does the work.
+global using AlertSettings = App.Awards.ZoomStore;
+global using ApiClient = App.Awards.SupportReportSender;
 global using ApiHost = App.Awards.WebJson;
+global using AppLanguage = DxSpots.DisplayMode;
+global using AppSettings = App.Awards.SelfUpdater;
+global using BandCatalog = App.Awards.BandListStore;
 global using BandCondition = App.Awards.BandStatus;
+global using BandModeProfile = App.Awards.BandModeFilter;
 global using BandState = DxSpots.BandState;
+global using CallsignBlocklist = App.Awards.CallList;
+global using CallsignService = App.Awards.LocationResolver;
+global using CallsignValidator = App.Awards.DailyCallLimiter;
+global using CapturedWindow = App.Awards.ImageSnapshot;
 global using ClientInfo = App.Awards.ClientIdentity;
 global using Clock = App.Awards.TrustedClock;
 global using ClockGuard = App.Awards.TrustedClock;
+global using ColorSettings = App.Awards.ColorScheme;
+global using ColorSettingsSource = App.Awards.ColorSettingsStore;
 global using Conditions = App.Awards.SpaceWeatherStatus;
+global using Contest = App.Awards.Contest;
+global using ContestData = App.Awards.ContestList;
+global using ContestService = App.Awards.ContestFetcher;
+global using Coordinates = App.Awards.PropagationAlert;
+global using Counter = App.Awards.ThemeStore;
 global using DisplayLanguage = DxSpots.DisplayMode;
+global using EntryRepository = App.Awards.LogFile;
 global using ErrorLog = App.Awards.ConditionsCache;
+global using FilterPersistence = App.Awards.BandModeStore;
+global using FooterProvider = App.Awards.IdentityStore;
+global using GeoLocation = App.Awards.GeoPoint;
+global using ImageExport = App.Awards.FileSnapshot;
+global using IncomingMessage = App.Awards.ActivationResult;
 global using LicenseParser = DxSpots.LicenseManager;
 global using PlatformInfo = DxSpots.AppConfig;
+global using PositionStore = App.Awards.PositionStore;
+global using ProfileStore = App.Awards.ConditionsService;
+global using RadioControl = App.Awards.AppOptions;
 global using SolarData = App.Awards.PropagationReport;
 global using Spot = App.Awards.DxSpot;
+global using SubmissionForm = App.Awards.ContactRequest;
 global using SubscriptionStatus = DxSpots.ConnectionState;
-
-// LicenseManager imports Core, whose one file (LicenseFlow.cs) stays out of the build until the
-// window files join it.
-namespace Core { }
+global using ValidationResult = App.Awards.FeedResult;

@@ -43,7 +43,7 @@ internal static class LicenseFlow
         var hadPendingAccount = HasPendingAccount();
         try
         {
-            var response = await ApiHost.Http.GetAsync($"api/v1/account/status?client_id={Uri.EscapeDataString(ClientInfo.ClientId)}&device_hash={Uri.EscapeDataString(ClientInfo.TrialDeviceHash)}&hardware_hash={Uri.EscapeDataString(ClientInfo.TrialHardwareHash)}&hardware_hash_v2={Uri.EscapeDataString(ClientInfo.TrialHardwareHashV2)}&hardware_proofs={Uri.EscapeDataString(string.Join(";", ClientInfo.TrialHardwareProofs))}&machine_key={Uri.EscapeDataString(FooterProvider.GetMachineKey())}{StringTable.VersionQueryParameter()}{Uri.EscapeDataString(AppConfig.Version)}{StringTable.StatusQuerySuffix()}");
+            var response = await ApiHost.Http.GetAsync($"api/v1/account/status?client_id={Uri.EscapeDataString(ClientInfo.ClientId)}&device_hash={Uri.EscapeDataString(ClientInfo.TrialDeviceHash)}&hardware_hash={Uri.EscapeDataString(ClientInfo.TrialHardwareHash)}&hardware_hash_v2={Uri.EscapeDataString(ClientInfo.TrialHardwareHashV2)}&hardware_proofs={Uri.EscapeDataString(string.Join(";", ClientInfo.TrialHardwareProofs))}&machine_key={Uri.EscapeDataString(ClientInfo.ClientId)}{StringTable.VersionQueryParameter()}{Uri.EscapeDataString(AppConfig.Version)}{StringTable.StatusQuerySuffix()}");
             using (response)
             {
                 var raw = await response.Content.ReadAsStringAsync();

@@ -108,7 +108,11 @@ internal static class LicenseManager
 
     public static string GetLicenseStatusText(DisplayMode mode)
     {
-        var status = ReadCurrentLicense();
+        return GetLicenseStatusText(ReadCurrentLicense(), mode);
+    }
+
+    public static string GetLicenseStatusText(ConnectionState status, DisplayMode mode)
+    {
         if (!status.IsActive)
         {
             return mode != default(DisplayMode)

@@ -21,6 +21,16 @@ internal static class StartupPrompt
         AppPaths.DataDirectory,
         string.Concat(StringTable.PromptMarkerPrefix(), StringTable.PromptVersion().Replace('.', '-'), StringTable.PromptMarkerSuffix()));
 
+    /// <summary>
+    /// Run by the two-minute status timer: the stored licence is checked again with the server.
+    /// </summary>
+    public static Task cxt() => LicenseManager.LoadLicenseAsync();
+
+    /// <summary>
+    /// Run by the six-hour timer: the stored licence's usage report.
+    /// </summary>
+    public static Task dja() => Telemetry.ReportUsageAsync(LicenseManager.LoadLicenseText());
+
     public static async Task ShowPromptAsync(Window parent)
     {
         if (!string.Equals(AppConfig.Version, StringTable.PromptVersion(), StringComparison.OrdinalIgnoreCase) || File.Exists(LaunchMarkerFile))

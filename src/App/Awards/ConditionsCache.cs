@@ -24,13 +24,13 @@ namespace App.Awards {
 				// Property names must match the keys read back on load; band state is stored as
 				// its enum name so Enum.TryParse can restore it.
 				var snapshot = new {
-					sfi=report.SolarFluxIndex, sn=report.SunspotNumber, a=report.AIndex, k=report.KIndex, xray=report.Xray,
+					sfi=report.Sfi, sn=report.SunspotNumber, a=report.A, k=report.K, xray=report.Xray,
 					summary=report.HfSummary, color=report.HfColor,
 					sfiState=report.SfiState, snState=report.SnState,
 					aState=report.AState, kState=report.KState,
 					xrayState=report.XrayState,
 					source=report.Source, updated=report.Updated,
-					muf=report.MaximumUsableFrequency,
+					muf=report.Muf,
 					bands=report.Bands.Select(b => new { band=b.Band, state=b.State.ToString(), tooltip=b.Tooltip }).ToArray(),
 					savedAt=DateTimeOffset.UtcNow.ToUnixTimeSeconds()
 				};

@@ -1,6 +1,8 @@
-namespace App.Awards;
+using App.Awards;
 
-internal sealed class WorkedStats
+namespace DxSpots;
+
+internal sealed class BandInfo
 {
     public int QsoCount { get; set; }
 
@@ -13,14 +15,19 @@ internal sealed class WorkedStats
     /// <summary>
     /// The default dictionary matches keys ignoring case, so "ab1cd" and "AB1CD" share one entry.
     /// </summary>
-    public Dictionary<string, WorkedDetails> Worked { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, FilterSet> Worked { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
-internal sealed class WorkedDetails
+internal sealed class FilterSet
 {
     public List<string> Bands { get; set; } = [];
 
     public List<string> Modes { get; set; } = [];
 
     public List<string> Calls { get; set; } = [];
+
+    /// <summary>The first recorded call, and all of them, for matching a spot by its call.</summary>
+    public string? SampleCall => Calls.FirstOrDefault();
+
+    public IEnumerable<string>? SampleCalls => Calls;
 }

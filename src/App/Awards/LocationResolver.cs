@@ -144,7 +144,7 @@ internal static class LocationResolver
 		}
 	}
 
-	public static async Task<GeoPoint?> LookupLocationAsync(string place, UnitSystem provider = default)
+	public static async Task<GeoPoint?> LookupLocationAsync(string place, DisplayLanguage provider = default)
 	{
 		// Throws if place is null.
 		string trimmed = place.Trim();
@@ -495,7 +495,7 @@ internal static class LocationResolver
 			: null;
 	}
 
-	private static async Task<GeoPoint?> SearchNominatimAsync(string query, UnitSystem provider, string countryCode)
+	private static async Task<GeoPoint?> SearchNominatimAsync(string query, DisplayLanguage provider, string countryCode)
 	{
 		// The default provider value selects Constants.fgf(). Any other value selects
 		// Constants.fka().
@@ -541,7 +541,7 @@ internal static class LocationResolver
 		return new GeoPoint(bestLatitude, bestLongitude, DescribeNominatimResult(result, query), Constants.fgb());
 	}
 
-	private static async Task<GeoPoint?> SearchPhotonAsync(string query, UnitSystem provider, string countryCode)
+	private static async Task<GeoPoint?> SearchPhotonAsync(string query, DisplayLanguage provider, string countryCode)
 	{
 		string url = Constants.hbm() + Uri.EscapeDataString(query)
 		             + Constants.hbn() + (provider == default ? Constants.fgf() : Constants.fka())

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using DxSpots;
 
 namespace App.Awards;
 
@@ -21,25 +22,25 @@ internal static class LogFile
     /// A missing file, a JSON null or any read or parse error all give empty stats, so callers
     /// never receive null.
     /// </summary>
-    public static WorkedStats LoadLog()
+    public static BandInfo LoadLog()
     {
         try
         {
             if (!File.Exists(LogPath))
             {
-                return new WorkedStats();
+                return new BandInfo();
             }
 
-            return JsonSerializer.Deserialize<WorkedStats>(File.ReadAllText(LogPath)) ?? new WorkedStats();
+            return JsonSerializer.Deserialize<BandInfo>(File.ReadAllText(LogPath)) ?? new BandInfo();
         }
         catch (Exception ex)
         {
             ConditionsCache.LogError(ex);
-            return new WorkedStats();
+            return new BandInfo();
         }
     }
 
-    public static void SaveLog(WorkedStats stats)
+    public static void SaveLog(BandInfo stats)
     {
         try
         {
@@ -56,9 +57,9 @@ internal static class LogFile
     /// A record counts only if it has a non-blank call and resolves to an entity. Skipped records
     /// do not raise QsoCount.
     /// </summary>
-    public static WorkedStats ParseAdif(string adif)
+    public static BandInfo ParseAdif(string adif)
     {
-        WorkedStats result = new();
+        BandInfo result = new();
         string[] records = Regex.Split(adif, Constants.fkg(), RegexOptions.IgnoreCase);
         foreach (string record in records)
         {
@@ -93,7 +94,7 @@ internal static class LogFile
             string mode = FirstValue(fields, Constants.fdh(), Constants.fkj());
             if (!result.Worked.TryGetValue(entity, out var details))
             {
-                details = new WorkedDetails();
+                details = new FilterSet();
             }
 
             AddUnique(details.Bands, band);

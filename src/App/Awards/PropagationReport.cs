@@ -6,10 +6,10 @@ namespace App.Awards;
 
 /// <summary>SFI・SN・A・Kと短波バンド状態</summary>
 internal sealed record PropagationReport(
-    string SolarFluxIndex,
+    string Sfi,
     string SunspotNumber,
-    string AIndex,
-    string KIndex,
+    string A,
+    string K,
     string Xray,
     string HfSummary,
     string HfColor,
@@ -20,7 +20,7 @@ internal sealed record PropagationReport(
     string XrayState,
     string Source,
     string Updated,
-    string MaximumUsableFrequency,
+    string Muf,
     IReadOnlyList<BandStatus> Bands) {
     /// <summary>広域指標から昼側の大まかな経路品質を推定する</summary>
     public static string ComputeConditionScore(string solarFlux, string sunspots) {

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                 line.Foreground = Brush.Parse(StringTable.dil());
                 line.Text = StringTable.dfl();
             }
-            List<ValidationResult> results = await ProfileStore.byl(Owner.language);
+            List<ValidationResult> results = await ProfileStore.FetchAllAsync(Owner.language);
             // Pairs results with lines by index up to the shorter list; extra results are dropped
             // and extra lines keep the placeholder.
             for (int i = 0; i < ResultTexts.Count && i < results.Count; i++)
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
             ErrorText.Text = (int)Owner.language == 0 ? StringTable.hfw() : StringTable.hfv();
             try
             {
-                await ApiClient.bzi(form);
+                await ApiClient.SendReportAsync(form);
                 // Succeeded is set before Close so that code reacting to the close can read it.
                 Succeeded = true;
                 Window8.Close();
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
                 ErrorText.Foreground = Brush.Parse(StringTable.dgo());
                 // The server message is mapped to localized text by ApiClient rather than shown
                 // raw.
-                ErrorText.Text = ApiClient.bzi(ex.Message, Owner.language);
+                ErrorText.Text = ApiClient.PickSubjectText(ex.Message, Owner.language);
             }
         }
     }
@@ -337,9 +337,9 @@ public partial class MainWindow : Window
         {
             // The level is stored first and the opacity then read back from the settings, so the
             // window shows the value the settings hold.
-            AlertSettings.cno(Level);
-            Parent.Owner.Opacity = AlertSettings.cnp();
-            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{AlertSettings.cno()}{StringTable.djj()}";
+            AlertSettings.SaveZoomPercent(Level);
+            Parent.Owner.Opacity = AlertSettings.LoadZoomFactor();
+            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{AlertSettings.LoadZoomPercent()}{StringTable.djj()}";
             return Task.CompletedTask;
         }
     }
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
 
         internal void RefreshHighlight()
         {
-            string current = Counter.cnt();
+            string current = Counter.LoadTheme();
             foreach ((string value, Button button) in Buttons)
             {
                 // The current value is compared ignoring case, so exactly the matching button is
@@ -428,10 +428,10 @@ public partial class MainWindow : Window
         {
             // The value is stored before resizing and saving so that both use the new selection;
             // the highlight is refreshed last.
-            Counter.cnt(Label);
+            Counter.SaveTheme(Label);
             Parent.Owner.ApplyScaledSize();
             Parent.Owner.SaveLayout();
-            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), Counter.cnt(Parent.Owner.language));
+            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), Counter.GetThemeLabel(Parent.Owner.language));
             Parent.RefreshHighlight();
             return Task.CompletedTask;
         }
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
             string languageCode = (int)Owner.language == 0 ? StringTable.fez() : StringTable.fie();
             // Both the client id and the footer value are URI-escaped before being placed in the
             // query string.
-            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(FooterProvider.cnd()) + StringTable.fty() + languageCode);
+            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(FooterProvider.LoadIdentity()) + StringTable.fty() + languageCode);
             return Task.CompletedTask;
         }
 

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
 
         context.StatusText = AddLabel(
             context.ButtonCanvas,
-            (language == default ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + Counter.cnt(language),
+            (language == default ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + Counter.GetThemeLabel(language),
             18,
             116,
             250,
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
 
     private async Task ChangeLocationAsync()
     {
-        string currentValue = CallsignService.cjk();
+        string currentValue = CallsignService.GetCachedCity();
 
         string title = language == default ? StringTable.fvx() : StringTable.fvw();
 
@@ -83,17 +83,17 @@ public partial class MainWindow : Window
         // Blank input clears the stored location and still reloads the remote status.
         if (string.IsNullOrWhiteSpace(input))
         {
-            CallsignService.cjl();
+            CallsignService.ClearSavedLocation();
             hourLabelTwo.Text = language == default ? StringTable.fwc() : StringTable.fwb();
             await LoadRemoteStatusAsync();
             return;
         }
 
-        GeoLocation? location = await CallsignService.cjj(input, language);
+        GeoLocation? location = await CallsignService.LookupLocationAsync(input, language);
 
         if (location is not null)
         {
-            CallsignService.cjj(location);
+            CallsignService.SaveLocation(location);
             hourLabelTwo.Text = language == default ? StringTable.fwe() + location.City : StringTable.fwd() + location.City;
         }
         else
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         string? input = await ShowPromptAsync(
             language == default ? StringTable.fwi() : StringTable.fwh(),
             language == default ? StringTable.fwk() : StringTable.fwj(),
-            FooterProvider.cnd(),
+            FooterProvider.LoadIdentity(),
             null,
             220,
             54);
@@ -121,8 +121,8 @@ public partial class MainWindow : Window
         // Any non-null input is stored as the callsign, including an empty string.
         if (input is not null)
         {
-            FooterProvider.cnd(input);
-            CallsignText.Text = FooterProvider.cne();
+            FooterProvider.SaveIdentity(input);
+            CallsignText.Text = FooterProvider.LoadIdentityOrDefault();
         }
     }
 
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             GeoLocation location = await FetchLocationAsync();
 
             filter.band = RegionOfPoint(location);
-            filter.bandInfo = EntryRepository.coq();
+            filter.bandInfo = EntryRepository.LoadLog();
 
             // Ties on priority are broken by rank, then score, then the most recent UTC time. An
             // empty list or no match gives null.
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
             initialText = key;
             primaryThemePanel = spot;
 
-            CallsignValidator.cqm(spot.Callsign);
+            CallsignValidator.RecordAttempt(spot.Callsign);
 
             string title =
                 language == default ? StringTable.fwn() : StringTable.fwm();
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            return await CallsignService.cjj();
+            return await CallsignService.ResolveLocationAsync();
         }
         catch (Exception ex)
         {
@@ -285,14 +285,14 @@ public partial class MainWindow : Window
         try
         {
             return
-                await CallsignService.cjj();
+                await CallsignService.ResolveLocationAsync();
         }
         catch (Exception ex)
         {
             ErrorLog.LogError(ex);
 
             string callsign =
-                CallsignService.cjk();
+                CallsignService.GetCachedCity();
 
             return
                 new(

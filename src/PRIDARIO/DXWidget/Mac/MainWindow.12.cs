@@ -62,11 +62,11 @@ public partial class MainWindow : Window
         TextFileStore.SaveText(displayName);
         // Source and time are set after parsing, so any values the parser wrote for them are
         // replaced before saving.
-        BandInfo ioConfig = EntryRepository.Parse(source);
+        DxSpots.BandInfo ioConfig = EntryRepository.ParseAdif(source);
         ioConfig.Source = displayName;
         // Stored in UTC so the stamp does not depend on the machine's time zone.
         ioConfig.UpdatedUtc = DateTime.UtcNow;
-        EntryRepository.Save(ioConfig);
+        EntryRepository.SaveLog(ioConfig);
         IReadOnlyList<(string label, string value, string unit)> rows = BuildSummaryRows(ioConfig);
         await WriteRowsAsync(language == DisplayMode.English ? StringTable.LookupString1935() : StringTable.LookupString1934(), rows);
     }
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
     /// Builds the antenna and filter dialog. The handler gets the owner, the current data and the
     /// default setup before any control exists, because its redraw reads all of them.
     /// </summary>
-    private async Task ShowOptionsDialogAsync()
+    private async Task ShowAntennaPlannerAsync()
     {
         FilterHandler handler = new();
         handler.owner = this;

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         // The region has to be known before the header text and the spot query are built, because
         // both embed it.
         string region = RegionOfPoint(await FetchLocationAsync());
-        BandModeProfile profile = FilterPersistence.Load();
+        BandModeProfile profile = FilterPersistence.LoadSettings();
         panel.HostWindow = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2070() : StringTable.LookupString2069(), 760, 650, null);
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         panel.HostWindow.Content = canvas;
@@ -53,11 +53,11 @@ public partial class MainWindow : Window
             // boxes shift right by 12.
             modeLeft += mode == StringTable.LookupString1125() ? 70 : 58;
         }
-        panel.FlagToggle = AddCheckBox(canvas, 394, 70, language == AppLanguage.English ? StringTable.LookupString2077() : StringTable.LookupString2076(), ConfigFileStore.LoadFlag());
-        panel.FlagToggle.Width = 190;
+        panel.AlertToggle = AddCheckBox(canvas, 394, 70, language == AppLanguage.English ? StringTable.LookupString2077() : StringTable.LookupString2076(), ConfigFileStore.LoadFlag());
+        panel.AlertToggle.Width = 190;
         // The handler is attached after the initial checked state has been set, so loading the
         // saved flag does not fire it.
-        panel.FlagToggle.IsCheckedChanged += panel.OnToggleChanged;
+        panel.AlertToggle.IsCheckedChanged += panel.OnToggleChanged;
         AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2079() : StringTable.LookupString2078(), 610, 128, 74, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
         // These are the only selectable levels. A stored level that is not in the list makes
         // IndexOf return -1, and Math.Max turns that into 0, which selects the first entry.
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         DrawHeaderBox(canvas, 174, 86, 134, language == AppLanguage.English ? StringTable.LookupString2109() : StringTable.LookupString2108(), language == AppLanguage.English ? StringTable.LookupString2111() : StringTable.LookupString2110(), StringTable.LookupString77());
         // The licence box colour follows HasActiveLicense, while its text comes from the current
         // licence snapshot.
-        DrawHeaderBox(canvas, 322, 86, 134, StringTable.LookupString2112(), DescribeSnapshot(LicenseManager.ReadCurrentLicense()), LicenseManager.HasActiveLicense() ? StringTable.LookupString140() : StringTable.LookupString306());
+        DrawHeaderBox(canvas, 322, 86, 134, StringTable.LookupString2112(), GetConnectionText(LicenseManager.ReadCurrentLicense()), LicenseManager.HasActiveLicense() ? StringTable.LookupString140() : StringTable.LookupString306());
         DrawHeaderBox(canvas, 470, 86, 206, StringTable.LookupString1653(), ClientInfo.ShortClientId, StringTable.LookupString303());
         ScrollViewer scroller = new() { Width = 672, Height = 486, Background = Brush.Parse(StringTable.LookupString2113()) };
         Canvas.SetLeft(scroller, 24);
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
                 version = AppConfig.DisplayVersion
             });
             using StringContent content = new(payload, Encoding.UTF8, StringTable.LookupString1624());
-            using HttpResponseMessage response = await ApiHost.Client.PostAsync(StringTable.LookupString2151(), content);
+            using HttpResponseMessage response = await ApiHost.Http.PostAsync(StringTable.LookupString2151(), content);
             // A non-success status leaves url unchanged, so the fallback address is opened without
             // the body being read.
             if (response.IsSuccessStatusCode)
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
     /// Options dialog with a selector and a table of top spots. Refresh and close go through the
     /// handler, which keeps the owner and the host window.
     /// </summary>
-    private async Task ShowOptionsDialogAsync()
+    private async Task ShowTopBandsDialogAsync()
     {
         AsyncRefreshHandler handler = new() { Owner = this, HostWindow = CreateDialogWindow(StringTable.LookupString2153(), 700, 540, null) };
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };

@@ -28,7 +28,7 @@ public partial class MainWindow
         page.Timeframe = await FetchLocationAsync();
         // Decides which band boxes start checked. The match is case-insensitive, so a stored band
         // differing only in case still checks its box.
-        IReadOnlyList<string> enabledBands = BandCatalog.cpt();
+        IReadOnlyList<string> enabledBands = BandCatalog.LoadBands();
         page.HostWindow = CreateDialogWindow(language == default ? StringTable.gfy() : StringTable.gfx(), 780, 610, null);
         var root = new Canvas { Background = Brush.Parse(StringTable.dhy()) };
         page.HostWindow.Content = root;
@@ -156,8 +156,8 @@ public partial class MainWindow
         report.owner = this;
         var solar = BuildCurrentInfo();
         var coordinates = BuildSelectedSpot();
-        var worked = EntryRepository.coq();
-        IReadOnlyList<Spot> spots = await LoadSpotsAsync();
+        var worked = EntryRepository.LoadLog();
+        IReadOnlyList<Spot> spots = await GetSpotsOrEmptyAsync();
         // The same rows feed the table and the nearest-spot text, so both describe the same
         // snapshot.
         var packageRows = BuildSpotRows(solar, coordinates, worked, spots);

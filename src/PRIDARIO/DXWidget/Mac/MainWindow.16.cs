@@ -128,7 +128,7 @@ public partial class MainWindow : Window
 
         // The list and detail controls are created before this await, so they already exist when
         // the data arrives.
-        contestState.Source = await ContestService.LoadContestsAsync();
+        contestState.Source = await ContestService.GetContestsAsync();
         summaryText.Text = DescribeSnapshot(contestState.Source);
         // At most the first eight contests are kept. A shorter source gives a shorter list, and an
         // empty source gives an empty one.
@@ -177,21 +177,21 @@ public partial class MainWindow : Window
 
         // Status row
         DrawHeaderBox(canvas, 26d, 86d, 152d, StringTable.LookupString132(),
-            GetStateText(LicenseManager.ReadCurrentLicense()),
+            GetConnectionText(LicenseManager.ReadCurrentLicense()),
             LicenseManager.HasActiveLicense() ? StringTable.LookupString140() : StringTable.LookupString306());
         // One test, whether the logbook holds any QSOs, picks both the box text and its colour
         // string.
         DrawHeaderBox(canvas, 190d, 86d, 152d, StringTable.LookupString1923(),
-            EntryRepository.GetStatistics().QsoCount > 0
+            EntryRepository.LoadLog().QsoCount > 0
                 ? (language == DisplayMode.English ? StringTable.LookupString2276() : StringTable.LookupString2275())
                 : (language == DisplayMode.English ? StringTable.LookupString2274() : StringTable.LookupString2273()),
-            EntryRepository.GetStatistics().QsoCount > 0 ? StringTable.LookupString140() : StringTable.LookupString77());
+            EntryRepository.LoadLog().QsoCount > 0 ? StringTable.LookupString140() : StringTable.LookupString77());
         DrawHeaderBox(canvas, 354d, 86d, 152d, language == DisplayMode.English ? StringTable.LookupString2278() : StringTable.LookupString2277(),
             ConfigFileStore.LoadFlag() ? StringTable.LookupString2280() : StringTable.LookupString2279(),
             ConfigFileStore.LoadFlag() ? StringTable.LookupString140() : StringTable.LookupString306());
 
         // A null or empty callsign shows a fallback string instead.
-        string callsign = CallsignService.GetCallsign();
+        string callsign = FooterProvider.LoadIdentity();
         DrawHeaderBox(canvas, 518d, 86d, 278d, StringTable.LookupString212(),
             callsign != null && callsign.Length > 0 ? callsign : StringTable.LookupString1906(),
             StringTable.LookupString303());

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(item2, 88.0);
         item2.Child = new TextBlock
         {
-            Text = FooterProvider.GetCallsign(),
+            Text = FooterProvider.LoadIdentityOrDefault(),
             Width = 210.0,
             Height = 64.0,
             Foreground = Brush.Parse(StringTable.LookupString141()),
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
         options.ToggleCheckBox.Height = 42.0;
         Canvas.Children.Add(options.ToggleCheckBox);
         AddButton(Canvas, 20.0, 302.0, 176.0, (language != 0) ? StringTable.LookupString2393() : StringTable.LookupString2394(), DelegateCache.Instance.ShowErrorAsync);
-        AddButton(Canvas, 204.0, 302.0, 154.0, (language != 0) ? StringTable.LookupString2395() : StringTable.LookupString2396(), options.RefreshStatusAsync);
+        AddButton(Canvas, 204.0, 302.0, 154.0, (language != 0) ? StringTable.LookupString2395() : StringTable.LookupString2396(), options.RefreshAsync);
         AddButton(Canvas, 366.0, 302.0, 154.0, (language != 0) ? StringTable.LookupString2397() : StringTable.LookupString2398(), options.StartAsync);
         AddButton(Canvas, 448.0, 390.0, 72.0, (language != 0) ? StringTable.LookupString2399() : StringTable.LookupString2400(), options.CloseWindowAsync);
         // The status line is filled before the dialog opens, so it never appears empty.

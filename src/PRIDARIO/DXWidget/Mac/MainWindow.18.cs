@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         // The row labels are kept in the same order as the profiles array so the loader can update
         // the entry for each profile by index.
         results.ResultTexts = new List<TextBlock>();
-        string[] profiles = ProfileStore.byk(language);
+        string[] profiles = ProfileStore.BuildEndpoints(language);
         // One label per profile, stacked 34 apart from y 112, so four rows reach 112 + 3 × 34 =
         // 214; the buttons at y 374 leave room for about seven rows before overlap.
         for (int i = 0; i < profiles.Length; i++)
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         await results.Window7.ShowDialog(this);
     }
 
-    private async Task ShowOptionsDialogAsync()
+    private async Task ShowSettingsHubAsync()
     {
         // The settings object holds the window and both check boxes so its handlers can read their
         // state and close the dialog.
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         settings.FirstCheckBox = new CheckBox
         {
             Content = StringTable.gpw(),
-            IsChecked = RadioControl.cqt(),
+            IsChecked = RadioControl.ReadFlag(),
             Foreground = Brush.Parse(StringTable.dff()),
             Background = Brush.Parse(StringTable.dhg()),
             FontSize = 12.0
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         };
         panel.Window10.Content = canvas;
         AddLabel2(canvas, (int)language == 0 ? StringTable.gre() : StringTable.grd(), 18.0, 18.0, 392.0, 44.0, StringTable.dil(), 12.0, FontWeight.Normal);
-        panel.StatusText = AddLabel(canvas, ((int)language == 0 ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + AlertSettings.cno() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
+        panel.StatusText = AddLabel(canvas, ((int)language == 0 ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + AlertSettings.LoadZoomPercent() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
         double x = 18.0;
         // Five fixed levels in descending order, each button 78 apart starting at x 18, so the
         // last one sits at 18 + 4 × 78 = 330 and ends at 398, inside the 430-wide dialog.

@@ -54,7 +54,7 @@ namespace PRIDARIO.DXWidget.Mac
             // The location lookup is awaited before the dialog is built, so the window appears
             // only after it completes.
             string region = RegionOfPoint(await FetchLocationAsync());
-            string status = WorkedStatusFor(EntryRepository.coq(), handler.Entry);
+            string status = WorkedStatusFor(EntryRepository.LoadLog(), handler.Entry);
             // The handler owns the dialog; the three buttons below close it through the handler,
             // each with its own close behaviour.
             handler.Dialog = CreateDialogWindow((language == AppLanguage.German ? StringTable.gsy() : StringTable.gsx()), 430, 206, null);
@@ -145,7 +145,7 @@ namespace PRIDARIO.DXWidget.Mac
         {
             // The setting is changed synchronously; the await only keeps the Task-returning
             // signature.
-            AppSettings.bvx(false);
+            AppSettings.CheckForUpdateAsync(false);
             await Task.CompletedTask;
             return StringTable.gtf();
         }

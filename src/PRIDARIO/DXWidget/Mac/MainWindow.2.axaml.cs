@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         // The system scale is reduced to 88% and then kept between 0.7 and 1.24. For example, 2.0
         // gives 1.76, which is capped to 1.24, and 0.5 gives 0.44, which is raised to 0.7.
-        return Math.Clamp(Counter.ScaleFactor() * 0.88, 0.7, 1.24);
+        return Math.Clamp(Counter.LoadThemeScale() * 0.88, 0.7, 1.24);
     }
 
     private string JoinVisibleLabels()
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         AddLabel2(content, value, 10, 25, width - 20, 20, StringTable.LightText(), 12, FontWeight.Normal);
     }
 
-    private static void AddActionButton(Canvas canvas, double left, double top, double width, string text, Func<Task> onClick,
+    private static Button AddActionButton(Canvas canvas, double left, double top, double width, string text, Func<Task> onClick,
         string background = "#0C372C", string foreground = "#DFFFF0", string border = "#3AAA86")
     {
         // The handler object keeps the async callback and is subscribed to Click. The button holds
@@ -144,6 +144,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(button, top);
         button.Click += handler.OnClick;
         canvas.Children.Add(button);
+        return button;
     }
 
     private string DescribeSnapshot(ContestData snapshot)

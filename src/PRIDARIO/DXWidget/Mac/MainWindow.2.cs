@@ -53,7 +53,7 @@ namespace PRIDARIO.DXWidget.Mac
             // the joined list.
             var rows = GetSummaryRows(item, location, DateTime.UtcNow).Take(4).ToArray();
             var top = rows.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), rows.Select(DelegateCache.Instance.FormatScore));
-            var info = EntryRepository.GetCurrent();
+            var info = EntryRepository.LoadLog();
             // A null location falls back to the placeholder rather than reading Level or Horizon.
             var locationText = location is null ? StringTable.LookupString123() : TextDecorator.ResolveValue(language, location.Level) + StringTable.LookupString150() + location.Horizon;
             if (language != 0)
@@ -188,16 +188,7 @@ namespace PRIDARIO.DXWidget.Mac
 
         private Task WriteRowsAsync(string title, IReadOnlyList<(string, string, string)> rows)
         {
-            // The state machine is a struct passed by ref to Start, which runs it synchronously
-            // until its first await; State -1 marks it as not yet started.
-            var stateMachine = default(RowsDialogBuilder);
-            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-            stateMachine.Owner = this;
-            stateMachine.Title3 = title;
-            stateMachine.Rows2 = rows;
-            stateMachine.State = -1;
-            stateMachine.Builder.Start(ref stateMachine);
-            return stateMachine.Builder.Task;
+            return ShowRowsDialogAsync(title, rows);
         }
 
         private static void DrawSummaryCard(Canvas canvas, double x, double y, double width, string title, string value, string note)
@@ -276,7 +267,7 @@ namespace PRIDARIO.DXWidget.Mac
         {
             // A cached record wins; the record is built from the on-screen labels only when no
             // cached one exists.
-            var cached = ErrorLog.LoadSolarData();
+            var cached = ErrorLog.LoadSolarConditions();
             if (cached is not null) return cached;
 
             // With no labelled band blocks there is nothing to report, so null is returned instead
@@ -306,7 +297,7 @@ namespace PRIDARIO.DXWidget.Mac
         private Coordinates BuildSelectedSpot()
         {
             // As in BuildCurrentInfo, a cached value takes precedence over reading the label.
-            var cached = ErrorLog.LoadCoordinates();
+            var cached = ErrorLog.LoadWeatherSummary();
             if (cached is not null) return cached;
 
             var color = BrushToHex(hourLabelFour.Foreground).Replace(StringTable.LookupString683(), StringTable.LookupString226(), StringComparison.Ordinal);
@@ -371,22 +362,12 @@ namespace PRIDARIO.DXWidget.Mac
 
         private Task ReloadSpotsAsync()
         {
-            var stateMachine = default(InfoDialogStateMachine);
-            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-            stateMachine.Owner = this;
-            stateMachine.State = -1;
-            stateMachine.Builder.Start(ref stateMachine);
-            return stateMachine.Builder.Task;
+            return ShowInfoDialogAsync();
         }
 
         private Task PublishAsync()
         {
-            var stateMachine = default(LogStateMachine);
-            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-            stateMachine.Owner = this;
-            stateMachine.State = -1;
-            stateMachine.Builder.Start(ref stateMachine);
-            return stateMachine.Builder.Task;
+            return ShowLogDialogAsync();
         }
 
         private static string GetVersionTitle()
@@ -401,42 +382,22 @@ namespace PRIDARIO.DXWidget.Mac
 
         private Task UploadReportAsync()
         {
-            var stateMachine = default(OptionsDialogStateMachine2);
-            stateMachine.OptionsDialogBuilder = AsyncTaskMethodBuilder.Create();
-            stateMachine.OptionsDialogOwner = this;
-            stateMachine.OptionsDialogState = -1;
-            stateMachine.OptionsDialogBuilder.Start(ref stateMachine);
-            return stateMachine.OptionsDialogBuilder.Task;
+            return ShowTopBandsDialogAsync();
         }
 
         private Task LoadConfigAsync()
         {
-            var stateMachine = default(LoadConfigState);
-            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-            stateMachine.Owner = this;
-            stateMachine.State = -1;
-            stateMachine.Builder.Start(ref stateMachine);
-            return stateMachine.Builder.Task;
+            return ShowConfigDialogAsync();
         }
 
         private Task ScanRigAsync()
         {
-            var stateMachine = default(ScanRigState);
-            stateMachine.VersionDialogBuilder = AsyncTaskMethodBuilder.Create();
-            stateMachine.VersionDialogOwner = this;
-            stateMachine.VersionDialogState = -1;
-            stateMachine.VersionDialogBuilder.Start(ref stateMachine);
-            return stateMachine.VersionDialogBuilder.Task;
+            return ShowVersionDialogAsync();
         }
 
         private Task RunSelfTestAsync()
         {
-            var stateMachine = default(ReservedDialogStateMachine);
-            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-            stateMachine.Owner = this;
-            stateMachine.State = -1;
-            stateMachine.Builder.Start(ref stateMachine);
-            return stateMachine.Builder.Task;
+            return ShowAboutDialogAsync();
         }
 
         private static TextBox CreateTextBox(string text, double width, double height)

@@ -39,5 +39,4 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed record TileModel(string TileText, string BandAdvice, IReadOnlyList<AdvisoryRow> Rows);
     private sealed record BandInfo(string Band, string Frequency);
-    private sealed partial record BandTriple(string CallSign, string DxccEntity, string GridSquare);
 }

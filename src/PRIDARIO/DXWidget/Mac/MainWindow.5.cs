@@ -14,66 +14,6 @@ namespace PRIDARIO.DXWidget.Mac;
 
 public partial class MainWindow : Window
 {
-	private sealed partial class AntennaCandidate : IEquatable<AntennaCandidate>
-	{
-		public bool Equals(AntennaCandidate other)
-		{
-			// Reference equality short-circuits first. Otherwise the other instance must be
-			// non-null and have the same EqualityContract, so a derived type never equals a base
-			// instance. Then all seven fields must match, with strings compared by ordinal value
-			// and null equal only to null.
-			return (object)this == other
-				|| ((object)other != null
-					&& EqualityContract == other.EqualityContract
-					&& EqualityComparer<int>.Default.Equals(score, other.score)
-					&& EqualityComparer<string>.Default.Equals(angle, other.angle)
-					&& EqualityComparer<string>.Default.Equals(reach, other.reach)
-					&& EqualityComparer<string>.Default.Equals(test, other.test)
-					&& EqualityComparer<string>.Default.Equals(heightLambda, other.heightLambda)
-					&& EqualityComparer<int>.Default.Equals(efficiency, other.efficiency)
-					&& EqualityComparer<int>.Default.Equals(effectivePower, other.effectivePower));
-		}
-
-		/// <summary>
-		/// Produces a new instance through the copy constructor. The string fields are shared
-		/// references, which is harmless because strings are immutable.
-		/// </summary>
-		public AntennaCandidate Clone()
-		{
-			return new AntennaCandidate(this);
-		}
-
-		/// <summary>
-		/// Copies every field that Equals compares, so a clone always equals its source. A field
-		/// added to Equals but not copied here would break that.
-		/// </summary>
-		private AntennaCandidate(AntennaCandidate original)
-		{
-			score = original.score;
-			angle = original.angle;
-			reach = original.reach;
-			test = original.test;
-			heightLambda = original.heightLambda;
-			efficiency = original.efficiency;
-			effectivePower = original.effectivePower;
-		}
-
-		/// <summary>
-		/// The out parameters are read from the properties, not the fields, so any logic in a
-		/// property getter applies to deconstructed values as well.
-		/// </summary>
-		public void Deconstruct(out int score, out string angle, out string reach, out string test, out string heightLambda, out int efficiency, out int effectivePower)
-		{
-			score = Score;
-			angle = Angle;
-			reach = Reach;
-			test = Test;
-			heightLambda = HeightLambda;
-			efficiency = Efficiency;
-			effectivePower = EffectivePower;
-		}
-	}
-
 	/// <summary>
 	/// Drives one awaited call to LoadRemoteStatusAsync for an async void caller. State -1 means
 	/// running, 0 means suspended on the awaiter, and -2 means finished.
@@ -573,7 +513,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Awaits AppSettings.bvx(false) first and only then LoadRemoteStatusAsync. If the first call
+	/// Awaits AppSettings.CheckForUpdateAsync(false) first and only then LoadRemoteStatusAsync. If the first call
 	/// faults, the second is never started.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
@@ -600,7 +540,7 @@ public partial class MainWindow : Window
 				{
 					if (num != 0)
 					{
-						waiter = AppSettings.bvx(false).GetAwaiter();
+						waiter = AppSettings.CheckForUpdateAsync(false).GetAwaiter();
 						if (!waiter.IsCompleted)
 						{
 							State = 0;
@@ -830,7 +770,7 @@ public partial class MainWindow : Window
 	/// predicates below. A cached field is null until its delegate has been assigned.
 	/// </summary>
 	[Serializable]
-	private sealed class DelegateCache
+	private sealed partial class DelegateCache
 	{
 		/// <summary>
 		/// A single instance is enough because the instance methods below read no fields of their

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         {
             // Colours are saved before they are applied, so the chosen values persist even if
             // Brush.Parse rejects a colour string below.
-            ColorSettingsSource.Save(Profile);
+            ColorSettingsSource.SaveColors(Profile);
             UtcLabel.Foreground = Brush.Parse(Profile.UtcColor);
             CallsignLabel.Foreground = Brush.Parse(Profile.CallsignColor);
             // Refreshes brushes elsewhere in the parent window after the two labels here.

@@ -226,7 +226,7 @@ public partial class MainWindow : Window
 
         internal bool IsKnownCallsign(Spot x)
         {
-            return !CallsignBlocklist.cpx(x.Callsign);
+            return !CallsignBlocklist.IsListed(x.Callsign);
         }
 
         internal int ReadScore(Spot x)
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
 
         internal bool IsNotUnknownCallsign(Spot x)
         {
-            return !CallsignBlocklist.cpx(x.Callsign);
+            return !CallsignBlocklist.IsListed(x.Callsign);
         }
 
         internal int GetItemRegion((string Color, string Short, string Long, string Distance, string Az, string Local, int Score, string DxBand, string OrigBand) row)
@@ -554,7 +554,7 @@ public partial class MainWindow : Window
         {
             // Entry is expected to be set before this handler is wired to a dialog. A null Entry
             // throws here, before the dialog is closed.
-            CallsignBlocklist.cpy(this.Entry.Callsign);
+            CallsignBlocklist.AddCall(this.Entry.Callsign);
             this.Dialog.Close();
             return Task.CompletedTask;
         }

@@ -78,13 +78,13 @@ public partial class MainWindow : Window
             int height = GetWindowHeight(window);
             // A saved position wins over a computed one. Either way it is clamped so the whole
             // window stays on screen after each layout change.
-            PixelPoint origin = PositionStore.TryGet(key, out PixelPoint saved) ? saved : owner.ComputeWindowPosition(window);
+            PixelPoint origin = PositionStore.LoadPosition(key, out PixelPoint saved) ? saved : owner.ComputeWindowPosition(window);
             window.Position = owner.ClampToScreen(origin, width, height);
         }
 
         internal void SavePosition(object sender, EventArgs e)
         {
-            PositionStore.Save(key, window.Position);
+            PositionStore.SavePosition(key, window.Position);
         }
     }
 
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         {
             // A spot must score 82 or more and have a callsign that is valid and not blocked. Only
             // then is the region filter applied.
-            return spot.Score >= 82 && !CallsignBlocklist.IsBlocked(spot.Callsign) && CallsignValidator.IsValid(spot.Callsign) && MatchesRegionFilter(spot, band);
+            return spot.Score >= 82 && !CallsignBlocklist.IsListed(spot.Callsign) && CallsignValidator.IsBelowDailyLimit(spot.Callsign) && MatchesRegionFilter(spot, band);
         }
 
         internal int GetPriority(Spot spot)
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
             {
                 spots = await SpotFeed.FetchSpotsAsync(false);
             }
-            builder.worked = EntryRepository.GetWorkedEntries();
+            builder.worked = EntryRepository.LoadLog();
             // The pinned spot is put in before filtering, so it must still pass every filter to be
             // shown. At most 10 cards come back, ordered by worked-status priority, then filter
             // score, then spot score, then time.

@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             // ticked never adds an empty filter entry.
             string[] primary = this.PrimaryChecks.Where(DelegateCache.Instance.IsCheckBoxChecked).Select(DelegateCache.Instance.GetCheckBoxLabel).Where(DelegateCache.Instance.IsNotBlank).ToArray();
             string[] secondary = this.SecondaryChecks.Where(DelegateCache.Instance.IsCheckedOption).Select(DelegateCache.Instance.GetCheckedLabel).Where(DelegateCache.Instance.IsNonBlankText).ToArray();
-            FilterPersistence.Save(primary, secondary);
+            FilterPersistence.SaveSettings(primary, secondary);
         }
 
         internal async Task RefreshSpotsAsync()
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
         {
             // ToArray gives the list box a snapshot. Later changes to the blocklist appear only
             // after LoadProfiles runs again.
-            ProfileList.ItemsSource = CallsignBlocklist.GetAll().ToArray();
+            ProfileList.ItemsSource = CallsignBlocklist.LoadCalls().ToArray();
         }
 
         internal Task SelectProfile()
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
             // the blocklist, so the view matches what is stored.
             if (selected is not null)
             {
-                CallsignBlocklist.Remove(selected);
+                CallsignBlocklist.RemoveCall(selected);
                 LoadProfiles();
             }
 
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
 
         internal Task ClearProfiles()
         {
-            CallsignBlocklist.Clear();
+            CallsignBlocklist.DeleteFile();
             LoadProfiles();
             return Task.CompletedTask;
         }
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
 
             // The selection is saved before Refresh runs. Refresh reads the tags from the same
             // check boxes, so the chart reflects what was just stored.
-            BandCatalog.SaveSelection(this.Panel.Checks.Where(DelegateCache.Instance.IsTaggedCheck).Select(DelegateCache.Instance.GetTagText));
+            BandCatalog.SaveBands(this.Panel.Checks.Where(DelegateCache.Instance.IsTaggedCheck).Select(DelegateCache.Instance.GetTagText));
             this.Panel.Refresh();
         }
     }

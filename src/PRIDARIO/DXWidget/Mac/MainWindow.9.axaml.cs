@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     /// Each outline is a closed ring of (longitude, latitude) pairs in degrees, longitude negative
     /// west and latitude negative south; the last point joins back to the first.
     /// </summary>
-    private static IEnumerable<(double X, double Y)[]> WorldPolygons()
+    private static IEnumerable<(double X, double Y)[]> EnumeratePolygons()
     {
         // Points run clockwise from the far northwest, so the ring spans the Arctic coast before
         // turning south along the east side.

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         public MainWindow Owner;
         public DxSpots.BandInfo Propagation;
 
-        internal (string, string, string, string, string, string, int, (string, string)) BuildSpotRow(Spot spot)
+        internal (string, string, string, string, string, string, int, string, string) BuildSpotRow(Spot spot)
         {
             // The lookup uses the normalized band, but the returned row keeps the raw spot.Band
             // for display.
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             // subtracts one point per full 12 minutes of age, clamped to 0..100. Example:
             // spot.Score 60, bandScore 45, rank 1, age 30 minutes gives (120+45)/3 + 10 - 2 = 63.
             int score = Math.Clamp((spot.Score * 2 + bandScore) / 3 + RankOfStatus(worked) * 10 - (int)(ageMinutes / 12d), 0, 100);
-            return (spot.Utc.ToString(StringTable.LookupString379(), CultureInfo.InvariantCulture), spot.Callsign, spot.Entity, spot.FrequencyText, spot.Band, spot.Mode, score, (worked, spot.Reason));
+            return (spot.Utc.ToString(StringTable.LookupString379(), CultureInfo.InvariantCulture), spot.Callsign, spot.Entity, spot.FrequencyText, spot.Band, spot.Mode, score, worked, spot.Reason);
         }
     }
 
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         internal void OnFirstCheckToggled(object sender, RoutedEventArgs e)
         {
             // An indeterminate (null) checkbox state counts as unchecked.
-            RadioControl.SetEnabled(FirstCheckBox.IsChecked.GetValueOrDefault());
+            RadioControl.WriteFlag(FirstCheckBox.IsChecked.GetValueOrDefault());
         }
 
         internal void OnSecondCheckToggled(object sender, RoutedEventArgs e)

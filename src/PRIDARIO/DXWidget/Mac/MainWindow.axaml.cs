@@ -63,8 +63,8 @@ public partial class MainWindow : Window
         Title = "DX WIDGET " + AppConfig.DisplayVersion;
         Topmost = true;
         if (!LicenseManager.HasActiveLicense())
-            AlertSettings.cnq();
-        Opacity = AlertSettings.cnp();
+            AlertSettings.ResetZoom();
+        Opacity = AlertSettings.LoadZoomFactor();
         animationTimer.Tick += OnTimerTick;
         // The saved layout is restored before SyncWindowScale runs below, so a stored size is
         // snapped to the square, clamped range instead of being overwritten.
@@ -105,14 +105,14 @@ public partial class MainWindow : Window
         LayoutToolbar();
         RefreshLabels();
         ApplyVisibilityTheme();
-        CallsignText.Text = FooterProvider.cne();
+        CallsignText.Text = FooterProvider.LoadIdentityOrDefault();
         ApplyBrushes();
         ShowCurrentStatus();
         LoadRemoteStatusAsync();
         SyncSettingsAsync();
         UpdateClockAsync();
         ShowAlertAsync();
-        AppSettings.bvx(false);
+        AppSettings.CheckForUpdateAsync(false);
         CheckLicenseAsync();
         RunAnimationAsync();
     }
@@ -290,8 +290,7 @@ public partial class MainWindow : Window
     {
         isTopmost = !isTopmost;
         Topmost = isTopmost;
-        topmostToggleButton.Content = isTopmost ? "GO BELOW" : "GO ON TOP";
-        topmostToggleButton.Foreground = isTopmost ? Brush.Parse("#F4EADF") : Brush.Parse("#5D2418");
+        ApplyVisibilityTheme();
     }
 
     private void ToggleDisplayMode()

@@ -365,9 +365,9 @@ public partial class MainWindow : Window
 
     private string ComposeGridImage(IReadOnlyList<BandPathReport> reports)
     {
-        // A report of type "sunrise" is preferred, otherwise the first report is used. An empty
+        // A report in the highlight colour is preferred, otherwise the first report is used. An empty
         // list gives a fixed message instead.
-        BandPathReport? best = reports.FirstOrDefault(item => item.Type == "sunrise") ?? reports.FirstOrDefault();
+        BandPathReport? best = reports.FirstOrDefault(DelegateCache.Instance.IsColorHighlight) ?? reports.FirstOrDefault();
         if (best == null)
         {
             string result = ((language != DisplayMode.German) ? StringTable.dnk() : StringTable.dnl());

@@ -14,7 +14,7 @@ namespace PRIDARIO.DXWidget.Mac;
 
 public partial class MainWindow : Window
 {
-    private readonly partial struct FrequencyColor : IEquatable<FrequencyColor>
+    private readonly partial record struct FrequencyColor
     {
         private readonly double frequencyMhz;
 
@@ -51,14 +51,14 @@ public partial class MainWindow : Window
 
         /// <summary>
         /// Prints the type name and the opening brace, then the members. A space goes before '}'
-        /// only when AppendMembers wrote something, which gives "{ ... }" or "{}".
+        /// only when PrintMembers wrote something, which gives "{ ... }" or "{}".
         /// </summary>
         public override string ToString()
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(StringTable.fny());
             stringBuilder.Append(StringTable.els());
-            bool hasMembers = AppendMembers(stringBuilder);
+            bool hasMembers = PrintMembers(stringBuilder);
             if (hasMembers)
             {
                 stringBuilder.Append(' ');
@@ -228,6 +228,10 @@ public partial class MainWindow : Window
         minuteTimer.Stop();
         dailyTimer.Stop();
         keepAliveTimer.Stop();
+        clockTimer.Stop();
+        reloadTimer.Stop();
+        statusTimer.Stop();
+        panelTimer.Stop();
         AppState.cxs();
     }
 

@@ -446,7 +446,7 @@ public partial class MainWindow : Window
     private void ApplyBrushes()
     {
         // Reads the current settings on each call, so calling this again applies changed colours.
-        var current = ColorSettingsSource.cnm();
+        var current = ColorSettingsSource.LoadColors();
         UtcText.Foreground = Avalonia.Media.Brush.Parse(current.UtcColor);
         CallsignText.Foreground = Avalonia.Media.Brush.Parse(current.CallsignColor);
     }
