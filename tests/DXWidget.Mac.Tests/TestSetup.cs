@@ -17,4 +17,16 @@ internal static class TestSetup
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
     }
+
+    /// <summary>
+    /// Removes every file the program has saved, so a test starts as a first run.
+    /// </summary>
+    internal static void ClearSavedFiles()
+    {
+        var folder = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!;
+        foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+        {
+            File.Delete(file);
+        }
+    }
 }

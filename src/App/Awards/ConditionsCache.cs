@@ -23,16 +23,16 @@ namespace App.Awards {
 				Directory.CreateDirectory(AppLog.LogFolder);
 				// Property names must match the keys read back on load; band state is stored as
 				// its enum name so Enum.TryParse can restore it.
-				var snapshot = new {
-					sfi=report.Sfi, sn=report.SunspotNumber, a=report.A, k=report.K, xray=report.Xray,
-					summary=report.HfSummary, color=report.HfColor,
-					sfiState=report.SfiState, snState=report.SnState,
-					aState=report.AState, kState=report.KState,
-					xrayState=report.XrayState,
-					source=report.Source, updated=report.Updated,
-					muf=report.Muf,
-					bands=report.Bands.Select(b => new { band=b.Band, state=b.State.ToString(), tooltip=b.Tooltip }).ToArray(),
-					savedAt=DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+				var snapshot = new Dictionary<string, object> {
+					[Constants.fbo()]=report.Sfi, [Constants.fbp()]=report.SunspotNumber, [Constants.ela()]=report.A, [Constants.don()]=report.K, [Constants.fbq()]=report.Xray,
+					[Constants.fbr()]=report.HfSummary, [Constants.fbs()]=report.HfColor,
+					[Constants.fbt()]=report.SfiState, [Constants.fbu()]=report.SnState,
+					[Constants.fbv()]=report.AState, [Constants.fbw()]=report.KState,
+					[Constants.fbx()]=report.XrayState,
+					[Constants.fby()]=report.Source, [Constants.fca()]=report.Updated,
+					[Constants.fcc()]=report.Muf,
+					[Constants.edt()]=report.Bands.Select(b => new Dictionary<string, string> { [Constants.dyw()]=b.Band, [Constants.fbl()]=b.State.ToString(), [Constants.fbn()]=b.Tooltip }).ToArray(),
+					["savedAt"]=DateTimeOffset.UtcNow.ToUnixTimeSeconds()
 				};
 				File.WriteAllText(SolarFilePath, JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
 			} catch (Exception error) {
@@ -74,7 +74,7 @@ namespace App.Awards {
 		public static void SaveWeatherSummary(PropagationAlert alert) {
 			try {
 				Directory.CreateDirectory(AppLog.LogFolder);
-				var snapshot = new { level=alert.Level, color=alert.Color, summary=alert.Summary, horizon=alert.Horizon, details=alert.Details, weatherLine=alert.WeatherLine, place=alert.Place, savedAt=DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+				var snapshot = new Dictionary<string, object> { [Constants.fce()]=alert.Level, [Constants.fcf()]=alert.Color, [Constants.fcg()]=alert.Summary, [Constants.fch()]=alert.Horizon, [Constants.fci()]=alert.Details, [Constants.fcj()]=alert.WeatherLine, [Constants.fcl()]=alert.Place, [Constants.fcd()]=DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
 				File.WriteAllText(WeatherFilePath, JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
 			} catch (Exception error) {
 				LogError(error);
