@@ -130,7 +130,8 @@ internal static class SpotFeed
     {
         try
         {
-            return await QueryAsync(site.Host, site.Port, site.Site, site.Seconds);
+            // DX_CLUSTER_HOST, when set, names the host that serves every site on its own port.
+            return await QueryAsync(Environment.GetEnvironmentVariable("DX_CLUSTER_HOST") ?? site.Host, site.Port, site.Site, site.Seconds);
         }
         catch (Exception ex)
         {

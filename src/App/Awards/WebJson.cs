@@ -8,13 +8,15 @@ using a;
 namespace App.Awards {
 	internal static class WebJson {
 		/// <summary>
-		/// One shared client, with a 15-second timeout and a fixed User-Agent set once here.
+		/// One shared client, with a 15-second timeout and a fixed User-Agent set once here. Relative
+		/// addresses (the account status) go to this machine.
 		/// </summary>
 		public static readonly HttpClient Http;
 
 		static WebJson() {
 			Http = new HttpClient {
-				Timeout = TimeSpan.FromSeconds(15.0)
+				Timeout = TimeSpan.FromSeconds(15.0),
+				BaseAddress = new Uri("http://localhost/")
 			};
 			Http.DefaultRequestHeaders.UserAgent.ParseAdd(Constants.fdk());
 		}
