@@ -28,7 +28,7 @@ namespace DxSpots;
 internal static class SpotFeed
 
 {
-    private static readonly Regex LineRegex = new(@"^DX de\s+(?<spotter>[A-Z0-9/]+)(?:-\d+#?)?[:\s]+(?<freq>\d{3,6}(?:\.\d+)?)\s+(?<dx>[A-Z0-9/]+)\s+(?<comment>.*?)\s+(?<time>\d{4})Z", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex LineRegex = new(@"^DX de\s+(?<spotter>[A-Z0-9/]+)(?:-\d*#?)?[:\s]+(?<freq>\d{3,6}(?:\.\d+)?)\s+(?<dx>[A-Z0-9/]+)\s+(?<comment>.*?)\s+(?<time>\d{4})Z", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly IReadOnlyList<(string Host, int Port, string Site, int Seconds)> Sites = [
         ("PRIDARIO RALDATEC", 7300, "raldatec-pridario", 2),
@@ -333,18 +333,19 @@ internal static class SpotFeed
     }
 
     /// <summary>
-    /// Only an hh:mm pattern anywhere in the line sets the time. Otherwise the current UTC time is
-    /// used. The date is always today's UTC date, so a spot made just before midnight can appear to
-    /// be in the future. Digits outside 0–23 or 0–59 make the DateTime constructor throw.
+    /// The line's hhmmZ time sets the time. Without one, or with digits outside 0–23 or 0–59, the
+    /// current UTC time is used. The date is always today's UTC date, so a spot made just before
+    /// midnight can appear to be in the future.
     /// </summary>
     private static DateTime TimeFrom(string raw)
 
     {
-        var m=Regex.Match(raw, @"(?<h>\d{2}):(?<mi>\d{2})", RegexOptions.IgnoreCase);
+        var m=Regex.Match(raw, @"(?<h>\d{2})(?<mi>\d{2})Z", RegexOptions.IgnoreCase);
         if(!m.Success) return DateTime.UtcNow;
         var now=DateTime.UtcNow;
         var h=int.Parse(m.Groups["h"].Value, CultureInfo.InvariantCulture);
         var mi=int.Parse(m.Groups["mi"].Value, CultureInfo.InvariantCulture);
+        if(h>23 || mi>59) return now;
         return new DateTime(now.Year, now.Month, now.Day, h, mi, 0, DateTimeKind.Utc);
     }
 

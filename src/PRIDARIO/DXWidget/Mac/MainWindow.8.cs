@@ -494,8 +494,8 @@ public partial class MainWindow : Window
 
         internal bool MatchesExclusion(Spot spot)
         {
-            // With no excluded spot set, nothing is treated as excluded.
-            return excluded != null && IsSameSpot(spot, excluded);
+            // With no excluded spot set, nothing is treated as excluded; a pinned spot is shown alone.
+            return excluded == null || IsSameSpot(spot, excluded);
         }
 
         internal int GetPriority(Spot spot)
