@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using App.Awards;
 
 namespace DxSpots;
@@ -14,7 +15,9 @@ internal sealed class BandInfo
 
     /// <summary>
     /// The default dictionary matches keys ignoring case, so "ab1cd" and "AB1CD" share one entry.
+    /// A saved log is read into this same dictionary, so it keeps ignoring case after a restart.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, FilterSet> Worked { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 

@@ -1,0 +1,143 @@
+using System.Diagnostics;
+using System.Reflection;
+using App.Awards;
+using App.Strings;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using DxSpots;
+using PRIDARIO.DXWidget.Mac;
+
+namespace DXWidget.Mac.Tests;
+
+/// <summary>
+/// The spot screens and the worked log, through the window as the program builds it, with spots
+/// from the cluster stand-in.
+/// </summary>
+public class SpotScreenTests
+{
+    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    private static readonly string Call = StringTable.LookupString1174();
+
+    public SpotScreenTests()
+    {
+        TestSetup.ClearSavedFiles();
+        StandIns.Start();
+    }
+
+    private static async Task<DxSpot> LiveSpotAsync()
+    {
+        StandIns.SendSpots($"DX de DL1ABC:    14025.0  {Call}  CW 599   1201Z");
+        var spots = await SpotFeed.FetchSpotsAsync(force: true);
+        return spots.Single(spot => spot.Callsign.Equals(Call, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static object? Run(MainWindow window, string member, params object[] arguments) =>
+        typeof(MainWindow).GetMethod(member, Members)!.Invoke(window, arguments);
+
+    private static Window WaitForDialog(MainWindow window)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.Elapsed < TimeSpan.FromSeconds(10))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (window.OwnedWindows.FirstOrDefault() is { } dialog)
+            {
+                return dialog;
+            }
+            Thread.Sleep(10);
+        }
+        throw new TimeoutException("no dialog opened");
+    }
+
+    private static IEnumerable<T> Find<T>(Window dialog) => dialog.GetLogicalDescendants().OfType<T>();
+
+    [AvaloniaFact]
+    public async Task SpotReportRanksTheLiveSpotsAndNamesTheNearest()
+    {
+        var spot = await LiveSpotAsync();
+        // A report with distinct bands, as one fetched from the solar stand-in has.
+        ConditionsCache.SaveSolarConditions(PropagationReport.CreateDefault(DisplayMode.English) with
+        {
+            Bands = [new BandStatus(StringTable.dkk(), BandState.Good, ""), new BandStatus(StringTable.dog(), BandState.Fair, "")],
+        });
+        var window = new MainWindow();
+        window.Show();
+
+        Run(window, "LoadTrendAsync");
+        var dialog = WaitForDialog(window);
+
+        Assert.Equal(StringTable.gio(), dialog.Title);
+        Assert.Contains(Find<TextBlock>(dialog), text => text.Text == spot.Callsign);
+        // The nearest-spot text names one of the live spots, the one ranked first.
+        var nearest = Find<TextBox>(dialog).Single().Text!;
+        Assert.Contains(SpotFeed.GetCachedSpots(), live => nearest.Contains(live.Callsign));
+        dialog.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task MinuteAnnouncementStopsAtTheLicenceCheck()
+    {
+        await LiveSpotAsync();
+        ConfigFileStore.SaveFlag(true);
+        var window = new MainWindow();
+        window.Show();
+
+        Run(window, "OnRetryAsync", null!, EventArgs.Empty);
+        Thread.Sleep(1500);
+        Dispatcher.UIThread.RunJobs();
+
+        // The flag is on but no licence is active, so nothing is announced or counted.
+        Assert.False(LicenseManager.HasActiveLicense());
+        Assert.Empty(window.OwnedWindows);
+        Assert.True(DailyCallLimiter.IsBelowDailyLimit(Call));
+        window.Close();
+        ConfigFileStore.SaveFlag(false);
+    }
+
+    [AvaloniaFact]
+    public void BlockedCallListScreenListsRemovesAndClears()
+    {
+        CallList.AddCall("DL1ABC");
+        CallList.AddCall("F5XYZ");
+        var window = new MainWindow();
+        window.Show();
+
+        Run(window, "LoadRadarAsync");
+        var dialog = WaitForDialog(window);
+        var list = Find<ListBox>(dialog).Single();
+        Assert.Contains("DL1ABC", list.ItemsSource!.Cast<string>());
+
+        list.SelectedItem = "DL1ABC";
+        Find<Button>(dialog).Single(button => (string?)button.Content == StringTable.LookupString2382()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("DL1ABC", list.ItemsSource!.Cast<string>());
+        Assert.False(CallList.IsListed("DL1ABC"));
+
+        Find<Button>(dialog).Single(button => (string?)button.Content == StringTable.LookupString2384()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(CallList.IsListed("F5XYZ"));
+        dialog.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task WorkedStatusOfASpotComesFromTheSavedLog()
+    {
+        var spot = await LiveSpotAsync();
+        var window = new MainWindow();
+        Assert.Equal(StringTable.dly(), Run(window, "WorkedStatusFor", LogFile.LoadLog(), spot));
+
+        string Tag(string name, string value) => $"<{name}:{value.Length}>{value} ";
+        LogFile.SaveLog(LogFile.ParseAdif(
+            Tag(Constants.ern(), "DL9XYZ") + Tag(Constants.ffx(), spot.Entity) + Tag(Constants.fki(), "40m") + Tag(Constants.fdh(), spot.Mode) + Constants.fkg()));
+
+        // After a restart, the entity is worked on another band only.
+        var again = new MainWindow();
+        Assert.Equal(StringTable.dlv(), Run(again, "WorkedStatusFor", LogFile.LoadLog(), spot));
+    }
+}

@@ -1,0 +1,36 @@
+using DXWidget.Stubs;
+
+namespace DXWidget.Mac.Tests;
+
+/// <summary>
+/// The stand-ins of stubs/, started once in this process: the web services on port 80 answering
+/// from a data folder the tests write, and the DX cluster on its site ports, which the program
+/// reaches through DX_CLUSTER_HOST.
+/// </summary>
+internal static class StandIns
+{
+    public static readonly string DataFolder = Directory.CreateTempSubdirectory("dxwidget-data-").FullName;
+
+    public static readonly string Received = Directory.CreateTempSubdirectory("dxwidget-received-").FullName;
+
+    private static readonly Lazy<ClusterStandIn> Cluster = new(() =>
+    {
+        Environment.SetEnvironmentVariable("DX_CLUSTER_HOST", "localhost");
+        var cluster = new ClusterStandIn([]);
+        // Started on the thread pool, so they never wait for a test's UI thread.
+        _ = Task.Run(cluster.RunAsync);
+        _ = Task.Run(new HttpStandIn(new DataFolder(DataFolder), Received).RunAsync);
+        Thread.Sleep(300);
+        return cluster;
+    });
+
+    public static void Start() => _ = Cluster.Value;
+
+    /// <summary>Hands spot lines to the cluster, as lines typed on its input are.</summary>
+    public static void SendSpots(params string[] lines)
+    {
+        Cluster.Value.RelayAsync(new StringReader(string.Join("\n", lines))).GetAwaiter().GetResult();
+    }
+
+    public static void WriteData(string name, string json) => File.WriteAllText(Path.Combine(DataFolder, name), json);
+}
