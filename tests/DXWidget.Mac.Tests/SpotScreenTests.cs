@@ -80,6 +80,61 @@ public class SpotScreenTests
     }
 
     [AvaloniaFact]
+    public async Task FilterScreenSavesTheLevelAndRefreshFetchesAnew()
+    {
+        await LiveSpotAsync();
+        var window = new MainWindow();
+        window.Show();
+        Run(window, "LoadAlertsAsync");
+        var dialog = WaitForDialog(window);
+        Assert.Equal(StringTable.LookupString2070(), dialog.Title);
+
+        // The level list offers 0, 2, 5, 10 and 20; the stored level follows the choice.
+        Find<ComboBox>(dialog).Single().SelectedIndex = 3;
+        Assert.Equal(10, ConfigFileStore.LoadLevel());
+
+        // Refresh fetches the feed again and names the best spot.
+        StandIns.SendSpots($"DX de DL3ABC:    21025.0  {StringTable.LookupString1144()}  CW 599   1203Z");
+        Find<Button>(dialog).Single(button => (string?)button.Content == StringTable.LookupString2084()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var watch = Stopwatch.StartNew();
+        while (window.OwnedWindows.Count < 2 && watch.Elapsed < TimeSpan.FromSeconds(10))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+        var message = window.OwnedWindows.Last();
+        Assert.Equal(StringTable.LookupString2346(), message.Title);
+        Assert.Contains(Find<TextBlock>(message), text => text.Text?.Contains(StringTable.LookupString1144(), StringComparison.OrdinalIgnoreCase) == true);
+        message.Close();
+        dialog.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FilterTableListsTheLiveSpotsOrOnlyThePinnedOne()
+    {
+        StandIns.SendSpots($"DX de G4ABC:    21030.0  {StringTable.LookupString1177()}  CW 599   1204Z");
+        var spot = await LiveSpotAsync();
+        var window = new MainWindow();
+
+        async Task<string[]> CallsListed()
+        {
+            // An empty band and mode selection lets every spot through the band and mode filters.
+            var load = (Task)Run(window, "LoadSpotsAsync", Array.Empty<string>(), Array.Empty<string>(), "")!;
+            await load;
+            var cards = (IEnumerable<object>)load.GetType().GetProperty("Result")!.GetValue(load)!;
+            return cards.Select(card => ((IReadOnlyList<string>)card.GetType().GetProperty("Cells")!.GetValue(card)!)[1]).ToArray();
+        }
+
+        var all = await CallsListed();
+        Assert.Contains(spot.Callsign, all);
+        Assert.True(all.Length > 1);
+
+        typeof(MainWindow).GetField("secondaryThemePanel", Members)!.SetValue(window, spot);
+        Assert.Equal([spot.Callsign], await CallsListed());
+    }
+
+    [AvaloniaFact]
     public async Task MinuteAnnouncementStopsAtTheLicenceCheck()
     {
         await LiveSpotAsync();
