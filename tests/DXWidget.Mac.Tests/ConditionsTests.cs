@@ -140,12 +140,12 @@ public class ConditionsTests
     }
 
     [AvaloniaFact]
-    public void ContestScreenListsTheComingContests()
+    public void ContestScreenListsTheComingContestsAndOpensTheirRules()
     {
         StandIns.WriteData("contests.json", """
             { "source": "calendar", "sourceUrl": "http://localhost/calendar",
               "contests": [ { "name": "Past Sprint", "start": "2020-01-01T00:00:00Z", "end": "2020-01-02T00:00:00Z", "mode": "CW", "bands": "40m" },
-                            { "name": "Coming Sprint", "start": "2030-01-01T00:00:00Z", "end": "2030-01-02T00:00:00Z", "mode": "CW", "bands": "40m" } ] }
+                            { "name": "Coming Sprint", "start": "2030-01-01T00:00:00Z", "end": "2030-01-02T00:00:00Z", "mode": "CW", "bands": "40m", "url": "http://localhost/rules" } ] }
             """);
         var window = new MainWindow();
         window.Show();
@@ -154,6 +154,10 @@ public class ConditionsTests
         var texts = window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text ?? "").ToList();
         Assert.Contains(texts, text => text.Contains("Coming Sprint"));
         Assert.DoesNotContain(texts, text => text.Contains("Past Sprint"));
+
+        // The rules button opens the selected contest's rules page.
+        var rules = window.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Single(button => (string?)button.Content == StringTable.LookupString2267());
+        Assert.Equal(["http://localhost/rules"], TestSetup.PagesOpenedDuring(() => rules.RaiseEvent(new RoutedEventArgs(Button.ClickEvent))));
         window.OwnedWindows[0].Close();
         window.Close();
     }

@@ -143,26 +143,9 @@ public class MainWindowTests
     [AvaloniaFact]
     public void LinkButtonOpensItsPageThroughTheSystemOpener()
     {
-        // A stand-in for the desktop's URL opener records what it is asked to open.
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        var record = Path.Combine(folder, "opened.txt");
-        var opener = Path.Combine(folder, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" >> '{record}'\n");
-        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
-        try
-        {
-            var window = Open();
-            Click(window, "themeOneButton");
-            Wait(TimeSpan.FromMilliseconds(500));
-            Assert.Equal(StringTable.fpw(), File.ReadAllText(record).Trim());
-            window.Close();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        var window = Open();
+        Assert.Equal([StringTable.fpw()], TestSetup.PagesOpenedDuring(() => Click(window, "themeOneButton")));
+        window.Close();
     }
 
     [AvaloniaFact]

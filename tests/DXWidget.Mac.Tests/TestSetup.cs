@@ -29,4 +29,29 @@ internal static class TestSetup
             File.Delete(file);
         }
     }
+
+    /// <summary>
+    /// Runs an action with a stand-in for the desktop's page opener (xdg-open) first on the path,
+    /// and returns the addresses it was asked to open.
+    /// </summary>
+    internal static string[] PagesOpenedDuring(Action action)
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var record = Path.Combine(folder, "opened.txt");
+        var opener = Path.Combine(folder, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" >> '{record}'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        try
+        {
+            action();
+            Thread.Sleep(500);
+            return File.Exists(record) ? File.ReadAllLines(record) : [];
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
 }
