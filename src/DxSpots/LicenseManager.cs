@@ -373,12 +373,12 @@ internal static class LicenseManager
         try
         {
             Directory.CreateDirectory(AppPaths.DataDirectory);
-            var payload = new
+            var payload = new Dictionary<string, object>
             {
-                active = true,
-                fingerprint = FingerprintLicense(license),
-                message,
-                savedAt = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripFormat(), CultureInfo.InvariantCulture)
+                [StringTable.ActiveProperty()] = true,
+                [StringTable.FingerprintProperty()] = FingerprintLicense(license),
+                ["message"] = message,
+                ["savedAt"] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripFormat(), CultureInfo.InvariantCulture)
             };
             File.WriteAllText(RevokedLicenseFile, JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }));
 

@@ -39,18 +39,18 @@ internal static class ConditionsService
             language));
         results.Add(await ProbeAsync(
             urls[2],
-            AppResources.SystemCheckAprsFi + " (" + Uri.EscapeDataString(clientId), language));
-        results.Add(await ProbeAsync(
-            urls[3],
             AppResources.SystemCheckSunspots,
             language));
         results.Add(await ProbeAsync(
-            urls[4],
-            AppResources.SystemCheckUsgsPathfinder,
+            urls[3],
+            AppResources.SystemCheckNominatim,
             language));
         results.Add(await ProbeAsync(
+            urls[4],
+            AppResources.SystemCheckAprsFi + " (" + Uri.EscapeDataString(clientId) + ")", language));
+        results.Add(await ProbeAsync(
             urls[5],
-            AppResources.SystemCheckNominatim,
+            AppResources.SystemCheckUsgsPathfinder,
             language));
 
         return results;
@@ -72,7 +72,7 @@ internal static class ConditionsService
         "https://geo.fcc.gov/api/census/area?lat=47.869&lon=4.553"
     };
 
-    private static async Task<FeedResult> ProbeAsync(string name, string url, DisplayLanguage language)
+    private static async Task<FeedResult> ProbeAsync(string url, string name, DisplayLanguage language)
     {
         try
         {

@@ -1,0 +1,325 @@
+using System.Diagnostics;
+using System.Reflection;
+using App.Awards;
+using App.Strings;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using DxSpots;
+using PRIDARIO.DXWidget.Mac;
+
+namespace DXWidget.Mac.Tests;
+
+/// <summary>
+/// The account, activation, support, self-check, identity and info jobs, through the window and
+/// the helpers as the program joins them, against the stand-ins of stubs/.
+/// </summary>
+public class AccountTests
+{
+    private static readonly string Token = "A1b2C3d4-E5f6G7h8_I9j0K1l2M3n4O5p6";
+
+    public AccountTests()
+    {
+        TestSetup.ClearSavedFiles();
+        StandIns.Start();
+    }
+
+    private static string FindToken(params string[] args) =>
+        (string)typeof(ActivationClient).GetMethod("FindToken", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [args])!;
+
+    [AvaloniaFact]
+    public async Task AccountStatusRefusalEndsQuietlyAndNeverSignsIn()
+    {
+        using var requests = new StandInRequests();
+        var window = new MainWindow();
+        window.Show();
+
+        await (Task)Screen.Run(window, "ActivateAsync")!;
+
+        Assert.True(requests.Saw("GET /api/v1/account/status?client_id=" + Uri.EscapeDataString(ClientIdentity.ClientId)));
+        // The refused status with no pending login ends the flow: no login page, no notice, the
+        // window stays open and no licence or pending login is saved.
+        Assert.Empty(window.OwnedWindows);
+        Assert.True(window.IsVisible);
+        Assert.False(File.Exists(Path.Combine(AppPaths.BaseDirectory, "licensing-pending-account.json")));
+        Assert.Equal(StringTable.EmptyText(), LicenseManager.LoadLicenseText());
+        Assert.Equal(StringTable.InactiveLicenseShortText(), window.FindControl<TextBlock>("statusText")!.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void RegistrationWithoutALicenceOpensTheFixedPageWithoutARequest()
+    {
+        using var requests = new StandInRequests();
+        var window = new MainWindow();
+        var commandsType = typeof(MainWindow).GetNestedType("AsyncCommands", BindingFlags.NonPublic)!;
+        var commands = Activator.CreateInstance(commandsType, true)!;
+        commandsType.GetField("Owner")!.SetValue(commands, window);
+
+        // The dashboard's last command; the licence check stops it before the request.
+        var opened = TestSetup.PagesOpenedDuring(() => commandsType.GetMethod("StartExit", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(commands, null));
+
+        Assert.Equal([StringTable.LookupString2150()], opened);
+        Assert.False(requests.Saw("/LookupString2151", 0.3));
+    }
+
+    [AvaloniaFact]
+    public void ActivationCodeScreenSendsTheCodeAndShowsTheRefusal()
+    {
+        using var requests = new StandInRequests();
+        var window = new MainWindow();
+        window.Show();
+        Screen.Run(window, "LoadConfigAsync");
+        var dialog = Screen.WaitForWindow(window, StringTable.LookupString2386());
+        var status = Screen.Find<TextBlock>(dialog).Single(text => text.Text == StringTable.LookupString1827());
+
+        Screen.Click(dialog, StringTable.LookupString2396());
+        var prompt = Screen.WaitForWindow(window, StringTable.hes());
+        Screen.Find<TextBox>(prompt).Single().Text = Token;
+        Screen.Click(prompt, StringTable.LookupString686());
+
+        // Each refusal the screen knows shows its own text, any other message the generic one.
+        string[] refusals = [StringTable.hfc(), StringTable.hfe(), StringTable.hfg(), StringTable.hfi(), StringTable.hfk()];
+        Screen.WaitUntil(() => refusals.Contains(status.Text));
+        Assert.True(requests.Saw("POST /LicenseEndpoint -> 403"));
+        Assert.False(AppState.IsActive);
+        Assert.Equal(StringTable.EmptyText(), LicenseManager.LoadLicenseText());
+
+        // Checking again reads the stored licence, which stays inactive.
+        Screen.Click(dialog, StringTable.LookupString2398());
+        Screen.WaitUntil(() => status.Text == StringTable.LookupString1827());
+        Assert.False(AppState.IsActive);
+        dialog.Close();
+        window.Close();
+    }
+
+    [Fact]
+    public void CommandLineTokenInFlagOrPrefixFormIsSentAndRefused()
+    {
+        using var requests = new StandInRequests();
+        foreach (var args in new[] { new[] { "--other", Constants.fmq(), Token }, [Constants.fmr() + Token] })
+        {
+            Assert.Equal(Token, FindToken(args));
+            // The licence stand-in refuses with no message of its own: the fixed failure text.
+            Assert.Equal(new ActivationResult(false, Constants.fnd()), ActivationClient.Activate(args));
+        }
+
+        Assert.True(requests.Saw("POST /fnb -> 403"));
+        Assert.Contains(Constants.fmp(), File.ReadAllText(AppLog.LogFilePath));
+    }
+
+    [Fact]
+    public void OnlyTheFirstTokenArgumentCountsAndOnlyAWellFormedToken()
+    {
+        Assert.Equal(Constants.ddk(), FindToken(Constants.fmr() + Token[..31]));
+        Assert.Equal(Constants.ddk(), FindToken(Constants.fmr() + new string('a', 161)));
+        Assert.Equal(Constants.ddk(), FindToken(Constants.fmr() + Token + "!"));
+        Assert.Equal(Constants.ddk(), FindToken(Constants.fmr() + "short", Constants.fmq(), Token));
+        // A flag with nothing after it is passed over.
+        Assert.Equal(Constants.ddk(), FindToken(Constants.fmq()));
+        Assert.Equal(Token, FindToken("--other", Constants.fmq().ToUpperInvariant(), " " + Token + " "));
+    }
+
+    [AvaloniaFact]
+    public async Task SupportFormIsCheckedOnScreenAndTheReportReachesTheService()
+    {
+        var window = new MainWindow();
+        window.Show();
+        window.FindControl<Button>("primaryActionButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var form = Screen.WaitForWindow(window, StringTable.fyz());
+        var boxes = Screen.Find<TextBox>(form).ToArray();
+        boxes[0].Text = "dl1abc";
+        boxes[1].Text = "dl1abc@example.org";
+        boxes[2].Text = "";
+        var before = Directory.GetDirectories(StandIns.Received);
+
+        // An empty message is refused on screen.
+        Screen.Click(form, StringTable.deh());
+        Assert.Contains(Screen.Find<TextBlock>(form), text => text.Text == StringTable.LookupString709());
+
+        // The preview attaches a capture of the widget.
+        Screen.Click(form, StringTable.fzr());
+        Assert.Contains(Screen.Find<TextBlock>(form), text => text.Text?.StartsWith(StringTable.ftn() + 1 + StringTable.fto()) == true);
+
+        // A complete form passes every rule, but the check's "no problem" answer is a placeholder
+        // that is not blank, so the screen shows it as a problem and sends nothing.
+        boxes[2].Text = "The spot list stays empty.";
+        Screen.Click(form, StringTable.deh());
+        Assert.Contains(Screen.Find<TextBlock>(form), text => text.Text == StringTable.LookupString35());
+        Assert.Equal(before, Directory.GetDirectories(StandIns.Received));
+
+        // Past the check, the submit sends the form with the capture the preview makes.
+        AppLog.AppendLog("support report test line");
+        var capture = (FileSnapshot)Screen.Run(window, "CaptureImageExport", form, true, false)!;
+        await SupportReportSender.SendReportAsync(new ContactRequest(StringTable.hft(), "DL1ABC", "dl1abc@example.org", boxes[2].Text!, DisplayMode.English, capture));
+
+        var received = Directory.GetDirectories(StandIns.Received).Except(before).Single();
+        var fields = File.ReadAllText(Path.Combine(received, "fields.txt"));
+        Assert.Contains("support report test line", fields);
+        Assert.Contains("The spot list stays empty.", fields);
+        Assert.Equal(capture.Bytes, File.ReadAllBytes(Path.Combine(received, capture.FileName)));
+        form.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SelfCheckProbesEachAddressUnderItsOwnName()
+    {
+        var window = new MainWindow();
+        window.Show();
+        Screen.Run(window, "ScanRigAsync");
+        var dialog = Screen.WaitForWindow(window, StringTable.gpk());
+        var status = Screen.Find<TextBlock>(dialog).Single(text => text.Text == StringTable.gpp() || text.Text == 6 + StringTable.hfq());
+
+        // The addresses are public ones, which this machine cannot reach: all six fail.
+        Screen.WaitUntil(() => status.Text == 6 + StringTable.hfq());
+        string[] names = [AppResources.SystemCheckGithubOwnApp, AppResources.SystemCheckOpenMeteo, AppResources.SystemCheckSunspots, AppResources.SystemCheckNominatim, AppResources.SystemCheckAprsFi, AppResources.SystemCheckUsgsPathfinder];
+        var rows = Screen.Find<TextBlock>(dialog).Select(text => text.Text ?? "").Where(text => text.StartsWith(StringTable.hfo() + StringTable.fqf())).ToArray();
+        Assert.Equal(names.Length, rows.Length);
+        for (var i = 0; i < names.Length; i++)
+        {
+            // A failed network request, not an unusable address, so each probe asked its address.
+            Assert.StartsWith(StringTable.hfo() + StringTable.fqf() + names[i], rows[i]);
+            Assert.EndsWith(StringTable.LookupString592() + "network unavailable", rows[i]);
+        }
+        dialog.Close();
+        window.Close();
+    }
+
+    [Fact]
+    public async Task ProbeCountsAnyAnswerBelow500AsReachable()
+    {
+        var probe = typeof(ConditionsService).GetMethod("ProbeAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        // The stand-in answers 404 for an address it does not serve.
+        var result = await (Task<FeedResult>)probe.Invoke(null, ["http://localhost/", "stand-in", DisplayMode.English])!;
+        Assert.Equal(new FeedResult("stand-in", true, "ok"), result);
+    }
+
+    [Fact]
+    public void DeviceIdIsTheSameOnEveryReadAndKeptInBothFiles()
+    {
+        var id = ClientIdentity.ClientId;
+
+        Assert.Equal(id, ClientIdentity.ClientId);
+        Assert.Equal(id, File.ReadAllText(Path.Combine(AppLog.LogFolder, Constants.fml())));
+        Assert.Equal(id, File.ReadAllText(Path.Combine(Path.GetDirectoryName(AppLog.LogFolder)!, Constants.fmm())));
+        Assert.Equal(id[..Math.Min(12, id.Length)], ClientIdentity.ShortClientId);
+        Assert.Equal(ClientIdentity.TrialHardwareHashV2, ClientIdentity.TrialHardwareHashV2);
+
+        // With both files gone, the same device gives the same id again.
+        TestSetup.ClearSavedFiles();
+        Assert.Equal(id, ClientIdentity.ClientId);
+    }
+
+    [Fact]
+    public async Task UsageReportGoesToTheLicenceServerOnlyWithALicenceText()
+    {
+        using var requests = new StandInRequests();
+
+        await Telemetry.ReportUsageAsync(" ");
+        Assert.False(requests.Saw("/LicenseEndpoint", 0.3));
+
+        await Telemetry.ReportUsageAsync(StringTable.PlanKey() + "=" + StringTable.StandardPlan());
+        Assert.True(requests.Saw("POST /LicenseEndpoint -> 403"));
+    }
+
+    [AvaloniaTheory]
+    [InlineData("ReloadSpotsAsync", "LookupString2102")]
+    [InlineData("ScanRigAsync", "gpk")]
+    public void InfoAndVersionScreensShowTheVersionAndTheClientId(string place, string title)
+    {
+        var window = new MainWindow();
+        window.Show();
+        Screen.Run(window, place);
+        var dialog = Screen.WaitForWindow(window, (string)typeof(StringTable).GetMethod(title)!.Invoke(null, null)!);
+
+        var texts = Screen.Find<TextBlock>(dialog).Select(text => text.Text ?? "").ToArray();
+        Assert.Contains(texts, text => text.Contains(AppConfig.DisplayVersion));
+        Assert.Contains(texts, text => text.Contains(ClientIdentity.ShortClientId));
+        dialog.Close();
+        window.Close();
+    }
+}
+
+/// <summary>Runs a window's places and finds and clicks the controls of the screens they open.</summary>
+internal static class Screen
+{
+    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    public static object? Run(MainWindow window, string member, params object[] arguments) =>
+        typeof(MainWindow).GetMethod(member, Members)!.Invoke(window, arguments);
+
+    public static void WaitUntil(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.Elapsed > TimeSpan.FromSeconds(20))
+            {
+                throw new TimeoutException("the screen did not change");
+            }
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>Waits for a window of the owner with this title, other than those given.</summary>
+    public static Window WaitForWindow(MainWindow owner, string title, params Window[] except)
+    {
+        Window? found = null;
+        WaitUntil(() => (found = owner.OwnedWindows.Except(except).FirstOrDefault(window => window.Title == title)) != null);
+        return found!;
+    }
+
+    public static IEnumerable<T> Find<T>(Window window) => window.GetLogicalDescendants().OfType<T>();
+
+    public static void Click(Window window, string label)
+    {
+        Find<Button>(window).Single(button => button.Content as string == label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+}
+
+/// <summary>
+/// The requests the stand-ins answer while it lives: each is logged to the console as
+/// "http: METHOD path -> status".
+/// </summary>
+internal sealed class StandInRequests : IDisposable
+{
+    private readonly TextWriter original = Console.Out;
+    private readonly StringWriter log = new();
+    private readonly TextWriter writer;
+
+    public StandInRequests()
+    {
+        StandIns.Start();
+        writer = TextWriter.Synchronized(log);
+        Console.SetOut(writer);
+    }
+
+    /// <summary>
+    /// Whether a request containing this text was answered. The stand-in logs a request just after
+    /// answering it, so this waits a little for the line.
+    /// </summary>
+    public bool Saw(string request, double seconds = 2)
+    {
+        var watch = Stopwatch.StartNew();
+        do
+        {
+            lock (writer)
+            {
+                if (log.ToString().Split('\n').Any(line => line.Contains("http: ") && line.Contains(request)))
+                {
+                    return true;
+                }
+            }
+            Thread.Sleep(20);
+        }
+        while (watch.Elapsed < TimeSpan.FromSeconds(seconds));
+        return false;
+    }
+
+    public void Dispose() => Console.SetOut(original);
+}
