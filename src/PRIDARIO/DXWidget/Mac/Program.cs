@@ -6,12 +6,17 @@ namespace PRIDARIO.DXWidget.Mac;
 internal static class Program
 {
     /// <summary>
-    /// An activation token on the command line is redeemed before the window opens.
+    /// An activation token on the command line is redeemed before the window opens; the outcome
+    /// (the reason on a refusal) goes to the log.
     /// </summary>
     [STAThread]
     public static void Main(string[] args)
     {
-        ActivationClient.Activate(args);
+        if (ActivationClient.Activate(args) is { } activation)
+        {
+            AppLog.AppendLog(activation.Message);
+        }
+
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
