@@ -18,8 +18,6 @@ namespace DXWidget.Mac.Tests;
 /// </summary>
 public class ConditionsTests
 {
-    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-
     public ConditionsTests()
     {
         TestSetup.ClearSavedFiles();
@@ -38,19 +36,6 @@ public class ConditionsTests
             """);
     }
 
-    private static object? Run(object target, string member, params object?[] arguments) =>
-        (target as Type ?? target.GetType()).GetMethods(Members).Single(method => method.Name == member && method.GetParameters().Length == arguments.Length).Invoke(target is Type ? null : target, arguments);
-
-    private static void PumpUntil(Func<bool> done)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done() && watch.Elapsed < TimeSpan.FromSeconds(15))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-    }
-
     private static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
     [AvaloniaFact]
@@ -64,8 +49,8 @@ public class ConditionsTests
         window.Show();
 
         // The reload timer's handler fetches the report.
-        Run(window, "OnLoadedAsync", null, EventArgs.Empty);
-        PumpUntil(() => Named<TextBlock>(window, "dateText").Text == "133");
+        Screen.Run(window, "OnLoadedAsync", null, EventArgs.Empty);
+        Screen.WaitUntil(() => Named<TextBlock>(window, "dateText").Text == "133");
         Assert.Equal("133", Named<TextBlock>(window, "dateText").Text);
         Assert.Equal("91", Named<TextBlock>(window, "countdownText").Text);
         Assert.Equal(StringTable.dkk(), Named<TextBlock>(window, "scoreLabelOne").Text);
@@ -73,7 +58,7 @@ public class ConditionsTests
 
         // With the service down the report shown stays, and the next start shows the cached one.
         File.Delete(Path.Combine(StandIns.DataFolder, "solar.json"));
-        Run(window, "OnLoadedAsync", null, EventArgs.Empty);
+        Screen.Run(window, "OnLoadedAsync", null, EventArgs.Empty);
         Thread.Sleep(2000);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("133", Named<TextBlock>(window, "dateText").Text);
@@ -91,12 +76,12 @@ public class ConditionsTests
         void Answer(string text)
         {
             // The hub's location button opens the location prompt.
-            var change = (Task)Run(window, "UploadLogAsync")!;
-            PumpUntil(() => window.OwnedWindows.Count > 0);
+            var change = (Task)Screen.Run(window, "UploadLogAsync")!;
+            Screen.WaitUntil(() => window.OwnedWindows.Count > 0);
             var prompt = window.OwnedWindows[0];
-            prompt.GetLogicalDescendants().OfType<TextBox>().Single().Text = text;
-            prompt.GetLogicalDescendants().OfType<Button>().Single(button => (string?)button.Content == StringTable.LookupString686()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            PumpUntil(() => change.IsCompleted);
+            Screen.Find<TextBox>(prompt).Single().Text = text;
+            Screen.Click(prompt, StringTable.LookupString686());
+            Screen.WaitUntil(() => change.IsCompleted);
         }
 
         Answer("lausanne");
@@ -149,14 +134,14 @@ public class ConditionsTests
             """);
         var window = new MainWindow();
         window.Show();
-        Run(window, "LoadMarineAsync");
-        PumpUntil(() => window.OwnedWindows.Count > 0);
-        var texts = window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text ?? "").ToList();
+        Screen.Run(window, "LoadMarineAsync");
+        Screen.WaitUntil(() => window.OwnedWindows.Count > 0);
+        var texts = Screen.Find<TextBlock>(window.OwnedWindows[0]).Select(text => text.Text ?? "").ToList();
         Assert.Contains(texts, text => text.Contains("Coming Sprint"));
         Assert.DoesNotContain(texts, text => text.Contains("Past Sprint"));
 
         // The rules button opens the selected contest's rules page.
-        var rules = window.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Single(button => (string?)button.Content == StringTable.LookupString2267());
+        var rules = Screen.Find<Button>(window.OwnedWindows[0]).Single(button => (string?)button.Content == StringTable.LookupString2267());
         Assert.Equal(["http://localhost/rules"], TestSetup.PagesOpenedDuring(() => rules.RaiseEvent(new RoutedEventArgs(Button.ClickEvent))));
         window.OwnedWindows[0].Close();
         window.Close();
@@ -165,16 +150,16 @@ public class ConditionsTests
     [Fact]
     public void GridBearingAndDistanceMaths()
     {
-        var (latitude, longitude) = ((double, double))Run(typeof(MainWindow), "FromMaidenheadGrid", "JN58td")!;
+        var (latitude, longitude) = ((double, double))Screen.Run(typeof(MainWindow), "FromMaidenheadGrid", "JN58td")!;
         Assert.Equal(48.146, latitude, 2);
         Assert.Equal(11.625, longitude, 2);
-        Assert.Equal("JO62qm", Run(typeof(MainWindow), "ToMaidenheadGrid", 52.52, 13.405));
+        Assert.Equal("JO62qm", Screen.Run(typeof(MainWindow), "ToMaidenheadGrid", 52.52, 13.405));
         // A locator that is not one falls back to the centre of what it holds, never throws.
-        Assert.Equal((-35.0, -90.0), ((double, double))Run(typeof(MainWindow), "FromMaidenheadGrid", "efz")!);
-        Assert.Equal((0.0, 0.0), ((double, double))Run(typeof(MainWindow), "FromMaidenheadGrid", "")!);
+        Assert.Equal((-35.0, -90.0), ((double, double))Screen.Run(typeof(MainWindow), "FromMaidenheadGrid", "efz")!);
+        Assert.Equal((0.0, 0.0), ((double, double))Screen.Run(typeof(MainWindow), "FromMaidenheadGrid", "")!);
         // Berlin to New York: about 6385 km, initial bearing about 296 degrees.
-        Assert.InRange((double)Run(typeof(MainWindow), "CalculateDistance", 52.52, 13.405, 40.7128, -74.006)!, 6375, 6395);
-        Assert.Equal(296.0, (double)Run(typeof(MainWindow), "CalculateBearing", 52.52, 13.405, 40.7128, -74.006)!, 0);
+        Assert.InRange((double)Screen.Run(typeof(MainWindow), "CalculateDistance", 52.52, 13.405, 40.7128, -74.006)!, 6375, 6395);
+        Assert.Equal(296.0, (double)Screen.Run(typeof(MainWindow), "CalculateBearing", 52.52, 13.405, 40.7128, -74.006)!, 0);
     }
 
     [AvaloniaFact]
@@ -182,7 +167,7 @@ public class ConditionsTests
     {
         var window = new MainWindow();
         IEnumerable<(string, int, string, string)> Rows(string k) =>
-            ((IEnumerable<(string, int, string, string)>)Run(window, "GetSummaryRows",
+            ((IEnumerable<(string, int, string, string)>)Screen.Run(window, "GetSummaryRows",
                 PropagationReport.CreateDefault(DisplayMode.English) with
                 {
                     K = k,

@@ -18,8 +18,6 @@ namespace DXWidget.Mac.Tests;
 /// </summary>
 public class SpotScreenTests
 {
-    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
     private static readonly string Call = StringTable.LookupString1174();
 
     public SpotScreenTests()
@@ -35,26 +33,6 @@ public class SpotScreenTests
         return spots.Single(spot => spot.Callsign.Equals(Call, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static object? Run(MainWindow window, string member, params object[] arguments) =>
-        typeof(MainWindow).GetMethod(member, Members)!.Invoke(window, arguments);
-
-    private static Window WaitForDialog(MainWindow window)
-    {
-        var watch = Stopwatch.StartNew();
-        while (watch.Elapsed < TimeSpan.FromSeconds(10))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (window.OwnedWindows.FirstOrDefault() is { } dialog)
-            {
-                return dialog;
-            }
-            Thread.Sleep(10);
-        }
-        throw new TimeoutException("no dialog opened");
-    }
-
-    private static IEnumerable<T> Find<T>(Window dialog) => dialog.GetLogicalDescendants().OfType<T>();
-
     [AvaloniaFact]
     public async Task SpotReportRanksTheLiveSpotsAndNamesTheNearest()
     {
@@ -67,13 +45,13 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Run(window, "LoadTrendAsync");
-        var dialog = WaitForDialog(window);
+        Screen.Run(window, "LoadTrendAsync");
+        var dialog = Screen.WaitForDialog(window);
 
         Assert.Equal(StringTable.gio(), dialog.Title);
-        Assert.Contains(Find<TextBlock>(dialog), text => text.Text == spot.Callsign);
+        Assert.Contains(Screen.Find<TextBlock>(dialog), text => text.Text == spot.Callsign);
         // The nearest-spot text names one of the live spots, the one ranked first.
-        var nearest = Find<TextBox>(dialog).Single().Text!;
+        var nearest = Screen.Find<TextBox>(dialog).Single().Text!;
         Assert.Contains(SpotFeed.GetCachedSpots(), live => nearest.Contains(live.Callsign));
         dialog.Close();
         window.Close();
@@ -85,17 +63,17 @@ public class SpotScreenTests
         await LiveSpotAsync();
         var window = new MainWindow();
         window.Show();
-        Run(window, "LoadAlertsAsync");
-        var dialog = WaitForDialog(window);
+        Screen.Run(window, "LoadAlertsAsync");
+        var dialog = Screen.WaitForDialog(window);
         Assert.Equal(StringTable.LookupString2070(), dialog.Title);
 
         // The level list offers 0, 2, 5, 10 and 20; the stored level follows the choice.
-        Find<ComboBox>(dialog).Single().SelectedIndex = 3;
+        Screen.Find<ComboBox>(dialog).Single().SelectedIndex = 3;
         Assert.Equal(10, ConfigFileStore.LoadLevel());
 
         // Refresh fetches the feed again and names the best spot.
         StandIns.SendSpots($"DX de DL3ABC:    21025.0  {StringTable.LookupString1144()}  CW 599   1203Z");
-        Find<Button>(dialog).Single(button => (string?)button.Content == StringTable.LookupString2084()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Screen.Click(dialog, StringTable.LookupString2084());
         var watch = Stopwatch.StartNew();
         while (window.OwnedWindows.Count < 2 && watch.Elapsed < TimeSpan.FromSeconds(10))
         {
@@ -104,7 +82,7 @@ public class SpotScreenTests
         }
         var message = window.OwnedWindows.Last();
         Assert.Equal(StringTable.LookupString2346(), message.Title);
-        Assert.Contains(Find<TextBlock>(message), text => text.Text?.Contains(StringTable.LookupString1144(), StringComparison.OrdinalIgnoreCase) == true);
+        Assert.Contains(Screen.Find<TextBlock>(message), text => text.Text?.Contains(StringTable.LookupString1144(), StringComparison.OrdinalIgnoreCase) == true);
         message.Close();
         dialog.Close();
         window.Close();
@@ -120,7 +98,7 @@ public class SpotScreenTests
         async Task<string[]> CallsListed()
         {
             // An empty band and mode selection lets every spot through the band and mode filters.
-            var load = (Task)Run(window, "LoadSpotsAsync", Array.Empty<string>(), Array.Empty<string>(), "")!;
+            var load = (Task)Screen.Run(window, "LoadSpotsAsync", Array.Empty<string>(), Array.Empty<string>(), "")!;
             await load;
             var cards = (IEnumerable<object>)load.GetType().GetProperty("Result")!.GetValue(load)!;
             return cards.Select(card => ((IReadOnlyList<string>)card.GetType().GetProperty("Cells")!.GetValue(card)!)[1]).ToArray();
@@ -130,7 +108,7 @@ public class SpotScreenTests
         Assert.Contains(spot.Callsign, all);
         Assert.True(all.Length > 1);
 
-        typeof(MainWindow).GetField("secondaryThemePanel", Members)!.SetValue(window, spot);
+        typeof(MainWindow).GetField("secondaryThemePanel", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, spot);
         Assert.Equal([spot.Callsign], await CallsListed());
     }
 
@@ -142,7 +120,7 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Run(window, "OnRetryAsync", null!, EventArgs.Empty);
+        Screen.Run(window, "OnRetryAsync", null!, EventArgs.Empty);
         Thread.Sleep(1500);
         Dispatcher.UIThread.RunJobs();
 
@@ -162,19 +140,17 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Run(window, "LoadRadarAsync");
-        var dialog = WaitForDialog(window);
-        var list = Find<ListBox>(dialog).Single();
+        Screen.Run(window, "LoadRadarAsync");
+        var dialog = Screen.WaitForDialog(window);
+        var list = Screen.Find<ListBox>(dialog).Single();
         Assert.Contains("DL1ABC", list.ItemsSource!.Cast<string>());
 
         list.SelectedItem = "DL1ABC";
-        Find<Button>(dialog).Single(button => (string?)button.Content == StringTable.LookupString2382()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
+        Screen.Click(dialog, StringTable.LookupString2382());
         Assert.DoesNotContain("DL1ABC", list.ItemsSource!.Cast<string>());
         Assert.False(CallList.IsListed("DL1ABC"));
 
-        Find<Button>(dialog).Single(button => (string?)button.Content == StringTable.LookupString2384()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
+        Screen.Click(dialog, StringTable.LookupString2384());
         Assert.False(CallList.IsListed("F5XYZ"));
         dialog.Close();
         window.Close();
@@ -185,7 +161,7 @@ public class SpotScreenTests
     {
         var spot = await LiveSpotAsync();
         var window = new MainWindow();
-        Assert.Equal(StringTable.dly(), Run(window, "WorkedStatusFor", LogFile.LoadLog(), spot));
+        Assert.Equal(StringTable.dly(), Screen.Run(window, "WorkedStatusFor", LogFile.LoadLog(), spot));
 
         string Tag(string name, string value) => $"<{name}:{value.Length}>{value} ";
         LogFile.SaveLog(LogFile.ParseAdif(
@@ -193,6 +169,6 @@ public class SpotScreenTests
 
         // After a restart, the entity is worked on another band only.
         var again = new MainWindow();
-        Assert.Equal(StringTable.dlv(), Run(again, "WorkedStatusFor", LogFile.LoadLog(), spot));
+        Assert.Equal(StringTable.dlv(), Screen.Run(again, "WorkedStatusFor", LogFile.LoadLog(), spot));
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using DXWidget.Stubs;
 
 namespace DXWidget.Mac.Tests;
@@ -33,4 +34,46 @@ internal static class StandIns
     }
 
     public static void WriteData(string name, string json) => File.WriteAllText(Path.Combine(DataFolder, name), json);
+}
+
+/// <summary>
+/// The requests the stand-ins answer while it lives: each is logged to the console as
+/// "http: METHOD path -> status".
+/// </summary>
+internal sealed class StandInRequests : IDisposable
+{
+    private readonly TextWriter original = Console.Out;
+    private readonly StringWriter log = new();
+    private readonly TextWriter writer;
+
+    public StandInRequests()
+    {
+        StandIns.Start();
+        writer = TextWriter.Synchronized(log);
+        Console.SetOut(writer);
+    }
+
+    /// <summary>
+    /// Whether a request containing this text was answered. The stand-in logs a request just after
+    /// answering it, so this waits a little for the line.
+    /// </summary>
+    public bool Saw(string request, double seconds = 2)
+    {
+        var watch = Stopwatch.StartNew();
+        do
+        {
+            lock (writer)
+            {
+                if (log.ToString().Split('\n').Any(line => line.Contains("http: ") && line.Contains(request)))
+                {
+                    return true;
+                }
+            }
+            Thread.Sleep(20);
+        }
+        while (watch.Elapsed < TimeSpan.FromSeconds(seconds));
+        return false;
+    }
+
+    public void Dispose() => Console.SetOut(original);
 }
