@@ -50,8 +50,12 @@ public class ScreenTests
         }
 
         var title = opened?.Title;
-        opened?.Close();
-        Dispatcher.UIThread.RunJobs();
+        if (opened != null)
+        {
+            // Every screen closes by its own Close button; two label it their own way.
+            Screen.Click(opened, title == StringTable.fyz() ? StringTable.fzz() : title == StringTable.LookupString2386() ? StringTable.LookupString2400() : StringTable.LookupString686());
+            Assert.False(opened.IsVisible);
+        }
         window.Close();
         return title;
     }
