@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using App.Awards;
 using App.Strings;
@@ -33,29 +32,20 @@ public class ScreenTests
     private static string Title(string member) => (string)typeof(StringTable).GetMethod(member)!.Invoke(null, null)!;
 
     /// <summary>Runs the place and returns the title of the first window it opens.</summary>
-    private static string? TitleOpenedBy(Action<MainWindow> place, MainWindow? window = null)
+    private static string TitleOpenedBy(Action<MainWindow> place, MainWindow? window = null)
     {
         window ??= new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();
         var before = window.OwnedWindows.ToList();
         place(window);
-        var watch = Stopwatch.StartNew();
         Window? opened = null;
-        while (opened == null && watch.Elapsed < TimeSpan.FromSeconds(10))
-        {
-            Dispatcher.UIThread.RunJobs();
-            opened = window.OwnedWindows.Except(before).FirstOrDefault();
-            Thread.Sleep(10);
-        }
+        Screen.WaitUntil(() => (opened = window.OwnedWindows.Except(before).FirstOrDefault()) != null);
 
-        var title = opened?.Title;
-        if (opened != null)
-        {
-            // Every screen closes by its own Close button; two label it their own way.
-            Screen.Click(opened, title == StringTable.fyz() ? StringTable.fzz() : title == StringTable.LookupString2386() ? StringTable.LookupString2400() : StringTable.LookupString686());
-            Assert.False(opened.IsVisible);
-        }
+        var title = opened!.Title;
+        // Every screen closes by its own Close button; two label it their own way.
+        Screen.Click(opened, title == StringTable.fyz() ? StringTable.fzz() : title == StringTable.LookupString2386() ? StringTable.LookupString2400() : StringTable.LookupString686());
+        Assert.False(opened.IsVisible);
         window.Close();
         return title;
     }
