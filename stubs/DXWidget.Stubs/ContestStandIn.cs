@@ -19,7 +19,7 @@ internal sealed class ContestStandIn(DataFolder data)
             .Select(contest => new JsonObject
             {
                 ["fde"] = contest["name"]?.DeepClone(), ["fdf"] = contest["start"]?.DeepClone(), ["fdg"] = contest["end"]?.DeepClone(),
-                ["fdh"] = contest["mode"]?.DeepClone(), ["fdi"] = contest["bands"]?.DeepClone(), ["fdj"] = contest["url"]?.DeepClone()
+                ["mode"] = contest["mode"]?.DeepClone(), ["fdi"] = contest["bands"]?.DeepClone(), ["fdj"] = contest["url"]?.DeepClone()
             });
         return Reply.Json(new JsonObject
         {

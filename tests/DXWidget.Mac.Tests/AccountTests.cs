@@ -143,23 +143,18 @@ public class AccountTests
         Screen.Click(form, StringTable.fzr());
         Assert.Contains(Screen.Find<TextBlock>(form), text => text.Text?.StartsWith(StringTable.ftn() + 1 + StringTable.fto()) == true);
 
-        // A complete form passes every rule, but the check's "no problem" answer is a placeholder
-        // that is not blank, so the screen shows it as a problem and sends nothing.
+        // A complete form is sent with the log lines and the capture of the widget.
+        AppLog.AppendLog("support report test line");
         boxes[2].Text = "The spot list stays empty.";
         Screen.Click(form, StringTable.deh());
-        Assert.Contains(Screen.Find<TextBlock>(form), text => text.Text == StringTable.LookupString35());
-        Assert.Equal(before, Directory.GetDirectories(StandIns.Received));
-
-        // Past the check, the submit sends the form with the capture the preview makes.
-        AppLog.AppendLog("support report test line");
-        var capture = (FileSnapshot)Screen.Run(window, "CaptureImageExport", form, true, false)!;
-        await SupportReportSender.SendReportAsync(new ContactRequest(StringTable.hft(), "DL1ABC", "dl1abc@example.org", boxes[2].Text!, DisplayMode.English, capture));
-
+        Screen.WaitUntil(() => Directory.GetDirectories(StandIns.Received).Length > before.Length);
         var received = Directory.GetDirectories(StandIns.Received).Except(before).Single();
+        Screen.WaitUntil(() => File.Exists(Path.Combine(received, "fields.txt")));
         var fields = File.ReadAllText(Path.Combine(received, "fields.txt"));
         Assert.Contains("support report test line", fields);
         Assert.Contains("The spot list stays empty.", fields);
-        Assert.Equal(capture.Bytes, File.ReadAllBytes(Path.Combine(received, capture.FileName)));
+        Screen.WaitUntil(() => Directory.GetFiles(received).Any(file => File.ReadAllBytes(file).AsSpan(1, 3).SequenceEqual("PNG"u8)));
+        Screen.WaitUntil(() => !form.IsVisible);
         form.Close();
         window.Close();
     }

@@ -167,16 +167,19 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void FirstRunPromptWaitsForItsOwnVersion()
+    public void FirstRunPromptShowsOnce()
     {
-        // The prompt belongs to one version; any other running version opens no dialog and
-        // leaves no marker, so it still shows once that version runs.
+        File.Delete(TestSetup.PromptMarker);
         var window = Open();
-        Wait(TimeSpan.FromMilliseconds(1600));
-        Assert.NotEqual(StringTable.PromptVersion(), AppConfig.Version);
-        Assert.Empty(window.OwnedWindows);
-        Assert.Empty(Directory.GetFiles(AppPaths.DataDirectory, StringTable.PromptMarkerPrefix() + "*"));
+        var prompt = Screen.WaitForWindow(window, StringTable.BetaVersionTitle());
+        Screen.Click(prompt, StringTable.LookupString686());
+        Screen.WaitUntil(() => File.Exists(TestSetup.PromptMarker));
         window.Close();
+
+        var again = Open();
+        Wait(TimeSpan.FromMilliseconds(1600));
+        Assert.Empty(again.OwnedWindows);
+        again.Close();
     }
 
     [AvaloniaFact]

@@ -1,3 +1,5 @@
+using App.Strings;
+using DxSpots;
 using System.Runtime.CompilerServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,10 +18,16 @@ internal static class TestSetup
         var folder = Path.Combine(Path.GetTempPath(), "dxwidget-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        ClearSavedFiles();
     }
 
+    /// <summary>The marker the first-run prompt leaves once it was shown.</summary>
+    internal static string PromptMarker => Path.Combine(AppPaths.DataDirectory,
+        StringTable.PromptMarkerPrefix() + StringTable.PromptVersion().Replace('.', '-') + StringTable.PromptMarkerSuffix());
+
     /// <summary>
-    /// Removes every file the program has saved, so a test starts as a first run.
+    /// Removes every file the program has saved, so a test starts as a first run whose first-run
+    /// prompt was already seen.
     /// </summary>
     internal static void ClearSavedFiles()
     {
@@ -28,6 +36,8 @@ internal static class TestSetup
         {
             File.Delete(file);
         }
+        Directory.CreateDirectory(AppPaths.DataDirectory);
+        File.WriteAllText(PromptMarker, "");
     }
 
     /// <summary>
