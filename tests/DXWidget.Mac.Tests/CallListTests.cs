@@ -31,5 +31,12 @@ public class CallListTests
         DailyCallLimiter.RecordAttempt("DL1ABC");
         Assert.True(DailyCallLimiter.IsBelowDailyLimit("dl1abc"));
         Assert.False(DailyCallLimiter.IsBelowDailyLimit("  "));
+
+        // The counts of the day add up: a second attempt reaches a level of 2, for that call only.
+        ConfigFileStore.SaveLevel(2);
+        DailyCallLimiter.RecordAttempt("DL1ABC");
+        Assert.False(DailyCallLimiter.IsBelowDailyLimit("DL1ABC"));
+        Assert.True(DailyCallLimiter.IsBelowDailyLimit("F5XYZ"));
+        ConfigFileStore.SaveLevel(0);
     }
 }

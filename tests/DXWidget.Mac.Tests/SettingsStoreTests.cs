@@ -1,4 +1,5 @@
 using App.Awards;
+using App.Strings;
 using Avalonia;
 using DxSpots;
 
@@ -72,5 +73,24 @@ public class SettingsStoreTests
         Assert.True(PositionStore.LoadPosition("first", out var position));
         Assert.Equal(new PixelPoint(30, 40), position);
         Assert.False(PositionStore.LoadPosition("second", out _));
+    }
+
+    [Fact]
+    public void ImperialUnitsSurviveSaveAndLoad()
+    {
+        UnitStore.SaveUnits(Constants.TemperatureFahrenheit(), Constants.DistanceImperial());
+        Assert.Equal((Constants.TemperatureFahrenheit(), Constants.DistanceImperial()), UnitStore.LoadUnits());
+    }
+
+    [Fact]
+    public void EachSizePresetGivesItsOwnScale()
+    {
+        // The values the size buttons of the window save.
+        ThemeStore.SaveTheme(StringTable.fhm());
+        Assert.Equal(0.84, ThemeStore.LoadThemeScale());
+        ThemeStore.SaveTheme(StringTable.fhl());
+        Assert.Equal(1.24, ThemeStore.LoadThemeScale());
+        ThemeStore.SaveTheme(StringTable.fhn());
+        Assert.Equal(1.0, ThemeStore.LoadThemeScale());
     }
 }

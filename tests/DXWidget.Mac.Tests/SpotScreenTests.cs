@@ -89,6 +89,42 @@ public class SpotScreenTests
     }
 
     [AvaloniaFact]
+    public async Task BandFilterKeepsItsTicksAndListsTheSpotsThatPass()
+    {
+        var other = StringTable.LookupString1177();
+        StandIns.SendSpots($"DX de DL1ABC:    14025.0  {Call}  {StringTable.LookupString472()} 599   1201Z",
+            $"DX de G4ABC:    7025.0  {other}  {StringTable.LookupString472()} 599   1202Z");
+        await SpotFeed.FetchSpotsAsync(force: true);
+        var window = new MainWindow();
+        window.Show();
+        string[] ticked = [StringTable.LookupString352() + StringTable.LookupString514(), StringTable.LookupString472()];
+
+        Window OpenFilter()
+        {
+            Screen.Run(window, "ShowBandFilterDialogAsync");
+            return Screen.WaitForWindow(window, StringTable.LookupString2070());
+        }
+
+        // Every box starts ticked; leaving one band and one mode ticked saves just those.
+        var dialog = OpenFilter();
+        var boxes = Screen.Find<CheckBox>(dialog).Where(box => box.Width != 190).ToArray();
+        Assert.All(boxes, box => Assert.True(box.IsChecked));
+        foreach (var box in boxes)
+        {
+            box.IsChecked = ticked.Contains(box.Content);
+        }
+        dialog.Close();
+
+        dialog = OpenFilter();
+        Assert.Equal(ticked, Screen.Find<CheckBox>(dialog).Where(box => box.IsChecked == true && box.Width != 190).Select(box => box.Content));
+        var texts = Screen.Find<TextBlock>(dialog).Select(text => text.Text?.ToUpperInvariant()).ToArray();
+        Assert.Contains(Call.ToUpperInvariant(), texts);
+        Assert.DoesNotContain(other.ToUpperInvariant(), texts);
+        dialog.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task FilterTableListsTheLiveSpotsOrOnlyThePinnedOne()
     {
         StandIns.SendSpots($"DX de G4ABC:    21030.0  {StringTable.LookupString1177()}  CW 599   1204Z");
