@@ -79,6 +79,30 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void PositionIsRestoredAfterClose()
+    {
+        var window = Open();
+        window.Position = new PixelPoint(321, 123);
+        window.Close();
+
+        var again = Open();
+        Assert.Equal(new PixelPoint(321, 123), again.Position);
+        again.Close();
+    }
+
+    [AvaloniaFact]
+    public void PressOnAChoiceListOpensItInsteadOfMovingTheWindow()
+    {
+        var window = Open();
+        var list = Named<ComboBox>(window, "modeChoiceBox");
+        window.MouseDown(new Point(380, 351), MouseButton.Left);
+        Assert.True(list.IsDropDownOpen);
+        window.MouseUp(new Point(380, 351), MouseButton.Left);
+        Assert.True(list.IsDropDownOpen);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void LanguageToggleChangesLabelsKeepsChoicesAndIsRestored()
     {
         var window = Open();

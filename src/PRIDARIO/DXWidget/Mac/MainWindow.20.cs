@@ -20,13 +20,18 @@ public partial class MainWindow : Window
     {
         if (!App.Awards.LayoutStore.LoadLayout(out var layout))
             return;
-        Position = new PixelPoint(layout.X, layout.Y);
+        Position = lastPosition = new PixelPoint(layout.X, layout.Y);
         Width = layout.Width;
         Height = layout.Height;
         language = layout.Language;
     }
 
-    private void SaveLayout() => App.Awards.LayoutStore.SaveLayout(Position, Width, Height, language);
+    /// <summary>
+    /// The position last reported while open: once the window has closed, Position reads 0,0.
+    /// </summary>
+    private PixelPoint lastPosition;
+
+    private void SaveLayout() => App.Awards.LayoutStore.SaveLayout(lastPosition, Width, Height, language);
 
     /// <summary>
     /// A running DispatcherTimer is not restarted by Start, so it is stopped first: the save then

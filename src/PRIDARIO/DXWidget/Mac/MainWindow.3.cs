@@ -309,7 +309,7 @@ public partial class MainWindow : Window
     {
         var @as = new PositionSync { window = x, key = y, owner = this };
         @as.window.Opened += @as.OnLayoutChanged;
-        @as.window.Closed += @as.SavePosition;
+        @as.window.Closing += @as.SavePosition;
     }
 
     private PixelPoint ComputeWindowPosition(Window x)

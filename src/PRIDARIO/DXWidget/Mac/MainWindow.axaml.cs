@@ -4,6 +4,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using App.Strings;
 using DxSpots;
 using System;
@@ -209,6 +210,14 @@ public partial class MainWindow : Window
         // window move.
         if (isDragging)
             return;
+        // A choice list opens on release, which a window move would take: a press on one opens it
+        // here instead, and lets the pointer go so that the release does not close it again.
+        if ((e.Source as Visual).FindAncestorOfType<ComboBox>(true) is { } list)
+        {
+            list.IsDropDownOpen = true;
+            e.Pointer.Capture(null);
+            return;
+        }
         if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
             BeginMoveDrag(e);
     }

@@ -241,6 +241,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnPointerMoved(object sender, PixelPointEventArgs e)
     {
+        lastPosition = e.Point;
         RestartSaveTimer();
     }
 
