@@ -1,15 +1,16 @@
 // Stands in for the DX cluster sites of the spot feed (SpotFeed, ports 7300, 7001, 7000): greets,
-// reads the login line, sends the spot lines given so far (--spots file, lines typed on standard
-// input), relays each further typed line, and keeps the connection until the client closes it.
+// reads the login line, sends the spot lines given so far (--spots file, read again at each session,
+// then the lines typed on standard input), relays each further typed line, and keeps the connection
+// until the client closes it.
 using System.Net.Sockets;
 using System.Text;
 
 namespace DXWidget.Stubs;
 
-internal sealed class ClusterStandIn(IEnumerable<string> spots)
+internal sealed class ClusterStandIn(string? spotFile)
 {
     private static readonly int[] Ports = [7300, 7001, 7000];
-    private readonly List<string> lines = [.. spots.Where(line => !string.IsNullOrWhiteSpace(line))];
+    private readonly List<string> lines = [];
     private readonly List<StreamWriter> clients = [];
 
     public Task RunAsync() => Task.WhenAll(Ports.Select(ListenAsync));
@@ -53,10 +54,11 @@ internal sealed class ClusterStandIn(IEnumerable<string> spots)
                 Log.Write($"cluster {port}: login {await reader.ReadLineAsync()}");
                 lock (clients)
                 {
-                    foreach (string line in lines)
+                    string[] spots = [.. (spotFile is null ? [] : File.ReadAllLines(spotFile)).Where(line => !string.IsNullOrWhiteSpace(line)), .. lines];
+                    foreach (string line in spots)
                         writer.WriteLine(line);
                     clients.Add(writer);
-                    Log.Write($"cluster {port}: sent {lines.Count} spot lines");
+                    Log.Write($"cluster {port}: sent {spots.Length} spot lines");
                 }
                 while (await reader.ReadLineAsync() is not null) { }
             }

@@ -10,8 +10,7 @@ internal static class Program
 {
     private static async Task Main(string[] args)
     {
-        string? spots = Option(args, "--spots");
-        var cluster = new ClusterStandIn(spots is null ? [] : File.ReadAllLines(spots));
+        var cluster = new ClusterStandIn(Option(args, "--spots"));
         var http = new HttpStandIn(new DataFolder(Option(args, "--data")), Option(args, "--out") ?? "received");
         await Task.WhenAll(http.RunAsync(), cluster.RunAsync(), cluster.RelayAsync(Console.In));
     }

@@ -17,7 +17,7 @@ internal static class StandIns
     private static readonly Lazy<ClusterStandIn> Cluster = new(() =>
     {
         Environment.SetEnvironmentVariable("DX_CLUSTER_HOST", "localhost");
-        var cluster = new ClusterStandIn([]);
+        var cluster = new ClusterStandIn(null);
         // Started on the thread pool, so they never wait for a test's UI thread.
         _ = Task.Run(cluster.RunAsync);
         _ = Task.Run(new HttpStandIn(new DataFolder(DataFolder), Received).RunAsync);
