@@ -2,7 +2,8 @@
 // /ForecastUrl<lat>ForecastUrlLongitude<lon>ForecastUrlEnd and the current observation
 // /CurrentUrl<lat>CurrentUrlLongitude<lon>, answered from the entry of weather.json nearest the
 // coordinates: "current" (code, temperature, humidity, wind and gust in km/h, precipitation,
-// direction) and "hourly" arrays (code, gust, precipitation, instability).
+// direction) and "hourly" arrays (code, gust, precipitation, instability). The forecast of an entry
+// without "hourly" fails (404), while its current observation still answers.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -14,7 +15,7 @@ internal sealed class WeatherStandIn(DataFolder data)
     private static readonly Regex ForecastPath = new(@"^/ForecastUrl(?<lat>.+?)ForecastUrlLongitude(?<lon>.+?)ForecastUrlEnd$");
     private static readonly Regex CurrentPath = new(@"^/CurrentUrl(?<lat>.+?)CurrentUrlLongitude(?<lon>.+)$");
 
-    public Reply Forecast(string path) => Nearest(ForecastPath, path) is not { } entry ? Reply.NotFound : Reply.Json(new JsonObject
+    public Reply Forecast(string path) => Nearest(ForecastPath, path) is not { } entry || entry["hourly"] is null ? Reply.NotFound : Reply.Json(new JsonObject
     {
         ["ForecastCurrentKey"] = Pick(entry["current"], ("WeatherCodeKey", "code"), ("ForecastTemperatureKey", "temperature"), ("ForecastHumidityKey", "humidity"),
             ("ForecastWindKey", "wind"), ("ForecastGustKey", "gust"), ("ForecastPrecipitationKey", "precipitation"), ("ForecastDirectionKey", "direction")),

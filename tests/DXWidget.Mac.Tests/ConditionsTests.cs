@@ -112,6 +112,22 @@ public class ConditionsTests
         Assert.Equal(Constants.AlertClear(), (await WeatherClient.GetWeatherAsync(UnitSystem.Metric)).Level);
     }
 
+    [AvaloniaFact]
+    public void CurrentWeatherIsShownWhenTheForecastFails()
+    {
+        // Without hourly arrays the forecast fails while the current observation still answers.
+        StandIns.WriteData("weather.json", """
+            [ { "lat": 46.5197, "lon": 6.6323, "current": { "code": 1, "temperature": 18.2, "humidity": 76, "wind": 36, "direction": 200 } } ]
+            """);
+        LocationResolver.SaveLocation(new GeoPoint(46.52, 6.63, "Lausanne"));
+        var window = new MainWindow();
+        window.Show();
+        var shown = Named<TextBlock>(window, "hourLabelFour");
+        Screen.WaitUntil(() => shown.Text?.Contains(Constants.CurrentSourceNote()) == true);
+        Assert.Contains(Constants.CurrentClearTitle(), shown.Text);
+        window.Close();
+    }
+
     [Fact]
     public void WeatherCacheIsDroppedAfterTwoHours()
     {
