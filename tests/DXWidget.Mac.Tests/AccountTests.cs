@@ -120,6 +120,8 @@ public class AccountTests
         // A flag with nothing after it is passed over.
         Assert.Equal(Constants.ddk(), FindToken(Constants.fmq()));
         Assert.Equal(Token, FindToken("--other", Constants.fmq().ToUpperInvariant(), " " + Token + " "));
+        // The address form carries the token in its query.
+        Assert.Equal(Token, FindToken(Constants.fms() + "?" + Constants.fmu() + "=" + Token));
     }
 
     [AvaloniaFact]

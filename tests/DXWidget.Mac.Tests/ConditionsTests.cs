@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using App.Awards;
 using App.Strings;
 using Avalonia.Controls;
@@ -135,9 +136,10 @@ public class ConditionsTests
         ConditionsCache.SaveWeatherSummary(alert);
         Assert.Equal(alert, ConditionsCache.LoadWeatherSummary());
         var cache = Directory.GetFiles(Path.GetDirectoryName(AppLog.LogFilePath)!, Constants.fcn()).Single();
-        File.WriteAllText(cache, File.ReadAllText(cache).Replace(DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString()[..6], (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 7300).ToString()[..6]));
+        var saved = JsonNode.Parse(File.ReadAllText(cache))!;
+        saved[Constants.fcd()] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 7300;
+        File.WriteAllText(cache, saved.ToJsonString());
         Assert.Null(ConditionsCache.LoadWeatherSummary());
-
     }
 
     [AvaloniaFact]

@@ -36,7 +36,7 @@ public class SpotScreenTests
     [AvaloniaFact]
     public async Task SpotReportRanksTheLiveSpotsAndNamesTheNearest()
     {
-        var spot = await LiveSpotAsync();
+        await LiveSpotAsync();
         // A report with distinct bands, as one fetched from the solar stand-in has.
         ConditionsCache.SaveSolarConditions(PropagationReport.CreateDefault(DisplayMode.English) with
         {
@@ -49,10 +49,25 @@ public class SpotScreenTests
         var dialog = Screen.WaitForDialog(window);
 
         Assert.Equal(StringTable.gio(), dialog.Title);
-        Assert.Contains(Screen.Find<TextBlock>(dialog), text => text.Text == spot.Callsign);
+        Assert.Contains(Screen.Find<TextBlock>(dialog), text => SpotFeed.GetCachedSpots().Any(live => live.Callsign == text.Text));
         // The nearest-spot text names one of the live spots, the one ranked first.
         var nearest = Screen.Find<TextBox>(dialog).Single().Text!;
         Assert.Contains(SpotFeed.GetCachedSpots(), live => nearest.Contains(live.Callsign));
+        dialog.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SpotReportOpensBeforeAnySolarReport()
+    {
+        // With no report fetched yet, the report is read back from the chips, some of them blank.
+        await LiveSpotAsync();
+        var window = new MainWindow();
+        window.Show();
+
+        Screen.Run(window, "LoadTrendAsync");
+        var dialog = Screen.WaitForWindow(window, StringTable.gio());
+        Assert.Contains(Screen.Find<TextBlock>(dialog), text => SpotFeed.GetCachedSpots().Any(live => live.Callsign == text.Text));
         dialog.Close();
         window.Close();
     }

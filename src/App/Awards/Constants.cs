@@ -1,7 +1,10 @@
 // Stand-in, not the program's text. The real hidden strings of this holder are not known.
 // Every member returns a placeholder chosen only by the kind of value its callers need in order
 // to run: by default the member's own name; a colour, format, web-address head, media type,
-// grid definition or regex only where the code parses the value and the name would fail there.
+// grid definition or regex only where the code parses the value and the name would fail there;
+// blank where the code uses it as nothing; the value it is compared with, the case of the text it
+// is compared with, or a public format's own name where the code's logic needs that (noted beside
+// each such member).
 
 // Declared in the global namespace so that it resolves from every file that calls it, with or
 // without `using a;`.
@@ -197,9 +200,9 @@ public static class Constants
     public static string dkb() => nameof(dkb);
     public static string dki() => "N"; // Guid format
     public static string dkm() => "DKM"; // upper case: compared with an upper-cased call
-    public static string dlt() => nameof(dlt);
-    public static string dlu() => nameof(dlu);
-    public static string dlw() => nameof(dlw);
+    public static string dlt() => "160"; // band: meets a chip band (the code does not say which; the first free ones)
+    public static string dlu() => "80"; // band: meets a chip band (the code does not say which; the first free ones)
+    public static string dlw() => "60"; // band: meets a chip band (the code does not say which; the first free ones)
     public static string dog() => nameof(dog);
     public static string doh() => nameof(doh);
     public static string doi() => nameof(doi);

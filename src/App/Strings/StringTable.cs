@@ -1,13 +1,16 @@
 // Stand-in, not the program's text. The real hidden strings of this holder are not known.
 // Every member returns a placeholder chosen only by the kind of value its callers need in order
 // to run: by default the member's own name; a colour, format, web-address head, media type,
-// grid definition or regex only where the code parses the value and the name would fail there.
+// grid definition or regex only where the code parses the value and the name would fail there;
+// blank where the code uses it as nothing; the value it is compared with, the case of the text it
+// is compared with, or a public format's own name where the code's logic needs that (noted beside
+// each such member).
 
 namespace App.Strings;
 
 public static class StringTable
 {
-    public static string AccentColor() => "#D5C465"; // colour, fills under dark text and draws on light cards
+    public static string AccentColor() => "#A08F2C"; // colour, fills under dark text and draws on light cards
     public static string AccountLoginPath() => nameof(AccountLoginPath);
     public static string ActivationMarkerFileName() => nameof(ActivationMarkerFileName);
     public static string ActiveProperty() => nameof(ActiveProperty);
@@ -1344,7 +1347,7 @@ public static class StringTable
     public static string ddm() => nameof(ddm);
     public static string ddn() => nameof(ddn);
     public static string ddq() => "#831C53"; // colour, draws
-    public static string ddr() => "#CAB6EE"; // colour, fills
+    public static string ddr() => "#331765"; // colour, draws (also a badge under light text)
     public static string dds() => nameof(dds);
     public static string ddt() => nameof(ddt);
     public static string ddu() => nameof(ddu);
@@ -1908,21 +1911,21 @@ public static class StringTable
     public static string ghq() => nameof(ghq);
     public static string ghr() => nameof(ghr);
     public static string ghs() => nameof(ghs);
-    public static string ght() => "#EFDCC9"; // colour, fills
+    public static string ght() => "#6F4921"; // colour, draws (also a badge under light text)
     public static string ghu() => nameof(ghu);
     public static string ghv() => nameof(ghv);
     public static string ghw() => nameof(ghw);
     public static string ghx() => nameof(ghx);
-    public static string ghy() => "#D3DDF3"; // colour, fills
+    public static string ghy() => "#223F7D"; // colour, draws (also a badge under light text)
     public static string ghz() => nameof(ghz);
     public static string gia() => nameof(gia);
     public static string gib() => nameof(gib);
     public static string gic() => nameof(gic);
-    public static string gid() => "#F0F3CE"; // colour, fills
+    public static string gid() => "#747A1F"; // colour, draws (also a badge under light text)
     public static string gie() => nameof(gie);
     public static string gif() => nameof(gif);
     public static string gig() => nameof(gig);
-    public static string gih() => "#C8E1ED"; // colour, fills
+    public static string gih() => "#23536A"; // colour, draws (also a badge under light text)
     public static string gii() => nameof(gii);
     public static string gij() => nameof(gij);
     public static string gik() => nameof(gik);

@@ -90,7 +90,8 @@ public partial class MainWindow
     private IReadOnlyList<(string, string, string, string, string, string, int, string, string)> BuildSpotRows(SolarData solar, Coordinates storm, DxSpots.BandInfo band, IReadOnlyList<Spot> spots)
     {
         var context = new SpotContext { Owner = this, Propagation = band };
-        var forecast = GetSummaryRows(solar, storm, DateTime.UtcNow).ToArray();
+        // Rows of blank chips (band dfl) are dropped, as ParseBandTag expects of its readers.
+        var forecast = GetSummaryRows(solar, storm, DateTime.UtcNow).Where(DelegateCache.Instance.HasScoreName).ToArray();
         context.DefaultBand = forecast.FirstOrDefault();
         // ToDictionary throws if two forecast rows share a label, ignoring case.
         context.CountsByBand = forecast.ToDictionary(DelegateCache.Instance.GetScoreLabel, DelegateCache.Instance.GetScoreCount, StringComparer.OrdinalIgnoreCase);
