@@ -12,13 +12,17 @@ internal static class CallList
 {
     private static readonly string ListPath = Path.Combine(AppLog.LogFolder, Constants.fkz());
 
-    public static string ReadRaw()
+    /// <summary>
+    /// A file that cannot be read gives an empty list, or with <paramref name="throwOnError"/> the
+    /// read error, so that a rewrite does not replace calls it could not read.
+    /// </summary>
+    public static string ReadRaw(bool throwOnError = false)
     {
         try
         {
             return File.Exists(ListPath) ? File.ReadAllText(ListPath).Trim() : Constants.ddk();
         }
-        catch
+        catch when (!throwOnError)
         {
             return Constants.ddk();
         }
@@ -40,9 +44,9 @@ internal static class CallList
         }
     }
 
-    public static IReadOnlyList<string> LoadCalls()
+    public static IReadOnlyList<string> LoadCalls(bool throwOnError = false)
     {
-        string[] lines = ReadRaw().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] lines = ReadRaw(throwOnError).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // Normalizing can empty a line, and such lines are dropped. Lines that only match after
         // normalizing collapse into one.
         return (from call in lines.Select(Normalize)
@@ -64,7 +68,15 @@ internal static class CallList
         string text = Normalize(call);
         if (!string.IsNullOrWhiteSpace(text) && !IsListed(text))
         {
-            WriteRaw(string.Join(Environment.NewLine, LoadCalls().Append(text)));
+            try
+            {
+                WriteRaw(string.Join(Environment.NewLine, LoadCalls(throwOnError: true).Append(text)));
+            }
+            catch (Exception ex)
+            {
+                // A list that cannot be read is left as it is on disk.
+                ConditionsCache.LogError(ex);
+            }
         }
     }
 
@@ -73,7 +85,15 @@ internal static class CallList
         string text = Normalize(call);
         // Rewrites the file even when nothing matched, which also normalizes every remaining line
         // on disk.
-        WriteRaw(string.Join(Environment.NewLine, LoadCalls().Where(item => !item.Equals(text, StringComparison.OrdinalIgnoreCase))));
+        try
+        {
+            WriteRaw(string.Join(Environment.NewLine, LoadCalls(throwOnError: true).Where(item => !item.Equals(text, StringComparison.OrdinalIgnoreCase))));
+        }
+        catch (Exception ex)
+        {
+            // A list that cannot be read is left as it is on disk.
+            ConditionsCache.LogError(ex);
+        }
     }
 
     public static void DeleteFile()

@@ -181,11 +181,20 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal void StartLoad()
+        internal async void StartLoad()
         {
-            // Fire-and-forget start of the checks; exceptions from StartAsync are not observed
-            // here.
-            StartAsync();
+            // The checks start from the dispatcher; a failure is logged and shown in the status
+            // line instead of leaving the running text.
+            try
+            {
+                await StartAsync();
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.LogError(ex);
+                StatusText.Foreground = Brush.Parse(StringTable.dgo());
+                StatusText.Text = ex.Message;
+            }
         }
     }
 

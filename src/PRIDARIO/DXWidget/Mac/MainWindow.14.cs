@@ -79,9 +79,10 @@ public partial class MainWindow : Window
         // Spots are loaded with the saved profile, not the current checkbox state, so the first
         // table always reflects what was persisted.
         IReadOnlyList<BandCard> cards = await LoadSpotsAsync(profile.Bands, profile.Modes, region);
-        // Shows at most 10 rows of height 30, from y 170 to 470, just above the report box at 478.
+        // Shows at most 10 rows of height 30 under the 28-unit header, from y 170 to 498, just above
+        // the report box at 502.
         AddTable(canvas, 20, 170, columns, cards, 30, 10);
-        AddTextBox(canvas, BuildReportText2(BuildCurrentInfo(), BuildSelectedSpot()), 20, 478, 720, 58);
+        AddTextBox(canvas, BuildReportText2(BuildCurrentInfo(), BuildSelectedSpot()), 20, 502, 720, 58);
         AddActionButton(canvas, 20, 604, 112, language == AppLanguage.English ? StringTable.LookupString2084() : StringTable.LookupString2083(), panel.RefreshSpotsAsync);
         AddActionButton(canvas, 150, 604, 96, language == AppLanguage.English ? StringTable.LookupString2086() : StringTable.LookupString2085(), panel.InitializeAsync);
         AddActionButton(canvas, 560, 604, 80, language == AppLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), panel.ReloadAsync);
@@ -230,8 +231,8 @@ public partial class MainWindow : Window
         // The combo box is not stored in a variable, so its selection is not read anywhere in this
         // method. It always starts at index 0.
         AddComboBox(canvas, 82, 62, 160, new[] { language == AppLanguage.English ? StringTable.LookupString2159() : StringTable.LookupString2159(), StringTable.LookupString241(), StringTable.LookupString242(), StringTable.LookupString244(), StringTable.LookupString246(), StringTable.LookupString248(), StringTable.LookupString250() }, 0);
-        // Column widths add up to 660, matching the text box width below. With 9 rows of 32 units,
-        // the table runs from y 142 to 430.
+        // Column widths add up to 660, matching the text box width below. With the 28-unit header
+        // and 9 rows of 32 units, the table runs from y 142 to 458, so the text box starts below it.
         AddTable(canvas, 20, 142, new[]
         {
             new AxisLabel(language == AppLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 58),
@@ -240,7 +241,7 @@ public partial class MainWindow : Window
             new AxisLabel(language == AppLanguage.English ? StringTable.LookupString591() : StringTable.LookupString591(), 144),
             new AxisLabel(language == AppLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 326)
         }, GetTopSpots(), 32, 9);
-        AddTextBox(canvas, FormatSelectionSummary(), 20, 410, 660, 50);
+        AddTextBox(canvas, FormatSelectionSummary(), 20, 460, 660, 30);
         AddActionButton(canvas, 500, 492, 80, language == AppLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), handler.RefreshAsync);
         AddActionButton(canvas, 600, 492, 80, StringTable.LookupString686(), handler.CloseWindow);
         await handler.HostWindow.ShowDialog(this);

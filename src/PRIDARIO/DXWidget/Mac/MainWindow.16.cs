@@ -61,10 +61,10 @@ public partial class MainWindow : Window
             32d,
             6);
 
-        AddTextBox(canvas, FormatClipboardText(info, spot), 20d, 408d, 520d, 74d);
+        AddTextBox(canvas, FormatClipboardText(info, spot), 20d, 408d, 420d, 74d);
 
         // The two buttons sit at the same top (452) and leave a 24-unit gap (456+80=536, next at
-        // 560).
+        // 560), right of the text box (20+420=440).
         AddActionButton(canvas, 456d, 452d, 80d, language == DisplayMode.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), dialogData.LoadAsync);
         AddActionButton(canvas, 560d, 452d, 96d, StringTable.LookupString686(), dialogData.CloseWindow);
 
