@@ -1445,8 +1445,8 @@ public static class StringTable
     public static string djh() => nameof(djh);
     public static string dji() => nameof(dji);
     public static string djj() => nameof(djj);
-    public static string djk() => "#"; // colour piece: prefix of djk + 3 bytes formatted with djl (ol.mac.cs:442) -> DrawInfoCard arg 6 (MW.12.cs:158)
-    public static string djl() => "X2"; // colour piece: byte format (ol.mac.cs:442-443)
+    public static string djk() => "#"; // colour piece: prefix of djk + 3 bytes formatted with djl (MainWindow.Drawing.cs) -> DrawInfoCard arg 6 (MainWindow.ImportAndPlanner.cs)
+    public static string djl() => "X2"; // colour piece: byte format (MainWindow.Drawing.cs)
     public static string djm() => nameof(djm);
     public static string djn() => nameof(djn);
     public static string djo() => nameof(djo);

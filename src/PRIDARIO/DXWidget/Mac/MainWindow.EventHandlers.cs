@@ -10,7 +10,7 @@ namespace PRIDARIO.DXWidget.Mac;
 
 public partial class MainWindow : Window
 {
-    // The twelve handlers wired in the constructor. Each starts its state machine in MainWindow.5.cs
+    // The twelve handlers wired in the constructor. Each starts its state machine in MainWindow.StateMachines.cs
     // the way the compiler starts an async void method; the machines are paired with the handlers
     // in wiring order, the order in which they are declared.
 
