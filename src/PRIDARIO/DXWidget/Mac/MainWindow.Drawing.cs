@@ -19,28 +19,28 @@ public partial class MainWindow : Window
     /// Maps a score to one of four texts using thresholds of 75, 50 and 25. Negative values get the
     /// lowest text.
     /// </summary>
-    private static string PickLevelText(int x)
+    private static string PickLevelText(int score)
     {
-        if (x >= 75)
+        if (score >= 75)
             return StringTable.die();
-        if (x >= 50)
+        if (score >= 50)
             return StringTable.did();
-        if (x >= 25)
+        if (score >= 25)
             return StringTable.dic();
         return StringTable.dib();
     }
 
-    private void DrawStatusCard(Canvas x, double y, double @as, string by, IReadOnlyList<HfCondition> @do, string @if)
+    private void DrawStatusCard(Canvas canvas, double canvasWidth, double canvasHeight, string band, IReadOnlyList<HfCondition> conditions, string locationKey)
     {
         // Clears the canvas first because each call redraws the whole card from scratch.
-        x.Children.Clear();
+        canvas.Children.Clear();
         var left = 12.0;
         var top = 42.0;
         // Leaves a 12-px margin on each side. The height leaves room for the title above (top =
         // 42) and the caption below, which sits at top + height + 10.
-        var width = y - 24;
-        var height = @as - 66;
-        AddLabel2(x, language == default ? StringTable.dig() + FormatBandLabel(by) : StringTable.dif() + FormatBandLabel(by), 14, 12, 360, 24, StringTable.dgc(), 16,
+        var width = canvasWidth - 24;
+        var height = canvasHeight - 66;
+        AddLabel2(canvas, language == default ? StringTable.dig() + FormatBandLabel(band) : StringTable.dif() + FormatBandLabel(band), 14, 12, 360, 24, StringTable.dgc(), 16,
             FontWeight.Bold);
         var border = new Border();
         border.Width = width;
@@ -52,12 +52,12 @@ public partial class MainWindow : Window
         var frame = border;
         Canvas.SetLeft(frame, left);
         Canvas.SetTop(frame, top);
-        x.Children.Add(frame);
+        canvas.Children.Add(frame);
         // The grid and polygon outlines are only a fallback. They are drawn only when the
         // background image is missing or fails to load.
-        if (!TryDrawImage(x, left, top, width, height))
+        if (!TryDrawImage(canvas, left, top, width, height))
         {
-            DrawGrid(x, left, top, width, height);
+            DrawGrid(canvas, left, top, width, height);
             foreach (var triangle in EnumeratePolygons())
             {
                 var points = triangle.Select(p =>
@@ -69,20 +69,20 @@ public partial class MainWindow : Window
                     Stroke = new SolidColorBrush(Color.FromArgb(150, 70, 242, 189)),
                     StrokeThickness = 1.2
                 };
-                x.Children.Add(polygon);
+                canvas.Children.Add(polygon);
             }
         }
 
         // Ascending score order means the highest-scoring tiles are added last, so they draw on
         // top wherever tiles overlap.
-        foreach (var spot in @do.OrderBy(s => s.Score))
-            DrawStationMarker(x, left, top, width, height, spot);
-        DrawPointMarker(x, left, top, width, height, @if);
-        AddLabel2(x, language == default ? StringTable.dik() : StringTable.dij(), left + 4, top + height + 10, width - 8, 18, StringTable.dil(), 9,
+        foreach (var spot in conditions.OrderBy(s => s.Score))
+            DrawStationMarker(canvas, left, top, width, height, spot);
+        DrawPointMarker(canvas, left, top, width, height, locationKey);
+        AddLabel2(canvas, language == default ? StringTable.dik() : StringTable.dij(), left + 4, top + height + 10, width - 8, 18, StringTable.dil(), 9,
             FontWeight.Normal);
     }
 
-    private static bool TryDrawImage(Canvas x, double y, double @as, double by, double @do)
+    private static bool TryDrawImage(Canvas canvas, double left, double top, double width, double height)
     {
         // Any failure is logged and reported as false, so the caller falls back to the drawn grid
         // instead of losing the whole panel.
@@ -93,21 +93,21 @@ public partial class MainWindow : Window
             var image = new Avalonia.Controls.Image
             {
                 Source = new Bitmap(path),
-                Width = by,
-                Height = @do,
+                Width = width,
+                Height = height,
                 Stretch = Stretch.UniformToFill
             };
             var frame = new Border
             {
-                Width = by,
-                Height = @do,
+                Width = width,
+                Height = height,
                 CornerRadius = new CornerRadius(18),
                 ClipToBounds = true,
                 Child = image
             };
-            Canvas.SetLeft(frame, y);
-            Canvas.SetTop(frame, @as);
-            x.Children.Add(frame);
+            Canvas.SetLeft(frame, left);
+            Canvas.SetTop(frame, top);
+            canvas.Children.Add(frame);
             return true;
         }
         catch (Exception exception)
@@ -117,17 +117,17 @@ public partial class MainWindow : Window
         }
     }
 
-    private static void DrawGrid(Canvas x, double y, double @as, double by, double @do)
+    private static void DrawGrid(Canvas canvas, double left, double top, double width, double height)
     {
         // Draws five vertical lines at sixths and three horizontal lines at quarters, with no
         // lines on the outer edges. Each line is inset 8 px from the frame.
         for (var i = 1; i < 6; i++)
         {
-            var offset = y + (by * i / 6.0);
-            x.Children.Add(new Avalonia.Controls.Shapes.Line
+            var offset = left + (width * i / 6.0);
+            canvas.Children.Add(new Avalonia.Controls.Shapes.Line
             {
-                StartPoint = new Point(offset, @as + 8),
-                EndPoint = new Point(offset, @as + @do - 8),
+                StartPoint = new Point(offset, top + 8),
+                EndPoint = new Point(offset, top + height - 8),
                 Stroke = new SolidColorBrush(Color.FromArgb(82, 0, 217, 255)),
                 StrokeThickness = 1
             });
@@ -135,26 +135,26 @@ public partial class MainWindow : Window
 
         for (var i = 1; i < 4; i++)
         {
-            var offset = @as + (@do * i / 4.0);
-            x.Children.Add(new Avalonia.Controls.Shapes.Line
+            var offset = top + (height * i / 4.0);
+            canvas.Children.Add(new Avalonia.Controls.Shapes.Line
             {
-                StartPoint = new Point(y + 8, offset),
-                EndPoint = new Point(y + by - 8, offset),
+                StartPoint = new Point(left + 8, offset),
+                EndPoint = new Point(left + width - 8, offset),
                 Stroke = new SolidColorBrush(Color.FromArgb(82, 0, 217, 255)),
                 StrokeThickness = 1
             });
         }
     }
 
-    private static void DrawStationMarker(Canvas x, double y, double @as, double by, double @do, HfCondition @if)
+    private static void DrawStationMarker(Canvas canvas, double mapLeft, double mapTop, double mapWidth, double mapHeight, HfCondition condition)
     {
-        var color = Color.Parse(GetLevelCode(@if.Score));
+        var color = Color.Parse(GetLevelCode(condition.Score));
         // The condition's X, Y, Width and Height are fractions of the map area. For example, X =
         // 0.5 on a 400-wide map gives 200 px from the map's left edge.
-        var left = y + (@if.X * by);
-        var top = @as + (@if.Y * @do);
-        var width = @if.Width * by;
-        var height = @if.Height * @do;
+        var left = mapLeft + (condition.X * mapWidth);
+        var top = mapTop + (condition.Y * mapHeight);
+        var width = condition.Width * mapWidth;
+        var height = condition.Height * mapHeight;
         var tile = new Border
         {
             Width = width,
@@ -168,28 +168,28 @@ public partial class MainWindow : Window
         Canvas.SetTop(tile, top);
         var body = new Canvas();
         tile.Child = body;
-        x.Children.Add(tile);
-        AddLabel2(body, @if.Name, 4, 8, width - 8, 18, StringTable.din(), 8.5, FontWeight.Bold);
-        AddLabel2(body, $"{@if.Score}{StringTable.dio()}", 4, (height / 2) - 6, width - 8, 24, StringTable.din(), 11,
+        canvas.Children.Add(tile);
+        AddLabel2(body, condition.Name, 4, 8, width - 8, 18, StringTable.din(), 8.5, FontWeight.Bold);
+        AddLabel2(body, $"{condition.Score}{StringTable.dio()}", 4, (height / 2) - 6, width - 8, 24, StringTable.din(), 11,
             FontWeight.Bold);
     }
 
-    private static void DrawPointMarker(Canvas x, double y, double @as, double by, double @do, string @if)
+    private static void DrawPointMarker(Canvas canvas, double mapLeft, double mapTop, double mapWidth, double mapHeight, string locationKey)
     {
         // Known location keys get fixed fractional map positions. Any other value, including null,
         // falls back to the same spot as the third key.
-        var (ax2, ay2) = @if switch
+        var (ax2, ay2) = locationKey switch
         {
-            _ when @if == StringTable.dip() => (0.23, 0.34),
-            _ when @if == StringTable.diq() => (0.33, 0.68),
-            _ when @if == StringTable.dir() => (0.53, 0.35),
-            _ when @if == StringTable.dis() => (0.55, 0.62),
-            _ when @if == StringTable.dit() => (0.74, 0.41),
-            _ when @if == StringTable.diu() => (0.84, 0.77),
+            _ when locationKey == StringTable.dip() => (0.23, 0.34),
+            _ when locationKey == StringTable.diq() => (0.33, 0.68),
+            _ when locationKey == StringTable.dir() => (0.53, 0.35),
+            _ when locationKey == StringTable.dis() => (0.55, 0.62),
+            _ when locationKey == StringTable.dit() => (0.74, 0.41),
+            _ when locationKey == StringTable.diu() => (0.84, 0.77),
             _ => (0.53, 0.35)
         };
-        var left = y + (ax2 * by);
-        var top = @as + (ay2 * @do);
+        var left = mapLeft + (ax2 * mapWidth);
+        var top = mapTop + (ay2 * mapHeight);
         var marker = new Avalonia.Controls.Shapes.Ellipse
         {
             Width = 10, Height = 10,
@@ -200,46 +200,46 @@ public partial class MainWindow : Window
         // Offsets by half of the 10-px size, so the ellipse is centred on the computed point.
         Canvas.SetLeft(marker, left - 5);
         Canvas.SetTop(marker, top - 5);
-        x.Children.Add(marker);
-        AddLabel2(x, StringTable.diw(), left + 7, top - 8, 42, 16, StringTable.div(), 9, FontWeight.Bold);
+        canvas.Children.Add(marker);
+        AddLabel2(canvas, StringTable.diw(), left + 7, top - 8, 42, 16, StringTable.div(), 9, FontWeight.Bold);
     }
 
-    private static Point ProjectPoint(double x, double y, double @as, double by, double @do, double @if)
+    private static Point ProjectPoint(double left, double top, double width, double height, double longitude, double latitude)
     {
-        // Maps longitude -180..180 across the full width: longitude 0 lands at x + width/2, and
+        // Maps longitude -180..180 across the full width: longitude 0 lands at left + width/2, and
         // longitude 180 at the right edge.
-        var px = x + ((@do + 180) / 360.0 * @as);
+        var px = left + ((longitude + 180) / 360.0 * width);
         // Maps latitude 85 to the top edge and -60 to the bottom (85 - (-60) = 145). Latitude 12.5
         // lands halfway down. Points outside that band are drawn beyond the frame.
-        var py = y + ((85.0 - @if) / 145.0 * by);
+        var py = top + ((85.0 - latitude) / 145.0 * height);
         return new Point(px, py);
     }
 
-    private static void DrawCompass(Canvas x, double y, double @as, double by, int @do, GeoLocation location,
+    private static void DrawCompass(Canvas canvas, double left, double top, double gaugeSize, int score, GeoLocation location,
         bool peak)
     {
         var frame = new Border
         {
-            Width = by,
-            Height = by,
+            Width = gaugeSize,
+            Height = gaugeSize,
             Background = Avalonia.Media.Brush.Parse(StringTable.dhr()),
             BorderBrush = Avalonia.Media.Brush.Parse(StringTable.dht()),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(4),
             ClipToBounds = true
         };
-        Canvas.SetLeft(frame, y);
-        Canvas.SetTop(frame, @as);
-        var shell = new Canvas { Width = by, Height = by, ClipToBounds = true };
+        Canvas.SetLeft(frame, left);
+        Canvas.SetTop(frame, top);
+        var shell = new Canvas { Width = gaugeSize, Height = gaugeSize, ClipToBounds = true };
         frame.Child = shell;
-        x.Children.Add(frame);
+        canvas.Children.Add(frame);
         const double margin = 10;
         // The face is inset by a 10-px margin on every side. For example, a 120-px gauge gives a
         // 100-px face with a radius of 50 and its centre at (60, 60).
-        var size = by - (margin * 2);
+        var size = gaugeSize - (margin * 2);
         var center = new Point(margin + (size / 2), margin + (size / 2));
         var radius = size / 2;
-        var color = ColorForScore(@do);
+        var color = ColorForScore(score);
         var strongColor = new SolidColorBrush(color, 1);
         var text = Avalonia.Media.Brush.Parse(StringTable.dix());
         DrawDot(shell, margin, margin, size, size, Avalonia.Media.Brush.Parse(StringTable.diy()),
@@ -292,11 +292,11 @@ public partial class MainWindow : Window
         // The needle tilts 20 degrees clockwise for scores of 70 and up, 5 degrees for 40..69, and
         // points straight up below 40. The thresholds match ColorForScore, so the tilt and the
         // colour change together.
-        var visibility = @do >= 70 ? 20.0 : (@do >= 40 ? 5.0 : 0.0);
+        var visibility = score >= 70 ? 20.0 : (score >= 40 ? 5.0 : 0.0);
         var receiver = OffsetPoint(dot, visibility, size * 0.44);
         // Thickness grows with the score but never goes below 3. For example, 90 / 18 gives 5,
         // while 30 / 18 gives about 1.67, which is raised to 3.
-        DrawLine(shell, dot, receiver, strongColor, Math.Max(3, @do / 18.0));
+        DrawLine(shell, dot, receiver, strongColor, Math.Max(3, score / 18.0));
         // These two short strokes turned back by 160 degrees either side of the needle direction
         // form the arrowhead at the receiver end.
         DrawLine(shell, receiver, OffsetPoint(receiver, visibility + 160, 12), strongColor, 2);
@@ -307,11 +307,11 @@ public partial class MainWindow : Window
             Avalonia.Media.Brush.Parse(StringTable.ddr()), 9, FontWeight.Bold, TextAlignment.Left);
         DrawText(shell, peak ? StringTable.dji() : StringTable.djh(), receiver.X + 6, receiver.Y - 8, 72, 18,
             Avalonia.Media.Brush.Parse(StringTable.dhs()), 9, FontWeight.Bold, TextAlignment.Left);
-        DrawText(shell, $"{@do}{StringTable.djj()}", center.X - 30, center.Y - 13, 60, 26,
+        DrawText(shell, $"{score}{StringTable.djj()}", center.X - 30, center.Y - 13, 60, 26,
             Avalonia.Media.Brush.Parse(StringTable.dhs()), 13, FontWeight.Bold, TextAlignment.Center);
     }
 
-    private static void DrawInfoCard(Canvas x, double y, double @as, string by, string @do, string @if)
+    private static void DrawInfoCard(Canvas canvas, double left, double top, string title, string value, string valueColor)
     {
         var card = new Border
         {
@@ -319,60 +319,60 @@ public partial class MainWindow : Window
             Height = 44,
             Background = Avalonia.Media.Brush.Parse(StringTable.dhi())
         };
-        Canvas.SetLeft(card, y);
-        Canvas.SetTop(card, @as);
+        Canvas.SetLeft(card, left);
+        Canvas.SetTop(card, top);
         var text = new Canvas();
         card.Child = text;
-        x.Children.Add(card);
-        AddLabel2(text, by, 10, 5, 210, 15, StringTable.dfh(), 9, FontWeight.Bold);
-        AddLabel2(text, @do, 10, 20, 210, 20, @if, 13, FontWeight.Bold);
+        canvas.Children.Add(card);
+        AddLabel2(text, title, 10, 5, 210, 15, StringTable.dfh(), 9, FontWeight.Bold);
+        AddLabel2(text, value, 10, 20, 210, 20, valueColor, 13, FontWeight.Bold);
     }
 
-    private static void DrawDot(Canvas canvas, double x, double y, double @as, double by, Avalonia.Media.IBrush @do,
-        Avalonia.Media.IBrush @if, double @in)
+    private static void DrawDot(Canvas canvas, double left, double top, double width, double height, Avalonia.Media.IBrush fill,
+        Avalonia.Media.IBrush stroke, double thickness)
     {
         var ellipse = new Avalonia.Controls.Shapes.Ellipse
         {
-            Width = @as,
-            Height = by,
-            Fill = @do,
-            Stroke = @if,
-            StrokeThickness = @in
+            Width = width,
+            Height = height,
+            Fill = fill,
+            Stroke = stroke,
+            StrokeThickness = thickness
         };
-        Canvas.SetLeft(ellipse, x);
-        Canvas.SetTop(ellipse, y);
+        Canvas.SetLeft(ellipse, left);
+        Canvas.SetTop(ellipse, top);
         canvas.Children.Add(ellipse);
     }
 
-    private static void DrawLine(Canvas x, Point y, Point @as, Avalonia.Media.IBrush by, double @do)
+    private static void DrawLine(Canvas canvas, Point start, Point end, Avalonia.Media.IBrush stroke, double thickness)
     {
-        x.Children.Add(new Avalonia.Controls.Shapes.Line
+        canvas.Children.Add(new Avalonia.Controls.Shapes.Line
         {
-            StartPoint = y,
-            EndPoint = @as,
-            Stroke = by,
-            StrokeThickness = @do
+            StartPoint = start,
+            EndPoint = end,
+            Stroke = stroke,
+            StrokeThickness = thickness
         });
     }
 
-    private static void DrawText(Canvas x, string y, double @as, double by, double @do, double @if,
-        Avalonia.Media.IBrush @in, double @is, Avalonia.Media.FontWeight ok,
-        Avalonia.Media.TextAlignment on)
+    private static void DrawText(Canvas canvas, string value, double left, double top, double width, double height,
+        Avalonia.Media.IBrush foreground, double fontSize, Avalonia.Media.FontWeight fontWeight,
+        Avalonia.Media.TextAlignment alignment)
     {
         var text = new TextBlock
         {
-            Text = y,
-            Width = @do,
-            Height = @if,
-            Foreground = @in,
-            FontSize = @is,
-            FontWeight = ok,
-            TextAlignment = on,
+            Text = value,
+            Width = width,
+            Height = height,
+            Foreground = foreground,
+            FontSize = fontSize,
+            FontWeight = fontWeight,
+            TextAlignment = alignment,
             TextWrapping = TextWrapping.NoWrap
         };
-        Canvas.SetLeft(text, @as);
-        Canvas.SetTop(text, by);
-        x.Children.Add(text);
+        Canvas.SetLeft(text, left);
+        Canvas.SetTop(text, top);
+        canvas.Children.Add(text);
     }
 
     /// <summary>
@@ -381,12 +381,12 @@ public partial class MainWindow : Window
     /// of 3. An end exactly on a step adds a duplicate point, which has no visible effect. If the
     /// start is greater than the end, only the centre and the end point are added.
     /// </summary>
-    private static IReadOnlyList<Point> BuildArc(Point x, double y, double @as, double by)
+    private static IReadOnlyList<Point> BuildArc(Point center, double radius, double startAngle, double endAngle)
     {
-        var result = new List<Point> { x };
-        for (var degree = @as; degree <= by; degree += 3)
-            result.Add(OffsetPointAlt(x, degree, y));
-        result.Add(OffsetPointAlt(x, by, y));
+        var result = new List<Point> { center };
+        for (var degree = startAngle; degree <= endAngle; degree += 3)
+            result.Add(OffsetPointAlt(center, degree, radius));
+        result.Add(OffsetPointAlt(center, endAngle, radius));
         return result;
     }
 
@@ -394,10 +394,10 @@ public partial class MainWindow : Window
     /// Compass convention: 0 degrees points up (north) and angles grow clockwise, so 90 points
     /// right. Used for the ticks and the needle.
     /// </summary>
-    private static Point OffsetPoint(Point x, double y, double @as)
+    private static Point OffsetPoint(Point origin, double angle, double distance)
     {
-        var radians = y * Math.PI / 180.0;
-        return new Point(x.X + (Math.Sin(radians) * @as), x.Y - (Math.Cos(radians) * @as));
+        var radians = angle * Math.PI / 180.0;
+        return new Point(origin.X + (Math.Sin(radians) * distance), origin.Y - (Math.Cos(radians) * distance));
     }
 
     /// <summary>
@@ -405,20 +405,20 @@ public partial class MainWindow : Window
     /// grow clockwise on screen because y grows downward. BuildArc therefore takes 248..292 as a
     /// wedge pointing up, around 270.
     /// </summary>
-    private static Point OffsetPointAlt(Point x, double y, double @as)
+    private static Point OffsetPointAlt(Point origin, double angle, double distance)
     {
-        var radians = y * Math.PI / 180.0;
-        return new Point(x.X + (Math.Cos(radians) * @as), x.Y + (Math.Sin(radians) * @as));
+        var radians = angle * Math.PI / 180.0;
+        return new Point(origin.X + (Math.Cos(radians) * distance), origin.Y + (Math.Sin(radians) * distance));
     }
 
     /// <summary>
     /// Empty or whitespace input falls back to the same text used when there is no location.
     /// Otherwise the value is trimmed and cut to at most 9 characters to fit the label width.
     /// </summary>
-    private static string ShortenCity(string x)
+    private static string ShortenCity(string city)
     {
-        if (string.IsNullOrWhiteSpace(x)) return StringTable.diw();
-        var normalized = x.Trim();
+        if (string.IsNullOrWhiteSpace(city)) return StringTable.diw();
+        var normalized = city.Trim();
         return normalized.Length <= 9 ? normalized : normalized[..9];
     }
 
@@ -426,19 +426,19 @@ public partial class MainWindow : Window
     /// Uses three colour bands, 70 and up, 40..69, and below 40. DrawCompass uses these for its
     /// wedge, band and needle.
     /// </summary>
-    private static Color ColorForScore(int x)
+    private static Color ColorForScore(int score)
     {
-        if (x >= 70) return Color.FromRgb(255, 107, 95);
-        if (x >= 40) return Color.FromRgb(255, 176, 0);
+        if (score >= 70) return Color.FromRgb(255, 107, 95);
+        if (score >= 40) return Color.FromRgb(255, 176, 0);
         return Color.FromRgb(70, 242, 189);
     }
 
     /// <summary>
     /// Each channel is formatted with the same format string and joined after a prefix.
     /// </summary>
-    private static string FormatScoreColor(int x)
+    private static string FormatScoreColor(int score)
     {
-        var color = ColorForScore(x);
+        var color = ColorForScore(score);
         return StringTable.djk() + color.R.ToString(StringTable.djl()) + color.G.ToString(StringTable.djl()) +
                color.B.ToString(StringTable.djl());
     }
@@ -454,9 +454,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Zero and negative counts share a single text and never show a number.
     /// </summary>
-    private string FormatCount(int x)
+    private string FormatCount(int count)
     {
-        if (x <= 0) return language == default ? StringTable.djn() : StringTable.djm();
-        return language == default ? $"{x}{StringTable.djp()}" : $"{x}{StringTable.djo()}";
+        if (count <= 0) return language == default ? StringTable.djn() : StringTable.djm();
+        return language == default ? $"{count}{StringTable.djp()}" : $"{count}{StringTable.djo()}";
     }
 }
