@@ -42,8 +42,8 @@ public partial class MainWindow : Window
             // leaves room before the right-hand controls at 610.
             bandLeft += 58;
         }
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 20, 72, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString724() : StringTable.LookupString724(), 20, 128, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 20, 72, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString724() : StringTable.LookupString724(), 20, 128, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
         panel.SecondaryChecks = new List<CheckBox>();
         double modeLeft = 98;
         foreach (string mode in new[] { StringTable.LookupString472(), StringTable.LookupString471(), StringTable.LookupString1123(), StringTable.LookupString1124(), StringTable.LookupString1569(), StringTable.LookupString1125(), StringTable.LookupString921() })
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         // The handler is attached after the initial checked state has been set, so loading the
         // saved flag does not fire it.
         panel.AlertToggle.IsCheckedChanged += panel.OnToggleChanged;
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2079() : StringTable.LookupString2078(), 610, 128, 74, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString2079() : StringTable.LookupString2078(), 610, 128, 74, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
         // These are the only selectable levels. A stored level that is not in the list makes
         // IndexOf return -1, and Math.Max turns that into 0, which selects the first entry.
         panel.BandIndices = new[] { 0, 2, 5, 10, 20 };
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         context.window.Content = canvas;
         AddHeader(canvas, language == AppLanguage.English ? StringTable.LookupString2090() : StringTable.LookupString2089(), language == AppLanguage.English ? StringTable.LookupString2092() : StringTable.LookupString2091());
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2094() : StringTable.LookupString2093(), 20, 58, 720, 20, StringTable.LookupString141(), 10, FontWeight.Bold);
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString2094() : StringTable.LookupString2093(), 20, 58, 720, 20, StringTable.LookupString141(), 10, FontWeight.Bold);
         // Column widths add up to 716 within the 720-wide area. With 7 rows of 32 units, the table
         // runs from y 90 to 314.
         AddTable(canvas, 20, 90, new[]
@@ -126,11 +126,11 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ShowInfoDialogAsync()
     {
-        DialogCloseHandler closer = new() { Window3 = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2102() : StringTable.LookupString2101(), 720, 700, null) };
+        DialogCloseHandler closer = new() { Dialog = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2102() : StringTable.LookupString2101(), 720, 700, null) };
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString170()) };
-        closer.Window3.Content = canvas;
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2104() : StringTable.LookupString2103(), 24, 18, 640, 32, StringTable.LookupString140(), 23, FontWeight.Bold);
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2106() : StringTable.LookupString2105(), 26, 52, 650, 24, StringTable.LookupString119(), 11, FontWeight.Bold);
+        closer.Dialog.Content = canvas;
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString2104() : StringTable.LookupString2103(), 24, 18, 640, 32, StringTable.LookupString140(), 23, FontWeight.Bold);
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString2106() : StringTable.LookupString2105(), 26, 52, 650, 24, StringTable.LookupString119(), 11, FontWeight.Bold);
         DrawHeaderBox(canvas, 26, 86, 134, StringTable.LookupString2107(), AppConfig.DisplayVersion, StringTable.LookupString140());
         DrawHeaderBox(canvas, 174, 86, 134, language == AppLanguage.English ? StringTable.LookupString2109() : StringTable.LookupString2108(), language == AppLanguage.English ? StringTable.LookupString2111() : StringTable.LookupString2110(), StringTable.LookupString77());
         // The licence box colour follows HasActiveLicense, while its text comes from the current
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         // positioned by the SetLeft and SetTop calls above.
         canvas.Children.Add(scroller);
         AddButton(canvas, 624, 646, 72, StringTable.LookupString686(), closer.CloseWindow);
-        await closer.Window3.ShowDialog(this);
+        await closer.Dialog.ShowDialog(this);
     }
 
     /// <summary>
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.HostWindow.Content = canvas;
         AddHeader(canvas, StringTable.LookupString2154(), language == AppLanguage.English ? StringTable.LookupString2156() : StringTable.LookupString2155());
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2158() : StringTable.LookupString2157(), 20, 66, 70, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel(canvas, language == AppLanguage.English ? StringTable.LookupString2158() : StringTable.LookupString2157(), 20, 66, 70, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         // The combo box is not stored in a variable, so its selection is not read anywhere in this
         // method. It always starts at index 0.
         AddComboBox(canvas, 82, 62, 160, new[] { language == AppLanguage.English ? StringTable.LookupString2159() : StringTable.LookupString2159(), StringTable.LookupString241(), StringTable.LookupString242(), StringTable.LookupString244(), StringTable.LookupString246(), StringTable.LookupString248(), StringTable.LookupString250() }, 0);

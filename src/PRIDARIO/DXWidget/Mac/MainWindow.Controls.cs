@@ -117,8 +117,8 @@ public partial class MainWindow : Window
 
         // The title and value sit 10 in from each side of the 54-high card, so their width is the
         // card width minus 20.
-        AddLabel2(content, title, 10, 7, width - 20, 16, StringTable.AccentColor(), 9, FontWeight.Bold);
-        AddLabel2(content, value, 10, 25, width - 20, 20, StringTable.LightText(), 12, FontWeight.Normal);
+        AddLabel(content, title, 10, 7, width - 20, 16, StringTable.AccentColor(), 9, FontWeight.Bold);
+        AddLabel(content, value, 10, 25, width - 20, 20, StringTable.LightText(), 12, FontWeight.Normal);
     }
 
     private static Button AddActionButton(Canvas canvas, double left, double top, double width, string text, Func<Task> onClick,
@@ -186,8 +186,8 @@ public partial class MainWindow : Window
 
     private static void AddHeader(Canvas canvas, string title, string subtitle)
     {
-        AddLabel2(canvas, title, 18, 14, 520, 28, StringTable.AccentColor(), 21, FontWeight.Bold);
-        AddLabel2(canvas, subtitle, 20, 46, 690, 34, StringTable.SubtitleColor(), 12, FontWeight.Normal);
+        AddLabel(canvas, title, 18, 14, 520, 28, StringTable.AccentColor(), 21, FontWeight.Bold);
+        AddLabel(canvas, subtitle, 20, 46, 690, 34, StringTable.SubtitleColor(), 12, FontWeight.Normal);
     }
 
     private static TextBlock AddLabel(Canvas canvas, string text, double left, double top, double width, double height,
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
         double x = 0;
         foreach (var column in columns)
         {
-            AddLabel2(headerCanvas, column.Title, x + 6, 6, column.Width - 12, 16, StringTable.TableHeaderText(), 9, FontWeight.Bold);
+            AddLabel(headerCanvas, column.Title, x + 6, 6, column.Width - 12, 16, StringTable.TableHeaderText(), 9, FontWeight.Bold);
             x += column.Width;
         }
 
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
                 // row's own colour at size 9.5, and only the first two columns are bold. Each
                 // label is inset by 6 on the left, so its width is cut by 12 to leave the same gap
                 // on the right.
-                AddLabel2(rowCanvas, cell, x + 6, 6, columns[i].Width - 12, rowHeight - 8,
+                AddLabel(rowCanvas, cell, x + 6, 6, columns[i].Width - 12, rowHeight - 8,
                     i == 0 ? StringTable.PrimaryText() : row.Color,
                     i == 0 ? 10 : 9.5,
                     i <= 1 ? FontWeight.Bold : FontWeight.Normal);
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
         Action<string> onSelected)
     {
         var holder = new CallbackHolder { callback = onSelected };
-        AddLabel2(canvas, label, left, top + 4, 120, 22, StringTable.PrimaryText(), 11, FontWeight.Bold);
+        AddLabel(canvas, label, left, top + 4, 120, 22, StringTable.PrimaryText(), 11, FontWeight.Bold);
         for (var i = 0; i < colors.Count; i++)
         {
             // Each swatch gets its own handler carrying its colour string, so a click reports that

@@ -33,8 +33,8 @@ public partial class MainWindow : Window
         canvas.Background = Brush.Parse(StringTable.LookupString188());
         dialogData.window.Content = canvas;
 
-        AddLabel2(canvas, StringTable.LookupString2244(), 18d, 16d, 360d, 28d, StringTable.LookupString2245(), 21d, FontWeight.Bold);
-        AddLabel2(canvas, StringTable.LookupString2064() + location.City + StringTable.LookupString2246() + ToMaidenheadGrid(location.Latitude, location.Longitude), 20d, 52d, 620d, 22d, StringTable.LookupString119(), 11d, FontWeight.Normal);
+        AddLabel(canvas, StringTable.LookupString2244(), 18d, 16d, 360d, 28d, StringTable.LookupString2245(), 21d, FontWeight.Bold);
+        AddLabel(canvas, StringTable.LookupString2064() + location.City + StringTable.LookupString2246() + ToMaidenheadGrid(location.Latitude, location.Longitude), 20d, 52d, 620d, 22d, StringTable.LookupString119(), 11d, FontWeight.Normal);
 
         // Only the part of the tile text before the first '/' is shown, trimmed. Text without a
         // slash is shown whole, so "A / B" shows "A".
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         };
         contestState.HostWindow.Content = canvas;
 
-        AddLabel2(canvas, language == DisplayMode.English ? StringTable.LookupString2258() : StringTable.LookupString2257(), 18d, 16d, 340d, 28d, StringTable.LookupString140(), 20d, FontWeight.Bold);
+        AddLabel(canvas, language == DisplayMode.English ? StringTable.LookupString2258() : StringTable.LookupString2257(), 18d, 16d, 340d, 28d, StringTable.LookupString140(), 20d, FontWeight.Bold);
         TextBlock summaryText = AddLabel(canvas, language == DisplayMode.English ? StringTable.LookupString2260() : StringTable.LookupString2259(), 20d, 52d, 630d, 34d, StringTable.LookupString119(), 10d, FontWeight.Bold);
 
         contestState.ReportList = new ListBox
@@ -166,14 +166,14 @@ public partial class MainWindow : Window
     private async Task ShowStatusOverviewAsync()
     {
         var logWindow = new LogWindow();
-        logWindow.Window4 = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString2270() : StringTable.LookupString2269(), 820d, 700d, null);
+        logWindow.Dialog = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString2270() : StringTable.LookupString2269(), 820d, 700d, null);
 
         var canvas = new Canvas();
         canvas.Background = Brush.Parse(StringTable.LookupString170());
-        logWindow.Window4.Content = canvas;
+        logWindow.Dialog.Content = canvas;
 
-        AddLabel2(canvas, language == DisplayMode.English ? StringTable.LookupString2135() : StringTable.LookupString2134(), 24d, 18d, 740d, 32d, StringTable.LookupString140(), 23d, FontWeight.Bold);
-        AddLabel2(canvas, language == DisplayMode.English ? StringTable.LookupString2272() : StringTable.LookupString2271(), 26d, 52d, 760d, 24d, StringTable.LookupString119(), 11d, FontWeight.Bold);
+        AddLabel(canvas, language == DisplayMode.English ? StringTable.LookupString2135() : StringTable.LookupString2134(), 24d, 18d, 740d, 32d, StringTable.LookupString140(), 23d, FontWeight.Bold);
+        AddLabel(canvas, language == DisplayMode.English ? StringTable.LookupString2272() : StringTable.LookupString2271(), 26d, 52d, 760d, 24d, StringTable.LookupString119(), 11d, FontWeight.Bold);
 
         // Status row
         DrawHeaderBox(canvas, 26d, 86d, 152d, StringTable.LookupString132(),
@@ -244,6 +244,6 @@ public partial class MainWindow : Window
         AddButton(canvas, 724d, 646d, 72d, StringTable.LookupString686(), logWindow.CloseWindow);
 
         // The task finishes only when the overview window is closed.
-        await logWindow.Window4.ShowDialog(this);
+        await logWindow.Dialog.ShowDialog(this);
     }
 }

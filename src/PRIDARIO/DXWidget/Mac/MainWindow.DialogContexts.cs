@@ -109,7 +109,7 @@ public partial class MainWindow : Window
 
         internal Task CloseWindowAsync()
         {
-            Window6.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         public TextBlock StatusText;
         public MainWindow Owner;
         public List<TextBlock> ResultTexts;
-        public Window Window7;
+        public Window Dialog;
 
         internal async Task StartAsync()
         {
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
         internal Task CloseAndPost()
         {
-            Window7.Close();
+            Dialog.Close();
             // The self-test is posted to the UI thread rather than run here, so it starts only
             // after this close has been handled.
             Dispatcher.UIThread.Post(RefreshWindows);
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
 
         internal Task CloseWindowAsync()
         {
-            Window7.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
 
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
 
     private sealed class ConfirmDialogContext
     {
-        public Window Window8;
+        public Window Dialog;
         public CheckBox FirstOption;
         public CheckBox SecondOption;
         public TextBlock ResultText;
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
 
         internal Task CloseAsync()
         {
-            Window8.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
 
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
             }
             try
             {
-                Result = Owner.CaptureImageExport(Window8, includeFirst, includeSecond);
+                Result = Owner.CaptureImageExport(Dialog, includeFirst, includeSecond);
                 ResultText.Foreground = Brush.Parse(StringTable.dgc());
                 string text;
                 if ((int)Owner.language != 0)
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
                 await ApiClient.SendReportAsync(form);
                 // Succeeded is set before Close so that code reacting to the close can read it.
                 Succeeded = true;
-                Window8.Close();
+                Dialog.Close();
             }
             catch (Exception ex)
             {
@@ -315,12 +315,12 @@ public partial class MainWindow : Window
     private sealed class WindowFilterContext
     {
         public MainWindow Owner;
-        public Window Window9;
+        public Window Excluded;
 
         internal bool IsOtherWindow(Window window)
         {
             // Excludes the main window and this dialog itself, leaving only other usable windows.
-            return window != Owner && window != Window9 && IsWindowUsable(window);
+            return window != Owner && window != Excluded && IsWindowUsable(window);
         }
     }
 
@@ -328,11 +328,11 @@ public partial class MainWindow : Window
     {
         public MainWindow Owner;
         public TextBlock StatusText;
-        public Window Window10;
+        public Window Dialog;
 
         internal Task CloseAsync()
         {
-            Window10.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
@@ -355,22 +355,22 @@ public partial class MainWindow : Window
 
     private sealed class ChoiceDialogData
     {
-        public Window Window11;
+        public Window Dialog;
 
         internal Task CloseAsync()
         {
-            Window11.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
 
     private sealed class ExitContext
     {
-        public Window Window12;
+        public Window Dialog;
 
         internal Task CloseAsync()
         {
-            Window12.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
 
     private sealed class ButtonBarContext
     {
-        public Window Window13;
+        public Window Dialog;
         public Canvas ButtonCanvas;
         public MainWindow Owner;
         public TextBlock StatusText;
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
 
         internal Task CloseAsync()
         {
-            Window13.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
 
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
         public bool IsSkipped;
         public TextBox InputBox;
         public string Target;
-        public Window Window14;
+        public Window Dialog;
 
         internal Task OpenAuthorizeUrl()
         {
@@ -482,23 +482,23 @@ public partial class MainWindow : Window
             // a failed entry can be corrected and retried.
             if (state.IsActive)
             {
-                Window14.Close();
+                Dialog.Close();
             }
         }
 
         internal Task CloseAsync()
         {
-            Window14.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
 
     private sealed partial class ContentResizer
     {
-        public Window Window15;
+        public Window Dialog;
         public bool IsCompact;
-        public double Width2;
-        public double Height2;
-        public string Title2;
+        public double ContentWidth;
+        public double ContentHeight;
+        public string Title;
     }
 }

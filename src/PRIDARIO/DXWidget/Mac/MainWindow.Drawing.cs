@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         // 42) and the caption below, which sits at top + height + 10.
         var width = canvasWidth - 24;
         var height = canvasHeight - 66;
-        AddLabel2(canvas, language == default ? StringTable.dig() + FormatBandLabel(band) : StringTable.dif() + FormatBandLabel(band), 14, 12, 360, 24, StringTable.dgc(), 16,
+        AddLabel(canvas, language == default ? StringTable.dig() + FormatBandLabel(band) : StringTable.dif() + FormatBandLabel(band), 14, 12, 360, 24, StringTable.dgc(), 16,
             FontWeight.Bold);
         var border = new Border();
         border.Width = width;
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         foreach (var spot in conditions.OrderBy(s => s.Score))
             DrawStationMarker(canvas, left, top, width, height, spot);
         DrawPointMarker(canvas, left, top, width, height, locationKey);
-        AddLabel2(canvas, language == default ? StringTable.dik() : StringTable.dij(), left + 4, top + height + 10, width - 8, 18, StringTable.dil(), 9,
+        AddLabel(canvas, language == default ? StringTable.dik() : StringTable.dij(), left + 4, top + height + 10, width - 8, 18, StringTable.dil(), 9,
             FontWeight.Normal);
     }
 
@@ -169,8 +169,8 @@ public partial class MainWindow : Window
         var body = new Canvas();
         tile.Child = body;
         canvas.Children.Add(tile);
-        AddLabel2(body, condition.Name, 4, 8, width - 8, 18, StringTable.din(), 8.5, FontWeight.Bold);
-        AddLabel2(body, $"{condition.Score}{StringTable.dio()}", 4, (height / 2) - 6, width - 8, 24, StringTable.din(), 11,
+        AddLabel(body, condition.Name, 4, 8, width - 8, 18, StringTable.din(), 8.5, FontWeight.Bold);
+        AddLabel(body, $"{condition.Score}{StringTable.dio()}", 4, (height / 2) - 6, width - 8, 24, StringTable.din(), 11,
             FontWeight.Bold);
     }
 
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         Canvas.SetLeft(marker, left - 5);
         Canvas.SetTop(marker, top - 5);
         canvas.Children.Add(marker);
-        AddLabel2(canvas, StringTable.diw(), left + 7, top - 8, 42, 16, StringTable.div(), 9, FontWeight.Bold);
+        AddLabel(canvas, StringTable.diw(), left + 7, top - 8, 42, 16, StringTable.div(), 9, FontWeight.Bold);
     }
 
     private static Point ProjectPoint(double left, double top, double width, double height, double longitude, double latitude)
@@ -324,8 +324,8 @@ public partial class MainWindow : Window
         var text = new Canvas();
         card.Child = text;
         canvas.Children.Add(card);
-        AddLabel2(text, title, 10, 5, 210, 15, StringTable.dfh(), 9, FontWeight.Bold);
-        AddLabel2(text, value, 10, 20, 210, 20, valueColor, 13, FontWeight.Bold);
+        AddLabel(text, title, 10, 5, 210, 15, StringTable.dfh(), 9, FontWeight.Bold);
+        AddLabel(text, value, 10, 20, 210, 20, valueColor, 13, FontWeight.Bold);
     }
 
     private static void DrawDot(Canvas canvas, double left, double top, double width, double height, Avalonia.Media.IBrush fill,

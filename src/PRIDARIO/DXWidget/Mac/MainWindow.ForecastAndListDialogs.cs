@@ -51,8 +51,8 @@ public partial class MainWindow : Window
             Stretch = Stretch.Fill,
             Child = c
         };
-        AddLabel2(c, StringTable.LookupString2329(), 18.0, 14.0, 260.0, 28.0, StringTable.LookupString140(), 21.0, FontWeight.Bold);
-        AddLabel2(c, (language != 0) ? StringTable.LookupString2331() : StringTable.LookupString2332(), 20.0, 50.0, 460.0, 22.0, StringTable.LookupString119(), 12.0, FontWeight.Normal);
+        AddLabel(c, StringTable.LookupString2329(), 18.0, 14.0, 260.0, 28.0, StringTable.LookupString140(), 21.0, FontWeight.Bold);
+        AddLabel(c, (language != 0) ? StringTable.LookupString2331() : StringTable.LookupString2332(), 20.0, 50.0, 460.0, 22.0, StringTable.LookupString119(), 12.0, FontWeight.Normal);
         Border item = new Border
         {
             Width = 112.0,
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
             Background = Brush.Parse(StringTable.LookupString188())
         };
         context.HostWindow.Content = canvas;
-        AddLabel2(canvas, (language != 0) ? StringTable.LookupString2379() : StringTable.LookupString2380(), 18.0, 16.0, 360.0, 26.0, StringTable.LookupString140(), 18.0, FontWeight.Bold);
+        AddLabel(canvas, (language != 0) ? StringTable.LookupString2379() : StringTable.LookupString2380(), 18.0, 16.0, 360.0, 26.0, StringTable.LookupString140(), 18.0, FontWeight.Bold);
         context.ProfileList = new ListBox
         {
             Width = 380.0,
@@ -200,14 +200,14 @@ public partial class MainWindow : Window
     {
         OptionsContext options = new OptionsContext();
         options.Owner = this;
-        options.Window6 = CreateDialogWindow((language != 0) ? StringTable.LookupString2385() : StringTable.LookupString2386(), 540.0, 440.0, null);
+        options.Dialog = CreateDialogWindow((language != 0) ? StringTable.LookupString2385() : StringTable.LookupString2386(), 540.0, 440.0, null);
         Canvas Canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.LookupString170())
         };
-        options.Window6.Content = Canvas;
-        AddLabel2(Canvas, (language != 0) ? StringTable.LookupString2387() : StringTable.LookupString2388(), 18.0, 16.0, 420.0, 26.0, StringTable.LookupString140(), 17.0, FontWeight.Bold);
-        AddLabel2(Canvas, (language != 0) ? StringTable.LookupString2389() : StringTable.LookupString2390(), 20.0, 52.0, 500.0, 120.0, StringTable.LookupString201(), 11.0, FontWeight.Normal);
+        options.Dialog.Content = Canvas;
+        AddLabel(Canvas, (language != 0) ? StringTable.LookupString2387() : StringTable.LookupString2388(), 18.0, 16.0, 420.0, 26.0, StringTable.LookupString140(), 17.0, FontWeight.Bold);
+        AddLabel(Canvas, (language != 0) ? StringTable.LookupString2389() : StringTable.LookupString2390(), 20.0, 52.0, 500.0, 120.0, StringTable.LookupString201(), 11.0, FontWeight.Normal);
         // StatusText must be assigned before UpdateStatus runs further down, which writes into it.
         options.StatusText = AddLabel(Canvas, string.Empty, 20.0, 182.0, 500.0, 42.0, StringTable.LookupString141(), 10.0, FontWeight.Bold);
         CheckBox item = new CheckBox
@@ -235,20 +235,20 @@ public partial class MainWindow : Window
         AddButton(Canvas, 448.0, 390.0, 72.0, (language != 0) ? StringTable.LookupString2399() : StringTable.LookupString2400(), options.CloseWindowAsync);
         // The status line is filled before the dialog opens, so it never appears empty.
         options.UpdateStatus();
-        await options.Window6.ShowDialog(this);
+        await options.Dialog.ShowDialog(this);
     }
 
     private async Task ShowRowsDialogAsync(string title, IReadOnlyList<ValueTuple<string, string, string>> rows)
     {
         RowsContext context = new RowsContext();
         // The same title is used for the window caption and the heading label.
-        context.Window2 = CreateDialogWindow(title, 620.0, 420.0, null);
+        context.Dialog = CreateDialogWindow(title, 620.0, 420.0, null);
         Canvas Canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.LookupString170())
         };
-        context.Window2.Content = Canvas;
-        AddLabel2(Canvas, title, 20.0, 16.0, 560.0, 28.0, StringTable.LookupString140(), 20.0, FontWeight.Bold);
+        context.Dialog.Content = Canvas;
+        AddLabel(Canvas, title, 20.0, 16.0, 560.0, 28.0, StringTable.LookupString140(), 20.0, FontWeight.Bold);
         double top = 62.0;
         // At most 9 rows are drawn, 36 units apart starting at 62. The last row's top is at 62 + 8
         // * 36 = 350, above the close button at 374. Any further rows are dropped without notice,
@@ -259,6 +259,6 @@ public partial class MainWindow : Window
             top += 36.0;
         }
         AddButton(Canvas, 520.0, 374.0, 72.0, StringTable.LookupString686(), context.CloseWindow);
-        await context.Window2.ShowDialog(this);
+        await context.Dialog.ShowDialog(this);
     }
 }

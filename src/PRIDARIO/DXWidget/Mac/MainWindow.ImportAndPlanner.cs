@@ -88,15 +88,15 @@ public partial class MainWindow : Window
         Canvas content = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.window.Content = content;
         AddHeader(content, language == DisplayMode.English ? StringTable.LookupString1939() : StringTable.LookupString1938(), language == DisplayMode.English ? StringTable.LookupString1941() : StringTable.LookupString1940());
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1943() : StringTable.LookupString1942(), 20, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1943() : StringTable.LookupString1942(), 20, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.firstFilterBox = AddComboBox(content, 20, 92, 122, [StringTable.LookupString1782(), StringTable.LookupString429(), StringTable.LookupString428(), StringTable.LookupString427(), StringTable.LookupString430(), StringTable.LookupString431(), StringTable.LookupString432()], 0);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1945() : StringTable.LookupString1944(), 190, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1945() : StringTable.LookupString1944(), 190, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.secondFilterBox = AddComboBox(content, 158, 92, 122, [StringTable.LookupString1946(), StringTable.LookupString1783(), StringTable.LookupString1947(), StringTable.LookupString1948(), StringTable.LookupString1949()], 1);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1951() : StringTable.LookupString1950(), 320, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1951() : StringTable.LookupString1950(), 320, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.thirdFilterBox = AddComboBox(content, 296, 92, 122, [StringTable.LookupString1952(), StringTable.LookupString1953(), StringTable.LookupString1954(), StringTable.LookupString1784(), StringTable.LookupString1955(), StringTable.LookupString1956()], 3);
-        AddLabel2(content, StringTable.LookupString1957(), 450, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel(content, StringTable.LookupString1957(), 450, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.fourthFilterBox = AddComboBox(content, 434, 92, 122, [StringTable.LookupString1123(), StringTable.LookupString471(), StringTable.LookupString472(), StringTable.LookupString470()], 0);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1959() : StringTable.LookupString1958(), 580, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1959() : StringTable.LookupString1958(), 580, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         // The mode list changes with the display language, but both lists have four entries in the
         // same order, so index 1 picks the same mode either way.
         handler.modeFilterBox = AddComboBox(content, 572, 92, 122, language == DisplayMode.English
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         // One explicit draw fills the area before the dialog opens; later draws come from
         // selection changes or the button.
         handler.Redraw();
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1963() : StringTable.LookupString1962(), 20, 482, 560, 34, StringTable.LookupString201(), 11, FontWeight.Normal);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1963() : StringTable.LookupString1962(), 20, 482, 560, 34, StringTable.LookupString201(), 11, FontWeight.Normal);
         AddActionButton(content, 660, 518, 80, StringTable.LookupString686(), handler.CloseWindow);
         // Modal to this window; the method finishes only when the dialog closes.
         await handler.window.ShowDialog(this);
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         handler.window = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString1965() : StringTable.LookupString1964(), 690, 500, null);
         Canvas content = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.window.Content = content;
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1967() : StringTable.LookupString1966(), 20, 18, 640, 30, StringTable.LookupString1968(), 20, FontWeight.Bold);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1967() : StringTable.LookupString1966(), 20, 18, 640, 30, StringTable.LookupString1968(), 20, FontWeight.Bold);
         AddTextBox(content, GetCaptionEight(), 22, 62, 646, 376);
         AddActionButton(content, 572, 456, 96, StringTable.LookupString686(), handler.CancelWindow);
         await handler.window.ShowDialog(this);
@@ -150,8 +150,8 @@ public partial class MainWindow : Window
         handler.window = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString1970() : StringTable.LookupString1969(), 590, 486, null);
         Canvas content = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.window.Content = content;
-        AddLabel2(content, StringTable.LookupString1971(), 18, 14, 300, 28, StringTable.LookupString1968(), 21, FontWeight.Bold);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1973() : StringTable.LookupString1972(), 20, 48, 540, 38, StringTable.LookupString119(), 12, FontWeight.Normal);
+        AddLabel(content, StringTable.LookupString1971(), 18, 14, 300, 28, StringTable.LookupString1968(), 21, FontWeight.Bold);
+        AddLabel(content, language == DisplayMode.English ? StringTable.LookupString1973() : StringTable.LookupString1972(), 20, 48, 540, 38, StringTable.LookupString119(), 12, FontWeight.Normal);
         DrawCompass(content, 20, 96, 250, score, location, language == DisplayMode.English);
         // An index block or match label with no text shows a fixed placeholder instead of an empty
         // card.

@@ -35,9 +35,9 @@ public partial class MainWindow
         AddHeader(root, language == default ? StringTable.gga() : StringTable.gfz(), language == default
             ? $"{StringTable.djq()}{page.Timeframe.City}{StringTable.LookupString522()}{ToMaidenheadGrid(page.Timeframe.Latitude, page.Timeframe.Longitude)}{StringTable.ggc()}"
             : $"{StringTable.djq()}{page.Timeframe.City}{StringTable.LookupString522()}{ToMaidenheadGrid(page.Timeframe.Latitude, page.Timeframe.Longitude)}{StringTable.ggb()}");
-        AddLabel2(root, language == default ? StringTable.gge() : StringTable.ggd(), 20d, 92d, 740d, 38d, StringTable.dil(), 11d, FontWeight.Normal);
+        AddLabel(root, language == default ? StringTable.gge() : StringTable.ggd(), 20d, 92d, 740d, 38d, StringTable.dil(), 11d, FontWeight.Normal);
         page.SummaryText = AddLabel(root, StringTable.dcb(), 20d, 142d, 740d, 24d, StringTable.dgd(), 10d, FontWeight.Bold);
-        AddLabel2(root, language == default ? StringTable.ggg() : StringTable.ggf(), 20d, 174d, 205d, 20d, StringTable.dfh(), 10d, FontWeight.Bold);
+        AddLabel(root, language == default ? StringTable.ggg() : StringTable.ggf(), 20d, 174d, 205d, 20d, StringTable.dfh(), 10d, FontWeight.Bold);
         page.Checks = new List<CheckBox>();
         // Band boxes start at x = 226 and step 102 apart while each is 98 wide, leaving a 4-unit
         // gap; five bands end at 226 + 4 * 102 + 98 = 732, inside the 740-wide content area.
@@ -80,7 +80,7 @@ public partial class MainWindow
         page.HostWindow.Closed += page.StopTimer;
         page.RefreshTimer.Start();
 
-        AddLabel2(root, language == default ? StringTable.ggi() : StringTable.ggh(), 20d, 532d, 520d, 34d, StringTable.dil(), 11d, FontWeight.Normal);
+        AddLabel(root, language == default ? StringTable.ggi() : StringTable.ggh(), 20d, 532d, 520d, 34d, StringTable.dil(), 11d, FontWeight.Normal);
         AddActionButton(root, 560d, 566d, 80d, language == default ? StringTable.fyx() : StringTable.fyw(), page.LoadAsync);
         AddActionButton(root, 660d, 566d, 80d, StringTable.LookupString686(), page.CloseWindow);
 
@@ -97,9 +97,9 @@ public partial class MainWindow
         var login = new LoginContext();
         login.Owner = this;
         login.Target = language == default ? StringTable.ggk() : StringTable.ggj();
-        login.Window14 = CreateDialogWindow(login.Target, 560, 450, null);
+        login.Dialog = CreateDialogWindow(login.Target, 560, 450, null);
         var canvas = new Canvas { Background = Brush.Parse(StringTable.dhg()) };
-        login.Window14.Content = canvas;
+        login.Dialog.Content = canvas;
         // The current licence is read when the dialog opens, so a change made while it is open
         // does not show in the status line.
         var subscription = LicenseManager.ReadCurrentLicense();
@@ -110,8 +110,8 @@ public partial class MainWindow
         // inserted between them.
         var message = (login.IsSkipped ? language == default ? StringTable.ggr() : StringTable.ggq() : language == default ? StringTable.ggp() : StringTable.ggo()) + StringTable.dgn() + (language == default ? StringTable.ggt() : StringTable.ggs()) + StringTable.LookupString592() + ClientInfo.ClientId + StringTable.dgn() + (language == default ? StringTable.ggv() : StringTable.ggu()) + StringTable.LookupString592() + status;
 
-        AddLabel2(canvas, message, 16d, 14d, 528d, 88d, StringTable.dff(), 12d, FontWeight.Normal);
-        AddLabel2(canvas, language == default ? StringTable.ggx() : StringTable.ggw(), 16d, 106d, 528d, 48d, StringTable.ggy(), 11d, FontWeight.Bold);
+        AddLabel(canvas, message, 16d, 14d, 528d, 88d, StringTable.dff(), 12d, FontWeight.Normal);
+        AddLabel(canvas, language == default ? StringTable.ggx() : StringTable.ggw(), 16d, 106d, 528d, 48d, StringTable.ggy(), 11d, FontWeight.Bold);
         login.InputBox = new TextBox { Text = LicenseManager.LoadLicenseText(), Width = 528, Height = 160, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, IsReadOnly = login.IsSkipped, Background = login.IsSkipped ? Brush.Parse(StringTable.ggz()) : Brush.Parse(StringTable.dhr()), Foreground = login.IsSkipped ? Brush.Parse(StringTable.gha()) : Brush.Parse(StringTable.dhs()), FontFamily = new FontFamily(StringTable.dhu()), FontSize = 11 };
         Canvas.SetLeft(login.InputBox, 16); Canvas.SetTop(login.InputBox, 174); canvas.Children.Add(login.InputBox);
 
@@ -119,7 +119,7 @@ public partial class MainWindow
         AddButton(canvas, 124d, 360d, 112, language == default ? StringTable.ghe() : StringTable.ghd(), login.OpenAuthorizeUrl);
         AddButton(canvas, 352d, 360d, 92, language == default ? StringTable.ghg() : StringTable.ghf(), login.SubmitAsync);
         AddButton(canvas, 464d, 360d, 80, StringTable.LookupString686(), login.CloseAsync);
-        await login.Window14.ShowDialog(this);
+        await login.Dialog.ShowDialog(this);
     }
 
     /// <summary>
@@ -129,11 +129,11 @@ public partial class MainWindow
     private async Task ShowChoiceDialogAsync()
     {
         var choice = new ChoiceDialogData();
-        choice.Window11 = CreateDialogWindow(language == default ? StringTable.ghi() : StringTable.ghh(), 480, 370, null);
-        var canvas = new Canvas { Background = Brush.Parse(StringTable.dhg()) }; choice.Window11.Content = canvas;
+        choice.Dialog = CreateDialogWindow(language == default ? StringTable.ghi() : StringTable.ghh(), 480, 370, null);
+        var canvas = new Canvas { Background = Brush.Parse(StringTable.dhg()) }; choice.Dialog.Content = canvas;
 
-        AddLabel2(canvas, language == default ? StringTable.ghk() : StringTable.ghj(), 18d, 16d, 430d, 26d, StringTable.dgc(), 18d, FontWeight.Bold);
-        AddLabel2(canvas, language == default ? StringTable.ghm() : StringTable.ghl(), 20d, 48d, 430d, 34d, StringTable.dil(), 12d, FontWeight.Normal);
+        AddLabel(canvas, language == default ? StringTable.ghk() : StringTable.ghj(), 18d, 16d, 430d, 26d, StringTable.dgc(), 18d, FontWeight.Bold);
+        AddLabel(canvas, language == default ? StringTable.ghm() : StringTable.ghl(), 20d, 48d, 430d, 34d, StringTable.dil(), 12d, FontWeight.Normal);
         var buttonColor = language == default ? StringTable.gho() : StringTable.ghn();
 
         BuildButtonRow(canvas, 20d, 96d, StringTable.ghp(), StringTable.ghq(), language == default ? StringTable.ghs() : StringTable.ghr(), buttonColor, StringTable.ght(), DelegateCache.Instance.ShowRestartNotice);
@@ -143,7 +143,7 @@ public partial class MainWindow
         BuildButtonRow(canvas, 20d, 264d, StringTable.gii(), language == default ? StringTable.gik() : StringTable.gij(), language == default ? StringTable.gim() : StringTable.gil(), buttonColor, StringTable.ddr(), DelegateCache.Instance.ShowAboutNotice);
         AddButton(canvas, 388d, 332d, 72, StringTable.LookupString686(), choice.CloseAsync);
 
-        await choice.Window11.ShowDialog(this);
+        await choice.Dialog.ShowDialog(this);
     }
 
     /// <summary>
@@ -169,7 +169,7 @@ public partial class MainWindow
         // the row height to 32 and the count to 6.
         AddTable(canvas, 20d, 82d, [new(StringTable.gag(), 56), new(StringTable.git(), 72), new(StringTable.LookupString717(), 112), new(StringTable.giu(), 76), new(language == default ? StringTable.LookupString594() : StringTable.LookupString593(), 52), new(StringTable.fxz(), 56), new(StringTable.gcs(), 84), new(language == default ? StringTable.LookupString606() : StringTable.LookupString605(), 86)], packageRows.Select(report.BuildRow).ToArray(), 32d, 6);
         AddTextBox(canvas, DescribeNearestSpot(packageRows, worked), 20d, 300d, 610d, 48);
-        AddLabel2(canvas, language == default ? StringTable.giw() : StringTable.giv(), 20d, 358d, 460d, 20d, StringTable.dgd(), 10d, FontWeight.Bold);
+        AddLabel(canvas, language == default ? StringTable.giw() : StringTable.giv(), 20d, 358d, 460d, 20d, StringTable.dgd(), 10d, FontWeight.Bold);
         AddActionButton(canvas, 20d, 390d, 112, language == default ? StringTable.giy() : StringTable.gix(), report.ExportAsync);
         AddActionButton(canvas, 550d, 390d, 80, StringTable.LookupString686(), report.CloseWindow);
         await report.window.ShowDialog(this);

@@ -61,13 +61,13 @@ namespace PRIDARIO.DXWidget.Mac
             Canvas n = new Canvas();
             n.Background = Avalonia.Media.Brush.Parse(StringTable.dhg());
             handler.Dialog.Content = n;
-            AddLabel2(n, (language == AppLanguage.German ? StringTable.gta() : StringTable.gsz()), 18, 14, 392, 26, StringTable.dff(), 17, FontWeight.Bold);
+            AddLabel(n, (language == AppLanguage.German ? StringTable.gta() : StringTable.gsz()), 18, 14, 392, 26, StringTable.dff(), 17, FontWeight.Bold);
             // The callsign line is coloured by the worked status computed above, so the status
             // must be resolved before this label is added.
-            AddLabel2(n, $"{handler.Entry.PriorityLabel}{StringTable.dgm()}{handler.Entry.Callsign}{StringTable.dgm()}{handler.Entry.Entity}", 20, 48, 390, 24, StatusDescription(status), 14, FontWeight.Bold);
-            AddLabel2(n, $"{handler.Entry.Band}{StringTable.dgm()}{handler.Entry.FrequencyText}{StringTable.dgm()}{handler.Entry.Mode}{StringTable.dhk()}{handler.Entry.Utc.ToString(StringTable.LookupString379())}{StringTable.fwo()}{LocalizeStatus(status)}", 20, 76, 390, 20, StringTable.dil(), 11, FontWeight.Normal);
-            AddLabel2(n, BuildSpotterLabel(handler.Entry, region), 20, 102, 390, 18, StringTable.dfh(), 10, FontWeight.Bold);
-            AddLabel2(n, handler.Entry.Reason, 20, 122, 390, 20, StringTable.dfh(), 10, FontWeight.Normal);
+            AddLabel(n, $"{handler.Entry.PriorityLabel}{StringTable.dgm()}{handler.Entry.Callsign}{StringTable.dgm()}{handler.Entry.Entity}", 20, 48, 390, 24, StatusDescription(status), 14, FontWeight.Bold);
+            AddLabel(n, $"{handler.Entry.Band}{StringTable.dgm()}{handler.Entry.FrequencyText}{StringTable.dgm()}{handler.Entry.Mode}{StringTable.dhk()}{handler.Entry.Utc.ToString(StringTable.LookupString379())}{StringTable.fwo()}{LocalizeStatus(status)}", 20, 76, 390, 20, StringTable.dil(), 11, FontWeight.Normal);
+            AddLabel(n, BuildSpotterLabel(handler.Entry, region), 20, 102, 390, 18, StringTable.dfh(), 10, FontWeight.Bold);
+            AddLabel(n, handler.Entry.Reason, 20, 122, 390, 20, StringTable.dfh(), 10, FontWeight.Normal);
             AddActionButton(n, 18, 160, 126, (language == AppLanguage.German ? StringTable.gtc() : StringTable.gtb()), new Func<Task>(handler.CloseAndClearAsync));
             AddActionButton(n, 228, 160, 80, (language == AppLanguage.German ? StringTable.gho() : StringTable.ghn()), new Func<Task>(handler.CloseAsync));
             AddActionButton(n, 324, 160, 80, StringTable.LookupString686(), new Func<Task>(handler.CloseDialogAsync));
@@ -97,7 +97,7 @@ namespace PRIDARIO.DXWidget.Mac
             Canvas v = new Canvas();
             v.Background = Avalonia.Media.Brush.Parse(StringTable.dhg());
             closer.window.Content = v;
-            AddLabel2(v, text, 18, 18, 394, labelHeight, StringTable.dil(), 12, FontWeight.Normal);
+            AddLabel(v, text, 18, 18, 394, labelHeight, StringTable.dil(), 12, FontWeight.Normal);
             closer.textBox = new TextBox
             {
                 Text = initialText,

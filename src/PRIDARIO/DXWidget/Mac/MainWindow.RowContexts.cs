@@ -254,11 +254,11 @@ public partial class MainWindow : Window
 
     private sealed class RowsContext
     {
-        public Window Window2;
+        public Window Dialog;
 
         internal Task CloseWindow()
         {
-            Window2.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
@@ -291,22 +291,22 @@ public partial class MainWindow : Window
 
     private sealed class DialogCloseHandler
     {
-        public Window Window3;
+        public Window Dialog;
 
         internal Task CloseWindow()
         {
-            Window3.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
 
     private sealed class LogWindow
     {
-        public Window Window4;
+        public Window Dialog;
 
         internal Task CloseWindow()
         {
-            Window4.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
         public CheckBox FirstCheckBox;
         public MainWindow Owner;
         public CheckBox SecondCheckBox;
-        public Window Window5;
+        public Window Dialog;
 
         internal void OnFirstCheckToggled(object sender, RoutedEventArgs e)
         {
@@ -357,7 +357,7 @@ public partial class MainWindow : Window
 
         internal Task CloseAndRefresh()
         {
-            Window5.Close();
+            Dialog.Close();
             // The self-test is posted rather than run inline so it starts after the dialog's close
             // has been processed; its task is not awaited, so failures are not observed here.
             Dispatcher.UIThread.Post(RefreshMainWindow);
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
 
         internal Task CloseDialog()
         {
-            Window5.Close();
+            Dialog.Close();
             return Task.CompletedTask;
         }
     }
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
         public TextBlock StatusText;
         public MainWindow Owner;
         public CheckBox ToggleCheckBox;
-        public Window Window6;
+        public Window Dialog;
 
         internal void UpdateStatus()
         {

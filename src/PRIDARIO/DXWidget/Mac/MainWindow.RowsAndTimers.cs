@@ -151,8 +151,8 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        AddLabel2(content, title, 66.0, 3.0, 210.0, 16.0, StringTable.dff(), 11.0, FontWeight.Bold);
-        AddLabel2(content, subtitle, 66.0, 18.0, 250.0, 15.0, StringTable.dfh(), 9.0, FontWeight.Normal);
+        AddLabel(content, title, 66.0, 3.0, 210.0, 16.0, StringTable.dff(), 11.0, FontWeight.Bold);
+        AddLabel(content, subtitle, 66.0, 18.0, 250.0, 15.0, StringTable.dfh(), 9.0, FontWeight.Normal);
 
         Button button = new Button
         {

@@ -20,15 +20,15 @@ public partial class MainWindow : Window
         // The exit context owns the dialog window so its CloseAsync handler can close it from the
         // Close button.
         ExitContext exit = new ExitContext();
-        exit.Window12 = CreateDialogWindow((int)language == 0 ? StringTable.gpc() : StringTable.gpb(), 540.0, 342.0, null);
+        exit.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gpc() : StringTable.gpb(), 540.0, 342.0, null);
         Canvas val2 = new Canvas
         {
             Background = Brush.Parse(StringTable.dhy())
         };
-        exit.Window12.Content = val2;
+        exit.Dialog.Content = val2;
 
-        AddLabel2(val2, (int)language == 0 ? StringTable.gpe() : StringTable.gpd(), 18.0, 14.0, 320.0, 28.0, StringTable.dgc(), 19.0, FontWeight.Bold);
-        AddLabel2(val2, (int)language == 0 ? StringTable.gpg() : StringTable.gpf(), 20.0, 48.0, 500.0, 22.0, StringTable.dfh(), 11.0, FontWeight.Normal);
+        AddLabel(val2, (int)language == 0 ? StringTable.gpe() : StringTable.gpd(), 18.0, 14.0, 320.0, 28.0, StringTable.dgc(), 19.0, FontWeight.Bold);
+        AddLabel(val2, (int)language == 0 ? StringTable.gpg() : StringTable.gpf(), 20.0, 48.0, 500.0, 22.0, StringTable.dfh(), 11.0, FontWeight.Normal);
 
         double ecA = 84.0;
         // One row per summary entry, stepping 36 down from y 84; five rows end near 84 + 4 × 36 +
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
             Button button = AddActionButton(val2, 20.0, ecA, 210.0, link.Details.Item1 + StringTable.dhk() + link.Details.Item2, link.OpenLinkAsync);
             button.Height = 28.0;
             button.FontSize = 10.0;
-            AddLabel2(val2, link.Details.Item4, 240.0, ecA + 3.0, 280.0, 22.0, StringTable.dfo(), 11.0, FontWeight.Normal);
+            AddLabel(val2, link.Details.Item4, 240.0, ecA + 3.0, 280.0, 22.0, StringTable.dfo(), 11.0, FontWeight.Normal);
             ecA += 36.0;
         }
 
@@ -52,21 +52,21 @@ public partial class MainWindow : Window
         cmpBtn.BorderBrush = Brush.Parse(StringTable.ght());
         AddButton(val2, 448.0, 300.0, 72.0, StringTable.LookupString686(), exit.CloseAsync);
 
-        await exit.Window12.ShowDialog(this);
+        await exit.Dialog.ShowDialog(this);
     }
 
     private async Task ShowVersionDialogAsync()
     {
         LoadResultsContext results = new LoadResultsContext();
         results.Owner = this;
-        results.Window7 = CreateDialogWindow((int)language == 0 ? StringTable.gpk() : StringTable.gpj(), 560.0, 430.0, null);
+        results.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gpk() : StringTable.gpj(), 560.0, 430.0, null);
         Canvas canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
-        results.Window7.Content = canvas;
-        AddLabel2(canvas, (int)language == 0 ? StringTable.gpm() : StringTable.gpl(), 18.0, 16.0, 380.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
-        AddLabel2(canvas, StringTable.dcd() + AppConfig.DisplayVersion + StringTable.gpn() + ClientInfo.ShortClientId, 20.0, 46.0, 520.0, 20.0, StringTable.dgp(), 11.0, FontWeight.Bold);
+        results.Dialog.Content = canvas;
+        AddLabel(canvas, (int)language == 0 ? StringTable.gpm() : StringTable.gpl(), 18.0, 16.0, 380.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
+        AddLabel(canvas, StringTable.dcd() + AppConfig.DisplayVersion + StringTable.gpn() + ClientInfo.ShortClientId, 20.0, 46.0, 520.0, 20.0, StringTable.dgp(), 11.0, FontWeight.Bold);
         results.StatusText = AddLabel(canvas, (int)language == 0 ? StringTable.gpp() : StringTable.gpo(), 20.0, 78.0, 520.0, 22.0, StringTable.ggy(), 12.0, FontWeight.Bold);
         // The row labels are kept in the same order as the profiles array so the loader can update
         // the entry for each profile by index.
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         // Loading is posted to the UI dispatcher rather than run inline, so it starts only after
         // ShowDialog below has begun and the window exists to receive results.
         Dispatcher.UIThread.Post(results.StartLoad);
-        await results.Window7.ShowDialog(this);
+        await results.Dialog.ShowDialog(this);
     }
 
     private async Task ShowSettingsHubAsync()
@@ -95,14 +95,14 @@ public partial class MainWindow : Window
         // state and close the dialog.
         SettingsDialog settings = new SettingsDialog();
         settings.Owner = this;
-        settings.Window5 = CreateDialogWindow((int)language == 0 ? StringTable.gpt() : StringTable.gps(), 430.0, 470.0, null);
+        settings.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gpt() : StringTable.gps(), 430.0, 470.0, null);
         Canvas contentCanvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
-        settings.Window5.Content = contentCanvas;
+        settings.Dialog.Content = contentCanvas;
 
-        AddLabel2(contentCanvas, (int)language == 0 ? StringTable.gpv() : StringTable.gpu(), 18.0, 16.0, 390.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
+        AddLabel(contentCanvas, (int)language == 0 ? StringTable.gpv() : StringTable.gpu(), 18.0, 16.0, 390.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
 
         settings.FirstCheckBox = new CheckBox
         {
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         // Wired after the initial value is loaded for the same reason as the first check box.
         settings.SecondCheckBox.IsCheckedChanged += settings.OnSecondCheckToggled;
 
-        AddLabel2(contentCanvas, (int)language == 0 ? StringTable.gqa() : StringTable.gpz(), 20.0, 94.0, 390.0, 20.0, StringTable.dil(), 11.0, FontWeight.Bold);
+        AddLabel(contentCanvas, (int)language == 0 ? StringTable.gqa() : StringTable.gpz(), 20.0, 94.0, 390.0, 20.0, StringTable.dil(), 11.0, FontWeight.Bold);
         AddButton(contentCanvas, 20.0, 122.0, 185.0, (int)language == 0 ? StringTable.fvx() : StringTable.fvw(), settings.ApplyFirstOptionAsync);
         AddButton(contentCanvas, 225.0, 122.0, 185.0, (int)language == 0 ? StringTable.fvt() : StringTable.fvs(), settings.ApplySecondOptionAsync);
         AddButton(contentCanvas, 20.0, 162.0, 185.0, (int)language == 0 ? StringTable.fwi() : StringTable.fwh(), settings.ApplyThirdOptionAsync);
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         AddButton(contentCanvas, 20.0, 286.0, 390.0, (int)language == 0 ? StringTable.ghi() : StringTable.ghh(), settings.ApplyEighthOptionAsync);
         AddButton(contentCanvas, 20.0, 326.0, 390.0, (int)language == 0 ? StringTable.gqe() : StringTable.gqd(), DelegateCache.Instance.ShowWarningAsync);
         AddButton(contentCanvas, 338.0, 426.0, 72.0, StringTable.LookupString686(), settings.CloseDialog);
-        await settings.Window5.ShowDialog(this);
+        await settings.Dialog.ShowDialog(this);
     }
 
     private async Task ShowLogDialogAsync()
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
         };
         reload.window.Content = canvas;
         AddHeader(canvas, (int)language == 0 ? StringTable.gqi() : StringTable.gqh(), (int)language == 0 ? StringTable.gqk() : StringTable.gqj());
-        AddLabel2(canvas, (int)language == 0 ? StringTable.gqm() : StringTable.gql(), 20.0, 58.0, 580.0, 20.0, StringTable.dgd(), 10.0, FontWeight.Bold);
+        AddLabel(canvas, (int)language == 0 ? StringTable.gqm() : StringTable.gql(), 20.0, 58.0, 580.0, 20.0, StringTable.dgd(), 10.0, FontWeight.Bold);
         // Column widths add up to 580, matching the width of the label above and the text box
         // below at x 20.
         AddTable(canvas, 20.0, 90.0, new AxisLabel[]
@@ -190,8 +190,8 @@ public partial class MainWindow : Window
             Background = Brush.Parse(StringTable.dhy())
         };
         closer.window.Content = cv;
-        AddLabel2(cv, title, 20.0, 18.0, 640.0, 32.0, StringTable.dgc(), 20.0, FontWeight.Bold);
-        AddLabel2(cv, (int)language == 0 ? StringTable.gqt() : StringTable.gqs(), 22.0, 50.0, 640.0, 24.0, StringTable.dfh(), 11.0, FontWeight.Bold);
+        AddLabel(cv, title, 20.0, 18.0, 640.0, 32.0, StringTable.dgc(), 20.0, FontWeight.Bold);
+        AddLabel(cv, (int)language == 0 ? StringTable.gqt() : StringTable.gqs(), 22.0, 50.0, 640.0, 24.0, StringTable.dfh(), 11.0, FontWeight.Bold);
         ScrollViewer scroll = new ScrollViewer
         {
             Width = 646.0,
@@ -235,13 +235,13 @@ public partial class MainWindow : Window
             return;
         }
 
-        panel.Window10 = CreateDialogWindow((int)language == 0 ? StringTable.gqc() : StringTable.gqb(), 430.0, 214.0, null);
+        panel.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gqc() : StringTable.gqb(), 430.0, 214.0, null);
         Canvas canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
-        panel.Window10.Content = canvas;
-        AddLabel2(canvas, (int)language == 0 ? StringTable.gre() : StringTable.grd(), 18.0, 18.0, 392.0, 44.0, StringTable.dil(), 12.0, FontWeight.Normal);
+        panel.Dialog.Content = canvas;
+        AddLabel(canvas, (int)language == 0 ? StringTable.gre() : StringTable.grd(), 18.0, 18.0, 392.0, 44.0, StringTable.dil(), 12.0, FontWeight.Normal);
         panel.StatusText = AddLabel(canvas, ((int)language == 0 ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + AlertSettings.LoadZoomPercent() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
         double x = 18.0;
         // Five fixed levels in descending order, each button 78 apart starting at x 18, so the
@@ -263,6 +263,6 @@ public partial class MainWindow : Window
         }
 
         AddButton(canvas, 330.0, 166.0, 80.0, StringTable.LookupString686(), panel.CloseAsync);
-        await panel.Window10.ShowDialog(this);
+        await panel.Dialog.ShowDialog(this);
     }
 }

@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         AddInfoCard(canvas, 372.0, 96.0, 118.0, language == default ? StringTable.LookupString602() : StringTable.LookupString601(), summary.Item3);
         AddInfoCard(canvas, 508.0, 96.0, 122.0, language == default ? StringTable.LookupString604() : StringTable.LookupString603(), summary.Item4);
         AddTextBox(canvas, summary.Item5, 20.0, 174.0, 610.0, 174.0);
-        AddLabel2(canvas, language == default ? StringTable.gbx() : StringTable.gbw(), 20.0, 360.0, 500.0, 34.0, StringTable.dil(), 11.0, FontWeight.Normal);
+        AddLabel(canvas, language == default ? StringTable.gbx() : StringTable.gbw(), 20.0, 360.0, 500.0, 34.0, StringTable.dil(), 11.0, FontWeight.Normal);
         AddActionButton(canvas, 660.0, 392.0, 80.0, StringTable.LookupString686(), closer.CloseWindow);
         await closer.window.ShowDialog(this);
     }
@@ -159,11 +159,11 @@ public partial class MainWindow : Window
             Background = Brush.Parse(StringTable.dhy())
         };
         loader.HostWindow.Content = canvas;
-        AddLabel2(canvas, language == default ? StringTable.gcb() : StringTable.gca(), 18.0, 16.0, 350.0, 28.0, StringTable.dgc(), 21.0, FontWeight.Bold);
+        AddLabel(canvas, language == default ? StringTable.gcb() : StringTable.gca(), 18.0, 16.0, 350.0, 28.0, StringTable.dgc(), 21.0, FontWeight.Bold);
         string subtitle = language != default
             ? $"{StringTable.gcc()}{location.City}{StringTable.dju()}{LocalizeRegionDirect(loader.Label)}{StringTable.gcd()}"
             : $"{StringTable.gcc()}{location.City}{StringTable.dju()}{LocalizeRegionDirect(loader.Label)}{StringTable.gce()}";
-        AddLabel2(canvas, subtitle, 20.0, 48.0, 700.0, 22.0, StringTable.dfh(), 11.0, FontWeight.Normal);
+        AddLabel(canvas, subtitle, 20.0, 48.0, 700.0, 22.0, StringTable.dfh(), 11.0, FontWeight.Normal);
         Border chartBorder = new Border
         {
             Width = 720.0,
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             }
         }
 
-        AddLabel2(canvas, language == default ? StringTable.gcg() : StringTable.gcf(), 20.0, 574.0, 720.0, 22.0, StringTable.dil(), 11.0, FontWeight.Normal);
+        AddLabel(canvas, language == default ? StringTable.gcg() : StringTable.gcf(), 20.0, 574.0, 720.0, 22.0, StringTable.dil(), 11.0, FontWeight.Normal);
         AddActionButton(canvas, 560.0, 608.0, 80.0, language == default ? StringTable.fyx() : StringTable.fyw(), loader.LoadAsync);
         AddActionButton(canvas, 660.0, 608.0, 80.0, StringTable.LookupString686(), loader.CloseWindow);
         // The initial band is drawn before ShowDialog, so the chart has content when the window

@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     {
         ButtonBarContext context = new ButtonBarContext();
         context.Owner = this;
-        context.Window13 = CreateDialogWindow(
+        context.Dialog = CreateDialogWindow(
             language == default ? StringTable.fvt() : StringTable.fvs(),
             420,
             190,
@@ -25,9 +25,9 @@ public partial class MainWindow : Window
         Canvas canvas = new Canvas();
         canvas.Background = Brush.Parse(StringTable.dhg());
         context.ButtonCanvas = canvas;
-        context.Window13.Content = context.ButtonCanvas;
+        context.Dialog.Content = context.ButtonCanvas;
 
-        AddLabel2(
+        AddLabel(
             context.ButtonCanvas,
             language == default ? StringTable.fvv() : StringTable.fvu(),
             18,
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         AddButton(context.ButtonCanvas, 322, 148, 80, StringTable.LookupString686(), context.CloseAsync);
 
         // Awaits until the dialog closes, so the caller resumes only after the user is done.
-        await context.Window13.ShowDialog(this);
+        await context.Dialog.ShowDialog(this);
     }
 
     private async Task ChangeLocationAsync()

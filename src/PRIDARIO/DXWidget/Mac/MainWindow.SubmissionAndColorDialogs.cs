@@ -21,14 +21,14 @@ public partial class MainWindow : Window
         dialog.Owner = this;
         // The title pair here is the same one used for the success message, so both follow the
         // current language setting.
-        dialog.Window8 = this.CreateDialogWindow((language == 0 ? StringTable.fyz() : StringTable.fyy()), 480, 590, StringTable.fza());
+        dialog.Dialog = this.CreateDialogWindow((language == 0 ? StringTable.fyz() : StringTable.fyy()), 480, 590, StringTable.fza());
         Canvas canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
-        dialog.Window8.Content = canvas;
-        MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.fzc() : StringTable.fzb()), 16, 16, 448, 44, StringTable.dff(), 12, FontWeight.Normal);
-        MainWindow.AddLabel2(canvas, StringTable.fzd(), 16, 70, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
+        dialog.Dialog.Content = canvas;
+        MainWindow.AddLabel(canvas, (language == 0 ? StringTable.fzc() : StringTable.fzb()), 16, 16, 448, 44, StringTable.dff(), 12, FontWeight.Normal);
+        MainWindow.AddLabel(canvas, StringTable.fzd(), 16, 70, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
         dialog.ModeCombo = new ComboBox
         {
             Width = 322,
@@ -43,17 +43,17 @@ public partial class MainWindow : Window
         Canvas.SetLeft(dialog.ModeCombo, 138);
         Canvas.SetTop(dialog.ModeCombo, 66);
         canvas.Children.Add(dialog.ModeCombo);
-        MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.fzj() : StringTable.fzi()), 16, 110, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
+        MainWindow.AddLabel(canvas, (language == 0 ? StringTable.fzj() : StringTable.fzi()), 16, 110, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
         dialog.NameBox = MainWindow.CreateTextBox(FooterProvider.LoadIdentity(), 322, 30);
         Canvas.SetLeft(dialog.NameBox, 138);
         Canvas.SetTop(dialog.NameBox, 106);
         canvas.Children.Add(dialog.NameBox);
-        MainWindow.AddLabel2(canvas, StringTable.fzk(), 16, 150, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
+        MainWindow.AddLabel(canvas, StringTable.fzk(), 16, 150, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
         dialog.CodeBox = MainWindow.CreateTextBox(StringTable.dcb(), 322, 30);
         Canvas.SetLeft(dialog.CodeBox, 138);
         Canvas.SetTop(dialog.CodeBox, 146);
         canvas.Children.Add(dialog.CodeBox);
-        MainWindow.AddLabel2(canvas, StringTable.fzl(), 16, 190, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
+        MainWindow.AddLabel(canvas, StringTable.fzl(), 16, 190, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
         // Multi-line area spanning the full inner width (16 + 444 = 460, matching the right edge
         // of the fields above at 138 + 322).
         dialog.SecretBox = MainWindow.CreateTextBox(StringTable.dcb(), 444, 104);
@@ -62,10 +62,10 @@ public partial class MainWindow : Window
         Canvas.SetLeft(dialog.SecretBox, 16);
         Canvas.SetTop(dialog.SecretBox, 216);
         canvas.Children.Add(dialog.SecretBox);
-        MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.fzn() : StringTable.fzm()), 16, 332, 220, 22, StringTable.ddq(), 12, FontWeight.Bold);
+        MainWindow.AddLabel(canvas, (language == 0 ? StringTable.fzn() : StringTable.fzm()), 16, 332, 220, 22, StringTable.ddq(), 12, FontWeight.Bold);
         // The count excludes this dialog's own window, so the second option describes only other
         // open windows; with zero it starts unchecked and disabled, so it can never be ticked.
-        int num = this.CountOtherWindows(dialog.Window8);
+        int num = this.CountOtherWindows(dialog.Dialog);
         dialog.FirstOption = new CheckBox
         {
             Content = (language == 0 ? StringTable.LookupString697() : StringTable.LookupString696()),
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         canvas.Children.Add(button4);
         // Version and short client id are put into the text when the dialog is built, so the
         // footer reflects the values at the moment of opening.
-        MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.fzv() : StringTable.fzs()) + AppConfig.DisplayVersion + (language == 0 ? StringTable.fzw() : StringTable.fzt()) + ClientInfo.ShortClientId + (language == 0 ? StringTable.fzx() : StringTable.fzu()), 16, 446, 444, 46, StringTable.dgp(), 11, FontWeight.Normal);
+        MainWindow.AddLabel(canvas, (language == 0 ? StringTable.fzv() : StringTable.fzs()) + AppConfig.DisplayVersion + (language == 0 ? StringTable.fzw() : StringTable.fzt()) + ClientInfo.ShortClientId + (language == 0 ? StringTable.fzx() : StringTable.fzu()), 16, 446, 444, 46, StringTable.dgp(), 11, FontWeight.Normal);
         dialog.ErrorText = new TextBlock
         {
             Width = 444,
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         dialog.SubmitButton.Click += dialog.OnSubmitClick;
         // ShowDialog completes only when the window closes, so the success check below sees
         // whatever the submit handler recorded during the dialog's lifetime.
-        await dialog.Window8.ShowDialog(this);
+        await dialog.Dialog.ShowDialog(this);
         // Nothing is shown on cancel or close; only a flagged success produces the confirmation
         // message.
         if (dialog.Succeeded)
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
         state.CallsignLabel = MainWindow.AddLabel(canvas2, FooterProvider.LoadIdentityOrDefault(), 266, 16, 198, 30, state.Profile.CallsignColor, 18, FontWeight.Bold);
         // Right alignment keeps the callsign against the border's right edge however long it is.
         state.CallsignLabel.TextAlignment = TextAlignment.Right;
-        MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.gaf() : StringTable.gae()), 20, 108, 480, 24, StringTable.dfh(), 12, FontWeight.Normal);
+        MainWindow.AddLabel(canvas, (language == 0 ? StringTable.gaf() : StringTable.gae()), 20, 108, 480, 24, StringTable.dfh(), 12, FontWeight.Normal);
         // Each selector pushes its choice through the state, which updates the preview labels
         // above.
         MainWindow.AddSelector(canvas, 20, 150, StringTable.gag(), ColorSettingsSource.ColorPalette, new Action<string>(state.SetUtcColor));

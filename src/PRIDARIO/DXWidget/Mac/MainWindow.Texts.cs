@@ -202,9 +202,9 @@ namespace PRIDARIO.DXWidget.Mac
             panel.Child = content;
             canvas.Children.Add(panel);
 
-            AddLabel2(content, title, 8, 6, 110, 18, StringTable.LookupString117(), 11, FontWeight.Bold);
-            AddLabel2(content, value, 124, 6, 120, 18, StringTable.LookupString140(), 11, FontWeight.Bold);
-            AddLabel2(content, note, 252, 6, width - 262, 18, StringTable.LookupString119(), 10, FontWeight.Normal);
+            AddLabel(content, title, 8, 6, 110, 18, StringTable.LookupString117(), 11, FontWeight.Bold);
+            AddLabel(content, value, 124, 6, 120, 18, StringTable.LookupString140(), 11, FontWeight.Bold);
+            AddLabel(content, note, 252, 6, width - 262, 18, StringTable.LookupString119(), 10, FontWeight.Normal);
         }
 
         private static void DrawHeaderBox(Canvas canvas, double x, double y, double width, string title, string value, string color)
@@ -225,8 +225,8 @@ namespace PRIDARIO.DXWidget.Mac
             canvas.Children.Add(panel);
             // The title and value rows sit at 4 and 17 inside a 36-unit box, with 10 units of
             // padding on each side.
-            AddLabel2(content, title, 10, 4, width - 20, 12, StringTable.LookupString119(), 8, FontWeight.Bold);
-            AddLabel2(content, value, 10, 17, width - 20, 16, color, 10, FontWeight.Bold);
+            AddLabel(content, title, 10, 4, width - 20, 12, StringTable.LookupString119(), 8, FontWeight.Bold);
+            AddLabel(content, value, 10, 17, width - 20, 16, color, 10, FontWeight.Bold);
         }
 
         private static void DrawDetailCard(Canvas canvas, double x, double y, double width, double height, string title, string body, string color)
@@ -257,10 +257,10 @@ namespace PRIDARIO.DXWidget.Mac
             Canvas.SetTop(accent, 10);
             content.Children.Add(accent);
 
-            AddLabel2(content, title, 28, 12, width - 44, 22, color, 13, FontWeight.Bold);
+            AddLabel(content, title, 28, 12, width - 44, 22, color, 13, FontWeight.Bold);
             // The body starts 38 units down and is height - 48 tall, leaving 10 units at the
             // bottom.
-            AddLabel2(content, body, 28, 38, width - 44, height - 48, StringTable.LookupString117(), 10.5, FontWeight.Normal);
+            AddLabel(content, body, 28, 38, width - 44, height - 48, StringTable.LookupString117(), 10.5, FontWeight.Normal);
         }
 
         private SolarData? BuildCurrentInfo()

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            object content = Window15.Content;
+            object content = Dialog.Content;
             // Only a plain control is wrapped. A null or non-control content, or a control that is
             // already a card, is left as it is.
             if (IsCompact || content is not Control control || IsCardControl(control))
@@ -34,14 +34,14 @@ public partial class MainWindow : Window
                 return;
             }
             IsCompact = true;
-            Window15.Width = Width2;
-            // The window is 38 units taller than Height2, while BuildCardFrame still gets Height2
+            Dialog.Width = ContentWidth;
+            // The window is 38 units taller than ContentHeight, while BuildCardFrame still gets ContentHeight
             // for the content.
-            Window15.Height = Height2 + 38d;
+            Dialog.Height = ContentHeight + 38d;
             // The control is taken out of the window first, so it has no parent when it is put
             // inside the new frame.
-            Window15.Content = null;
-            Window15.Content = BuildCardFrame(Window15, Title2, control, Width2, Height2);
+            Dialog.Content = null;
+            Dialog.Content = BuildCardFrame(Dialog, Title, control, ContentWidth, ContentHeight);
             IsCompact = false;
         }
     }
