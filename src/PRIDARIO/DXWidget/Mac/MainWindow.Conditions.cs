@@ -20,124 +20,124 @@ public partial class MainWindow : Window
 
         // Base value for the score. With a value of 3.0 and a second value of 35 the score is 8 +
         // 39 + 16 = 63.
-        var ok = 8;
+        var score = 8;
 
         if (!double.IsNaN(mufValue))
         {
             // Each unit of this value adds 13 points after rounding. A negative value lowers the
             // score, and the clamp at the end stops it going below 0.
-            ok += (int)Math.Round(mufValue * 13.0);
+            score += (int)Math.Round(mufValue * 13.0);
         }
 
         if (!double.IsNaN(foesValue))
         {
             // Step bonus for the second value: 50 and above gives 25, 30 to 49 gives 16, 20 to 29
             // gives 9, and anything lower gives 0.
-            ok += foesValue >= 50 ? 25 : foesValue >= 30 ? 16 : foesValue >= 20 ? 9 : 0;
+            score += foesValue >= 50 ? 25 : foesValue >= 30 ? 16 : foesValue >= 20 ? 9 : 0;
         }
 
         // Keeps the result in 0..100, which is the range the 40 and 70 thresholds elsewhere in
         // this class expect.
-        return Math.Clamp(ok, 0, 100);
+        return Math.Clamp(score, 0, 100);
     }
     /// <summary>
     /// Three bands: below 40, 40 to 69, and 70 or more. GetKpDetailText and GetLevelCode use the
     /// same cut points, so change all three together.
     /// </summary>
-    private string GetKpLabel(int x)
+    private string GetKpLabel(int score)
     {
-        string y;
-        if (x < 70)
+        string label;
+        if (score < 70)
         {
-            if (x < 40)
+            if (score < 40)
             {
-                y = (language == default) ? StringTable.LookupString501() : StringTable.LookupString500();
+                label = (language == default) ? StringTable.LookupString501() : StringTable.LookupString500();
             }
             else
             {
-                y = (language == default) ? StringTable.LookupString503() : StringTable.LookupString502();
+                label = (language == default) ? StringTable.LookupString503() : StringTable.LookupString502();
             }
         }
         else
         {
-            y = (language == default) ? StringTable.LookupString505() : StringTable.LookupString504();
+            label = (language == default) ? StringTable.LookupString505() : StringTable.LookupString504();
         }
-        return y;
+        return label;
     }
-    private string GetKpDetailText(int x)
+    private string GetKpDetailText(int score)
     {
-        string y;
-        if (x < 70)
+        string text;
+        if (score < 70)
         {
-            if (x < 40)
+            if (score < 40)
             {
-                y = (language == default) ? StringTable.LookupString507() : StringTable.LookupString506();
+                text = (language == default) ? StringTable.LookupString507() : StringTable.LookupString506();
             }
             else
             {
-                y = (language == default) ? StringTable.LookupString509() : StringTable.LookupString508();
+                text = (language == default) ? StringTable.LookupString509() : StringTable.LookupString508();
             }
         }
         else
         {
-            y = (language == default) ? StringTable.LookupString511() : StringTable.LookupString510();
+            text = (language == default) ? StringTable.LookupString511() : StringTable.LookupString510();
         }
-        return y;
+        return text;
     }
     /// <summary>
     /// Adds one note for each threshold that the frequency reaches. The checks run in ascending
     /// threshold order, so the list grows from the lowest entry to the highest.
     /// </summary>
-    private string JoinTopNotes(double x)
+    private string JoinTopNotes(double frequencyMhz)
     {
-        List<string> y = new List<string>();
+        List<string> notes = new List<string>();
 
         // Each check is a separate if, not an else-if, so every lower threshold also matches. For
         // example, 21.5 adds the five notes from 7.2 through 21.1.
-        if (x >= 7.2)
+        if (frequencyMhz >= 7.2)
         {
-            y.Add(StringTable.LookupString42());
+            notes.Add(StringTable.LookupString42());
         }
-        if (x >= 10.1)
+        if (frequencyMhz >= 10.1)
         {
-            y.Add(StringTable.LookupString43());
+            notes.Add(StringTable.LookupString43());
         }
-        if (x >= 14.1)
+        if (frequencyMhz >= 14.1)
         {
-            y.Add(StringTable.LookupString44());
+            notes.Add(StringTable.LookupString44());
         }
-        if (x >= 18.1)
+        if (frequencyMhz >= 18.1)
         {
-            y.Add(StringTable.LookupString45());
+            notes.Add(StringTable.LookupString45());
         }
-        if (x >= 21.1)
+        if (frequencyMhz >= 21.1)
         {
-            y.Add(StringTable.LookupString46());
+            notes.Add(StringTable.LookupString46());
         }
-        if (x >= 24.9)
+        if (frequencyMhz >= 24.9)
         {
-            y.Add(StringTable.LookupString47());
+            notes.Add(StringTable.LookupString47());
         }
         // The 27.0 check adds entry 49 before the 28.0 check adds entry 48. The list follows
         // threshold order, not entry number.
-        if (x >= 27.0)
+        if (frequencyMhz >= 27.0)
         {
-            y.Add(StringTable.LookupString49());
+            notes.Add(StringTable.LookupString49());
         }
-        if (x >= 28.0)
+        if (frequencyMhz >= 28.0)
         {
-            y.Add(StringTable.LookupString48());
+            notes.Add(StringTable.LookupString48());
         }
-        if (x >= 50.0)
+        if (frequencyMhz >= 50.0)
         {
-            y.Add(StringTable.LookupString50());
+            notes.Add(StringTable.LookupString50());
         }
 
-        if (y.Count > 0)
+        if (notes.Count > 0)
         {
             // TakeLast(4) keeps the four highest thresholds reached. For 21.5 that is the 10.1,
             // 14.1, 18.1 and 21.1 notes.
-            return string.Join(StringTable.LookupString150(), y.TakeLast(4));
+            return string.Join(StringTable.LookupString150(), notes.TakeLast(4));
         }
         // Reached when the frequency is below 7.2 or is NaN, because every comparison with NaN is
         // false.
@@ -147,57 +147,57 @@ public partial class MainWindow : Window
     /// Appends the suffix only when it is not already there, ignoring case, so calling this again
     /// does not double it.
     /// </summary>
-    private static string EnsureSuffix(string x)
+    private static string EnsureSuffix(string value)
     {
-        if (!x.EndsWith(StringTable.LookupString514(), StringComparison.OrdinalIgnoreCase))
+        if (!value.EndsWith(StringTable.LookupString514(), StringComparison.OrdinalIgnoreCase))
         {
-            return x + StringTable.LookupString514();
+            return value + StringTable.LookupString514();
         }
-        return x;
+        return value;
     }
-    private string GetStateText(BandState x)
+    private string GetStateText(BandState state)
     {
-        string y;
-        switch (x)
+        string text;
+        switch (state)
         {
             case BandState.Open:
-                y = ((language == default) ? StringTable.LookupString516() : StringTable.LookupString515());
+                text = ((language == default) ? StringTable.LookupString516() : StringTable.LookupString515());
                 break;
             case BandState.Marginal:
-                y = ((language == default) ? StringTable.LookupString518() : StringTable.LookupString517());
+                text = ((language == default) ? StringTable.LookupString518() : StringTable.LookupString517());
                 break;
             default:
-                y = ((language == default) ? StringTable.LookupString520() : StringTable.LookupString519());
+                text = ((language == default) ? StringTable.LookupString520() : StringTable.LookupString519());
                 break;
         }
-        return y;
+        return text;
     }
-    private static string GetStateCode(BandState x)
+    private static string GetStateCode(BandState state)
     {
-        string y;
-        switch (x)
+        string code;
+        switch (state)
         {
             case BandState.Open:
-                y = StringTable.LookupString140();
+                code = StringTable.LookupString140();
                 break;
             case BandState.Marginal:
-                y = StringTable.LookupString77();
+                code = StringTable.LookupString77();
                 break;
             default:
-                y = StringTable.LookupString152();
+                code = StringTable.LookupString152();
                 break;
         }
-        return y;
+        return code;
     }
     /// <summary>
     /// Same 40 and 70 cut points as GetKpLabel, and the same three codes as GetStateCode. A score
     /// of 70 or more maps to the code used for Open.
     /// </summary>
-    private static string GetLevelCode(int x)
+    private static string GetLevelCode(int score)
     {
-        if (x < 70)
+        if (score < 70)
         {
-            if (x < 40)
+            if (score < 40)
             {
                 return StringTable.LookupString152();
             }
@@ -209,11 +209,11 @@ public partial class MainWindow : Window
     /// NaN becomes the placeholder text instead of being formatted, so a missing value never shows
     /// up as a number.
     /// </summary>
-    private static string FormatOptionalValue(double x)
+    private static string FormatOptionalValue(double value)
     {
-        if (!double.IsNaN(x))
+        if (!double.IsNaN(value))
         {
-            return x.ToString(StringTable.LookupString127()) + StringTable.LookupString521();
+            return value.ToString(StringTable.LookupString127()) + StringTable.LookupString521();
         }
         return StringTable.LookupString123();
     }
@@ -221,44 +221,44 @@ public partial class MainWindow : Window
     /// Without both the data and the location, returns a tile with placeholder texts and no rows
     /// instead of computing anything.
     /// </summary>
-    private TileModel BuildBandReport(SolarData x, GeoLocation y)
+    private TileModel BuildBandReport(SolarData solar, GeoLocation location)
     {
-        if (x == null || y == null)
+        if (solar == null || location == null)
         {
             return new TileModel(StringTable.LookupString123(), StringTable.LookupString123(), Array.Empty<AdvisoryRow>());
         }
 
-        var c = ComputeForecast(x, y, DateTime.UtcNow);
-        var d = RegionOfPoint(y);
-        var e = BuildBandEntries(x, y, c.FrequencyMhz, d).ToArray();
+        var forecast = ComputeForecast(solar, location, DateTime.UtcNow);
+        var homeRegion = RegionOfPoint(location);
+        var entries = BuildBandEntries(solar, location, forecast.FrequencyMhz, homeRegion).ToArray();
         // Prefers the entry for the home region. Otherwise it takes the first entry, which is the
         // top-ranked one after the sort in BuildBandEntries. It is null only when there are no
         // entries.
-        var f = e.FirstOrDefault(q => q.Code == d) ?? e.FirstOrDefault();
+        var entry = entries.FirstOrDefault(q => q.Code == homeRegion) ?? entries.FirstOrDefault();
 
-        string ak = FormatOptionalValue(c.FrequencyMhz);
+        string forecastText = FormatOptionalValue(forecast.FrequencyMhz);
         // The region code and its value are added to the text only when the chosen entry is not
         // the home region.
-        string al = (f != null && f.Code != d) ? string.Concat(ak, StringTable.LookupString522(), f.Code, StringTable.LookupString150(), FormatOptionalValue(f.MufMhz)) : ak;
+        string tileText = (entry != null && entry.Code != homeRegion) ? string.Concat(forecastText, StringTable.LookupString522(), entry.Code, StringTable.LookupString150(), FormatOptionalValue(entry.MufMhz)) : forecastText;
 
         // Notes are based on the chosen entry's value when there is one, and fall back to the
         // computed forecast frequency otherwise.
-        return new TileModel(al, JoinTopNotes(f?.MufMhz ?? c.FrequencyMhz), e);
+        return new TileModel(tileText, JoinTopNotes(entry?.MufMhz ?? forecast.FrequencyMhz), entries);
     }
-    private IReadOnlyList<AdvisoryRow> BuildBandEntries(SolarData x, GeoLocation y, double am, string an)
+    private IReadOnlyList<AdvisoryRow> BuildBandEntries(SolarData solar, GeoLocation location, double mufMhz, string homeRegion)
     {
         var context = new EntryContext();
-        context.HomeCode = an;
-        context.Offset = am;
+        context.HomeCode = homeRegion;
+        context.Offset = mufMhz;
         context.Owner = this;
         context.Time = DateTime.UtcNow;
 
         // When no spot is selected, or its level matches none of the three texts, the value is 0.
         double geoBoost = BuildSelectedSpot()?.Level switch
         {
-            var ao when ao == StringTable.LookupString523() => 5.0,
-            var v when v == StringTable.LookupString524() => 3.5,
-            var v when v == StringTable.LookupString525() => 1.4,
+            var level when level == StringTable.LookupString523() => 5.0,
+            var level when level == StringTable.LookupString524() => 3.5,
+            var level when level == StringTable.LookupString525() => 1.4,
             _ => 0.0,
         };
         context.Penalty = geoBoost;
@@ -278,16 +278,16 @@ public partial class MainWindow : Window
                 orderby DelegateCache.Instance.GetPrioritySort(g) descending, DelegateCache.Instance.GetMufMhz(g) descending
                 select g).ToArray();
     }
-    private IReadOnlyList<HfCondition> BuildHfConditions(string ao, int v, SolarData solar, Coordinates geo, string an)
+    private IReadOnlyList<HfCondition> BuildHfConditions(string band, int baseScore, SolarData solar, Coordinates geo, string homeRegion)
     {
         var context = new ConditionContext();
-        context.BaseScore = v;
-        context.PrimaryCode = an;
-        context.Region = ao;
+        context.BaseScore = baseScore;
+        context.PrimaryCode = homeRegion;
+        context.Band = band;
         context.Time = DateTime.UtcNow;
         // Distance comes from the solar K text. When that text is missing or cannot be parsed it
         // is NaN.
-        context.Distance = ParseInvariantDouble(solar?.K ?? StringTable.LookupString123());
+        context.KIndex = ParseInvariantDouble(solar?.K ?? StringTable.LookupString123());
 
         // These levels use the same three texts as in BuildBandEntries, but with larger values:
         // 25, 20 and 8 here against 5.0, 3.5 and 1.4 there.
@@ -319,48 +319,48 @@ public partial class MainWindow : Window
     /// The primary code is left out, and at most the three best remaining entries by display score
     /// are listed.
     /// </summary>
-    private string BuildBandSummary(string ao, IReadOnlyList<HfCondition> v, string an)
+    private string BuildBandSummary(string band, IReadOnlyList<HfCondition> conditions, string homeRegion)
     {
         var filter = new ExcludeScoreCodeFilter();
-        filter.ExcludedCode = an;
-        var k = v.Where(filter.IsNotExcluded).OrderByDescending(DelegateCache.Instance.GetDisplayScore).Take(3).ToArray();
+        filter.ExcludedCode = homeRegion;
+        var top = conditions.Where(filter.IsNotExcluded).OrderByDescending(DelegateCache.Instance.GetDisplayScore).Take(3).ToArray();
 
         // Reached when every entry was excluded or the input list was empty.
-        if (k.Length == 0)
+        if (top.Length == 0)
         {
-            return (language != default) ? StringTable.LookupString526() + FormatBandLabel(ao) + StringTable.LookupString527() : StringTable.LookupString528() + FormatBandLabel(ao) + StringTable.LookupString529();
+            return (language != default) ? StringTable.LookupString526() + FormatBandLabel(band) + StringTable.LookupString527() : StringTable.LookupString528() + FormatBandLabel(band) + StringTable.LookupString529();
         }
 
-        var aq = string.Join(StringTable.LookupString421(), k.Select(DelegateCache.Instance.FormatRank));
-        return (language != default) ? StringTable.LookupString530() + LocalizeRegionDirect(filter.ExcludedCode) + StringTable.LookupString531() + FormatBandLabel(ao) + StringTable.LookupString532() + aq + StringTable.LookupString533() : StringTable.LookupString534() + LocalizeRegionDirect(filter.ExcludedCode) + StringTable.LookupString535() + FormatBandLabel(ao) + StringTable.LookupString536() + aq + StringTable.LookupString537();
+        var ranking = string.Join(StringTable.LookupString421(), top.Select(DelegateCache.Instance.FormatRank));
+        return (language != default) ? StringTable.LookupString530() + LocalizeRegionDirect(filter.ExcludedCode) + StringTable.LookupString531() + FormatBandLabel(band) + StringTable.LookupString532() + ranking + StringTable.LookupString533() : StringTable.LookupString534() + LocalizeRegionDirect(filter.ExcludedCode) + StringTable.LookupString535() + FormatBandLabel(band) + StringTable.LookupString536() + ranking + StringTable.LookupString537();
     }
     /// <summary>
     /// The check order sets the priority. The two storm levels win even when the solar data is
     /// null, then target bands, then low bands, then alternative bands.
     /// </summary>
-    private string GetOverallStatus(SolarData x, Coordinates y)
+    private string GetOverallStatus(SolarData solar, Coordinates alert)
     {
-        if (y != null && (y.Level == StringTable.LookupString524() || y.Level == StringTable.LookupString523()))
+        if (alert != null && (alert.Level == StringTable.LookupString524() || alert.Level == StringTable.LookupString523()))
         {
             return (language != default) ? StringTable.LookupString538() : StringTable.LookupString539();
         }
 
-        if (x == null)
+        if (solar == null)
         {
             return (language != default) ? StringTable.LookupString540() : StringTable.LookupString541();
         }
 
-        if (x.Bands.Any(DelegateCache.Instance.IsActiveTargetBand))
+        if (solar.Bands.Any(DelegateCache.Instance.IsActiveTargetBand))
         {
             return (language != default) ? StringTable.LookupString542() : StringTable.LookupString543();
         }
 
-        if (x.Bands.Any(DelegateCache.Instance.IsActiveLowBand))
+        if (solar.Bands.Any(DelegateCache.Instance.IsActiveLowBand))
         {
             return (language != default) ? StringTable.LookupString544() : StringTable.LookupString545();
         }
 
-        if (x.Bands.Any(DelegateCache.Instance.IsActiveAltBand))
+        if (solar.Bands.Any(DelegateCache.Instance.IsActiveAltBand))
         {
             return (language != default) ? StringTable.LookupString546() : StringTable.LookupString547();
         }
@@ -501,12 +501,12 @@ public partial class MainWindow : Window
         }
         return value;
     }
-    private (string, int, string, string, string) BuildReportText(SolarData x, Coordinates y)
+    private (string, int, string, string, string) BuildReportText(SolarData solar, Coordinates alert)
     {
         var now = DateTime.UtcNow;
         // Only the first summary row is used. With no rows, FirstOrDefault returns a default tuple
         // whose score is 0, and that leads to the waiting result below.
-        var best = GetSummaryRows(x, y, now).ToArray().FirstOrDefault();
+        var best = GetSummaryRows(solar, alert, now).ToArray().FirstOrDefault();
 
         // A placeholder band or a score of 0 or less returns the waiting tuple with score 0, and
         // no report is built.
@@ -557,7 +557,7 @@ public partial class MainWindow : Window
 
         // During the two storm levels, the headline, mode and quality are overwritten. The rating
         // and verdict still come from the score.
-        if (y != null && (y.Level == StringTable.LookupString524() || y.Level == StringTable.LookupString523()))
+        if (alert != null && (alert.Level == StringTable.LookupString524() || alert.Level == StringTable.LookupString523()))
         {
             headline = (language == default) ? StringTable.LookupString580() : StringTable.LookupString579();
             mode = (language == default) ? StringTable.LookupString582() : StringTable.LookupString581();
@@ -581,7 +581,7 @@ public partial class MainWindow : Window
         sb.AppendLine(((language == default) ? StringTable.LookupString594() : StringTable.LookupString593()) + StringTable.LookupString592() + best.Item1 + StringTable.LookupString595() + quality + StringTable.LookupString112() + ((language == default) ? StringTable.LookupString597() : StringTable.LookupString596()) + StringTable.LookupString592() + mode);
         sb.AppendLine(((language == default) ? StringTable.LookupString599() : StringTable.LookupString598()) + StringTable.LookupString592() + score + StringTable.LookupString600() + ((language == default) ? StringTable.LookupString602() : StringTable.LookupString601()) + StringTable.LookupString592() + rating + StringTable.LookupString112() + ((language == default) ? StringTable.LookupString604() : StringTable.LookupString603()) + StringTable.LookupString592() + verdict);
         sb.AppendLine();
-        sb.AppendLine(((language == default) ? StringTable.LookupString606() : StringTable.LookupString605()) + StringTable.LookupString592() + best.Item4 + StringTable.LookupString607() + (x?.HfSummary ?? StringTable.LookupString123()) + StringTable.LookupString608() + (x?.Sfi ?? StringTable.LookupString123()) + StringTable.LookupString609() + (x?.K ?? StringTable.LookupString123()) + StringTable.LookupString421() + ((language == default) ? StringTable.LookupString611() : StringTable.LookupString610()) + StringTable.LookupString150() + (y?.Level ?? StringTable.LookupString123()) + StringTable.LookupString168());
+        sb.AppendLine(((language == default) ? StringTable.LookupString606() : StringTable.LookupString605()) + StringTable.LookupString592() + best.Item4 + StringTable.LookupString607() + (solar?.HfSummary ?? StringTable.LookupString123()) + StringTable.LookupString608() + (solar?.Sfi ?? StringTable.LookupString123()) + StringTable.LookupString609() + (solar?.K ?? StringTable.LookupString123()) + StringTable.LookupString421() + ((language == default) ? StringTable.LookupString611() : StringTable.LookupString610()) + StringTable.LookupString150() + (alert?.Level ?? StringTable.LookupString123()) + StringTable.LookupString168());
         sb.AppendLine();
         sb.AppendLine((language == default) ? StringTable.LookupString613() : StringTable.LookupString612());
 

@@ -205,25 +205,25 @@ public partial class MainWindow : Window
         public int BaseScore;
         public string PrimaryCode;
         public DateTime Time;
-        public string Region;
+        public string Band;
         public int Penalty;
-        public double Distance;
+        public double KIndex;
 
         internal HfCondition AdjustScore(HfCondition condition)
         {
             // The per-band score is the base plus the path score for the current hour, minus the
             // penalty; the result is clamped to 0..100 only at the end, so intermediate values may
             // go negative.
-            int score = BaseScore + ScoreBandPath(PrimaryCode, condition.Code, Time.Hour, Region) - Penalty;
+            int score = BaseScore + ScoreBandPath(PrimaryCode, condition.Code, Time.Hour, Band) - Penalty;
             if (condition.Code == PrimaryCode)
             {
                 // Working the primary band against itself is heavily discounted so other bands
                 // rank above it.
                 score -= 28;
             }
-            // A NaN distance means the distance is unknown and must skip the penalty; NaN >= 4
+            // A NaN K index means the index is unknown and must skip the penalty; NaN >= 4
             // would be false anyway, but the explicit check states the rule.
-            if (!double.IsNaN(Distance) && Distance >= 4d)
+            if (!double.IsNaN(KIndex) && KIndex >= 4d)
             {
                 score -= 8;
             }
