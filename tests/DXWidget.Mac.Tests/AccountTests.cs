@@ -59,7 +59,7 @@ public class AccountTests
         commandsType.GetField("Owner")!.SetValue(commands, window);
 
         // The dashboard's last command; the licence check stops it before the request.
-        var opened = TestSetup.PagesOpenedDuring(() => commandsType.GetMethod("StartExit", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(commands, null));
+        var opened = TestSetup.PagesOpenedDuring(() => commandsType.GetMethod("OpenClientRegistration", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(commands, null));
 
         Assert.Equal([StringTable.LookupString2150()], opened);
         Assert.False(requests.Saw("/LookupString2151", 0.3));
@@ -71,7 +71,7 @@ public class AccountTests
         using var requests = new StandInRequests();
         var window = new MainWindow();
         window.Show();
-        Screen.Run(window, "LoadConfigAsync");
+        Screen.Run(window, "ShowConfigDialogAsync");
         var dialog = Screen.WaitForWindow(window, StringTable.LookupString2386());
         var status = Screen.Find<TextBlock>(dialog).Single(text => text.Text == StringTable.LookupString1827());
 
@@ -166,7 +166,7 @@ public class AccountTests
     {
         var window = new MainWindow();
         window.Show();
-        Screen.Run(window, "ScanRigAsync");
+        Screen.Run(window, "ShowVersionDialogAsync");
         var dialog = Screen.WaitForWindow(window, StringTable.gpk());
         var status = Screen.Find<TextBlock>(dialog).Single(text => text.Text == StringTable.gpp() || text.Text == 6 + StringTable.hfq());
 
@@ -223,8 +223,8 @@ public class AccountTests
     }
 
     [AvaloniaTheory]
-    [InlineData("ReloadSpotsAsync", "LookupString2102")]
-    [InlineData("ScanRigAsync", "gpk")]
+    [InlineData("ShowInfoDialogAsync", "LookupString2102")]
+    [InlineData("ShowVersionDialogAsync", "gpk")]
     public void InfoAndVersionScreensShowTheVersionAndTheClientId(string place, string title)
     {
         var window = new MainWindow();

@@ -77,7 +77,7 @@ public class ConditionsTests
         void Answer(string text)
         {
             // The hub's location button opens the location prompt.
-            var change = (Task)Screen.Run(window, "UploadLogAsync")!;
+            var change = (Task)Screen.Run(window, "ChangeLocationAsync")!;
             Screen.WaitUntil(() => window.OwnedWindows.Count > 0);
             var prompt = window.OwnedWindows[0];
             Screen.Find<TextBox>(prompt).Single().Text = text;
@@ -152,7 +152,7 @@ public class ConditionsTests
             """);
         var window = new MainWindow();
         window.Show();
-        Screen.Run(window, "LoadMarineAsync");
+        Screen.Run(window, "ShowContestsAsync");
         Screen.WaitUntil(() => window.OwnedWindows.Count > 0);
         var texts = Screen.Find<TextBlock>(window.OwnedWindows[0]).Select(text => text.Text ?? "").ToList();
         Assert.Contains(texts, text => text.Contains("Coming Sprint"));

@@ -39,7 +39,7 @@ public class LicenseTests
         var window = new MainWindow();
         window.Show();
         // The settings hub's licence button.
-        Screen.Run(window, "CloseAllAsync");
+        Screen.Run(window, "ShowLicenseDialogAsync");
         var dialog = Screen.WaitForWindow(window, StringTable.ggk());
         Assert.Contains(Screen.Find<TextBlock>(dialog), text => text.Text?.Contains(ClientIdentity.ClientId) == true);
 

@@ -64,18 +64,18 @@ public class ScreenTests
     }
 
     [AvaloniaTheory]
-    [InlineData("UploadLogAsync", "fvx")]
-    [InlineData("ShowConfirmAsync", "fvt")]
-    [InlineData("LoadStationAsync", "fwi")]
-    [InlineData("CloseAllAsync", "ggk")]
-    [InlineData("RunSubmitFlowAsync", "ggk")]
-    [InlineData("RefreshWindowsAsync", "LookupString1923")]
-    [InlineData("SaveLogAsync", "ghi")]
-    [InlineData("ScanRigAsync", "gpk")]
-    [InlineData("RunSelfTestAsync", "gpc")]
-    [InlineData("LoadRadarAsync", "LookupString2378")]
-    [InlineData("LoadMoonAsync", "LookupString1965")]
-    [InlineData("LoadConfigAsync", "LookupString2386")]
+    [InlineData("ChangeLocationAsync", "fvx")]
+    [InlineData("ShowModeDialogAsync", "fvt")]
+    [InlineData("ChangeCallsignAsync", "fwi")]
+    [InlineData("ShowLicenseDialogAsync", "ggk")]
+    [InlineData("ShowOpacityDialogAsync", "ggk")]
+    [InlineData("ImportSettingsAsync", "LookupString1923")]
+    [InlineData("ShowChoiceDialogAsync", "ghi")]
+    [InlineData("ShowVersionDialogAsync", "gpk")]
+    [InlineData("ShowAboutDialogAsync", "gpc")]
+    [InlineData("ShowListDialogAsync", "LookupString2378")]
+    [InlineData("ShowNoticeDialogAsync", "LookupString1965")]
+    [InlineData("ShowConfigDialogAsync", "LookupString2386")]
     public void SettingsHubAndDialogButtonsOpenTheirScreens(string member, string title)
     {
         Assert.Equal(Title(title), TitleOpenedBy(window => typeof(MainWindow).GetMethod(member, Members, Type.EmptyTypes)!.Invoke(window, null)));
@@ -84,24 +84,24 @@ public class ScreenTests
     [AvaloniaFact]
     public void MoreButtonOpensTheDetailScreen()
     {
-        Assert.Equal("heading", TitleOpenedBy(window => typeof(MainWindow).GetMethod("RefreshAsync", Members, [typeof(string), typeof(string), typeof(string)])!.Invoke(window, ["heading", "title", "caption"])));
+        Assert.Equal("heading", TitleOpenedBy(window => typeof(MainWindow).GetMethod("ShowDetailDialogAsync", Members, [typeof(string), typeof(string), typeof(string)])!.Invoke(window, ["heading", "title", "caption"])));
     }
 
     [AvaloniaTheory]
-    [InlineData("StartScan", "fyz")]
-    [InlineData("StartSearch", "gbs")]
-    [InlineData("StartExport", "gaj")]
-    [InlineData("StartImport", "LookupString2070")]
-    [InlineData("StartRefresh", "gfy")]
-    [InlineData("StartSave", "gbz")]
-    [InlineData("StartReload", "LookupString2088")]
-    [InlineData("StartFilter", "LookupString1970")]
-    [InlineData("StartSync", "LookupString2256")]
-    [InlineData("StartUpload", "gpt")]
-    [InlineData("StartDownload", "LookupString2243")]
-    [InlineData("StartPrint", "gqg")]
-    [InlineData("RunFirstStep", "gio")]
-    [InlineData("RunSecondStep", "LookupString1937")]
+    [InlineData("OpenSubmissionDialog", "fyz")]
+    [InlineData("OpenConditionsSummary", "gbs")]
+    [InlineData("OpenUpcomingBandsDialog", "gaj")]
+    [InlineData("OpenBandFilterDialog", "LookupString2070")]
+    [InlineData("OpenBandMonitor", "gfy")]
+    [InlineData("OpenBandDetails", "gbz")]
+    [InlineData("OpenTimeSlotsDialog", "LookupString2088")]
+    [InlineData("OpenReportDialog", "LookupString1970")]
+    [InlineData("OpenContests", "LookupString2256")]
+    [InlineData("OpenSettingsHub", "gpt")]
+    [InlineData("OpenDashboard", "LookupString2243")]
+    [InlineData("OpenLogDialog", "gqg")]
+    [InlineData("OpenSpotReport", "gio")]
+    [InlineData("OpenAntennaPlanner", "LookupString1937")]
     public void DashboardCommandsOpenTheirScreens(string command, string title)
     {
         var commandsType = typeof(MainWindow).GetNestedType("AsyncCommands", BindingFlags.NonPublic)!;

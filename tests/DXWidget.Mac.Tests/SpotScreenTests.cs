@@ -45,7 +45,7 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Screen.Run(window, "LoadTrendAsync");
+        Screen.Run(window, "ShowSpotReportAsync");
         var dialog = Screen.WaitForDialog(window);
 
         Assert.Equal(StringTable.gio(), dialog.Title);
@@ -65,7 +65,7 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Screen.Run(window, "LoadTrendAsync");
+        Screen.Run(window, "ShowSpotReportAsync");
         var dialog = Screen.WaitForWindow(window, StringTable.gio());
         Assert.Contains(Screen.Find<TextBlock>(dialog), text => SpotFeed.GetCachedSpots().Any(live => live.Callsign == text.Text));
         dialog.Close();
@@ -78,7 +78,7 @@ public class SpotScreenTests
         await LiveSpotAsync();
         var window = new MainWindow();
         window.Show();
-        Screen.Run(window, "LoadAlertsAsync");
+        Screen.Run(window, "ShowBandFilterDialogAsync");
         var dialog = Screen.WaitForDialog(window);
         Assert.Equal(StringTable.LookupString2070(), dialog.Title);
 
@@ -191,7 +191,7 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Screen.Run(window, "LoadRadarAsync");
+        Screen.Run(window, "ShowListDialogAsync");
         var dialog = Screen.WaitForDialog(window);
         var list = Screen.Find<ListBox>(dialog).Single();
         Assert.Contains("DL1ABC", list.ItemsSource!.Cast<string>());

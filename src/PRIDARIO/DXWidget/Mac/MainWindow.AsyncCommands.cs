@@ -11,17 +11,17 @@ public partial class MainWindow : Window
 {
     private sealed partial class AsyncCommands
     {
-        internal async Task RunFirstStep()
+        internal async Task OpenSpotReport()
         {
-            await Owner.RunGuardedAsync(Owner.LoadTrendAsync);
+            await Owner.RunGuardedAsync(Owner.ShowSpotReportAsync);
         }
 
-        internal async Task RunSecondStep()
+        internal async Task OpenAntennaPlanner()
         {
-            await Owner.RunGuardedAsync(Owner.LoadAlmanacAsync);
+            await Owner.RunGuardedAsync(Owner.ShowAntennaPlannerAsync);
         }
 
-        internal async Task RunThirdStep()
+        internal async Task OpenHelp()
         {
             await Owner.RunGuardedAsync(DelegateCache.Instance.ShowHelpAsync);
         }

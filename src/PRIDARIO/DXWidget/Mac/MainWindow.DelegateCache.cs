@@ -560,13 +560,13 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// The dialog closes first, and only then is the entry passed to ProcessResponseAsync. So
+        /// The dialog closes first, and only then is the entry passed to SelectSpotAsync. So
         /// any window that the response handling opens is not stacked on top of this dialog.
         /// </summary>
         internal async Task CloseAsync()
         {
             this.Dialog.Close();
-            await this.Owner.ProcessResponseAsync(this.Entry);
+            await this.Owner.SelectSpotAsync(this.Entry);
         }
 
         internal Task CloseDialogAsync()

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         {
             // The returned task is not awaited; any failure in the self-test does not reach this
             // method.
-            Owner.RunSelfTestAsync();
+            Owner.ShowAboutDialogAsync();
         }
 
         internal Task CloseWindowAsync()

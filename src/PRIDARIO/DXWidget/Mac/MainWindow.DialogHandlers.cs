@@ -106,7 +106,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadDetailsAsync()
         {
-            await owner.RefreshAsync((owner.language == 0) ? "HOLIDAYS_ONLY" : "KYUJITSU", (owner.language == 0) ? "Holiday-only setup" : "休日専用セットアップ", owner.GetCaptionNine());
+            await owner.ShowDetailDialogAsync((owner.language == 0) ? "HOLIDAYS_ONLY" : "KYUJITSU", (owner.language == 0) ? "Holiday-only setup" : "休日専用セットアップ", owner.GetCaptionNine());
         }
 
         internal Task CloseWindow()
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
 
         internal async Task RefreshDetailsAsync()
         {
-            await owner.RefreshAsync((owner.language == 0) ? "HOLIDAY_SEQUENCE" : "KYUJITSU_KIKAKU", (owner.language == 0) ? "Holiday sequence Golden Week" : "休日連続企画ゴールデンウィーク", owner.GetCaptionTen());
+            await owner.ShowDetailDialogAsync((owner.language == 0) ? "HOLIDAY_SEQUENCE" : "KYUJITSU_KIKAKU", (owner.language == 0) ? "Holiday sequence Golden Week" : "休日連続企画ゴールデンウィーク", owner.GetCaptionTen());
         }
 
         internal Task CloseWindow()
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadAsync()
         {
-            await owner.RefreshAsync((owner.language == 0) ? "SEASONAL" : "KISETSU", (owner.language == 0) ? "Seasonal enabled" : "季節企画を有効化", owner.GetCaptionThree());
+            await owner.ShowDetailDialogAsync((owner.language == 0) ? "SEASONAL" : "KISETSU", (owner.language == 0) ? "Seasonal enabled" : "季節企画を有効化", owner.GetCaptionThree());
         }
 
         internal Task CloseWindow()
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
 
         internal async Task ExportAsync()
         {
-            await owner.RefreshWindowsAsync();
+            await owner.ImportSettingsAsync();
         }
 
         internal Task CloseWindow()

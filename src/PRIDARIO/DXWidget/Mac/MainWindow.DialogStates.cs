@@ -96,7 +96,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadAsync()
         {
-            await this.Owner.RefreshAsync((int)this.Owner.language == 0 ? StringTable.LookupString2766() : StringTable.LookupString2765(), (int)this.Owner.language == 0 ? StringTable.LookupString2768() : StringTable.LookupString2767(), this.Owner.GetCaptionTwo());
+            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2766() : StringTable.LookupString2765(), (int)this.Owner.language == 0 ? StringTable.LookupString2768() : StringTable.LookupString2767(), this.Owner.GetCaptionTwo());
         }
 
         internal Task CloseWindow()
@@ -201,12 +201,12 @@ public partial class MainWindow : Window
 
         internal async Task InitializeAsync()
         {
-            await this.Owner.LoadRadarAsync();
+            await this.Owner.ShowListDialogAsync();
         }
 
         internal async Task ReloadAsync()
         {
-            await this.Owner.RefreshAsync((int)this.Owner.language == 0 ? StringTable.LookupString2772() : StringTable.LookupString2771(), (int)this.Owner.language == 0 ? StringTable.LookupString2774() : StringTable.LookupString2773(), this.Owner.GetCaptionFour());
+            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2772() : StringTable.LookupString2771(), (int)this.Owner.language == 0 ? StringTable.LookupString2774() : StringTable.LookupString2773(), this.Owner.GetCaptionFour());
         }
 
         internal Task CloseWindow()
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
 
         internal async Task RefreshAsync()
         {
-            await this.Owner.RefreshAsync((int)this.Owner.language == 0 ? StringTable.LookupString2776() : StringTable.LookupString2775(), (int)this.Owner.language == 0 ? StringTable.LookupString2778() : StringTable.LookupString2777(), this.Owner.GetCaptionFive());
+            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2776() : StringTable.LookupString2775(), (int)this.Owner.language == 0 ? StringTable.LookupString2778() : StringTable.LookupString2777(), this.Owner.GetCaptionFive());
         }
 
         internal Task CloseWindow()
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadAsync()
         {
-            await this.Owner.RefreshAsync((int)this.Owner.language == 0 ? StringTable.LookupString2780() : StringTable.LookupString2779(), (int)this.Owner.language == 0 ? StringTable.LookupString2782() : StringTable.LookupString2781(), this.Owner.GetCaptionSix());
+            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2780() : StringTable.LookupString2779(), (int)this.Owner.language == 0 ? StringTable.LookupString2782() : StringTable.LookupString2781(), this.Owner.GetCaptionSix());
         }
 
         internal Task CloseWindow()
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
 
         internal async Task RefreshAsync()
         {
-            await this.Owner.RefreshAsync((int)this.Owner.language == 0 ? StringTable.LookupString2784() : StringTable.LookupString2783(), (int)this.Owner.language == 0 ? StringTable.LookupString2786() : StringTable.LookupString2785(), this.Owner.GetCaptionSeven());
+            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2784() : StringTable.LookupString2783(), (int)this.Owner.language == 0 ? StringTable.LookupString2786() : StringTable.LookupString2785(), this.Owner.GetCaptionSeven());
         }
 
         internal Task CloseWindow()

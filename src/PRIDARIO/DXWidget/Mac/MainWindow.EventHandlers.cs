@@ -124,88 +124,15 @@ public partial class MainWindow : Window
 
     // What the machines await.
 
-    private Task ExportAdifAsync() => ImportSettingsAsync();
-
-    private Task LoadUvIndexAsync() => ShowStatusOverviewAsync();
-
-    private Task StartBackgroundAsync() => ShowColorSettingsDialogAsync();
-
-    private Task InitializeAsync() => ShowForecastDialogAsync();
-
     /// <summary>
     /// Keeps the spot cache filled between the dialogs that read it; the feed itself reuses a cache
     /// younger than its lifetime and never throws for one failing site.
     /// </summary>
-    private Task SyncSettingsAsync() => SpotFeed.FetchSpotsAsync(false);
+    private Task FillSpotCacheAsync() => SpotFeed.FetchSpotsAsync(false);
 
-    private Task ShowAlertAsync() => AnnounceTopSpotAsync();
+    private Task<string> GetVersionFooterAsync() => Task.FromResult(GetVersionFooter());
 
-    // The settings hub.
-
-    private Task UploadLogAsync() => ChangeLocationAsync();
-
-    private Task ShowConfirmAsync() => ShowModeDialogAsync();
-
-    private Task LoadStationAsync() => ChangeCallsignAsync();
-
-    private Task CloseAllAsync() => ShowLicenseDialogAsync();
-
-    private Task RunSubmitFlowAsync() => ShowOpacityDialogAsync();
-
-    private Task RefreshWindowsAsync() => ImportSettingsAsync();
-
-    private Task SaveLogAsync() => ShowChoiceDialogAsync();
-
-    // The view loaders of RunStartupActionAsync, in its order; the dashboard's commands below run
-    // the same loaders in the same order.
-
-    private Task LoadWeatherAsync() => ShowSubmissionDialogAsync();
-
-    private Task RefreshDataAsync() => ShowConditionsSummaryAsync();
-
-    private Task LoadForecastAsync() => ShowUpcomingBandsDialogAsync();
-
-    private Task LoadAlertsAsync() => ShowBandFilterDialogAsync();
-
-    private Task LoadTidesAsync() => ShowBandMonitorAsync();
-
-    private Task LoadSeaStateAsync() => ShowBandDetailsAsync();
-
-    private Task LoadAirQualityAsync() => ShowTimeSlotsDialogAsync();
-
-    private Task LoadSunriseAsync() => ShowReportDialogAsync();
-
-    private Task LoadMarineAsync() => ShowContestsAsync();
-
-    private Task LoadSettingsAsync() => ShowSettingsHubAsync();
-
-    private Task LoadStationsAsync() => ShowDashboardAsync();
-
-    private Task LoadHistoryAsync() => RegisterClientAsync();
-
-    private Task LoadTrendAsync() => ShowSpotReportAsync();
-
-    private Task LoadAlmanacAsync() => ShowAntennaPlannerAsync();
-
-    // Buttons inside dialogs.
-
-    private Task RefreshAsync(string code, string title, string caption) => ShowDetailDialogAsync(code, title, caption);
-
-    private Task LoadRadarAsync() => ShowListDialogAsync();
-
-    private Task LoadMoonAsync() => ShowNoticeDialogAsync();
-
-    private Task ProcessResponseAsync(Spot spot) => SelectSpotAsync(spot);
-
-    private Task PostReportAsync(string title, string message) => ShowNotificationAsync(title, message);
-
-    private Task ShowDialogAsync(string title, string message) => ShowMessageAsync(title, message);
-
-    private IEnumerable<(string, string, string, string)> EnumerateSummaryRows() => GetLabelRows();
-
-    private Task<string> RequestTokenAsync() => Task.FromResult(GetVersionFooter());
-
-    private Task<string> FetchVersionAsync() => Task.FromResult(GetVersionTitle());
+    private Task<string> GetVersionTitleAsync() => Task.FromResult(GetVersionTitle());
 
     /// <summary>
     /// A failure of the action is logged and goes no further, so a view that fails to open never
@@ -225,30 +152,30 @@ public partial class MainWindow : Window
 
     private sealed partial class AsyncCommands
     {
-        internal Task StartScan() => Owner.RunGuardedAsync(Owner.LoadWeatherAsync);
+        internal Task OpenSubmissionDialog() => Owner.RunGuardedAsync(Owner.ShowSubmissionDialogAsync);
 
-        internal Task StartSearch() => Owner.RunGuardedAsync(Owner.RefreshDataAsync);
+        internal Task OpenConditionsSummary() => Owner.RunGuardedAsync(Owner.ShowConditionsSummaryAsync);
 
-        internal Task StartExport() => Owner.RunGuardedAsync(Owner.LoadForecastAsync);
+        internal Task OpenUpcomingBandsDialog() => Owner.RunGuardedAsync(Owner.ShowUpcomingBandsDialogAsync);
 
-        internal Task StartImport() => Owner.RunGuardedAsync(Owner.LoadAlertsAsync);
+        internal Task OpenBandFilterDialog() => Owner.RunGuardedAsync(Owner.ShowBandFilterDialogAsync);
 
-        internal Task StartRefresh() => Owner.RunGuardedAsync(Owner.LoadTidesAsync);
+        internal Task OpenBandMonitor() => Owner.RunGuardedAsync(Owner.ShowBandMonitorAsync);
 
-        internal Task StartSave() => Owner.RunGuardedAsync(Owner.LoadSeaStateAsync);
+        internal Task OpenBandDetails() => Owner.RunGuardedAsync(Owner.ShowBandDetailsAsync);
 
-        internal Task StartReload() => Owner.RunGuardedAsync(Owner.LoadAirQualityAsync);
+        internal Task OpenTimeSlotsDialog() => Owner.RunGuardedAsync(Owner.ShowTimeSlotsDialogAsync);
 
-        internal Task StartFilter() => Owner.RunGuardedAsync(Owner.LoadSunriseAsync);
+        internal Task OpenReportDialog() => Owner.RunGuardedAsync(Owner.ShowReportDialogAsync);
 
-        internal Task StartSync() => Owner.RunGuardedAsync(Owner.LoadMarineAsync);
+        internal Task OpenContests() => Owner.RunGuardedAsync(Owner.ShowContestsAsync);
 
-        internal Task StartUpload() => Owner.RunGuardedAsync(Owner.LoadSettingsAsync);
+        internal Task OpenSettingsHub() => Owner.RunGuardedAsync(Owner.ShowSettingsHubAsync);
 
-        internal Task StartDownload() => Owner.RunGuardedAsync(Owner.LoadStationsAsync);
+        internal Task OpenDashboard() => Owner.RunGuardedAsync(Owner.ShowDashboardAsync);
 
-        internal Task StartPrint() => Owner.RunGuardedAsync(Owner.PublishAsync);
+        internal Task OpenLogDialog() => Owner.RunGuardedAsync(Owner.ShowLogDialogAsync);
 
-        internal Task StartExit() => Owner.RunGuardedAsync(Owner.LoadHistoryAsync);
+        internal Task OpenClientRegistration() => Owner.RunGuardedAsync(Owner.RegisterClientAsync);
     }
 }

@@ -126,24 +126,24 @@ public partial class MainWindow : Window
         AddInfoCard(c, 246.0, 238.0, 252.0, (language != 0) ? StringTable.LookupString2339() : StringTable.LookupString2112(), licenseText);
         // Buttons are laid out in rows at y = 316, 352 and 388, 36 units apart. Each x value is
         // the previous x plus the previous width plus a gap of about 8.
-        AddActionButton(c, 20.0, 316.0, 92.0, (language != 0) ? StringTable.LookupString1992() : StringTable.LookupString1993(), commands.StartScan, StringTable.LookupString179(), StringTable.LookupString173(), StringTable.LookupString180());
-        AddActionButton(c, 120.0, 316.0, 96.0, (language != 0) ? StringTable.LookupString2340() : StringTable.LookupString2341(), commands.StartSearch, StringTable.LookupString179(), StringTable.LookupString173(), StringTable.LookupString180());
-        AddActionButton(c, 224.0, 316.0, 96.0, (language != 0) ? StringTable.LookupString2342() : StringTable.LookupString2343(), commands.StartExport, StringTable.LookupString2344(), StringTable.LookupString2345(), StringTable.LookupString2211());
-        AddActionButton(c, 328.0, 316.0, 82.0, (language != 0) ? StringTable.LookupString2346() : StringTable.LookupString2347(), commands.StartImport, StringTable.LookupString2348(), StringTable.LookupString2349(), StringTable.LookupString152());
-        AddActionButton(c, 418.0, 316.0, 84.0, (language != 0) ? StringTable.LookupString2350() : StringTable.LookupString2351(), commands.StartRefresh, StringTable.LookupString2352(), StringTable.LookupString2353(), StringTable.LookupString2354());
-        AddActionButton(c, 510.0, 316.0, 62.0, StringTable.LookupString2355(), commands.StartSave, StringTable.LookupString2356(), StringTable.LookupString2357(), StringTable.LookupString2358());
-        AddActionButton(c, 20.0, 352.0, 92.0, StringTable.LookupString98(), commands.StartReload, StringTable.LookupString2359(), StringTable.LookupString2360(), StringTable.LookupString2361());
-        AddActionButton(c, 120.0, 352.0, 92.0, (language != 0) ? StringTable.LookupString2362() : StringTable.LookupString2363(), commands.StartFilter, StringTable.LookupString2364(), StringTable.LookupString2345(), StringTable.LookupString1968());
+        AddActionButton(c, 20.0, 316.0, 92.0, (language != 0) ? StringTable.LookupString1992() : StringTable.LookupString1993(), commands.OpenSubmissionDialog, StringTable.LookupString179(), StringTable.LookupString173(), StringTable.LookupString180());
+        AddActionButton(c, 120.0, 316.0, 96.0, (language != 0) ? StringTable.LookupString2340() : StringTable.LookupString2341(), commands.OpenConditionsSummary, StringTable.LookupString179(), StringTable.LookupString173(), StringTable.LookupString180());
+        AddActionButton(c, 224.0, 316.0, 96.0, (language != 0) ? StringTable.LookupString2342() : StringTable.LookupString2343(), commands.OpenUpcomingBandsDialog, StringTable.LookupString2344(), StringTable.LookupString2345(), StringTable.LookupString2211());
+        AddActionButton(c, 328.0, 316.0, 82.0, (language != 0) ? StringTable.LookupString2346() : StringTable.LookupString2347(), commands.OpenBandFilterDialog, StringTable.LookupString2348(), StringTable.LookupString2349(), StringTable.LookupString152());
+        AddActionButton(c, 418.0, 316.0, 84.0, (language != 0) ? StringTable.LookupString2350() : StringTable.LookupString2351(), commands.OpenBandMonitor, StringTable.LookupString2352(), StringTable.LookupString2353(), StringTable.LookupString2354());
+        AddActionButton(c, 510.0, 316.0, 62.0, StringTable.LookupString2355(), commands.OpenBandDetails, StringTable.LookupString2356(), StringTable.LookupString2357(), StringTable.LookupString2358());
+        AddActionButton(c, 20.0, 352.0, 92.0, StringTable.LookupString98(), commands.OpenTimeSlotsDialog, StringTable.LookupString2359(), StringTable.LookupString2360(), StringTable.LookupString2361());
+        AddActionButton(c, 120.0, 352.0, 92.0, (language != 0) ? StringTable.LookupString2362() : StringTable.LookupString2363(), commands.OpenReportDialog, StringTable.LookupString2364(), StringTable.LookupString2345(), StringTable.LookupString1968());
         // Both language branches use the same string, so this label does not change with the
         // language setting.
-        AddActionButton(c, 220.0, 352.0, 96.0, (language != 0) ? StringTable.LookupString2365() : StringTable.LookupString2365(), commands.StartSync, StringTable.LookupString2344(), StringTable.LookupString2345(), StringTable.LookupString2211());
-        AddActionButton(c, 324.0, 352.0, 104.0, (language != 0) ? StringTable.LookupString2366() : StringTable.LookupString2312(), commands.StartUpload, StringTable.LookupString2367(), StringTable.LookupString173(), StringTable.LookupString140());
-        AddActionButton(c, 436.0, 352.0, 88.0, StringTable.LookupString912(), commands.StartDownload, StringTable.LookupString2368(), StringTable.LookupString2369(), StringTable.LookupString2132());
-        AddActionButton(c, 532.0, 352.0, 92.0, (language != 0) ? StringTable.LookupString2370() : StringTable.LookupString2371(), commands.StartPrint, StringTable.LookupString191(), StringTable.LookupString117(), StringTable.LookupString2372());
-        AddActionButton(c, 20.0, 388.0, 104.0, StringTable.LookupString2293(), commands.StartExit, StringTable.LookupString179(), StringTable.LookupString173(), StringTable.LookupString140());
-        AddActionButton(c, 132.0, 388.0, 104.0, (language != 0) ? StringTable.LookupString2373() : StringTable.LookupString2374(), commands.RunFirstStep, StringTable.LookupString2348(), StringTable.LookupString2349(), StringTable.LookupString152());
-        AddActionButton(c, 244.0, 388.0, 104.0, (language != 0) ? StringTable.LookupString1942() : StringTable.LookupString1943(), commands.RunSecondStep, StringTable.LookupString2352(), StringTable.LookupString2353(), StringTable.LookupString2354());
-        AddActionButton(c, 356.0, 388.0, 104.0, (language != 0) ? StringTable.LookupString2375() : StringTable.LookupString2376(), commands.RunThirdStep, StringTable.LookupString2344(), StringTable.LookupString2345(), StringTable.LookupString2211());
+        AddActionButton(c, 220.0, 352.0, 96.0, (language != 0) ? StringTable.LookupString2365() : StringTable.LookupString2365(), commands.OpenContests, StringTable.LookupString2344(), StringTable.LookupString2345(), StringTable.LookupString2211());
+        AddActionButton(c, 324.0, 352.0, 104.0, (language != 0) ? StringTable.LookupString2366() : StringTable.LookupString2312(), commands.OpenSettingsHub, StringTable.LookupString2367(), StringTable.LookupString173(), StringTable.LookupString140());
+        AddActionButton(c, 436.0, 352.0, 88.0, StringTable.LookupString912(), commands.OpenDashboard, StringTable.LookupString2368(), StringTable.LookupString2369(), StringTable.LookupString2132());
+        AddActionButton(c, 532.0, 352.0, 92.0, (language != 0) ? StringTable.LookupString2370() : StringTable.LookupString2371(), commands.OpenLogDialog, StringTable.LookupString191(), StringTable.LookupString117(), StringTable.LookupString2372());
+        AddActionButton(c, 20.0, 388.0, 104.0, StringTable.LookupString2293(), commands.OpenClientRegistration, StringTable.LookupString179(), StringTable.LookupString173(), StringTable.LookupString140());
+        AddActionButton(c, 132.0, 388.0, 104.0, (language != 0) ? StringTable.LookupString2373() : StringTable.LookupString2374(), commands.OpenSpotReport, StringTable.LookupString2348(), StringTable.LookupString2349(), StringTable.LookupString152());
+        AddActionButton(c, 244.0, 388.0, 104.0, (language != 0) ? StringTable.LookupString1942() : StringTable.LookupString1943(), commands.OpenAntennaPlanner, StringTable.LookupString2352(), StringTable.LookupString2353(), StringTable.LookupString2354());
+        AddActionButton(c, 356.0, 388.0, 104.0, (language != 0) ? StringTable.LookupString2375() : StringTable.LookupString2376(), commands.OpenHelp, StringTable.LookupString2344(), StringTable.LookupString2345(), StringTable.LookupString2211());
         // The close button sits at the bottom right. 588 + 72 ends at 660, which keeps a 20-unit
         // margin like the left edge.
         AddButton(c, 588.0, 422.0, 72.0, StringTable.LookupString686(), commands.CloseWindow);
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         // The spot is stored before alerts are loaded, so the load sees the new selection.
         secondaryThemePanel = spot;
         // The load runs through the guarded runner rather than being awaited directly.
-        await RunGuardedAsync(LoadAlertsAsync);
+        await RunGuardedAsync(ShowBandFilterDialogAsync);
     }
 
     private async Task ShowConfigDialogAsync()

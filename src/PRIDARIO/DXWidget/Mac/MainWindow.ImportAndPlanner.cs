@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         DrawInfoCard(content, 292, 266, StringTable.LookupString1977(), GetKpLabel(score), scoreColor);
         DrawInfoCard(content, 292, 322, language == DisplayMode.English ? StringTable.LookupString1979() : StringTable.LookupString1978(), GetKpDetailText(score), scoreColor);
         AddTextBox(content, FormatRangeLabel(score), 20, 392, 540, 42);
-        AddActionButton(content, 390, 448, 80, language == DisplayMode.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), LoadMoonAsync);
+        AddActionButton(content, 390, 448, 80, language == DisplayMode.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), ShowNoticeDialogAsync);
         AddActionButton(content, 480, 448, 80, StringTable.LookupString686(), handler.CloseWindow);
         await handler.window.ShowDialog(this);
     }

@@ -125,9 +125,7 @@ public partial class MainWindow : Window
         UpdateClock();
     }
 
-    private Task RunAnimationAsync() => RunStartupActionAsync();
 
-    private Task CheckLicenseAsync() => RefreshLicenseAsync();
 
     /// <summary>
     /// Loads the solar report and the weather alert for the home location, shows them and caches

@@ -128,17 +128,17 @@ namespace PRIDARIO.DXWidget.Mac
 
         private async Task<string> LoadSummaryAsync()
         {
-            // Settings are synced before the fixed text is returned, so callers see the text only
-            // after syncing finishes.
-            await SyncSettingsAsync();
+            // The spot cache is filled before the fixed text is returned, so callers see the text only
+            // after the fetch finishes.
+            await FillSpotCacheAsync();
             return StringTable.gtd();
         }
 
         private async Task<string> LoadCombinedTextAsync()
         {
-            // The dialog is awaited first, so the token request starts only after it closes.
-            await ShowDialogAsync(StringTable.dgf(), StringTable.gte());
-            return await RequestTokenAsync();
+            // The dialog is awaited first, so the footer is read only after it closes.
+            await ShowMessageAsync(StringTable.dgf(), StringTable.gte());
+            return await GetVersionFooterAsync();
         }
 
         private static async Task<string> CompleteTextAsync()
@@ -152,8 +152,8 @@ namespace PRIDARIO.DXWidget.Mac
 
         private async Task<string> LoadTitleTextAsync()
         {
-            await ShowDialogAsync(StringTable.gtg(), StringTable.gth());
-            return await FetchVersionAsync();
+            await ShowMessageAsync(StringTable.gtg(), StringTable.gth());
+            return await GetVersionTitleAsync();
         }
 
         private async Task ActivateAsync()

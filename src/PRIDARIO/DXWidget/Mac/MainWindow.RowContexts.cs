@@ -332,27 +332,27 @@ public partial class MainWindow : Window
 
         internal async Task ApplyFirstOptionAsync()
         {
-            await Owner.UploadLogAsync();
+            await Owner.ChangeLocationAsync();
         }
 
         internal async Task ApplySecondOptionAsync()
         {
-            await Owner.ShowConfirmAsync();
+            await Owner.ShowModeDialogAsync();
         }
 
         internal async Task ApplyThirdOptionAsync()
         {
-            await Owner.LoadStationAsync();
+            await Owner.ChangeCallsignAsync();
         }
 
         internal async Task ApplyFourthOptionAsync()
         {
-            await Owner.CloseAllAsync();
+            await Owner.ShowLicenseDialogAsync();
         }
 
         internal async Task ApplyFifthOptionAsync()
         {
-            await Owner.RunSubmitFlowAsync();
+            await Owner.ShowOpacityDialogAsync();
         }
 
         internal Task CloseAndRefresh()
@@ -366,22 +366,22 @@ public partial class MainWindow : Window
 
         internal void RefreshMainWindow()
         {
-            Owner.RunSelfTestAsync();
+            Owner.ShowAboutDialogAsync();
         }
 
         internal async Task ApplySixthOptionAsync()
         {
-            await Owner.ScanRigAsync();
+            await Owner.ShowVersionDialogAsync();
         }
 
         internal async Task ApplySeventhOptionAsync()
         {
-            await Owner.RefreshWindowsAsync();
+            await Owner.ImportSettingsAsync();
         }
 
         internal async Task ApplyEighthOptionAsync()
         {
-            await Owner.SaveLogAsync();
+            await Owner.ShowChoiceDialogAsync();
         }
 
         internal Task CloseDialog()

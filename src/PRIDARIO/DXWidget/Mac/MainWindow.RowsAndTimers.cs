@@ -278,7 +278,7 @@ public partial class MainWindow : Window
 
     private void RefreshRows()
     {
-        CloseAllAsync();
+        ShowLicenseDialogAsync();
     }
 
     /// <summary>

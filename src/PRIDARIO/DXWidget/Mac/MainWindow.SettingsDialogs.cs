@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         double ecA = 84.0;
         // One row per summary entry, stepping 36 down from y 84; five rows end near 84 + 4 × 36 +
         // 28 = 256, clear of the buttons at y 300.
-        foreach (var row in EnumerateSummaryRows())
+        foreach (var row in GetLabelRows())
         {
             // A separate context per row so each button opens its own row's link instead of the
             // last one captured by the loop.
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Shows the transparency picker, but only with an active licence; without one it calls
-    /// CloseAllAsync and returns before any window is created, so nothing here is shown or awaited
+    /// ShowLicenseDialogAsync and returns before any window is created, so nothing here is shown or awaited
     /// in that case.
     /// </summary>
     private async Task ShowOpacityDialogAsync()
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         panel.Owner = this;
         if (!LicenseManager.HasActiveLicense())
         {
-            await CloseAllAsync();
+            await ShowLicenseDialogAsync();
             return;
         }
 

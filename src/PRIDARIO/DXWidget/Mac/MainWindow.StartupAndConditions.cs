@@ -35,58 +35,58 @@ public partial class MainWindow : Window
             switch (key)
             {
                 case var _ when key == StringTable.gau():
-                    await LoadWeatherAsync();
+                    await ShowSubmissionDialogAsync();
                     break;
                 case var _ when key == StringTable.gax():
                 case var _ when key == StringTable.gbc():
-                    await RefreshDataAsync();
+                    await ShowConditionsSummaryAsync();
                     break;
                 case var _ when key == StringTable.gbh():
                 case var _ when key == StringTable.gbd():
-                    await LoadForecastAsync();
+                    await ShowUpcomingBandsDialogAsync();
                     break;
                 case var _ when key == StringTable.gbe():
                 case var _ when key == StringTable.gbi():
-                    await LoadAlertsAsync();
+                    await ShowBandFilterDialogAsync();
                     break;
                 case var _ when key == StringTable.gbf():
                 case var _ when key == StringTable.gbj():
-                    await LoadTidesAsync();
+                    await ShowBandMonitorAsync();
                     break;
                 case var _ when key == StringTable.gav():
-                    await LoadSeaStateAsync();
+                    await ShowBandDetailsAsync();
                     break;
                 case var _ when key == StringTable.gbl():
-                    await LoadAirQualityAsync();
+                    await ShowTimeSlotsDialogAsync();
                     break;
                 case var _ when key == StringTable.gay():
                 case var _ when key == StringTable.gaz():
-                    await LoadSunriseAsync();
+                    await ShowReportDialogAsync();
                     break;
                 case var _ when key == StringTable.gbp():
-                    await LoadMarineAsync();
+                    await ShowContestsAsync();
                     break;
                 case var _ when key == StringTable.gba():
                 case var _ when key == StringTable.gbq():
-                    await LoadSettingsAsync();
+                    await ShowSettingsHubAsync();
                     break;
                 case var _ when key == StringTable.gaw():
-                    await LoadStationsAsync();
+                    await ShowDashboardAsync();
                     break;
                 case var _ when key == StringTable.gbg():
                 case var _ when key == StringTable.gbm():
-                    await PublishAsync();
+                    await ShowLogDialogAsync();
                     break;
                 case var _ when key == StringTable.gbn():
-                    await LoadHistoryAsync();
+                    await RegisterClientAsync();
                     break;
                 case var _ when key == StringTable.gbb():
                 case var _ when key == StringTable.gbr():
-                    await LoadTrendAsync();
+                    await ShowSpotReportAsync();
                     break;
                 case var _ when key == StringTable.gbk():
                 case var _ when key == StringTable.gbo():
-                    await LoadAlmanacAsync();
+                    await ShowAntennaPlannerAsync();
                     break;
             }
         }

@@ -86,7 +86,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Same single-await pattern as the machine above, awaiting SyncSettingsAsync.
+	/// Same single-await pattern as the machine above, awaiting FillSpotCacheAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepTwoStateMachine : IAsyncStateMachine
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.SyncSettingsAsync().GetAwaiter();
+					waiter = owner.FillSpotCacheAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Same single-await pattern, awaiting ShowAlertAsync.
+	/// Same single-await pattern, awaiting AnnounceTopSpotAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepThreeStateMachine : IAsyncStateMachine
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.ShowAlertAsync().GetAwaiter();
+					waiter = owner.AnnounceTopSpotAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for ExportAdifAsync.
+	/// Single-await machine for ImportSettingsAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepFiveStateMachine : IAsyncStateMachine
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.ExportAdifAsync().GetAwaiter();
+					waiter = owner.ImportSettingsAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -342,7 +342,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for LoadUvIndexAsync.
+	/// Single-await machine for ShowStatusOverviewAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepSixStateMachine : IAsyncStateMachine
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.LoadUvIndexAsync().GetAwaiter();
+					waiter = owner.ShowStatusOverviewAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for StartBackgroundAsync.
+	/// Single-await machine for ShowColorSettingsDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepSevenStateMachine : IAsyncStateMachine
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.StartBackgroundAsync().GetAwaiter();
+					waiter = owner.ShowColorSettingsDialogAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -456,7 +456,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for InitializeAsync.
+	/// Single-await machine for ShowForecastDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepEightStateMachine : IAsyncStateMachine
@@ -478,7 +478,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.InitializeAsync().GetAwaiter();
+					waiter = owner.ShowForecastDialogAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -595,7 +595,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for ReloadSpotsAsync.
+	/// Single-await machine for ShowInfoDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepTenStateMachine : IAsyncStateMachine
@@ -617,7 +617,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.ReloadSpotsAsync().GetAwaiter();
+					waiter = owner.ShowInfoDialogAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -652,7 +652,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for UploadReportAsync.
+	/// Single-await machine for ShowTopBandsDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct ApplyState : IAsyncStateMachine
@@ -674,7 +674,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.UploadReportAsync().GetAwaiter();
+					waiter = owner.ShowTopBandsDialogAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;
@@ -709,7 +709,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Single-await machine for LoadWeatherAsync.
+	/// Single-await machine for ShowSubmissionDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
 	private struct AwaitStepTwelveStateMachine : IAsyncStateMachine
@@ -731,7 +731,7 @@ public partial class MainWindow : Window
 				TaskAwaiter waiter;
 				if (num != 0)
 				{
-					waiter = owner.LoadWeatherAsync().GetAwaiter();
+					waiter = owner.ShowSubmissionDialogAsync().GetAwaiter();
 					if (!waiter.IsCompleted)
 					{
 						State = 0;

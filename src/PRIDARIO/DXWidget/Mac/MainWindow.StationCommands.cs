@@ -218,7 +218,7 @@ public partial class MainWindow : Window
                 $"{spot.Band}{StringTable.dgm()}{spot.FrequencyText}{StringTable.dgm()}{spot.Mode}{StringTable.dgm()}{spot.Utc.ToString(StringTable.LookupString379())}" +
                 $"{StringTable.fwo()}{workedStatus}{StringTable.dhk()}{BuildSpotterLabel(spot, filter.band)}";
 
-            await PostReportAsync(title, message);
+            await ShowNotificationAsync(title, message);
 
             await ProcessRequestAsync(spot);
         }

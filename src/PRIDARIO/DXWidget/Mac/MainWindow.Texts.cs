@@ -360,15 +360,7 @@ namespace PRIDARIO.DXWidget.Mac
             return language != 0 ? StringTable.LookupString690() : StringTable.LookupString691();
         }
 
-        private Task ReloadSpotsAsync()
-        {
-            return ShowInfoDialogAsync();
-        }
 
-        private Task PublishAsync()
-        {
-            return ShowLogDialogAsync();
-        }
 
         private static string GetVersionTitle()
         {
@@ -380,25 +372,9 @@ namespace PRIDARIO.DXWidget.Mac
             return StringTable.LookupString694() + AppConfig.DisplayVersion + StringTable.LookupString695();
         }
 
-        private Task UploadReportAsync()
-        {
-            return ShowTopBandsDialogAsync();
-        }
 
-        private Task LoadConfigAsync()
-        {
-            return ShowConfigDialogAsync();
-        }
 
-        private Task ScanRigAsync()
-        {
-            return ShowVersionDialogAsync();
-        }
 
-        private Task RunSelfTestAsync()
-        {
-            return ShowAboutDialogAsync();
-        }
 
         private static TextBox CreateTextBox(string text, double width, double height)
         {

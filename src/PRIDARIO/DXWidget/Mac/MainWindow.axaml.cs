@@ -110,12 +110,12 @@ public partial class MainWindow : Window
         ApplyBrushes();
         ShowCurrentStatus();
         LoadRemoteStatusAsync();
-        SyncSettingsAsync();
+        FillSpotCacheAsync();
         UpdateClockAsync();
-        ShowAlertAsync();
+        AnnounceTopSpotAsync();
         AppSettings.CheckForUpdateAsync(false);
-        CheckLicenseAsync();
-        RunAnimationAsync();
+        RefreshLicenseAsync();
+        RunStartupActionAsync();
     }
 
     private void WireButtonClicks()
