@@ -50,7 +50,7 @@ public class ConditionsTests
         window.Show();
 
         // The reload timer's handler fetches the report.
-        Screen.Run(window, "OnLoadedAsync", null, EventArgs.Empty);
+        Screen.Run(window, "OnReloadTickAsync", null, EventArgs.Empty);
         Screen.WaitUntil(() => Named<TextBlock>(window, "dateText").Text == "133");
         Assert.Equal("133", Named<TextBlock>(window, "dateText").Text);
         Assert.Equal("91", Named<TextBlock>(window, "countdownText").Text);
@@ -59,7 +59,7 @@ public class ConditionsTests
 
         // With the service down the report shown stays, and the next start shows the cached one.
         File.Delete(Path.Combine(StandIns.DataFolder, "solar.json"));
-        Screen.Run(window, "OnLoadedAsync", null, EventArgs.Empty);
+        Screen.Run(window, "OnReloadTickAsync", null, EventArgs.Empty);
         Thread.Sleep(2000);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("133", Named<TextBlock>(window, "dateText").Text);

@@ -171,7 +171,7 @@ public class SpotScreenTests
         var window = new MainWindow();
         window.Show();
 
-        Screen.Run(window, "OnRetryAsync", null!, EventArgs.Empty);
+        Screen.Run(window, "OnMinuteTickAsync", null!, EventArgs.Empty);
         Thread.Sleep(1500);
         Dispatcher.UIThread.RunJobs();
 

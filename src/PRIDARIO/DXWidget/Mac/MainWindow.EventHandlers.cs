@@ -14,108 +14,108 @@ public partial class MainWindow : Window
     // the way the compiler starts an async void method; the machines are paired with the handlers
     // in wiring order, the order in which they are declared.
 
-    private void OnLoadedAsync(object? sender, EventArgs e)
+    private void OnReloadTickAsync(object? sender, EventArgs e)
     {
-        var stateMachine = default(AwaitStepOneStateMachine);
+        var stateMachine = default(LoadRemoteStatusStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnTickAsync(object? sender, EventArgs e)
+    private void OnPanelTickAsync(object? sender, EventArgs e)
     {
-        var stateMachine = default(AwaitStepTwoStateMachine);
+        var stateMachine = default(FillSpotCacheStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnRetryAsync(object? sender, EventArgs e)
+    private void OnMinuteTickAsync(object? sender, EventArgs e)
     {
-        var stateMachine = default(AwaitStepThreeStateMachine);
+        var stateMachine = default(AnnounceTopSpotStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnClosingAsync(object? sender, EventArgs e)
+    private void OnOpenedAsync(object? sender, EventArgs e)
     {
-        var stateMachine = default(ClosingState);
+        var stateMachine = default(StartupPromptStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnSaveClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnImportSettingsClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(AwaitStepFiveStateMachine);
+        var stateMachine = default(ImportSettingsStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnResetClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnStatusOverviewClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(AwaitStepSixStateMachine);
+        var stateMachine = default(StatusOverviewStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnApplyClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnColorSettingsClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(AwaitStepSevenStateMachine);
+        var stateMachine = default(ColorSettingsStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnExportClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnForecastClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(AwaitStepEightStateMachine);
+        var stateMachine = default(ForecastDialogStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnImportClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnUpdateCheckClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(InitThenStepNineStateMachine);
+        var stateMachine = default(UpdateThenStatusStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnCopyClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnInfoClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(AwaitStepTenStateMachine);
+        var stateMachine = default(InfoDialogStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnOpenLinkAsync(object? sender, RoutedEventArgs e)
+    private void OnTopBandsClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(ApplyState);
+        var stateMachine = default(TopBandsStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;
         stateMachine.Builder.Start(ref stateMachine);
     }
 
-    private void OnRunClickedAsync(object? sender, RoutedEventArgs e)
+    private void OnSubmissionClickedAsync(object? sender, RoutedEventArgs e)
     {
-        var stateMachine = default(AwaitStepTwelveStateMachine);
+        var stateMachine = default(SubmissionDialogStateMachine);
         stateMachine.Builder = AsyncVoidMethodBuilder.Create();
         stateMachine.Owner = this;
         stateMachine.State = -1;

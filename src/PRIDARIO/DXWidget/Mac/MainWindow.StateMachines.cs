@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 	/// running, 0 means suspended on the awaiter, and -2 means finished.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepOneStateMachine : IAsyncStateMachine
+	private struct LoadRemoteStatusStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
 	/// Same single-await pattern as the machine above, awaiting FillSpotCacheAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepTwoStateMachine : IAsyncStateMachine
+	private struct FillSpotCacheStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
 	/// Same single-await pattern, awaiting AnnounceTopSpotAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepThreeStateMachine : IAsyncStateMachine
+	private struct AnnounceTopSpotStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
 	/// delay and state 1 means suspended on the prompt.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct ClosingState : IAsyncStateMachine
+	private struct StartupPromptStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ImportSettingsAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepFiveStateMachine : IAsyncStateMachine
+	private struct ImportSettingsStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -345,7 +345,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ShowStatusOverviewAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepSixStateMachine : IAsyncStateMachine
+	private struct StatusOverviewStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -402,7 +402,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ShowColorSettingsDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepSevenStateMachine : IAsyncStateMachine
+	private struct ColorSettingsStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ShowForecastDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepEightStateMachine : IAsyncStateMachine
+	private struct ForecastDialogStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -517,7 +517,7 @@ public partial class MainWindow : Window
 	/// faults, the second is never started.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct InitThenStepNineStateMachine : IAsyncStateMachine
+	private struct UpdateThenStatusStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ShowInfoDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepTenStateMachine : IAsyncStateMachine
+	private struct InfoDialogStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -655,7 +655,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ShowTopBandsDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct ApplyState : IAsyncStateMachine
+	private struct TopBandsStateMachine : IAsyncStateMachine
 	{
 		public int State;
 
@@ -712,7 +712,7 @@ public partial class MainWindow : Window
 	/// Single-await machine for ShowSubmissionDialogAsync.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
-	private struct AwaitStepTwelveStateMachine : IAsyncStateMachine
+	private struct SubmissionDialogStateMachine : IAsyncStateMachine
 	{
 		public int State;
 

@@ -78,10 +78,10 @@ public partial class MainWindow : Window
         dragGripText.PointerReleased += EndResizeDrag;
         dragGripText.Cursor = new Cursor(StandardCursorType.BottomRightCorner);
         clockTimer.Tick += OnRefreshTick;
-        reloadTimer.Tick += OnLoadedAsync;
+        reloadTimer.Tick += OnReloadTickAsync;
         statusTimer.Tick += DelegateCache.Instance.RunFirstAsyncHandler;
-        panelTimer.Tick += OnTickAsync;
-        minuteTimer.Tick += OnRetryAsync;
+        panelTimer.Tick += OnPanelTickAsync;
+        minuteTimer.Tick += OnMinuteTickAsync;
         dailyTimer.Tick += DelegateCache.Instance.RunSecondAsyncHandler;
         clockTimer.Start();
         reloadTimer.Start();
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         if (ConfigFileStore.LoadFlag())
             minuteTimer.Start();
         Closed += OnStopTimers;
-        Opened += OnClosingAsync;
+        Opened += OnOpenedAsync;
         PositionChanged += OnPointerMoved;
         SizeChanged += OnSizeChanged;
         PopulateChoices();
@@ -124,19 +124,19 @@ public partial class MainWindow : Window
         toolButtonTwo.Click += OnMinimizeClicked;
         topmostToggleButton.Click += OnSettingsClicked;
         modeButton.Click += OnHelpClicked;
-        toolButtonSix.Click += OnSaveClickedAsync;
-        toolButtonFive.Click += OnResetClickedAsync;
-        toolButtonFour.Click += OnApplyClickedAsync;
-        modeSwitchButton.Click += OnExportClickedAsync;
+        toolButtonSix.Click += OnImportSettingsClickedAsync;
+        toolButtonFive.Click += OnStatusOverviewClickedAsync;
+        toolButtonFour.Click += OnColorSettingsClickedAsync;
+        modeSwitchButton.Click += OnForecastClickedAsync;
         themeOneButton.Click += DelegateCache.Instance.ShowFirstResult;
         themeTwoButton.Click += DelegateCache.Instance.ShowSecondResult;
-        languageButton.Click += OnImportClickedAsync;
+        languageButton.Click += OnUpdateCheckClickedAsync;
         fullscreenButton.Click += DelegateCache.Instance.ShowThirdResult;
         muteButton.Click += DelegateCache.Instance.ShowFourthResult;
-        settingsButton.Click += OnCopyClickedAsync;
+        settingsButton.Click += OnInfoClickedAsync;
         helpButton.Click += DelegateCache.Instance.ShowFifthResult;
-        secondaryActionButton.Click += OnOpenLinkAsync;
-        primaryActionButton.Click += OnRunClickedAsync;
+        secondaryActionButton.Click += OnTopBandsClickedAsync;
+        primaryActionButton.Click += OnSubmissionClickedAsync;
     }
 
     private void PopulateChoices()
