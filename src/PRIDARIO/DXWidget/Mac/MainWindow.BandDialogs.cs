@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         // Shows at most 10 rows of height 30 under the 28-unit header, from y 170 to 498, just above
         // the report box at 502.
         AddTable(canvas, 20, 170, columns, cards, 30, 10);
-        AddTextBox(canvas, BuildReportText2(BuildCurrentInfo(), BuildSelectedSpot()), 20, 502, 720, 58);
+        AddTextBox(canvas, BuildConditionsSummaryText(BuildCurrentInfo(), BuildSelectedSpot()), 20, 502, 720, 58);
         AddActionButton(canvas, 20, 604, 112, language == AppLanguage.English ? StringTable.LookupString2084() : StringTable.LookupString2083(), panel.RefreshSpotsAsync);
         AddActionButton(canvas, 150, 604, 96, language == AppLanguage.English ? StringTable.LookupString2086() : StringTable.LookupString2085(), panel.InitializeAsync);
         AddActionButton(canvas, 560, 604, 80, language == AppLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), panel.ReloadAsync);
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ShowTimeSlotsDialogAsync()
     {
-        ListDialogContext2 context = new() { owner = this, window = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2088() : StringTable.LookupString2087(), 760, 500, null) };
+        TimeSlotsDialogContext context = new() { owner = this, window = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2088() : StringTable.LookupString2087(), 760, 500, null) };
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         context.window.Content = canvas;
         AddHeader(canvas, language == AppLanguage.English ? StringTable.LookupString2090() : StringTable.LookupString2089(), language == AppLanguage.English ? StringTable.LookupString2092() : StringTable.LookupString2091());

@@ -90,12 +90,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ListDialogContext2
+    private sealed class TimeSlotsDialogContext
     {
         public MainWindow owner;
         public Window window;
 
-        public ListDialogContext2()
+        public TimeSlotsDialogContext()
         {
         }
 
@@ -368,11 +368,11 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class CloseOnlyHandler2
+    private sealed class DetailDialogCloser
     {
         public Window window;
 
-        public CloseOnlyHandler2()
+        public DetailDialogCloser()
         {
         }
 

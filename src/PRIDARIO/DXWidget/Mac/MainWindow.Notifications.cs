@@ -76,7 +76,7 @@ namespace PRIDARIO.DXWidget.Mac
 
         private async Task ShowMessageAsync(string message, string detail)
         {
-            CloseHandler2 closer = new CloseHandler2();
+            MessageDialogCloser closer = new MessageDialogCloser();
             closer.window = CreateDialogWindow(message, 460, 190, null);
             StackPanel t = new StackPanel { Margin = new Thickness(18), Spacing = 14 };
             t.Children.Add(new TextBlock { Text = message, FontSize = 18, FontWeight = FontWeight.Bold, Foreground = Avalonia.Media.Brush.Parse(StringTable.dff()) });

@@ -183,7 +183,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ShowDetailDialogAsync(string heading, string title, string body)
     {
-        CloseOnlyHandler2 closer = new CloseOnlyHandler2();
+        DetailDialogCloser closer = new DetailDialogCloser();
         closer.window = CreateDialogWindow(heading, 690.0, 500.0, null);
         Canvas cv = new Canvas
         {

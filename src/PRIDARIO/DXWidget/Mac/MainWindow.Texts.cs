@@ -47,7 +47,7 @@ namespace PRIDARIO.DXWidget.Mac
             return language != 0 ? StringTable.LookupString629() : StringTable.LookupString630();
         }
 
-        private string BuildReportText2(SolarData item, Coordinates location)
+        private string BuildConditionsSummaryText(SolarData item, Coordinates location)
         {
             // At most four summary rows are used; with none, the placeholder string stands in for
             // the joined list.

@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class CloseHandler2
+    private sealed class MessageDialogCloser
     {
         public Window window;
 
