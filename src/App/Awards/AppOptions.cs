@@ -59,15 +59,15 @@ internal static class AppOptions
         {
             if (!File.Exists(LevelPath))
             {
-                return 2;
+                return DefaultLevel;
             }
 
-            return int.TryParse(File.ReadAllText(LevelPath).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? NormalizeLevel(result) : 2;
+            return int.TryParse(File.ReadAllText(LevelPath).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? NormalizeLevel(result) : DefaultLevel;
         }
         catch (Exception ex)
         {
             ConditionsCache.LogError(ex);
-            return 2;
+            return DefaultLevel;
         }
     }
 
@@ -92,7 +92,7 @@ internal static class AppOptions
     {
         if (level != 0 && level != 2 && level != 5 && level != 10 && level != 20)
         {
-            return 2;
+            return DefaultLevel;
         }
 
         return level;
