@@ -144,7 +144,7 @@ internal static class LocationResolver
 		}
 	}
 
-	public static async Task<GeoPoint?> LookupLocationAsync(string place, DisplayLanguage provider = default)
+	public static async Task<GeoPoint?> LookupLocationAsync(string place, DisplayLanguage language = default)
 	{
 		// Throws if place is null.
 		string trimmed = place.Trim();
@@ -161,13 +161,13 @@ internal static class LocationResolver
 		foreach (Func<Task<GeoPoint?>> lookup in string.IsNullOrWhiteSpace(region)
 			? new Func<Task<GeoPoint?>>[]
 			{
-				() => SearchPhotonAsync(candidate, provider, region),
-				() => SearchNominatimAsync(candidate, provider, region)
+				() => SearchPhotonAsync(candidate, language, region),
+				() => SearchNominatimAsync(candidate, language, region)
 			}
 			: new Func<Task<GeoPoint?>>[]
 			{
-				() => SearchNominatimAsync(candidate, provider, region),
-				() => SearchPhotonAsync(candidate, provider, region)
+				() => SearchNominatimAsync(candidate, language, region),
+				() => SearchPhotonAsync(candidate, language, region)
 			})
 		{
 			GeoPoint? result = await SafeInvokeAsync(lookup);
@@ -177,7 +177,7 @@ internal static class LocationResolver
 
 		// Last attempt runs on the whole trimmed text with Constants.ddk() as the filter. It also
 		// covers text for which GetCandidates yields nothing.
-		return await SafeInvokeAsync(() => SearchNominatimAsync(trimmed, provider, Constants.ddk()));
+		return await SafeInvokeAsync(() => SearchNominatimAsync(trimmed, language, Constants.ddk()));
 	}
 
 	/// <summary>
@@ -235,7 +235,7 @@ internal static class LocationResolver
 		if (result.TryGetProperty(Constants.ffo(), out JsonElement addressElement)
 		    && addressElement.ValueKind == JsonValueKind.Object)
 		{
-			string placeNumber = NormalizeText(
+			string resultName = NormalizeText(
 				FirstNonBlank(
 					addressElement,
 					Constants.ffi(),
@@ -248,7 +248,7 @@ internal static class LocationResolver
 					Constants.ffq()));
 			string normalizedPlace = NormalizeText(place);
 			// Largest bonus: the result's own place name appears inside the typed text.
-			if (!string.IsNullOrWhiteSpace(placeNumber) && normalizedPlace.Contains(placeNumber, StringComparison.OrdinalIgnoreCase))
+			if (!string.IsNullOrWhiteSpace(resultName) && normalizedPlace.Contains(resultName, StringComparison.OrdinalIgnoreCase))
 				score += 120;
 
 			if (!string.IsNullOrWhiteSpace(countryCode)
@@ -495,11 +495,11 @@ internal static class LocationResolver
 			: null;
 	}
 
-	private static async Task<GeoPoint?> SearchNominatimAsync(string query, DisplayLanguage provider, string countryCode)
+	private static async Task<GeoPoint?> SearchNominatimAsync(string query, DisplayLanguage language, string countryCode)
 	{
-		// The default provider value selects Constants.fgf(). Any other value selects
+		// The default language value selects Constants.fgf(). Any other value selects
 		// Constants.fka().
-		string url = Constants.hbh() + (provider == default ? Constants.fgf() : Constants.fka())
+		string url = Constants.hbh() + (language == default ? Constants.fgf() : Constants.fka())
 		             + Constants.hbi() + Uri.EscapeDataString(query)
 		             + (string.IsNullOrWhiteSpace(countryCode) ? Constants.ddk() : Constants.hbj() + Uri.EscapeDataString(countryCode.ToLowerInvariant()));
 
@@ -541,10 +541,10 @@ internal static class LocationResolver
 		return new GeoPoint(bestLatitude, bestLongitude, DescribeNominatimResult(result, query), Constants.fgb());
 	}
 
-	private static async Task<GeoPoint?> SearchPhotonAsync(string query, DisplayLanguage provider, string countryCode)
+	private static async Task<GeoPoint?> SearchPhotonAsync(string query, DisplayLanguage language, string countryCode)
 	{
 		string url = Constants.hbm() + Uri.EscapeDataString(query)
-		             + Constants.hbn() + (provider == default ? Constants.fgf() : Constants.fka())
+		             + Constants.hbn() + (language == default ? Constants.fgf() : Constants.fka())
 		             + Constants.hbo() + (string.IsNullOrWhiteSpace(countryCode) ? Constants.ddk() : Constants.hbp() + Uri.EscapeDataString(countryCode.ToUpperInvariant()));
 
 		using JsonDocument document = await WebJson.GetJsonAsync(url);
@@ -585,12 +585,12 @@ internal static class LocationResolver
 		string resultCountry = GetString(result, Constants.fff(), Constants.ddk());
 		// Joins the non-blank, case-insensitively distinct parts. When all are blank, the query
 		// itself becomes the label.
-		string comment = string.Join(Constants.dhv(), new[] { city, place, resultCountry }
+		string label = string.Join(Constants.dhv(), new[] { city, place, resultCountry }
 			.Where(static value => !string.IsNullOrWhiteSpace(value))
 			.Distinct(StringComparer.OrdinalIgnoreCase));
 
 		return new GeoPoint(bestLatitude, bestLongitude,
-			string.IsNullOrWhiteSpace(comment) ? query : comment, Constants.fgb());
+			string.IsNullOrWhiteSpace(label) ? query : label, Constants.fgb());
 	}
 
 	/// <summary>
