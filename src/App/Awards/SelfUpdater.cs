@@ -22,7 +22,7 @@ internal static class SelfUpdater
         // Re-entry guard: a second call while an update is being staged returns at once. The flag
         // is cleared in the finally block.
         if (_StartupUpdateRunning) { return; }
-        string? appBundlePath = FindSourceCheckingAppPath();
+        string? appBundlePath = FindRunningAppBundlePath();
         // Updating only happens from inside a .app bundle. Running outside one, such as from build
         // output, returns here without any network request.
         if (string.IsNullOrWhiteSpace(appBundlePath)) { return; }
@@ -91,7 +91,7 @@ internal static class SelfUpdater
         }
     }
 
-    private static string? FindSourceCheckingAppPath()
+    private static string? FindRunningAppBundlePath()
     {
         foreach (string candidate in new[]
         {
