@@ -44,14 +44,14 @@ internal static class WeatherClient
         // current-observation path.
         JsonElement current = doc.RootElement.GetProperty(Constants.ForecastCurrentKey());
         int    weatherCode   = GetInt(current, Constants.WeatherCodeKey());
-        double temperature   = GetNaN(current, Constants.ForecastTemperatureKey());
-        double humidity      = GetNaN(current, Constants.ForecastHumidityKey());
+        double temperature   = GetDoubleOrNaN(current, Constants.ForecastTemperatureKey());
+        double humidity      = GetDoubleOrNaN(current, Constants.ForecastHumidityKey());
         double windKmh       = GetDecimal(current, Constants.ForecastWindKey());
         // Gust is floored at the sustained wind, so a missing gust (read as 0) cannot make the
         // peak wind lower than the wind itself.
         double gustKmh       = Math.Max(windKmh, GetDecimal(current, Constants.ForecastGustKey()));
         double precip        = GetDecimal(current, Constants.ForecastPrecipitationKey());
-        double direction     = GetNaN(current, Constants.ForecastDirectionKey());
+        double direction     = GetDoubleOrNaN(current, Constants.ForecastDirectionKey());
         string directionText = double.IsNaN(direction) ? Constants.NoDirection() : CompassPoint(direction);
 
         bool thunderstorm = weatherCode is 95 or 96 or 99;
@@ -137,12 +137,12 @@ internal static class WeatherClient
             .GetProperty(Constants.CurrentInstantKey())
             .GetProperty(Constants.CurrentDetailsKey());
 
-        double temperature   = GetNaN(details, Constants.CurrentTemperatureKey());
-        double humidity      = GetNaN(details, Constants.CurrentHumidityKey());
+        double temperature   = GetDoubleOrNaN(details, Constants.CurrentTemperatureKey());
+        double humidity      = GetDoubleOrNaN(details, Constants.CurrentHumidityKey());
         // For example, 15.3 m/s gives 55.08 km/h, which earns 10 points, and 20 m/s gives 72 km/h,
         // which is still below the 75 band.
         double windKmh       = GetDecimal(details, Constants.CurrentWindKey()) * 3.6;  // m/s → km/h
-        double direction     = GetNaN(details, Constants.CurrentDirectionKey());
+        double direction     = GetDoubleOrNaN(details, Constants.CurrentDirectionKey());
         string directionText = double.IsNaN(direction) ? Constants.NoDirection() : CompassPoint(direction);
 
         // ── 2. Next hour ──────────────────────────────────────────────────────
@@ -253,8 +253,8 @@ internal static class WeatherClient
     /// come back as their raw JSON text.
     /// </summary>
     private static string GetString(JsonElement el, string key, string fallback = "") =>
-        el.TryGetProperty(key, out var v) && v.ValueKind != JsonValueKind.Null &&
-        !string.IsNullOrWhiteSpace(v.ToString()) ? v.ToString() : fallback;
+        el.TryGetProperty(key, out var value) && value.ValueKind != JsonValueKind.Null &&
+        !string.IsNullOrWhiteSpace(value.ToString()) ? value.ToString() : fallback;
 
     /// <summary>
     /// A fractional number such as 95.0 fails both TryGetInt32 and int.TryParse, so it returns 0
@@ -270,7 +270,7 @@ internal static class WeatherClient
     }
 
     private static int GetInt(JsonElement el, string key) =>
-        el.TryGetProperty(key, out var v) ? ParseInt(v) : 0;
+        el.TryGetProperty(key, out var value) ? ParseInt(value) : 0;
 
     private static double ParseDoubleLoose(JsonElement value)
     {
@@ -286,18 +286,18 @@ internal static class WeatherClient
     }
 
     private static double GetDecimal(JsonElement el, string key) =>
-        el.TryGetProperty(key, out var v) ? ParseDoubleLoose(v) : 0;
+        el.TryGetProperty(key, out var value) ? ParseDoubleLoose(value) : 0;
 
     /// <summary>
     /// A missing, null or unparseable value gives NaN, so the display shows its placeholder.
     /// GetDecimal returns 0 instead, so missing risk inputs add no points.
     /// </summary>
-    private static double GetNaN(JsonElement el, string key) =>
-        el.TryGetProperty(key, out var v) &&
-        double.TryParse(v.ToString().Replace(Constants.DecimalComma(), Constants.DecimalPoint()),
+    private static double GetDoubleOrNaN(JsonElement el, string key) =>
+        el.TryGetProperty(key, out var value) &&
+        double.TryParse(value.ToString().Replace(Constants.DecimalComma(), Constants.DecimalPoint()),
                         NumberStyles.Float,
-                        CultureInfo.InvariantCulture, out var d)
-        ? d
+                        CultureInfo.InvariantCulture, out var parsed)
+        ? parsed
         : double.NaN;
 
     /// <summary>
