@@ -16,23 +16,23 @@ internal static class DailyCallLimiter
 
     public static bool IsBelowDailyLimit(string call)
     {
-        string operatorCallsign = Normalize(call);
+        string normalizedCall = Normalize(call);
         int limit = DxSpots.ConfigFileStore.LoadLevel();
         int value;
         // A blank call is never below the limit, and level 0 means unlimited. Example: at level 5,
         // a call recorded five times today returns false.
-        return !string.IsNullOrWhiteSpace(operatorCallsign) && (limit <= 0 || !LoadCounts().TryGetValue(operatorCallsign, out value) || value < limit);
+        return !string.IsNullOrWhiteSpace(normalizedCall) && (limit <= 0 || !LoadCounts().TryGetValue(normalizedCall, out value) || value < limit);
     }
 
     public static void RecordAttempt(string call)
     {
-        string operatorCallsign = Normalize(call);
-        if (!string.IsNullOrWhiteSpace(operatorCallsign))
+        string normalizedCall = Normalize(call);
+        if (!string.IsNullOrWhiteSpace(normalizedCall))
         {
             Dictionary<string, int> dictionary = LoadCounts();
             // The whole file is read, changed and rewritten, and each save refreshes the date
             // stamp.
-            dictionary[operatorCallsign] = (dictionary.TryGetValue(operatorCallsign, out var value) ? (value + 1) : 1);
+            dictionary[normalizedCall] = (dictionary.TryGetValue(normalizedCall, out var value) ? (value + 1) : 1);
             SaveCounts(dictionary);
         }
     }
