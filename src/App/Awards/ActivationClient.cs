@@ -29,12 +29,12 @@ internal static class ActivationClient
 	{
 		for (int i = 0; i < args.Length; i++)
 		{
-			string s = args[i].Trim();
+			string argument = args[i].Trim();
 			// The flag form takes the next argument as its value; a trailing flag with nothing
 			// after it is passed over.
-			if (s.Equals(Constants.fmq(), StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length) return ValidateToken(args[i + 1]);
-			if (s.StartsWith(Constants.fmr(), StringComparison.OrdinalIgnoreCase)) return ValidateToken(s.Substring(Constants.fmr().Length));
-			if (s.StartsWith(Constants.fms(), StringComparison.OrdinalIgnoreCase)) return ValidateToken(ExtractTokenFromUri(s));
+			if (argument.Equals(Constants.fmq(), StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length) return ValidateToken(args[i + 1]);
+			if (argument.StartsWith(Constants.fmr(), StringComparison.OrdinalIgnoreCase)) return ValidateToken(argument.Substring(Constants.fmr().Length));
+			if (argument.StartsWith(Constants.fms(), StringComparison.OrdinalIgnoreCase)) return ValidateToken(ExtractTokenFromUri(argument));
 		}
 		return Constants.ddk();
 	}
@@ -43,15 +43,15 @@ internal static class ActivationClient
 	{
 		try
 		{
-			Uri u = new(text);
-			if (!u.Scheme.Equals(Constants.fmt(), StringComparison.OrdinalIgnoreCase)) return Constants.ddk();
-			foreach (string p in u.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+			Uri uri = new(text);
+			if (!uri.Scheme.Equals(Constants.fmt(), StringComparison.OrdinalIgnoreCase)) return Constants.ddk();
+			foreach (string pair in uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 			{
-				int i = p.IndexOf('=', StringComparison.Ordinal);
-				string k = i >= 0 ? p.Substring(0, i) : p;
+				int i = pair.IndexOf('=', StringComparison.Ordinal);
+				string key = i >= 0 ? pair.Substring(0, i) : pair;
 				// Either key is accepted and the first match wins. Its value gets a fixed
 				// substitution before being unescaped.
-				if (k.Equals(Constants.fmu(), StringComparison.OrdinalIgnoreCase) || k.Equals(Constants.fmv(), StringComparison.OrdinalIgnoreCase)) return Uri.UnescapeDataString((i >= 0 ? p.Substring(i + 1) : Constants.ddk()).Replace(Constants.fmw(), Constants.fmx(), StringComparison.Ordinal));
+				if (key.Equals(Constants.fmu(), StringComparison.OrdinalIgnoreCase) || key.Equals(Constants.fmv(), StringComparison.OrdinalIgnoreCase)) return Uri.UnescapeDataString((i >= 0 ? pair.Substring(i + 1) : Constants.ddk()).Replace(Constants.fmw(), Constants.fmx(), StringComparison.Ordinal));
 			}
 		}
 		catch (Exception e) { ConditionsCache.LogError(e); }
