@@ -15,14 +15,14 @@ internal static class TrustedClock
 	{
 		get
 		{
-			DateTime trustedUtc = DateTime.UtcNow.Date;
+			DateTime systemUtc = DateTime.UtcNow.Date;
 			// Recorded before the reads so the current run counts.
 			RecordLastSeen(DateTime.UtcNow);
-			DateTime protectedUtc = LoadLastSeen().Date;
-			DateTime highWatermark = LoadTrustedTime().Date;
-			DateTime result = trustedUtc;
-			if (protectedUtc > result) result = protectedUtc;
-			if (highWatermark > result) result = highWatermark;
+			DateTime lastSeenUtc = LoadLastSeen().Date;
+			DateTime trustedTimeUtc = LoadTrustedTime().Date;
+			DateTime result = systemUtc;
+			if (lastSeenUtc > result) result = lastSeenUtc;
+			if (trustedTimeUtc > result) result = trustedTimeUtc;
 			return result;
 		}
 	}
