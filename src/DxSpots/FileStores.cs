@@ -23,14 +23,14 @@ internal static class TextFileStore
 		}
 	}
 
-	public static void SaveText(string x)
+	public static void SaveText(string text)
 	{
 		try
 		{
 			// The data folder may not exist on first run; creating it first keeps the write from
 			// failing.
 			Directory.CreateDirectory(AppPaths.DataDirectory);
-			File.WriteAllText(TextFilePath, x.Trim());
+			File.WriteAllText(TextFilePath, text.Trim());
 		}
 		catch (Exception ex)
 		{
@@ -66,12 +66,12 @@ internal static class ConfigFileStore
 		}
 	}
 
-	public static void SaveFlag(bool x)
+	public static void SaveFlag(bool enabled)
 	{
 		try
 		{
 			Directory.CreateDirectory(AppPaths.DataDirectory);
-			File.WriteAllText(FlagFilePath, x ? StringTable.FlagOnText() : StringTable.LookupString405());
+			File.WriteAllText(FlagFilePath, enabled ? StringTable.FlagOnText() : StringTable.LookupString405());
 		}
 		catch (Exception ex)
 		{
@@ -85,25 +85,25 @@ internal static class ConfigFileStore
 		{
 			if (!File.Exists(LevelFilePath))
 			{
-				return 2;
+				return DefaultLevel;
 			}
 			// Text that is not an invariant integer, such as "2.5" or empty, gives 2; a parsed
 			// number still passes through NormalizeLevel, so "7" also gives 2.
-			return int.TryParse(File.ReadAllText(LevelFilePath).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? NormalizeLevel(result) : 2;
+			return int.TryParse(File.ReadAllText(LevelFilePath).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? NormalizeLevel(result) : DefaultLevel;
 		}
 		catch (Exception ex)
 		{
 			ErrorLog.LogError(ex);
-			return 2;
+			return DefaultLevel;
 		}
 	}
 
-	public static void SaveLevel(int x)
+	public static void SaveLevel(int level)
 	{
 		try
 		{
 			Directory.CreateDirectory(AppPaths.DataDirectory);
-			File.WriteAllText(LevelFilePath, NormalizeLevel(x).ToString(CultureInfo.InvariantCulture));
+			File.WriteAllText(LevelFilePath, NormalizeLevel(level).ToString(CultureInfo.InvariantCulture));
 		}
 		catch (Exception ex)
 		{
@@ -115,12 +115,12 @@ internal static class ConfigFileStore
 	/// Only 0, 2, 5, 10 and 20 are kept; any other value, including negatives, becomes the default
 	/// 2, so an out-of-range value never reaches the file or the caller.
 	/// </summary>
-	private static int NormalizeLevel(int x)
+	private static int NormalizeLevel(int level)
 	{
-		if (x != 0 && x != 2 && x != 5 && x != 10 && x != 20)
+		if (level != 0 && level != 2 && level != 5 && level != 10 && level != 20)
 		{
-			return 2;
+			return DefaultLevel;
 		}
-		return x;
+		return level;
 	}
 }
