@@ -19,7 +19,7 @@ internal static class AppState
     /// <summary>
     /// Throws with the licence check's message when the code does not activate.
     /// </summary>
-    public static async Task cxr(string code, bool preview)
+    public static async Task ActivateAsync(string code, bool preview)
     {
         var result = await Task.Run(() => LicenseManager.SaveLicense(code));
         if (!result.IsActive)
@@ -34,7 +34,7 @@ internal static class AppState
     /// <summary>
     /// Reads the state again from the stored licence.
     /// </summary>
-    public static async Task cxr()
+    public static async Task RefreshAsync()
     {
         Apply(await LicenseManager.LoadLicenseAsync());
     }
@@ -42,7 +42,7 @@ internal static class AppState
     /// <summary>
     /// Ends the session's state when the window closes.
     /// </summary>
-    public static void cxs()
+    public static void Reset()
     {
         IsActive = false;
         PreviewEnabled = false;

@@ -24,12 +24,12 @@ internal static class StartupPrompt
     /// <summary>
     /// Run by the two-minute status timer: the stored licence is checked again with the server.
     /// </summary>
-    public static Task cxt() => LicenseManager.LoadLicenseAsync();
+    public static Task CheckLicenseAsync() => LicenseManager.LoadLicenseAsync();
 
     /// <summary>
     /// Run by the six-hour timer: the stored licence's usage report.
     /// </summary>
-    public static Task dja() => Telemetry.ReportUsageAsync(LicenseManager.LoadLicenseText());
+    public static Task ReportUsageAsync() => Telemetry.ReportUsageAsync(LicenseManager.LoadLicenseText());
 
     public static async Task ShowPromptAsync(Window parent)
     {

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             {
                 StatusText.Text = (int)Owner.language == 0 ? StringTable.hex() : StringTable.hew();
                 StatusText.Foreground = Brush.Parse(StringTable.dgd());
-                await AppState.cxr(input, ToggleCheckBox.IsChecked.GetValueOrDefault());
+                await AppState.ActivateAsync(input, ToggleCheckBox.IsChecked.GetValueOrDefault());
                 // The keep-alive interval follows the preview flag set during activation: 4
                 // seconds with preview on, 15 seconds otherwise.
                 Owner.keepAliveTimer.Interval = TimeSpan.FromSeconds(AppState.PreviewEnabled ? 4 : 15);
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                await AppState.cxr();
+                await AppState.RefreshAsync();
                 // Starting always resets the keep-alive interval to 15 seconds, whatever the
                 // preview flag was, and unlocks the checkbox.
                 Owner.keepAliveTimer.Interval = TimeSpan.FromSeconds(15);

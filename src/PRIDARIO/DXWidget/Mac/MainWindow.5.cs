@@ -983,20 +983,20 @@ public partial class MainWindow : Window
 		public static Func<Task> CacheTaskFactory5;
 
 		/// <summary>
-		/// Async void handler, so an exception from StartupPrompt.cxt cannot be observed by the
+		/// Async void handler, so an exception from StartupPrompt.CheckLicenseAsync cannot be observed by the
 		/// event raiser. It surfaces on the synchronization context instead.
 		/// </summary>
 		internal async void RunFirstAsyncHandler(object sender, EventArgs e)
 		{
-			await StartupPrompt.cxt();
+			await StartupPrompt.CheckLicenseAsync();
 		}
 
 		/// <summary>
-		/// Same as the handler above, but awaiting StartupPrompt.dja.
+		/// Same as the handler above, but awaiting StartupPrompt.ReportUsageAsync.
 		/// </summary>
 		internal async void RunSecondAsyncHandler(object sender, EventArgs e)
 		{
-			await StartupPrompt.dja();
+			await StartupPrompt.ReportUsageAsync();
 		}
 
 		/// <summary>

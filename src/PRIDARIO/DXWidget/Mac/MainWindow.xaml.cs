@@ -218,7 +218,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Shutdown order: the pending layout save runs before the other timers stop, so a debounce
-    /// that is still waiting is flushed instead of lost. AppState.cxs() runs last, after no timer
+    /// that is still waiting is flushed instead of lost. AppState.Reset() runs last, after no timer
     /// can fire again.
     /// </summary>
     private void OnStopTimers(object sender, EventArgs e)
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
         reloadTimer.Stop();
         statusTimer.Stop();
         panelTimer.Stop();
-        AppState.cxs();
+        AppState.Reset();
     }
 
     /// <summary>
