@@ -82,7 +82,7 @@ internal static class SpotFeed
 
     /// <summary>
     /// Longest prefix first, so a more specific prefix wins over a shorter one that it also starts
-    /// with. Among prefixes of equal length, the higher score is tried first. Route relies on this
+    /// with. Among prefixes of equal length, the higher score is tried first. FindEntry relies on this
     /// order because it takes the first match.
     /// </summary>
     private static readonly IReadOnlyList<PrefixEntry> Ordered = Entities.OrderByDescending(x => x.Prefix.Length).ThenByDescending(x => x.Score).ToArray();
@@ -197,7 +197,7 @@ internal static class SpotFeed
 
         // The entity lookup comes before the number parsing, so the many unwanted calls are
         // dropped with little work.
-        var entity=Route(call);
+        var entity=FindEntry(call);
         if(entity is null) return null;
         if(!double.TryParse(freq, NumberStyles.Float, CultureInfo.InvariantCulture, out var frequencyMhz)) return null;
         var band=BandFrom(frequencyMhz); if(band==StringTable.LookupString123()) return null; var mode=ModeFrom(m.Groups["comment"].Value);
@@ -240,9 +240,9 @@ internal static class SpotFeed
     /// <summary>
     /// Returns the matched list prefix, or the input unchanged when nothing matches.
     /// </summary>
-    public static string NormalizePrefix(string candidate) => Route(candidate) is {} r ? r.Prefix : candidate;
+    public static string NormalizePrefix(string candidate) => FindEntry(candidate) is {} r ? r.Prefix : candidate;
 
-    private static PrefixEntry? Route(string candidate)
+    private static PrefixEntry? FindEntry(string candidate)
 
     {
         var c=candidate.Trim().ToUpperInvariant();
@@ -251,10 +251,10 @@ internal static class SpotFeed
         return Ordered.FirstOrDefault(x => c.StartsWith(x.Prefix, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static string CleanCall(string x)
+    private static string CleanCall(string call)
 
     {
-        var c=x.Trim().ToUpperInvariant();
+        var c=call.Trim().ToUpperInvariant();
         // For a portable call, the longest slash-separated part is kept, so "VP8/G4ABC" becomes
         // "G4ABC". When parts have equal length, the first one is kept, because the ordering is
         // stable.
@@ -272,11 +272,11 @@ internal static class SpotFeed
         return comment.Length<=80 ? comment : comment.Substring(0, 80);
     }
 
-    private static string BandFrom(double x)
+    private static string BandFrom(double frequency)
 
     {
         // This uses the same kHz rule as ParseLine. Band edges are inclusive at both ends.
-        var khz=x<1000?x*1000:x;
+        var khz=frequency<1000?frequency*1000:frequency;
         if(khz>=1800 && khz<=2000) return "160m";
         if(khz>=3500 && khz<=4000) return "80m";
         if(khz>=5330 && khz<=5410) return "60m";
