@@ -13,7 +13,7 @@ namespace DxSpots;
 internal static class ReportBuilder
 {
     private record struct XmlHolder(XDocument Document);
-    private record struct ReportFlags(bool AnyHigh, bool HasPrecipitationText, bool IsElevated, bool IsNight, bool IsTransition, double FirstValue, double SecondValue);
+    private record struct ReportFlags(bool AnyHigh, bool HasFlare, bool IsElevated, bool IsNight, bool IsTransition, double SolarFlux, double Sunspots);
 
     public static async Task<SolarData> LoadReport(DisplayMode mode)
     {
@@ -87,8 +87,7 @@ internal static class ReportBuilder
 
     private static async Task<string> ReadFirstValue(string[] uris, string[] keys, int decimals = 0)
     {
-        string[] array = uris;
-        foreach (string uri in array)
+        foreach (string uri in uris)
         {
             try
             {
@@ -240,8 +239,8 @@ internal static class ReportBuilder
 
     private static Conditions BuildConditions(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, DisplayMode mode)
     {
-        bool[] source = [solarFlux == StringTable.dfl(), sunspots == StringTable.dfl(), aIndex == StringTable.dfl(), kIndex == StringTable.dfl()];
-        if (Enumerable.Count(Enumerable.Where(source, (bool isMissing) => isMissing)) >= 3)
+        bool[] missing = [solarFlux == StringTable.dfl(), sunspots == StringTable.dfl(), aIndex == StringTable.dfl(), kIndex == StringTable.dfl()];
+        if (Enumerable.Count(Enumerable.Where(missing, (bool isMissing) => isMissing)) >= 3)
         {
             return new Conditions((mode == default) ? StringTable.fci() : StringTable.fch(), StringTable.fcj(), StringTable.dfl(), StringTable.dfl(), StringTable.dfl(), StringTable.dfl(), StringTable.dfl());
         }
@@ -266,13 +265,13 @@ internal static class ReportBuilder
     private static IReadOnlyList<BandCondition> BuildIndicators(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, DisplayMode mode)
     {
         ReportFlags flags = default(ReportFlags);
-        flags.FirstValue = ParseNumber(solarFlux);
-        flags.SecondValue = ParseNumber(sunspots);
+        flags.SolarFlux = ParseNumber(solarFlux);
+        flags.Sunspots = ParseNumber(sunspots);
         double aValue = ParseNumber(aIndex);
         double kValue = ParseNumber(kIndex);
         flags.AnyHigh = (kValue >= 5.0 && !double.IsNaN(kValue)) || (aValue >= 30.0 && !double.IsNaN(aValue));
         flags.IsElevated = (kValue >= 4.0 && !double.IsNaN(kValue)) || (aValue >= 20.0 && !double.IsNaN(aValue));
-        flags.HasPrecipitationText = xray.StartsWith(StringTable.dhc(), StringComparison.OrdinalIgnoreCase) || xray.StartsWith(StringTable.dhb(), StringComparison.OrdinalIgnoreCase);
+        flags.HasFlare = xray.StartsWith(StringTable.dhc(), StringComparison.OrdinalIgnoreCase) || xray.StartsWith(StringTable.dhb(), StringComparison.OrdinalIgnoreCase);
         DateTime now = DateTime.Now;
         int hour = now.Hour;
         flags.IsNight = hour < 6 || hour >= 20;
@@ -372,8 +371,7 @@ internal static class ReportBuilder
 
     private static string ReadXmlValue(string[] names, ref XmlHolder holder)
     {
-        string[] array = names;
-        foreach (string localName in array)
+        foreach (string localName in names)
         {
             string text = Enumerable.FirstOrDefault(holder.Document.Descendants(localName))?.Value?.Trim();
             if (!string.IsNullOrWhiteSpace(text))
@@ -390,7 +388,7 @@ internal static class ReportBuilder
         {
             return BandState.Poor;
         }
-        if (flags.AnyHigh || flags.HasPrecipitationText)
+        if (flags.AnyHigh || flags.HasFlare)
         {
             if (level == BandState.Good)
             {
@@ -421,15 +419,15 @@ internal static class ReportBuilder
         {
             return Adjust(BandState.Fair, ref flags);
         }
-        if (double.IsNaN(flags.FirstValue))
+        if (double.IsNaN(flags.SolarFlux))
         {
             return flags.IsElevated ? BandState.Poor : BandState.Fair;
         }
-        if (flags.FirstValue >= goodThreshold)
+        if (flags.SolarFlux >= goodThreshold)
         {
             return Adjust(BandState.Good, ref flags);
         }
-        if (flags.FirstValue >= fairThreshold)
+        if (flags.SolarFlux >= fairThreshold)
         {
             return Adjust(BandState.Fair, ref flags);
         }
@@ -442,12 +440,12 @@ internal static class ReportBuilder
         {
             return BandState.Poor;
         }
-        if (double.IsNaN(flags.FirstValue) && double.IsNaN(flags.SecondValue))
+        if (double.IsNaN(flags.SolarFlux) && double.IsNaN(flags.Sunspots))
         {
             return flags.IsElevated ? BandState.Poor : BandState.Fair;
         }
-        bool good = (!double.IsNaN(flags.FirstValue) && flags.FirstValue >= goodThreshold) || (!double.IsNaN(flags.SecondValue) && flags.SecondValue >= sunspotThreshold);
-        bool fair = (!double.IsNaN(flags.FirstValue) && flags.FirstValue >= fairThreshold) || (!double.IsNaN(flags.SecondValue) && flags.SecondValue >= sunspotThreshold * 0.65);
+        bool good = (!double.IsNaN(flags.SolarFlux) && flags.SolarFlux >= goodThreshold) || (!double.IsNaN(flags.Sunspots) && flags.Sunspots >= sunspotThreshold);
+        bool fair = (!double.IsNaN(flags.SolarFlux) && flags.SolarFlux >= fairThreshold) || (!double.IsNaN(flags.Sunspots) && flags.Sunspots >= sunspotThreshold * 0.65);
         if (good)
         {
             return Adjust(BandState.Good, ref flags);
