@@ -34,7 +34,7 @@ static class AppConfig
     /// <summary>
     /// The version check: the escaped client id is appended, and the reply is the latest version.
     /// </summary>
-    public static string Url => MacVersionUrl + "?clientId=";
+    public static string VersionCheckUrl => MacVersionUrl + "?clientId=";
 
     public static string DisplayVersion => Version + StringTable.LookupString932();
 

@@ -29,7 +29,7 @@ internal static class SelfUpdater
         _StartupUpdateRunning = true;
         try
         {
-            string latestVersion = (await WebJson.Http.GetStringAsync(PlatformInfo.Url + Uri.EscapeDataString(ClientIdentity.ClientId))).Trim();
+            string latestVersion = (await WebJson.Http.GetStringAsync(PlatformInfo.VersionCheckUrl + Uri.EscapeDataString(ClientIdentity.ClientId))).Trim();
             // Only a strictly newer remote version continues. An equal or older one returns.
             if (!CompareVersions(latestVersion, PlatformInfo.Version))
             {
