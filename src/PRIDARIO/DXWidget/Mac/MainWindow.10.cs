@@ -416,7 +416,7 @@ public partial class MainWindow : Window
 
         internal void RefreshHighlight()
         {
-            string current = Counter.LoadTheme();
+            string current = ThemeStore.LoadTheme();
             foreach ((string value, Button button) in Buttons)
             {
                 // The current value is compared ignoring case, so exactly the matching button is
@@ -437,10 +437,10 @@ public partial class MainWindow : Window
         {
             // The value is stored before resizing and saving so that both use the new selection;
             // the highlight is refreshed last.
-            Counter.SaveTheme(Label);
+            ThemeStore.SaveTheme(Label);
             Parent.Owner.ApplyScaledSize();
             Parent.Owner.SaveLayout();
-            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), Counter.GetThemeLabel(Parent.Owner.language));
+            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), ThemeStore.GetThemeLabel(Parent.Owner.language));
             Parent.RefreshHighlight();
             return Task.CompletedTask;
         }

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
 
         context.StatusText = AddLabel(
             context.ButtonCanvas,
-            (language == default ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + Counter.GetThemeLabel(language),
+            (language == default ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + ThemeStore.GetThemeLabel(language),
             18,
             116,
             250,

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         // The system scale is reduced to 88% and then kept between 0.7 and 1.24. For example, 2.0
         // gives 1.76, which is capped to 1.24, and 0.5 gives 0.44, which is raised to 0.7.
-        return Math.Clamp(Counter.LoadThemeScale() * 0.88, 0.7, 1.24);
+        return Math.Clamp(ThemeStore.LoadThemeScale() * 0.88, 0.7, 1.24);
     }
 
     private string JoinVisibleLabels()

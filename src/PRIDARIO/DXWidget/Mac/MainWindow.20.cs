@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ApplyScaledSize()
     {
-        var scale = Math.Clamp(Counter.LoadThemeScale(), MinScale, MaxScale);
+        var scale = Math.Clamp(ThemeStore.LoadThemeScale(), MinScale, MaxScale);
         Width = Math.Round(BaseSize * scale);
         Height = Math.Round(BaseSize * scale);
         SyncWindowScale();
