@@ -2,7 +2,6 @@
 // files use one, the App.Awards files hold the type under another. These aliases join each caller's
 // name to the one type that does the work.
 global using AlertSettings = App.Awards.ZoomStore;
-global using ApiClient = App.Awards.SupportReportSender;
 global using ApiHost = App.Awards.WebJson;
 global using AppLanguage = DxSpots.DisplayMode;
 global using AppSettings = App.Awards.SelfUpdater;
@@ -41,5 +40,6 @@ global using SolarData = App.Awards.PropagationReport;
 global using Spot = App.Awards.DxSpot;
 global using SubmissionForm = App.Awards.ContactRequest;
 global using SubscriptionStatus = DxSpots.ConnectionState;
+global using SupportReportSender = App.Awards.SupportReportSender;
 global using ThemeStore = App.Awards.ThemeStore;
 global using ValidationResult = App.Awards.FeedResult;

@@ -295,7 +295,7 @@ public partial class MainWindow : Window
             ErrorText.Text = (int)Owner.language == 0 ? StringTable.hfw() : StringTable.hfv();
             try
             {
-                await ApiClient.SendReportAsync(form);
+                await SupportReportSender.SendReportAsync(form);
                 // Succeeded is set before Close so that code reacting to the close can read it.
                 Succeeded = true;
                 Window8.Close();
@@ -305,9 +305,9 @@ public partial class MainWindow : Window
                 ErrorLog.LogError(ex);
                 SubmitButton.IsEnabled = true;
                 ErrorText.Foreground = Brush.Parse(StringTable.dgo());
-                // The server message is mapped to localized text by ApiClient rather than shown
+                // The server message is mapped to localized text by SupportReportSender rather than shown
                 // raw.
-                ErrorText.Text = ApiClient.PickSubjectText(ex.Message, Owner.language);
+                ErrorText.Text = SupportReportSender.PickSubjectText(ex.Message, Owner.language);
             }
         }
     }
