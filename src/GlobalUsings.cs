@@ -4,7 +4,6 @@
 global using AlertSettings = App.Awards.ZoomStore;
 global using ApiHost = App.Awards.WebJson;
 global using AppLanguage = DxSpots.DisplayMode;
-global using AppSettings = App.Awards.SelfUpdater;
 global using BandCatalog = App.Awards.BandListStore;
 global using BandCondition = App.Awards.BandStatus;
 global using BandModeProfile = App.Awards.BandModeFilter;
@@ -36,6 +35,7 @@ global using PlatformInfo = DxSpots.AppConfig;
 global using PositionStore = App.Awards.PositionStore;
 global using ProfileStore = App.Awards.ConditionsService;
 global using RadioControl = App.Awards.AppOptions;
+global using SelfUpdater = App.Awards.SelfUpdater;
 global using SolarData = App.Awards.PropagationReport;
 global using Spot = App.Awards.DxSpot;
 global using SubmissionForm = App.Awards.ContactRequest;

@@ -145,7 +145,7 @@ namespace PRIDARIO.DXWidget.Mac
         {
             // The setting is changed synchronously; the await only keeps the Task-returning
             // signature.
-            AppSettings.CheckForUpdateAsync(false);
+            SelfUpdater.CheckForUpdateAsync(false);
             await Task.CompletedTask;
             return StringTable.gtf();
         }

@@ -513,7 +513,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Awaits AppSettings.CheckForUpdateAsync(false) first and only then LoadRemoteStatusAsync. If the first call
+	/// Awaits SelfUpdater.CheckForUpdateAsync(false) first and only then LoadRemoteStatusAsync. If the first call
 	/// faults, the second is never started.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
 				{
 					if (num != 0)
 					{
-						waiter = AppSettings.CheckForUpdateAsync(false).GetAwaiter();
+						waiter = SelfUpdater.CheckForUpdateAsync(false).GetAwaiter();
 						if (!waiter.IsCompleted)
 						{
 							State = 0;

@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         SyncSettingsAsync();
         UpdateClockAsync();
         ShowAlertAsync();
-        AppSettings.CheckForUpdateAsync(false);
+        SelfUpdater.CheckForUpdateAsync(false);
         CheckLicenseAsync();
         RunAnimationAsync();
     }
