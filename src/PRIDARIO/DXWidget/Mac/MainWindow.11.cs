@@ -64,7 +64,7 @@ public partial class MainWindow : Window
 
     private async Task ChangeLocationAsync()
     {
-        string currentValue = CallsignService.GetCachedCity();
+        string currentValue = LocationResolver.GetCachedCity();
 
         string title = language == default ? StringTable.fvx() : StringTable.fvw();
 
@@ -83,17 +83,17 @@ public partial class MainWindow : Window
         // Blank input clears the stored location and still reloads the remote status.
         if (string.IsNullOrWhiteSpace(input))
         {
-            CallsignService.ClearSavedLocation();
+            LocationResolver.ClearSavedLocation();
             hourLabelTwo.Text = language == default ? StringTable.fwc() : StringTable.fwb();
             await LoadRemoteStatusAsync();
             return;
         }
 
-        GeoLocation? location = await CallsignService.LookupLocationAsync(input, language);
+        GeoLocation? location = await LocationResolver.LookupLocationAsync(input, language);
 
         if (location is not null)
         {
-            CallsignService.SaveLocation(location);
+            LocationResolver.SaveLocation(location);
             hourLabelTwo.Text = language == default ? StringTable.fwe() + location.City : StringTable.fwd() + location.City;
         }
         else
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            return await CallsignService.ResolveLocationAsync();
+            return await LocationResolver.ResolveLocationAsync();
         }
         catch (Exception ex)
         {
@@ -285,14 +285,14 @@ public partial class MainWindow : Window
         try
         {
             return
-                await CallsignService.ResolveLocationAsync();
+                await LocationResolver.ResolveLocationAsync();
         }
         catch (Exception ex)
         {
             ErrorLog.LogError(ex);
 
             string callsign =
-                CallsignService.GetCachedCity();
+                LocationResolver.GetCachedCity();
 
             return
                 new(
