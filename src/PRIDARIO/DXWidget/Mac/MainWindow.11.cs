@@ -205,7 +205,7 @@ public partial class MainWindow : Window
             initialText = key;
             primaryThemePanel = spot;
 
-            CallsignValidator.RecordAttempt(spot.Callsign);
+            DailyCallLimiter.RecordAttempt(spot.Callsign);
 
             string title =
                 language == default ? StringTable.fwn() : StringTable.fwm();

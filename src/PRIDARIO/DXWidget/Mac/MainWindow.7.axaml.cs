@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         {
             // A spot must score 82 or more and have a callsign that is valid and not blocked. Only
             // then is the region filter applied.
-            return spot.Score >= 82 && !CallsignBlocklist.IsListed(spot.Callsign) && CallsignValidator.IsBelowDailyLimit(spot.Callsign) && MatchesRegionFilter(spot, band);
+            return spot.Score >= 82 && !CallsignBlocklist.IsListed(spot.Callsign) && DailyCallLimiter.IsBelowDailyLimit(spot.Callsign) && MatchesRegionFilter(spot, band);
         }
 
         internal int GetPriority(Spot spot)
