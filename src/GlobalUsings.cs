@@ -1,6 +1,7 @@
 // The program's code names several of its types under two names: the DxSpots, Core and window
 // files use one, the App.Awards files hold the type under another. These aliases join each caller's
 // name to the one type that does the work.
+global using ActivationResult = App.Awards.ActivationResult;
 global using AlertSettings = App.Awards.ZoomStore;
 global using ApiHost = App.Awards.WebJson;
 global using AppLanguage = DxSpots.DisplayMode;
@@ -28,7 +29,6 @@ global using FilterPersistence = App.Awards.BandModeStore;
 global using FooterProvider = App.Awards.IdentityStore;
 global using GeoLocation = App.Awards.GeoPoint;
 global using ImageExport = App.Awards.FileSnapshot;
-global using IncomingMessage = App.Awards.ActivationResult;
 global using LicenseParser = DxSpots.LicenseManager;
 global using LocationResolver = App.Awards.LocationResolver;
 global using PlatformInfo = DxSpots.AppConfig;

@@ -580,7 +580,7 @@ public partial class MainWindow : Window
     {
         public MainWindow Owner;
 
-        public IncomingMessage Outcome;
+        public ActivationResult Outcome;
 
         /// <summary>
         /// async void, so an exception thrown after the first await is not returned to the caller.
