@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         settings.FirstCheckBox = new CheckBox
         {
             Content = StringTable.gpw(),
-            IsChecked = RadioControl.ReadFlag(),
+            IsChecked = AppOptions.ReadFlag(),
             Foreground = Brush.Parse(StringTable.dff()),
             Background = Brush.Parse(StringTable.dhg()),
             FontSize = 12.0

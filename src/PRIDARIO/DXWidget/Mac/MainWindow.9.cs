@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         internal void OnFirstCheckToggled(object sender, RoutedEventArgs e)
         {
             // An indeterminate (null) checkbox state counts as unchecked.
-            RadioControl.WriteFlag(FirstCheckBox.IsChecked.GetValueOrDefault());
+            AppOptions.WriteFlag(FirstCheckBox.IsChecked.GetValueOrDefault());
         }
 
         internal void OnSecondCheckToggled(object sender, RoutedEventArgs e)
