@@ -459,7 +459,7 @@ public partial class MainWindow : Window
             string languageCode = (int)Owner.language == 0 ? StringTable.fez() : StringTable.fie();
             // Both the client id and the footer value are URI-escaped before being placed in the
             // query string.
-            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(FooterProvider.LoadIdentity()) + StringTable.fty() + languageCode);
+            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(IdentityStore.LoadIdentity()) + StringTable.fty() + languageCode);
             return Task.CompletedTask;
         }
 

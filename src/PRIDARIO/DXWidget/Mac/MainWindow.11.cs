@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         string? input = await ShowPromptAsync(
             language == default ? StringTable.fwi() : StringTable.fwh(),
             language == default ? StringTable.fwk() : StringTable.fwj(),
-            FooterProvider.LoadIdentity(),
+            IdentityStore.LoadIdentity(),
             null,
             220,
             54);
@@ -121,8 +121,8 @@ public partial class MainWindow : Window
         // Any non-null input is stored as the callsign, including an empty string.
         if (input is not null)
         {
-            FooterProvider.SaveIdentity(input);
-            CallsignText.Text = FooterProvider.LoadIdentityOrDefault();
+            IdentityStore.SaveIdentity(input);
+            CallsignText.Text = IdentityStore.LoadIdentityOrDefault();
         }
     }
 

@@ -191,7 +191,7 @@ public partial class MainWindow : Window
             ConfigFileStore.LoadFlag() ? StringTable.LookupString140() : StringTable.LookupString306());
 
         // A null or empty callsign shows a fallback string instead.
-        string callsign = FooterProvider.LoadIdentity();
+        string callsign = IdentityStore.LoadIdentity();
         DrawHeaderBox(canvas, 518d, 86d, 278d, StringTable.LookupString212(),
             callsign != null && callsign.Length > 0 ? callsign : StringTable.LookupString1906(),
             StringTable.LookupString303());

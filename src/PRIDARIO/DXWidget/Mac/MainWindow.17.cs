@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(item2, 88.0);
         item2.Child = new TextBlock
         {
-            Text = FooterProvider.LoadIdentityOrDefault(),
+            Text = IdentityStore.LoadIdentityOrDefault(),
             Width = 210.0,
             Height = 64.0,
             Foreground = Brush.Parse(StringTable.LookupString141()),

@@ -574,7 +574,7 @@ public partial class MainWindow : Window
         var sb = new StringBuilder();
         sb.AppendLine(StringTable.LookupString588());
         // The footer text is inserted on its own line after the report title line.
-        sb.AppendLine(StringTable.LookupString589() + FooterProvider.LoadIdentityOrDefault());
+        sb.AppendLine(StringTable.LookupString589() + IdentityStore.LoadIdentityOrDefault());
         sb.AppendLine(StringTable.LookupString590() + now.ToString(StringTable.LookupString379()));
         sb.AppendLine();
         sb.AppendLine(((language == default) ? StringTable.LookupString591() : StringTable.LookupString591()) + StringTable.LookupString592() + headline);

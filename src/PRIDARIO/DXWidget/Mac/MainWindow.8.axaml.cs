@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(dialog.ModeCombo, 66);
         canvas.Children.Add(dialog.ModeCombo);
         MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.fzj() : StringTable.fzi()), 16, 110, 110, 22, StringTable.ddq(), 12, FontWeight.Bold);
-        dialog.NameBox = MainWindow.CreateTextBox(FooterProvider.LoadIdentity(), 322, 30);
+        dialog.NameBox = MainWindow.CreateTextBox(IdentityStore.LoadIdentity(), 322, 30);
         Canvas.SetLeft(dialog.NameBox, 138);
         Canvas.SetTop(dialog.NameBox, 106);
         canvas.Children.Add(dialog.NameBox);
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
         // The clock text is a snapshot taken on opening and is formatted with the invariant
         // culture so it does not change with the system locale.
         state.UtcLabel = MainWindow.AddLabel(canvas2, DateTime.UtcNow.ToString(StringTable.dew(), CultureInfo.InvariantCulture), 16, 10, 250, 36, state.Profile.UtcColor, 24, FontWeight.Bold);
-        state.CallsignLabel = MainWindow.AddLabel(canvas2, FooterProvider.LoadIdentityOrDefault(), 266, 16, 198, 30, state.Profile.CallsignColor, 18, FontWeight.Bold);
+        state.CallsignLabel = MainWindow.AddLabel(canvas2, IdentityStore.LoadIdentityOrDefault(), 266, 16, 198, 30, state.Profile.CallsignColor, 18, FontWeight.Bold);
         // Right alignment keeps the callsign against the border's right edge however long it is.
         state.CallsignLabel.TextAlignment = TextAlignment.Right;
         MainWindow.AddLabel2(canvas, (language == 0 ? StringTable.gaf() : StringTable.gae()), 20, 108, 480, 24, StringTable.dfh(), 12, FontWeight.Normal);

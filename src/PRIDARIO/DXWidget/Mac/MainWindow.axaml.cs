@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         LayoutToolbar();
         RefreshLabels();
         ApplyVisibilityTheme();
-        CallsignText.Text = FooterProvider.LoadIdentityOrDefault();
+        CallsignText.Text = IdentityStore.LoadIdentityOrDefault();
         ApplyBrushes();
         ShowCurrentStatus();
         LoadRemoteStatusAsync();
