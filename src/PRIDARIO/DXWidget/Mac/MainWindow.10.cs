@@ -132,12 +132,12 @@ public partial class MainWindow : Window
                 line.Foreground = Brush.Parse(StringTable.dil());
                 line.Text = StringTable.dfl();
             }
-            List<ValidationResult> results = await ProfileStore.FetchAllAsync(Owner.language);
+            List<FeedResult> results = await ProfileStore.FetchAllAsync(Owner.language);
             // Pairs results with lines by index up to the shorter list; extra results are dropped
             // and extra lines keep the placeholder.
             for (int i = 0; i < ResultTexts.Count && i < results.Count; i++)
             {
-                ValidationResult result = results[i];
+                FeedResult result = results[i];
                 ResultTexts[i].Foreground = Brush.Parse(result.Ok ? StringTable.dgc() : StringTable.dgo());
                 ResultTexts[i].Text = $"{(result.Ok ? StringTable.LookupString686() : StringTable.hfo())}{StringTable.fqf()}{result.Name}{StringTable.LookupString592()}{result.Message}";
             }

@@ -940,7 +940,7 @@ public partial class MainWindow : Window
 
 		public static Func<Task> CacheTaskFactory3;
 
-		public static Func<ValidationResult, bool> CacheRecordPredicate1;
+		public static Func<FeedResult, bool> CacheRecordPredicate1;
 
 		public static Func<char, bool> CacheCharPredicate2;
 

@@ -421,7 +421,7 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal bool IsInvalid(ValidationResult x)
+        internal bool IsInvalid(FeedResult x)
         {
             return !x.Ok;
         }
