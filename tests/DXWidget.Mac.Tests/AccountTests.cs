@@ -188,7 +188,7 @@ public class AccountTests
     [Fact]
     public async Task ProbeCountsAnyAnswerBelow500AsReachable()
     {
-        var probe = typeof(ConditionsService).GetMethod("ProbeAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var probe = typeof(SystemCheck).GetMethod("ProbeAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
         // The stand-in answers 404 for an address it does not serve.
         var result = await (Task<FeedResult>)probe.Invoke(null, ["http://localhost/", "stand-in", DisplayMode.English])!;
         Assert.Equal(new FeedResult("stand-in", true, "ok"), result);

@@ -12,7 +12,7 @@ internal sealed record ContactRequest(		string Kind,		string Callsign,		string E
 
 internal sealed record FeedResult(string Name, bool Ok, string Message);
 
-internal static class ConditionsService
+internal static class SystemCheck
 {
     private const string WeatherUrl = "https://api.open-meteo.com/v1/forecast?latitude=46.52&longitude=6.63&current=weather_code";
     private const string SpaceWeatherUrl = "https://services.swpc.noaa.gov/products/noaa-planetary-k-index.json";

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                 line.Foreground = Brush.Parse(StringTable.dil());
                 line.Text = StringTable.dfl();
             }
-            List<FeedResult> results = await ProfileStore.FetchAllAsync(Owner.language);
+            List<FeedResult> results = await SystemCheck.FetchAllAsync(Owner.language);
             // Pairs results with lines by index up to the shorter list; extra results are dropped
             // and extra lines keep the placeholder.
             for (int i = 0; i < ResultTexts.Count && i < results.Count; i++)

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         // The row labels are kept in the same order as the profiles array so the loader can update
         // the entry for each profile by index.
         results.ResultTexts = new List<TextBlock>();
-        string[] profiles = ProfileStore.BuildEndpoints(language);
+        string[] profiles = SystemCheck.BuildEndpoints(language);
         // One label per profile, stacked 34 apart from y 112, so four rows reach 112 + 3 × 34 =
         // 214; the buttons at y 374 leave room for about seven rows before overlap.
         for (int i = 0; i < profiles.Length; i++)
