@@ -2,7 +2,6 @@
 // files use one, the App.Awards files hold the type under another. These aliases join each caller's
 // name to the one type that does the work.
 global using ActivationResult = App.Awards.ActivationResult;
-global using AlertSettings = App.Awards.ZoomStore;
 global using ApiHost = App.Awards.WebJson;
 global using AppLanguage = DxSpots.DisplayMode;
 global using AppOptions = App.Awards.AppOptions;
@@ -33,6 +32,7 @@ global using IdentityStore = App.Awards.IdentityStore;
 global using ImageExport = App.Awards.FileSnapshot;
 global using LicenseParser = DxSpots.LicenseManager;
 global using LocationResolver = App.Awards.LocationResolver;
+global using OpacityStore = App.Awards.OpacityStore;
 global using PlatformInfo = DxSpots.AppConfig;
 global using PositionStore = App.Awards.PositionStore;
 global using SelfUpdater = App.Awards.SelfUpdater;

@@ -211,7 +211,7 @@ public class MainWindowTests
     {
         ColorSettingsStore.SaveColors(new ColorScheme("#123456", "#ABCDEF"));
         IdentityStore.SaveIdentity("dl1abc");
-        ZoomStore.SaveZoomPercent(85);
+        OpacityStore.SaveZoomPercent(85);
 
         var window = Open();
         Assert.Equal(Color.Parse("#123456"), ((ISolidColorBrush)Named<TextBlock>(window, "UtcText").Foreground!).Color);
@@ -219,7 +219,7 @@ public class MainWindowTests
         Assert.Equal("DL1ABC", Named<TextBlock>(window, "CallsignText").Text);
         // Without an active licence the opacity is reset to full at start.
         Assert.Equal(1.0, window.Opacity);
-        Assert.Equal(100, ZoomStore.LoadZoomPercent());
+        Assert.Equal(100, OpacityStore.LoadZoomPercent());
         window.Close();
     }
 }

@@ -36,12 +36,12 @@ public class SettingsStoreTests
     [Fact]
     public void ZoomIsClampedAndResetToFull()
     {
-        ZoomStore.SaveZoomPercent(85);
-        Assert.Equal(0.85, ZoomStore.LoadZoomFactor(), 3);
-        ZoomStore.SaveZoomPercent(40);
-        Assert.Equal(70, ZoomStore.LoadZoomPercent());
-        ZoomStore.ResetZoom();
-        Assert.Equal(100, ZoomStore.LoadZoomPercent());
+        OpacityStore.SaveZoomPercent(85);
+        Assert.Equal(0.85, OpacityStore.LoadZoomFactor(), 3);
+        OpacityStore.SaveZoomPercent(40);
+        Assert.Equal(70, OpacityStore.LoadZoomPercent());
+        OpacityStore.ResetZoom();
+        Assert.Equal(100, OpacityStore.LoadZoomPercent());
     }
 
     [Fact]

@@ -346,9 +346,9 @@ public partial class MainWindow : Window
         {
             // The level is stored first and the opacity then read back from the settings, so the
             // window shows the value the settings hold.
-            AlertSettings.SaveZoomPercent(Level);
-            Parent.Owner.Opacity = AlertSettings.LoadZoomFactor();
-            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{AlertSettings.LoadZoomPercent()}{StringTable.djj()}";
+            OpacityStore.SaveZoomPercent(Level);
+            Parent.Owner.Opacity = OpacityStore.LoadZoomFactor();
+            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{OpacityStore.LoadZoomPercent()}{StringTable.djj()}";
             return Task.CompletedTask;
         }
     }

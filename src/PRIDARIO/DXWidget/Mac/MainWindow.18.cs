@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         };
         panel.Window10.Content = canvas;
         AddLabel2(canvas, (int)language == 0 ? StringTable.gre() : StringTable.grd(), 18.0, 18.0, 392.0, 44.0, StringTable.dil(), 12.0, FontWeight.Normal);
-        panel.StatusText = AddLabel(canvas, ((int)language == 0 ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + AlertSettings.LoadZoomPercent() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
+        panel.StatusText = AddLabel(canvas, ((int)language == 0 ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + OpacityStore.LoadZoomPercent() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
         double x = 18.0;
         // Five fixed levels in descending order, each button 78 apart starting at x 18, so the
         // last one sits at 18 + 4 × 78 = 330 and ends at 398, inside the 430-wide dialog.

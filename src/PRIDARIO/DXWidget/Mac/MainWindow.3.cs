@@ -154,8 +154,8 @@ public partial class MainWindow : Window
     {
         // Saves the value and then reads it back, so the main window shows what the settings
         // actually kept.
-        AlertSettings.SaveZoomPercent(y);
-        Opacity = AlertSettings.LoadZoomFactor();
+        OpacityStore.SaveZoomPercent(y);
+        Opacity = OpacityStore.LoadZoomFactor();
         x.Close();
         return Task.CompletedTask;
     }

@@ -64,8 +64,8 @@ public partial class MainWindow : Window
         Title = "DX WIDGET " + AppConfig.DisplayVersion;
         Topmost = true;
         if (!LicenseManager.HasActiveLicense())
-            AlertSettings.ResetZoom();
-        Opacity = AlertSettings.LoadZoomFactor();
+            OpacityStore.ResetZoom();
+        Opacity = OpacityStore.LoadZoomFactor();
         animationTimer.Tick += OnTimerTick;
         // The saved layout is restored before SyncWindowScale runs below, so a stored size is
         // snapped to the square, clamped range instead of being overwritten.

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace App.Awards;
 
-internal static class ZoomStore
+internal static class OpacityStore
 {
     public static int LoadZoomPercent()
     {
