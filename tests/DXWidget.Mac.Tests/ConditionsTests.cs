@@ -132,7 +132,7 @@ public class ConditionsTests
     [Fact]
     public void WeatherCacheIsDroppedAfterTwoHours()
     {
-        var alert = new PropagationAlert("level", "#123456", "summary", "horizon", "details", "line", "place");
+        var alert = new WeatherAlert("level", "#123456", "summary", "horizon", "details", "line", "place");
         ConditionsCache.SaveWeatherSummary(alert);
         Assert.Equal(alert, ConditionsCache.LoadWeatherSummary());
         var cache = Directory.GetFiles(Path.GetDirectoryName(AppLog.LogFilePath)!, Constants.fcn()).Single();

@@ -71,7 +71,7 @@ namespace App.Awards {
 			}
 		}
 
-		public static void SaveWeatherSummary(PropagationAlert alert) {
+		public static void SaveWeatherSummary(WeatherAlert alert) {
 			try {
 				Directory.CreateDirectory(AppLog.LogFolder);
 				var snapshot = new Dictionary<string, object> { [Constants.fce()]=alert.Level, [Constants.fcf()]=alert.Color, [Constants.fcg()]=alert.Summary, [Constants.fch()]=alert.Horizon, [Constants.fci()]=alert.Details, [Constants.fcj()]=alert.WeatherLine, [Constants.fcl()]=alert.Place, [Constants.fcd()]=DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
@@ -81,7 +81,7 @@ namespace App.Awards {
 			}
 		}
 
-		public static PropagationAlert LoadWeatherSummary() {
+		public static WeatherAlert LoadWeatherSummary() {
 			try {
 				if (!File.Exists(WeatherFilePath))
 					return null;
@@ -93,7 +93,7 @@ namespace App.Awards {
 				// gives 7201 > 7200, so null.
 				if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - savedAt > 7200L)
 					return null;
-				return new PropagationAlert(GetString(root, Constants.fce(), Constants.ecl()), GetString(root, Constants.fcf(), Constants.epu()), GetString(root, Constants.fcg(), Constants.fbz()), GetString(root, Constants.fch(), Constants.dgu()), GetString(root, Constants.fci(), Constants.dgu()), GetString(root, Constants.fcj(), Constants.fck()), GetString(root, Constants.fcl(), Constants.ddk()));
+				return new WeatherAlert(GetString(root, Constants.fce(), Constants.ecl()), GetString(root, Constants.fcf(), Constants.epu()), GetString(root, Constants.fcg(), Constants.fbz()), GetString(root, Constants.fch(), Constants.dgu()), GetString(root, Constants.fci(), Constants.dgu()), GetString(root, Constants.fcj(), Constants.fck()), GetString(root, Constants.fcl(), Constants.ddk()));
 			} catch (Exception error) {
 				LogError(error);
 				return null;

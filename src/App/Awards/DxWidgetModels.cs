@@ -9,7 +9,7 @@ internal sealed record SpaceWeatherStatus(
     string KState,
     string XrayState);
 
-internal sealed record PropagationAlert(
+internal sealed record WeatherAlert(
     string Level,
     string Color,
     string Summary,

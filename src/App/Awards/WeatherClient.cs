@@ -15,7 +15,7 @@ internal static class WeatherClient
     /// Resolves the station location and builds an alert from the forecast.
     /// When the forecast cannot be read, the current observation is used instead.
     /// </summary>
-    public static async Task<PropagationAlert> GetWeatherAsync(UnitSystem units)
+    public static async Task<WeatherAlert> GetWeatherAsync(UnitSystem units)
     {
         // This call sits outside the try, so a failure to resolve the location has no fallback and
         // reaches the caller.
@@ -31,7 +31,7 @@ internal static class WeatherClient
         }
     }
 
-    private static async Task<PropagationAlert> GetForecastAlertAsync(
+    private static async Task<WeatherAlert> GetForecastAlertAsync(
         double latitude, double longitude, string city, UnitSystem units)
     {
         // ── 1. Forecast — current values ──────────────────────────────────────
@@ -106,20 +106,20 @@ internal static class WeatherClient
             string subtitle = score >= 55
                 ? (units == UnitSystem.Metric ? Constants.SevereSubtitle() : Constants.SevereSubtitleImperial())
                 : (units == UnitSystem.Metric ? Constants.ModerateSubtitle() : Constants.ModerateSubtitleImperial());
-            return new PropagationAlert(
+            return new WeatherAlert(
                 Constants.AlertActive(), Constants.AlertActiveAccent(),
                 units == UnitSystem.Metric ? Constants.ForecastWarningTitle() : Constants.ForecastWarningTitleImperial(),
                 subtitle, detail, summary, place);
         }
 
-        return new PropagationAlert(
+        return new WeatherAlert(
             Constants.AlertClear(), Constants.AlertClearAccent(),
             units == UnitSystem.Metric ? Constants.ForecastClearTitle() : Constants.ForecastClearTitleImperial(),
             units == UnitSystem.Metric ? Constants.ForecastClearSubtitle() : Constants.ForecastClearSubtitleImperial(),
             detail, summary, place);
     }
 
-    private static async Task<PropagationAlert> GetCurrentAlertAsync(
+    private static async Task<WeatherAlert> GetCurrentAlertAsync(
         double latitude, double longitude, string city, UnitSystem units)
     {
         // ── 1. Current observation ────────────────────────────────────────────
@@ -181,12 +181,12 @@ internal static class WeatherClient
                         (units == UnitSystem.Metric ? Constants.CurrentSourceNote() : Constants.CurrentSourceNoteImperial());
 
         return score >= 30
-            ? new PropagationAlert(
+            ? new WeatherAlert(
                 Constants.AlertActive(), Constants.AlertActiveAccent(),
                 units == UnitSystem.Metric ? Constants.CurrentWarningTitle() : Constants.CurrentWarningTitleImperial(),
                 units == UnitSystem.Metric ? Constants.CurrentSubtitle() : Constants.CurrentSubtitleImperial(),
                 detail, summary, place)
-            : new PropagationAlert(
+            : new WeatherAlert(
                 Constants.AlertClear(), Constants.AlertClearAccent(),
                 units == UnitSystem.Metric ? Constants.CurrentClearTitle() : Constants.CurrentClearTitleImperial(),
                 units == UnitSystem.Metric ? Constants.CurrentSubtitle() : Constants.CurrentSubtitleImperial(),

@@ -106,7 +106,7 @@ public partial class MainWindow : Window
     {
         CloseOnlyHandler closer = new CloseOnlyHandler();
         SolarData solar = BuildCurrentInfo();
-        Coordinates coordinates = BuildSelectedSpot();
+        WeatherAlert coordinates = BuildSelectedSpot();
         (string, int, string, string, string) summary = BuildReportText(solar, coordinates);
         closer.window = CreateDialogWindow(StringTable.gbs(), 760.0, 430.0, null);
         Canvas canvas = new Canvas

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
 
         GeoLocation location = await FetchLocationAsync();
         SolarData info = BuildCurrentInfo();
-        Coordinates spot = BuildSelectedSpot();
+        WeatherAlert spot = BuildSelectedSpot();
         // The band report takes both the solar data and the location, so it must come after both
         // are built.
         TileModel tile = BuildBandReport(info, location);

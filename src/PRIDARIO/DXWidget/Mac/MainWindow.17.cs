@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         AsyncCommands commands = new AsyncCommands();
         commands.Owner = this;
         SolarData solar = BuildCurrentInfo();
-        Coordinates selection = BuildSelectedSpot();
+        WeatherAlert selection = BuildSelectedSpot();
         // The dialog is not created until the location lookup finishes, because the band report
         // needs the location.
         GeoLocation location = await FetchLocationAsync();

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         text.Foreground = Brush.Parse(StringTable.DarkText());
     }
 
-    private void ShowWeather(Coordinates weather)
+    private void ShowWeather(WeatherAlert weather)
     {
         var color = Brush.Parse(weather.Color);
         hourLabelTwo.Text = weather.WeatherLine;

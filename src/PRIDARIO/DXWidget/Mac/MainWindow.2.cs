@@ -14,7 +14,7 @@ namespace PRIDARIO.DXWidget.Mac
 {
     public partial class MainWindow : Window
     {
-        private string FormatClipboardText(SolarData? item = null, Coordinates? location = null)
+        private string FormatClipboardText(SolarData? item = null, WeatherAlert? location = null)
         {
             // Any nonzero language takes the localized branch; only zero uses the other strings.
             if (language != 0)
@@ -47,7 +47,7 @@ namespace PRIDARIO.DXWidget.Mac
             return language != 0 ? StringTable.LookupString629() : StringTable.LookupString630();
         }
 
-        private string BuildReportText2(SolarData item, Coordinates location)
+        private string BuildReportText2(SolarData item, WeatherAlert location)
         {
             // At most four summary rows are used; with none, the placeholder string stands in for
             // the joined list.
@@ -294,7 +294,7 @@ namespace PRIDARIO.DXWidget.Mac
                 conditions);
         }
 
-        private Coordinates BuildSelectedSpot()
+        private WeatherAlert BuildSelectedSpot()
         {
             // As in BuildCurrentInfo, a cached value takes precedence over reading the label.
             var cached = ErrorLog.LoadWeatherSummary();
@@ -316,7 +316,7 @@ namespace PRIDARIO.DXWidget.Mac
             var secondLine = text.Split('\n').Skip(1).FirstOrDefault() ?? StringTable.LookupString123();
             // An empty or whitespace colour falls back to a fixed colour string so the record
             // never holds a blank colour.
-            return new Coordinates(state, string.IsNullOrWhiteSpace(color) ? StringTable.LookupString140() : color, firstLine, secondLine, StringTable.LookupString123(), hourLabelTwo.Text ?? StringTable.LookupString123(), StringTable.LookupString35());
+            return new WeatherAlert(state, string.IsNullOrWhiteSpace(color) ? StringTable.LookupString140() : color, firstLine, secondLine, StringTable.LookupString123(), hourLabelTwo.Text ?? StringTable.LookupString123(), StringTable.LookupString35());
         }
 
         private static string NormalizeSuffix(string value)

@@ -87,7 +87,7 @@ public partial class MainWindow
         return options.Select(context.BuildHourlyEntry).ToArray();
     }
 
-    private IReadOnlyList<(string, string, string, string, string, string, int, string, string)> BuildSpotRows(SolarData solar, Coordinates storm, DxSpots.BandInfo band, IReadOnlyList<Spot> spots)
+    private IReadOnlyList<(string, string, string, string, string, string, int, string, string)> BuildSpotRows(SolarData solar, WeatherAlert storm, DxSpots.BandInfo band, IReadOnlyList<Spot> spots)
     {
         var context = new SpotContext { Owner = this, Propagation = band };
         // Rows of blank chips (band dfl) are dropped, as ParseBandTag expects of its readers.
@@ -128,7 +128,7 @@ public partial class MainWindow
         return LookupString424() + top.Item2 + LookupString150() + top.Item3 + LookupString421() + top.Item4 + LookupString421() + top.Item5 + LookupString150() + top.Item6 + LookupString421() + top.Item1 + LookupString422() + LocalizeStatus(top.Item8) + LookupString425() + QsoSummary(band);
     }
 
-    private IReadOnlyList<AntennaRecommendation> BuildRecommendations(SolarData solar, Coordinates storm, AntennaSetup setup)
+    private IReadOnlyList<AntennaRecommendation> BuildRecommendations(SolarData solar, WeatherAlert storm, AntennaSetup setup)
     {
         var context = new RecommendationContext { Owner = this, Context = setup };
         return GetSummaryRows(solar, storm, DateTime.UtcNow).Where(DelegateCache.Instance.HasScoreName).Take(6).Select(context.BuildScoreRow).ToArray();

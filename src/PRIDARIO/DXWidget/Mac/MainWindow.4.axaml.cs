@@ -278,7 +278,7 @@ public partial class MainWindow : Window
                 orderby DelegateCache.Instance.GetPrioritySort(g) descending, DelegateCache.Instance.GetMufMhz(g) descending
                 select g).ToArray();
     }
-    private IReadOnlyList<HfCondition> BuildHfConditions(string ao, int v, SolarData solar, Coordinates geo, string an)
+    private IReadOnlyList<HfCondition> BuildHfConditions(string ao, int v, SolarData solar, WeatherAlert geo, string an)
     {
         var context = new ConditionContext();
         context.BaseScore = v;
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
     /// The check order sets the priority. The two storm levels win even when the solar data is
     /// null, then target bands, then low bands, then alternative bands.
     /// </summary>
-    private string GetOverallStatus(SolarData x, Coordinates y)
+    private string GetOverallStatus(SolarData x, WeatherAlert y)
     {
         if (y != null && (y.Level == StringTable.LookupString524() || y.Level == StringTable.LookupString523()))
         {
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
         }
         return value;
     }
-    private (string, int, string, string, string) BuildReportText(SolarData x, Coordinates y)
+    private (string, int, string, string, string) BuildReportText(SolarData x, WeatherAlert y)
     {
         var now = DateTime.UtcNow;
         // Only the first summary row is used. With no rows, FirstOrDefault returns a default tuple

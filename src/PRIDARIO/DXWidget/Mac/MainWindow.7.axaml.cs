@@ -199,7 +199,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// With no solar data or no bands, a single placeholder row with score 0 is returned.
     /// </summary>
-    private IEnumerable<(string, int, string, string)> GetSummaryRows(SolarData solar, Coordinates coordinates, DateTime time)
+    private IEnumerable<(string, int, string, string)> GetSummaryRows(SolarData solar, WeatherAlert coordinates, DateTime time)
     {
         if (solar == null || solar.Bands.Count == 0)
         {

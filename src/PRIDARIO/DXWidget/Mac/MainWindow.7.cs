@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 
         public SolarData Filter;
 
-        public Coordinates Propagation;
+        public WeatherAlert Propagation;
 
         public string Label;
 

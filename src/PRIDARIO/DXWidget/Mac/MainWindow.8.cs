@@ -216,7 +216,7 @@ public partial class MainWindow : Window
         public ComboBox modeFilterBox;
         public MainWindow owner;
         public SolarData? query;
-        public Coordinates options;
+        public WeatherAlert options;
         public Canvas canvas;
         public TextBox outputBox;
         public Window window;
