@@ -17,6 +17,7 @@ global using ClockGuard = App.Awards.TrustedClock;
 global using ColorSettings = App.Awards.ColorScheme;
 global using ColorSettingsSource = App.Awards.ColorSettingsStore;
 global using Conditions = App.Awards.SpaceWeatherStatus;
+global using ConditionsCache = App.Awards.ConditionsCache;
 global using Contest = App.Awards.Contest;
 global using ContestData = App.Awards.ContestList;
 global using ContestService = App.Awards.ContestFetcher;

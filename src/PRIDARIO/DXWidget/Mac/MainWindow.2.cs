@@ -267,7 +267,7 @@ namespace PRIDARIO.DXWidget.Mac
         {
             // A cached record wins; the record is built from the on-screen labels only when no
             // cached one exists.
-            var cached = ErrorLog.LoadSolarConditions();
+            var cached = ConditionsCache.LoadSolarConditions();
             if (cached is not null) return cached;
 
             // With no labelled band blocks there is nothing to report, so null is returned instead
@@ -297,7 +297,7 @@ namespace PRIDARIO.DXWidget.Mac
         private WeatherAlert BuildSelectedSpot()
         {
             // As in BuildCurrentInfo, a cached value takes precedence over reading the label.
-            var cached = ErrorLog.LoadWeatherSummary();
+            var cached = ConditionsCache.LoadWeatherSummary();
             if (cached is not null) return cached;
 
             var color = BrushToHex(hourLabelFour.Foreground).Replace(StringTable.LookupString683(), StringTable.LookupString226(), StringComparison.Ordinal);

@@ -73,8 +73,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            ShowSolarReport(ErrorLog.LoadSolarConditions() ?? SolarData.CreateDefault(language));
-            var weather = ErrorLog.LoadWeatherSummary();
+            ShowSolarReport(ConditionsCache.LoadSolarConditions() ?? SolarData.CreateDefault(language));
+            var weather = ConditionsCache.LoadWeatherSummary();
             if (weather is not null)
                 ShowWeather(weather);
         }
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             if (report.Source != SolarData.CreateDefault(language).Source)
             {
                 ShowSolarReport(report);
-                ErrorLog.SaveSolarConditions(report);
+                ConditionsCache.SaveSolarConditions(report);
             }
         }
         catch (Exception ex)
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                 : App.Awards.UnitSystem.Metric;
             var weather = await App.Awards.WeatherClient.GetWeatherAsync(units);
             ShowWeather(weather);
-            ErrorLog.SaveWeatherSummary(weather);
+            ConditionsCache.SaveWeatherSummary(weather);
         }
         catch (Exception ex)
         {
