@@ -3,7 +3,6 @@
 // name to the one type that does the work.
 global using ActivationResult = App.Awards.ActivationResult;
 global using ApiHost = App.Awards.WebJson;
-global using AppLanguage = DxSpots.DisplayMode;
 global using AppOptions = App.Awards.AppOptions;
 global using BandCatalog = App.Awards.BandListStore;
 global using BandCondition = App.Awards.BandStatus;
@@ -22,7 +21,7 @@ global using Contest = App.Awards.Contest;
 global using ContestData = App.Awards.ContestList;
 global using ContestService = App.Awards.ContestFetcher;
 global using DailyCallLimiter = App.Awards.DailyCallLimiter;
-global using DisplayLanguage = DxSpots.DisplayMode;
+global using DisplayLanguage = DxSpots.DisplayLanguage;
 global using EntryRepository = App.Awards.LogFile;
 global using ErrorLog = App.Awards.ConditionsCache;
 global using FeedResult = App.Awards.FeedResult;

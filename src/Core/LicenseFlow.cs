@@ -22,7 +22,7 @@ internal static class LicenseFlow
     /// Returns early without any request when the plan is unlimited or an active device trial. Both
     /// cases also discard any pending login.
     /// </summary>
-    public static async Task RunActivationAsync(Window owner, DisplayMode kind)
+    public static async Task RunActivationAsync(Window owner, DisplayLanguage kind)
     {
         var subscription = LicenseManager.ReadCurrentLicense();
         if (LicenseManager.HasUnlimitedPlan())
@@ -144,34 +144,34 @@ internal static class LicenseFlow
         }
     }
 
-    private static async Task ShowLicenseStatusAsync(Window owner, DisplayMode kind, string timestamp)
+    private static async Task ShowLicenseStatusAsync(Window owner, DisplayLanguage kind, string timestamp)
     {
         var formattedDate = FormatDateForMessage(timestamp, kind);
-        var title = kind == DisplayMode.English ? StringTable.LicenseStatusTitle() : StringTable.LicenseStatusTitleLocalized();
-        var body = kind == DisplayMode.English
+        var title = kind == DisplayLanguage.English ? StringTable.LicenseStatusTitle() : StringTable.LicenseStatusTitleLocalized();
+        var body = kind == DisplayLanguage.English
             ? StringTable.LicenseStatusPrefix() + formattedDate + StringTable.LicenseStatusSuffix()
             : StringTable.LicenseStatusPrefixLocalized() + formattedDate + StringTable.LicenseStatusSuffixLocalized();
 
         await ShowMessageAsync(owner, title, body, 520, 298);
     }
 
-    private static async Task ShowTrialInfoAsync(Window owner, DisplayMode kind)
+    private static async Task ShowTrialInfoAsync(Window owner, DisplayLanguage kind)
     {
-        var title = kind == DisplayMode.English ? StringTable.TrialInfoTitle() : StringTable.TrialInfoTitleLocalized();
-        var body = kind == DisplayMode.English ? StringTable.TrialInfoMessage() : StringTable.TrialInfoMessageLocalized();
+        var title = kind == DisplayLanguage.English ? StringTable.TrialInfoTitle() : StringTable.TrialInfoTitleLocalized();
+        var body = kind == DisplayLanguage.English ? StringTable.TrialInfoMessage() : StringTable.TrialInfoMessageLocalized();
 
         await ShowMessageAsync(owner, title, body, 520, 298);
     }
 
-    private static async Task ShowTrialNoticeAsync(Window owner, DisplayMode kind, string label)
+    private static async Task ShowTrialNoticeAsync(Window owner, DisplayLanguage kind, string label)
     {
         if (string.IsNullOrWhiteSpace(label))
         {
             return;
         }
 
-        var title = kind == DisplayMode.English ? StringTable.TrialNoticeTitle() : StringTable.TrialNoticeTitleLocalized();
-        var body = kind == DisplayMode.English ? StringTable.TrialNoticeMessage() : StringTable.TrialNoticeMessageLocalized();
+        var title = kind == DisplayLanguage.English ? StringTable.TrialNoticeTitle() : StringTable.TrialNoticeTitleLocalized();
+        var body = kind == DisplayLanguage.English ? StringTable.TrialNoticeMessage() : StringTable.TrialNoticeMessageLocalized();
 
         await ShowMessageAsync(owner, title, body, 520, 298);
     }
@@ -391,14 +391,14 @@ internal static class LicenseFlow
     /// shown on a UTC clock prints "04 March 2025 14:05" when localised and "March 4, 2025 2:05 PM"
     /// in English.
     /// </summary>
-    private static string FormatDateForMessage(string raw, DisplayMode kind)
+    private static string FormatDateForMessage(string raw, DisplayLanguage kind)
     {
         if (!DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var value))
         {
             return raw;
         }
 
-        return kind != DisplayMode.English
+        return kind != DisplayLanguage.English
             ? value.ToLocalTime().ToString("dd MMMM yyyy HH:mm", CultureInfo.InvariantCulture)
             : value.ToLocalTime().ToString("MMMM d, yyyy h:mm tt", CultureInfo.InvariantCulture);
     }

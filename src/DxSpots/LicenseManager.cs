@@ -106,16 +106,16 @@ internal static class LicenseManager
         return result;
     }
 
-    public static string GetLicenseStatusText(DisplayMode mode)
+    public static string GetLicenseStatusText(DisplayLanguage mode)
     {
         return GetLicenseStatusText(ReadCurrentLicense(), mode);
     }
 
-    public static string GetLicenseStatusText(ConnectionState status, DisplayMode mode)
+    public static string GetLicenseStatusText(ConnectionState status, DisplayLanguage mode)
     {
         if (!status.IsActive)
         {
-            return mode != default(DisplayMode)
+            return mode != default(DisplayLanguage)
                 ? StringTable.InactiveLicenseText()
                 : StringTable.InactiveLicenseShortText();
         }
@@ -123,7 +123,7 @@ internal static class LicenseManager
         if (status.Plan.Equals(StringTable.LifetimePlan(), StringComparison.OrdinalIgnoreCase)
             && status.ExpirationText.Equals(StringTable.NoExpiration(), StringComparison.OrdinalIgnoreCase))
         {
-            return mode != default(DisplayMode)
+            return mode != default(DisplayLanguage)
                 ? StringTable.LifetimeLicenseText()
                 : StringTable.LifetimeLicenseShortText();
         }
@@ -131,7 +131,7 @@ internal static class LicenseManager
         // Any plan that is not the standard plan falls through to the lifetime name here, because
         // lifetime licences without the no-expiration value still reach this line.
         var planName = status.Plan.Equals(StringTable.StandardPlan(), StringComparison.OrdinalIgnoreCase)
-            ? (mode == default(DisplayMode) ? StringTable.StandardPlanDisplayName() : StringTable.StandardPlan())
+            ? (mode == default(DisplayLanguage) ? StringTable.StandardPlanDisplayName() : StringTable.StandardPlan())
             : StringTable.LifetimePlan();
         return planName + StringTable.ExpirationPrefix() + status.ExpirationText;
     }

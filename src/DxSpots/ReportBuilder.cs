@@ -15,7 +15,7 @@ internal static class ReportBuilder
     private record struct XmlHolder(XDocument Document);
     private record struct ReportFlags(bool AnyHigh, bool HasFlare, bool IsElevated, bool IsNight, bool IsTransition, double SolarFlux, double Sunspots);
 
-    public static async Task<SolarData> LoadReport(DisplayMode mode)
+    public static async Task<SolarData> LoadReport(DisplayLanguage mode)
     {
         try
         {
@@ -37,7 +37,7 @@ internal static class ReportBuilder
         }
     }
 
-    private static async Task<SolarData> LoadXmlReport(DisplayMode mode)
+    private static async Task<SolarData> LoadXmlReport(DisplayLanguage mode)
     {
         try
         {
@@ -78,7 +78,7 @@ internal static class ReportBuilder
         }
     }
 
-    private static SolarData BuildReport(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, string source, DisplayMode mode)
+    private static SolarData BuildReport(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, string source, DisplayLanguage mode)
     {
         Conditions conditions = BuildConditions(solarFlux, sunspots, aIndex, kIndex, xray, mode);
         IReadOnlyList<BandCondition> indices = BuildIndicators(solarFlux, sunspots, aIndex, kIndex, xray, mode);
@@ -237,7 +237,7 @@ internal static class ReportBuilder
         return StringTable.dfl();
     }
 
-    private static Conditions BuildConditions(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, DisplayMode mode)
+    private static Conditions BuildConditions(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, DisplayLanguage mode)
     {
         bool[] missing = [solarFlux == StringTable.dfl(), sunspots == StringTable.dfl(), aIndex == StringTable.dfl(), kIndex == StringTable.dfl()];
         if (Enumerable.Count(Enumerable.Where(missing, (bool isMissing) => isMissing)) >= 3)
@@ -262,7 +262,7 @@ internal static class ReportBuilder
         return new Conditions(summary, color, fluxState, sunspotState, aState, kState, xrayState);
     }
 
-    private static IReadOnlyList<BandCondition> BuildIndicators(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, DisplayMode mode)
+    private static IReadOnlyList<BandCondition> BuildIndicators(string solarFlux, string sunspots, string aIndex, string kIndex, string xray, DisplayLanguage mode)
     {
         ReportFlags flags = default(ReportFlags);
         flags.SolarFlux = ParseNumber(solarFlux);
@@ -294,7 +294,7 @@ internal static class ReportBuilder
         };
     }
 
-    private static string Describe(string label, string phase, DisplayMode mode)
+    private static string Describe(string label, string phase, DisplayLanguage mode)
     {
         if (mode != default)
         {

@@ -7,15 +7,15 @@ static class TextDecorator
     /// <summary>
     /// Mode and extra are not read, so every mode gets the same wrapping.
     /// </summary>
-    public static string Decorate(DisplayMode mode, string value, string extra)
+    public static string Decorate(DisplayLanguage mode, string value, string extra)
     {
         return StringTable.LookupString929() + value + StringTable.LookupString930();
     }
 
-    public static string ResolveValue(DisplayMode mode, string value)
+    public static string ResolveValue(DisplayLanguage mode, string value)
     {
         // Only Compact mode substitutes values; any other mode returns the input unchanged.
-        if (mode != DisplayMode.Compact)
+        if (mode != DisplayLanguage.Compact)
             return value;
 
         if (value == StringTable.LookupString524())

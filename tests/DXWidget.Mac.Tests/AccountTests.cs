@@ -190,7 +190,7 @@ public class AccountTests
     {
         var probe = typeof(SystemCheck).GetMethod("ProbeAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
         // The stand-in answers 404 for an address it does not serve.
-        var result = await (Task<FeedResult>)probe.Invoke(null, ["http://localhost/", "stand-in", DisplayMode.English])!;
+        var result = await (Task<FeedResult>)probe.Invoke(null, ["http://localhost/", "stand-in", DisplayLanguage.English])!;
         Assert.Equal(new FeedResult("stand-in", true, "ok"), result);
     }
 

@@ -186,7 +186,7 @@ public class ConditionsTests
         var window = new MainWindow();
         IEnumerable<(string, int, string, string)> Rows(string k) =>
             ((IEnumerable<(string, int, string, string)>)Screen.Run(window, "GetSummaryRows",
-                PropagationReport.CreateDefault(DisplayMode.English) with
+                PropagationReport.CreateDefault(DisplayLanguage.English) with
                 {
                     K = k,
                     A = "5",

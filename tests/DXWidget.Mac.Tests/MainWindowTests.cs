@@ -140,7 +140,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public void BandChipsArePaintedFromTheSolarReport()
     {
-        var report = PropagationReport.CreateDefault(DisplayMode.English) with
+        var report = PropagationReport.CreateDefault(DisplayLanguage.English) with
         {
             Source = "test",
             Bands = [new BandStatus(StringTable.dkk(), BandState.Good, ""), new BandStatus(StringTable.dcq(), BandState.Poor, "")],
@@ -159,7 +159,7 @@ public class MainWindowTests
     public void StatusTextShowsTheLicenceState()
     {
         var window = Open();
-        Assert.Equal(LicenseManager.GetLicenseStatusText(DisplayMode.English), Named<TextBlock>(window, "statusText").Text);
+        Assert.Equal(LicenseManager.GetLicenseStatusText(DisplayLanguage.English), Named<TextBlock>(window, "statusText").Text);
         Assert.False(LicenseManager.HasActiveLicense());
         window.Close();
     }

@@ -23,7 +23,7 @@ public class ScreenTests
         TestSetup.ClearSavedFiles();
         // A report whose bands all differ, as a fetched one has, for the screens that rank bands.
         string[] bands = [StringTable.dkk(), StringTable.dkl(), StringTable.dkm(), StringTable.dkn(), StringTable.dko(), StringTable.dog()];
-        ConditionsCache.SaveSolarConditions(PropagationReport.CreateDefault(DisplayMode.English) with
+        ConditionsCache.SaveSolarConditions(PropagationReport.CreateDefault(DisplayLanguage.English) with
         {
             Bands = bands.Select(band => new BandStatus(band, BandState.Good, "")).ToArray(),
         });

@@ -56,12 +56,12 @@ public class SettingsStoreTests
     [Fact]
     public void WindowLayoutSurvivesSaveAndLoad()
     {
-        LayoutStore.SaveLayout(new PixelPoint(120, 64), 512, 512, DisplayMode.German);
+        LayoutStore.SaveLayout(new PixelPoint(120, 64), 512, 512, DisplayLanguage.German);
         Assert.True(LayoutStore.LoadLayout(out var layout));
-        Assert.Equal(new WindowLayout(120, 64, 512, 512, DisplayMode.German), layout);
+        Assert.Equal(new WindowLayout(120, 64, 512, 512, DisplayLanguage.German), layout);
 
         // A size that is not positive is not saved, so the earlier layout stays.
-        LayoutStore.SaveLayout(new PixelPoint(1, 1), 0, 512, DisplayMode.English);
+        LayoutStore.SaveLayout(new PixelPoint(1, 1), 0, 512, DisplayLanguage.English);
         Assert.True(LayoutStore.LoadLayout(out var kept));
         Assert.Equal(120, kept.X);
     }

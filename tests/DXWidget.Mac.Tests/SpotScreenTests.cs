@@ -38,7 +38,7 @@ public class SpotScreenTests
     {
         await LiveSpotAsync();
         // A report with distinct bands, as one fetched from the solar stand-in has.
-        ConditionsCache.SaveSolarConditions(PropagationReport.CreateDefault(DisplayMode.English) with
+        ConditionsCache.SaveSolarConditions(PropagationReport.CreateDefault(DisplayLanguage.English) with
         {
             Bands = [new BandStatus(StringTable.dkk(), BandState.Good, ""), new BandStatus(StringTable.dog(), BandState.Fair, "")],
         });

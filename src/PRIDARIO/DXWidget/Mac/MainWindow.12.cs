@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         // a call that would fail.
         if (!StorageProvider.CanOpen)
         {
-            await ShowMessageAsync(StringTable.LookupString1923(), language == DisplayMode.English ? StringTable.LookupString1925() : StringTable.LookupString1924());
+            await ShowMessageAsync(StringTable.LookupString1923(), language == DisplayLanguage.English ? StringTable.LookupString1925() : StringTable.LookupString1924());
             return;
         }
         FilePickerFileType fileType = new(StringTable.LookupString1923())
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         // any file can still be chosen. AllowMultiple is false, so at most one file comes back.
         IReadOnlyList<IStorageFile> files = await StorageProvider.OpenFilePickerAsync(new()
         {
-            Title = language == DisplayMode.English ? StringTable.LookupString1933() : StringTable.LookupString1932(),
+            Title = language == DisplayLanguage.English ? StringTable.LookupString1933() : StringTable.LookupString1932(),
             AllowMultiple = false,
             FileTypeFilter = [fileType, FilePickerFileTypes.All]
         });
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         ioConfig.UpdatedUtc = DateTime.UtcNow;
         EntryRepository.SaveLog(ioConfig);
         IReadOnlyList<(string label, string value, string unit)> rows = BuildSummaryRows(ioConfig);
-        await WriteRowsAsync(language == DisplayMode.English ? StringTable.LookupString1935() : StringTable.LookupString1934(), rows);
+        await WriteRowsAsync(language == DisplayLanguage.English ? StringTable.LookupString1935() : StringTable.LookupString1934(), rows);
     }
 
     /// <summary>
@@ -83,23 +83,23 @@ public partial class MainWindow : Window
         handler.options = BuildSelectedSpot();
         // These defaults reuse the same strings the combo boxes below select at start, so the
         // first drawing matches the visible choices.
-        handler.filter = new AntennaSetup(StringTable.LookupString1782(), StringTable.LookupString1783(), StringTable.LookupString1784(), StringTable.LookupString1123(), language == DisplayMode.English ? StringTable.LookupString1786() : StringTable.LookupString1785());
-        handler.window = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString1937() : StringTable.LookupString1936(), 760, 560, null);
+        handler.filter = new AntennaSetup(StringTable.LookupString1782(), StringTable.LookupString1783(), StringTable.LookupString1784(), StringTable.LookupString1123(), language == DisplayLanguage.English ? StringTable.LookupString1786() : StringTable.LookupString1785());
+        handler.window = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString1937() : StringTable.LookupString1936(), 760, 560, null);
         Canvas content = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.window.Content = content;
-        AddHeader(content, language == DisplayMode.English ? StringTable.LookupString1939() : StringTable.LookupString1938(), language == DisplayMode.English ? StringTable.LookupString1941() : StringTable.LookupString1940());
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1943() : StringTable.LookupString1942(), 20, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddHeader(content, language == DisplayLanguage.English ? StringTable.LookupString1939() : StringTable.LookupString1938(), language == DisplayLanguage.English ? StringTable.LookupString1941() : StringTable.LookupString1940());
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1943() : StringTable.LookupString1942(), 20, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.firstFilterBox = AddComboBox(content, 20, 92, 122, [StringTable.LookupString1782(), StringTable.LookupString429(), StringTable.LookupString428(), StringTable.LookupString427(), StringTable.LookupString430(), StringTable.LookupString431(), StringTable.LookupString432()], 0);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1945() : StringTable.LookupString1944(), 190, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1945() : StringTable.LookupString1944(), 190, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.secondFilterBox = AddComboBox(content, 158, 92, 122, [StringTable.LookupString1946(), StringTable.LookupString1783(), StringTable.LookupString1947(), StringTable.LookupString1948(), StringTable.LookupString1949()], 1);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1951() : StringTable.LookupString1950(), 320, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1951() : StringTable.LookupString1950(), 320, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.thirdFilterBox = AddComboBox(content, 296, 92, 122, [StringTable.LookupString1952(), StringTable.LookupString1953(), StringTable.LookupString1954(), StringTable.LookupString1784(), StringTable.LookupString1955(), StringTable.LookupString1956()], 3);
         AddLabel2(content, StringTable.LookupString1957(), 450, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         handler.fourthFilterBox = AddComboBox(content, 434, 92, 122, [StringTable.LookupString1123(), StringTable.LookupString471(), StringTable.LookupString472(), StringTable.LookupString470()], 0);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1959() : StringTable.LookupString1958(), 580, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1959() : StringTable.LookupString1958(), 580, 70, 80, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         // The mode list changes with the display language, but both lists have four entries in the
         // same order, so index 1 picks the same mode either way.
-        handler.modeFilterBox = AddComboBox(content, 572, 92, 122, language == DisplayMode.English
+        handler.modeFilterBox = AddComboBox(content, 572, 92, 122, language == DisplayLanguage.English
             ? new[] { StringTable.LookupString433(), StringTable.LookupString1786(), StringTable.LookupString437(), StringTable.LookupString435() }
             : new[] { StringTable.LookupString434(), StringTable.LookupString1785(), StringTable.LookupString438(), StringTable.LookupString436() }, 1);
         // The drawing area sits at y 150 with height 240 and reaches y 390, so the output box at y
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(handler.canvas, 150);
         content.Children.Add(handler.canvas);
         handler.outputBox = AddTextBox(content, StringTable.LookupString35(), 20, 372, 720, 90);
-        AddActionButton(content, 610, 120, 90, language == DisplayMode.English ? StringTable.LookupString1961() : StringTable.LookupString1960(), handler.RedrawAsync);
+        AddActionButton(content, 610, 120, 90, language == DisplayLanguage.English ? StringTable.LookupString1961() : StringTable.LookupString1960(), handler.RedrawAsync);
         // Handlers are attached only after all five boxes exist and their first selections are
         // set, so setting the defaults does not start redraws on a half-built handler.
         foreach (ComboBox comboBox in new[] { handler.firstFilterBox, handler.secondFilterBox, handler.thirdFilterBox, handler.fourthFilterBox, handler.modeFilterBox })
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         // One explicit draw fills the area before the dialog opens; later draws come from
         // selection changes or the button.
         handler.Redraw();
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1963() : StringTable.LookupString1962(), 20, 482, 560, 34, StringTable.LookupString201(), 11, FontWeight.Normal);
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1963() : StringTable.LookupString1962(), 20, 482, 560, 34, StringTable.LookupString201(), 11, FontWeight.Normal);
         AddActionButton(content, 660, 518, 80, StringTable.LookupString686(), handler.CloseWindow);
         // Modal to this window; the method finishes only when the dialog closes.
         await handler.window.ShowDialog(this);
@@ -128,10 +128,10 @@ public partial class MainWindow : Window
     private async Task ShowNoticeDialogAsync()
     {
         CancelHandler handler = new();
-        handler.window = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString1965() : StringTable.LookupString1964(), 690, 500, null);
+        handler.window = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString1965() : StringTable.LookupString1964(), 690, 500, null);
         Canvas content = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.window.Content = content;
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1967() : StringTable.LookupString1966(), 20, 18, 640, 30, StringTable.LookupString1968(), 20, FontWeight.Bold);
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1967() : StringTable.LookupString1966(), 20, 18, 640, 30, StringTable.LookupString1968(), 20, FontWeight.Bold);
         AddTextBox(content, GetCaptionEight(), 22, 62, 646, 376);
         AddActionButton(content, 572, 456, 96, StringTable.LookupString686(), handler.CancelWindow);
         await handler.window.ShowDialog(this);
@@ -147,21 +147,21 @@ public partial class MainWindow : Window
         GeoLocation location = await FetchLocationAsync();
         int score = ComputeScore();
         string scoreColor = FormatScoreColor(score);
-        handler.window = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString1970() : StringTable.LookupString1969(), 590, 486, null);
+        handler.window = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString1970() : StringTable.LookupString1969(), 590, 486, null);
         Canvas content = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.window.Content = content;
         AddLabel2(content, StringTable.LookupString1971(), 18, 14, 300, 28, StringTable.LookupString1968(), 21, FontWeight.Bold);
-        AddLabel2(content, language == DisplayMode.English ? StringTable.LookupString1973() : StringTable.LookupString1972(), 20, 48, 540, 38, StringTable.LookupString119(), 12, FontWeight.Normal);
-        DrawCompass(content, 20, 96, 250, score, location, language == DisplayMode.English);
+        AddLabel2(content, language == DisplayLanguage.English ? StringTable.LookupString1973() : StringTable.LookupString1972(), 20, 48, 540, 38, StringTable.LookupString119(), 12, FontWeight.Normal);
+        DrawCompass(content, 20, 96, 250, score, location, language == DisplayLanguage.English);
         // An index block or match label with no text shows a fixed placeholder instead of an empty
         // card.
         DrawInfoCard(content, 292, 98, StringTable.LookupString1974(), kIndexBlock.Text ?? StringTable.LookupString123(), scoreColor);
         DrawInfoCard(content, 292, 154, StringTable.LookupString909(), matchLabelTwo.Text ?? StringTable.LookupString123(), scoreColor);
-        DrawInfoCard(content, 292, 210, language == DisplayMode.English ? StringTable.LookupString1976() : StringTable.LookupString1975(), $"{score}{StringTable.LookupString225()}", scoreColor);
+        DrawInfoCard(content, 292, 210, language == DisplayLanguage.English ? StringTable.LookupString1976() : StringTable.LookupString1975(), $"{score}{StringTable.LookupString225()}", scoreColor);
         DrawInfoCard(content, 292, 266, StringTable.LookupString1977(), GetKpLabel(score), scoreColor);
-        DrawInfoCard(content, 292, 322, language == DisplayMode.English ? StringTable.LookupString1979() : StringTable.LookupString1978(), GetKpDetailText(score), scoreColor);
+        DrawInfoCard(content, 292, 322, language == DisplayLanguage.English ? StringTable.LookupString1979() : StringTable.LookupString1978(), GetKpDetailText(score), scoreColor);
         AddTextBox(content, FormatRangeLabel(score), 20, 392, 540, 42);
-        AddActionButton(content, 390, 448, 80, language == DisplayMode.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), LoadMoonAsync);
+        AddActionButton(content, 390, 448, 80, language == DisplayLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), LoadMoonAsync);
         AddActionButton(content, 480, 448, 80, StringTable.LookupString686(), handler.CloseWindow);
         await handler.window.ShowDialog(this);
     }

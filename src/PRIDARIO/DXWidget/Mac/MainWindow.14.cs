@@ -25,10 +25,10 @@ public partial class MainWindow : Window
         // both embed it.
         string region = RegionOfPoint(await FetchLocationAsync());
         BandModeProfile profile = FilterPersistence.LoadSettings();
-        panel.HostWindow = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2070() : StringTable.LookupString2069(), 760, 650, null);
+        panel.HostWindow = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString2070() : StringTable.LookupString2069(), 760, 650, null);
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         panel.HostWindow.Content = canvas;
-        AddHeader(canvas, StringTable.LookupString2071(), language == AppLanguage.English ? StringTable.LookupString2074() + LocalizeRegionDirect(region) + StringTable.LookupString2075() : StringTable.LookupString2072() + LocalizeRegionDirect(region) + StringTable.LookupString2073());
+        AddHeader(canvas, StringTable.LookupString2071(), language == DisplayLanguage.English ? StringTable.LookupString2074() + LocalizeRegionDirect(region) + StringTable.LookupString2075() : StringTable.LookupString2072() + LocalizeRegionDirect(region) + StringTable.LookupString2073());
         double bandLeft = 20;
         panel.PrimaryChecks = new List<CheckBox>();
         foreach (string band in new[] { StringTable.LookupString252(), StringTable.LookupString253(), StringTable.LookupString254(), StringTable.LookupString255(), StringTable.LookupString256(), StringTable.LookupString352(), StringTable.LookupString358(), StringTable.LookupString359(), StringTable.LookupString367(), StringTable.LookupString360(), StringTable.LookupString687() })
@@ -42,8 +42,8 @@ public partial class MainWindow : Window
             // leaves room before the right-hand controls at 610.
             bandLeft += 58;
         }
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 20, 72, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString724() : StringTable.LookupString724(), 20, 128, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 20, 72, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString724() : StringTable.LookupString724(), 20, 128, 76, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
         panel.SecondaryChecks = new List<CheckBox>();
         double modeLeft = 98;
         foreach (string mode in new[] { StringTable.LookupString472(), StringTable.LookupString471(), StringTable.LookupString1123(), StringTable.LookupString1124(), StringTable.LookupString1569(), StringTable.LookupString1125(), StringTable.LookupString921() })
@@ -53,12 +53,12 @@ public partial class MainWindow : Window
             // boxes shift right by 12.
             modeLeft += mode == StringTable.LookupString1125() ? 70 : 58;
         }
-        panel.AlertToggle = AddCheckBox(canvas, 394, 70, language == AppLanguage.English ? StringTable.LookupString2077() : StringTable.LookupString2076(), ConfigFileStore.LoadFlag());
+        panel.AlertToggle = AddCheckBox(canvas, 394, 70, language == DisplayLanguage.English ? StringTable.LookupString2077() : StringTable.LookupString2076(), ConfigFileStore.LoadFlag());
         panel.AlertToggle.Width = 190;
         // The handler is attached after the initial checked state has been set, so loading the
         // saved flag does not fire it.
         panel.AlertToggle.IsCheckedChanged += panel.OnToggleChanged;
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2079() : StringTable.LookupString2078(), 610, 128, 74, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2079() : StringTable.LookupString2078(), 610, 128, 74, 18, StringTable.LookupString119(), 10, FontWeight.Bold);
         // These are the only selectable levels. A stored level that is not in the list makes
         // IndexOf return -1, and Math.Max turns that into 0, which selects the first entry.
         panel.BandIndices = new[] { 0, 2, 5, 10, 20 };
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         }
         // The column widths add up to 720, which matches the 720-wide text box below and the
         // 20-unit margin on each side of the 760-wide window.
-        AxisLabel[] columns = new[] { new AxisLabel(language == AppLanguage.English ? StringTable.LookupString1788() : StringTable.LookupString1787(), 82), new AxisLabel(StringTable.LookupString574(), 68), new AxisLabel(StringTable.LookupString717(), 104), new AxisLabel(language == AppLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 48), new AxisLabel(StringTable.LookupString1957(), 46), new AxisLabel(StringTable.LookupString2016(), 46), new AxisLabel(StringTable.LookupString1789(), 48), new AxisLabel(StringTable.LookupString2080(), 84), new AxisLabel(language == AppLanguage.English ? StringTable.LookupString2082() : StringTable.LookupString2081(), 88), new AxisLabel(language == AppLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 106) };
+        AxisLabel[] columns = new[] { new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString1788() : StringTable.LookupString1787(), 82), new AxisLabel(StringTable.LookupString574(), 68), new AxisLabel(StringTable.LookupString717(), 104), new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 48), new AxisLabel(StringTable.LookupString1957(), 46), new AxisLabel(StringTable.LookupString2016(), 46), new AxisLabel(StringTable.LookupString1789(), 48), new AxisLabel(StringTable.LookupString2080(), 84), new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString2082() : StringTable.LookupString2081(), 88), new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 106) };
         // Spots are loaded with the saved profile, not the current checkbox state, so the first
         // table always reflects what was persisted.
         IReadOnlyList<BandCard> cards = await LoadSpotsAsync(profile.Bands, profile.Modes, region);
@@ -83,9 +83,9 @@ public partial class MainWindow : Window
         // the report box at 502.
         AddTable(canvas, 20, 170, columns, cards, 30, 10);
         AddTextBox(canvas, BuildReportText2(BuildCurrentInfo(), BuildSelectedSpot()), 20, 502, 720, 58);
-        AddActionButton(canvas, 20, 604, 112, language == AppLanguage.English ? StringTable.LookupString2084() : StringTable.LookupString2083(), panel.RefreshSpotsAsync);
-        AddActionButton(canvas, 150, 604, 96, language == AppLanguage.English ? StringTable.LookupString2086() : StringTable.LookupString2085(), panel.InitializeAsync);
-        AddActionButton(canvas, 560, 604, 80, language == AppLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), panel.ReloadAsync);
+        AddActionButton(canvas, 20, 604, 112, language == DisplayLanguage.English ? StringTable.LookupString2084() : StringTable.LookupString2083(), panel.RefreshSpotsAsync);
+        AddActionButton(canvas, 150, 604, 96, language == DisplayLanguage.English ? StringTable.LookupString2086() : StringTable.LookupString2085(), panel.InitializeAsync);
+        AddActionButton(canvas, 560, 604, 80, language == DisplayLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), panel.ReloadAsync);
         AddActionButton(canvas, 660, 604, 80, StringTable.LookupString686(), panel.CloseWindow);
         await panel.HostWindow.ShowDialog(this);
     }
@@ -96,27 +96,27 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ShowTimeSlotsDialogAsync()
     {
-        ListDialogContext2 context = new() { owner = this, window = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2088() : StringTable.LookupString2087(), 760, 500, null) };
+        ListDialogContext2 context = new() { owner = this, window = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString2088() : StringTable.LookupString2087(), 760, 500, null) };
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         context.window.Content = canvas;
-        AddHeader(canvas, language == AppLanguage.English ? StringTable.LookupString2090() : StringTable.LookupString2089(), language == AppLanguage.English ? StringTable.LookupString2092() : StringTable.LookupString2091());
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2094() : StringTable.LookupString2093(), 20, 58, 720, 20, StringTable.LookupString141(), 10, FontWeight.Bold);
+        AddHeader(canvas, language == DisplayLanguage.English ? StringTable.LookupString2090() : StringTable.LookupString2089(), language == DisplayLanguage.English ? StringTable.LookupString2092() : StringTable.LookupString2091());
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2094() : StringTable.LookupString2093(), 20, 58, 720, 20, StringTable.LookupString141(), 10, FontWeight.Bold);
         // Column widths add up to 716 within the 720-wide area. With 7 rows of 32 units, the table
         // runs from y 90 to 314.
         AddTable(canvas, 20, 90, new[]
         {
             new AxisLabel(StringTable.LookupString574(), 64),
             new AxisLabel(StringTable.LookupString717(), 110),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 96),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString2096() : StringTable.LookupString2095(), 70),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 96),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString2096() : StringTable.LookupString2095(), 70),
             new AxisLabel(StringTable.LookupString2016(), 48),
             new AxisLabel(StringTable.LookupString2097(), 48),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString2098() : StringTable.LookupString2098(), 104),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString2100() : StringTable.LookupString2099(), 176)
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString2098() : StringTable.LookupString2098(), 104),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString2100() : StringTable.LookupString2099(), 176)
         }, BuildTimeSlots(), 32, 7);
         AddTextBox(canvas, GetHintText(), 20, 382, 720, 50);
-        AddActionButton(canvas, 20, 462, 92, language == AppLanguage.English ? StringTable.LookupString565() : StringTable.LookupString564(), context.LoadRowsAsync);
-        AddActionButton(canvas, 560, 462, 80, language == AppLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), context.LoadDetailsAsync);
+        AddActionButton(canvas, 20, 462, 92, language == DisplayLanguage.English ? StringTable.LookupString565() : StringTable.LookupString564(), context.LoadRowsAsync);
+        AddActionButton(canvas, 560, 462, 80, language == DisplayLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), context.LoadDetailsAsync);
         AddActionButton(canvas, 660, 462, 80, StringTable.LookupString686(), context.CloseWindow);
         await context.window.ShowDialog(this);
     }
@@ -126,13 +126,13 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ShowInfoDialogAsync()
     {
-        DialogCloseHandler closer = new() { Window3 = CreateDialogWindow(language == AppLanguage.English ? StringTable.LookupString2102() : StringTable.LookupString2101(), 720, 700, null) };
+        DialogCloseHandler closer = new() { Window3 = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString2102() : StringTable.LookupString2101(), 720, 700, null) };
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString170()) };
         closer.Window3.Content = canvas;
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2104() : StringTable.LookupString2103(), 24, 18, 640, 32, StringTable.LookupString140(), 23, FontWeight.Bold);
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2106() : StringTable.LookupString2105(), 26, 52, 650, 24, StringTable.LookupString119(), 11, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2104() : StringTable.LookupString2103(), 24, 18, 640, 32, StringTable.LookupString140(), 23, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2106() : StringTable.LookupString2105(), 26, 52, 650, 24, StringTable.LookupString119(), 11, FontWeight.Bold);
         DrawHeaderBox(canvas, 26, 86, 134, StringTable.LookupString2107(), AppConfig.DisplayVersion, StringTable.LookupString140());
-        DrawHeaderBox(canvas, 174, 86, 134, language == AppLanguage.English ? StringTable.LookupString2109() : StringTable.LookupString2108(), language == AppLanguage.English ? StringTable.LookupString2111() : StringTable.LookupString2110(), StringTable.LookupString77());
+        DrawHeaderBox(canvas, 174, 86, 134, language == DisplayLanguage.English ? StringTable.LookupString2109() : StringTable.LookupString2108(), language == DisplayLanguage.English ? StringTable.LookupString2111() : StringTable.LookupString2110(), StringTable.LookupString77());
         // The licence box colour follows HasActiveLicense, while its text comes from the current
         // licence snapshot.
         DrawHeaderBox(canvas, 322, 86, 134, StringTable.LookupString2112(), GetConnectionText(LicenseManager.ReadCurrentLicense()), LicenseManager.HasActiveLicense() ? StringTable.LookupString140() : StringTable.LookupString306());
@@ -144,15 +144,15 @@ public partial class MainWindow : Window
         // the lower cards. The last card ends at 548 + 118 = 666.
         Canvas cards = new() { Width = 652, Height = 700 };
         scroller.Content = cards;
-        DrawDetailCard(cards, 0, 0, 316, 122, language == AppLanguage.English ? StringTable.LookupString2115() : StringTable.LookupString2114(), language == AppLanguage.English ? StringTable.LookupString2117() : StringTable.LookupString2116(), StringTable.LookupString140());
-        DrawDetailCard(cards, 336, 0, 316, 122, language == AppLanguage.English ? StringTable.LookupString2119() : StringTable.LookupString2118(), language == AppLanguage.English ? StringTable.LookupString2121() : StringTable.LookupString2120(), StringTable.LookupString303());
-        DrawDetailCard(cards, 0, 140, 316, 118, language == AppLanguage.English ? StringTable.LookupString2123() : StringTable.LookupString2122(), language == AppLanguage.English ? StringTable.LookupString2125() : StringTable.LookupString2124(), StringTable.LookupString152());
-        DrawDetailCard(cards, 336, 140, 316, 118, language == AppLanguage.English ? StringTable.LookupString89() : StringTable.LookupString88(), language == AppLanguage.English ? StringTable.LookupString2127() : StringTable.LookupString2126(), StringTable.LookupString77());
-        DrawDetailCard(cards, 0, 276, 316, 118, language == AppLanguage.English ? StringTable.LookupString2129() : StringTable.LookupString2128(), language == AppLanguage.English ? StringTable.LookupString2131() : StringTable.LookupString2130(), StringTable.LookupString2132());
-        DrawDetailCard(cards, 336, 276, 316, 118, language == AppLanguage.English ? StringTable.LookupString2135() : StringTable.LookupString2134(), language == AppLanguage.English ? StringTable.LookupString2137() : StringTable.LookupString2136(), StringTable.LookupString140());
-        DrawDetailCard(cards, 0, 412, 316, 118, language == AppLanguage.English ? StringTable.LookupString2139() : StringTable.LookupString2138(), language == AppLanguage.English ? StringTable.LookupString2141() : StringTable.LookupString2140(), StringTable.LookupString303());
-        DrawDetailCard(cards, 336, 412, 316, 118, language == AppLanguage.English ? StringTable.LookupString2143() : StringTable.LookupString2142(), language == AppLanguage.English ? StringTable.LookupString2145() : StringTable.LookupString2144(), StringTable.LookupString152());
-        DrawDetailCard(cards, 0, 548, 652, 118, language == AppLanguage.English ? StringTable.LookupString2147() : StringTable.LookupString2146(), language == AppLanguage.English ? StringTable.LookupString2149() : StringTable.LookupString2148(), StringTable.LookupString140());
+        DrawDetailCard(cards, 0, 0, 316, 122, language == DisplayLanguage.English ? StringTable.LookupString2115() : StringTable.LookupString2114(), language == DisplayLanguage.English ? StringTable.LookupString2117() : StringTable.LookupString2116(), StringTable.LookupString140());
+        DrawDetailCard(cards, 336, 0, 316, 122, language == DisplayLanguage.English ? StringTable.LookupString2119() : StringTable.LookupString2118(), language == DisplayLanguage.English ? StringTable.LookupString2121() : StringTable.LookupString2120(), StringTable.LookupString303());
+        DrawDetailCard(cards, 0, 140, 316, 118, language == DisplayLanguage.English ? StringTable.LookupString2123() : StringTable.LookupString2122(), language == DisplayLanguage.English ? StringTable.LookupString2125() : StringTable.LookupString2124(), StringTable.LookupString152());
+        DrawDetailCard(cards, 336, 140, 316, 118, language == DisplayLanguage.English ? StringTable.LookupString89() : StringTable.LookupString88(), language == DisplayLanguage.English ? StringTable.LookupString2127() : StringTable.LookupString2126(), StringTable.LookupString77());
+        DrawDetailCard(cards, 0, 276, 316, 118, language == DisplayLanguage.English ? StringTable.LookupString2129() : StringTable.LookupString2128(), language == DisplayLanguage.English ? StringTable.LookupString2131() : StringTable.LookupString2130(), StringTable.LookupString2132());
+        DrawDetailCard(cards, 336, 276, 316, 118, language == DisplayLanguage.English ? StringTable.LookupString2135() : StringTable.LookupString2134(), language == DisplayLanguage.English ? StringTable.LookupString2137() : StringTable.LookupString2136(), StringTable.LookupString140());
+        DrawDetailCard(cards, 0, 412, 316, 118, language == DisplayLanguage.English ? StringTable.LookupString2139() : StringTable.LookupString2138(), language == DisplayLanguage.English ? StringTable.LookupString2141() : StringTable.LookupString2140(), StringTable.LookupString303());
+        DrawDetailCard(cards, 336, 412, 316, 118, language == DisplayLanguage.English ? StringTable.LookupString2143() : StringTable.LookupString2142(), language == DisplayLanguage.English ? StringTable.LookupString2145() : StringTable.LookupString2144(), StringTable.LookupString152());
+        DrawDetailCard(cards, 0, 548, 652, 118, language == DisplayLanguage.English ? StringTable.LookupString2147() : StringTable.LookupString2146(), language == DisplayLanguage.English ? StringTable.LookupString2149() : StringTable.LookupString2148(), StringTable.LookupString140());
         // The scroller is added after its cards are drawn; it is the canvas child that gets
         // positioned by the SetLeft and SetTop calls above.
         canvas.Children.Add(scroller);
@@ -226,23 +226,23 @@ public partial class MainWindow : Window
         AsyncRefreshHandler handler = new() { Owner = this, HostWindow = CreateDialogWindow(StringTable.LookupString2153(), 700, 540, null) };
         Canvas canvas = new() { Background = Brush.Parse(StringTable.LookupString188()) };
         handler.HostWindow.Content = canvas;
-        AddHeader(canvas, StringTable.LookupString2154(), language == AppLanguage.English ? StringTable.LookupString2156() : StringTable.LookupString2155());
-        AddLabel2(canvas, language == AppLanguage.English ? StringTable.LookupString2158() : StringTable.LookupString2157(), 20, 66, 70, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
+        AddHeader(canvas, StringTable.LookupString2154(), language == DisplayLanguage.English ? StringTable.LookupString2156() : StringTable.LookupString2155());
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2158() : StringTable.LookupString2157(), 20, 66, 70, 20, StringTable.LookupString201(), 10, FontWeight.Bold);
         // The combo box is not stored in a variable, so its selection is not read anywhere in this
         // method. It always starts at index 0.
-        AddComboBox(canvas, 82, 62, 160, new[] { language == AppLanguage.English ? StringTable.LookupString2159() : StringTable.LookupString2159(), StringTable.LookupString241(), StringTable.LookupString242(), StringTable.LookupString244(), StringTable.LookupString246(), StringTable.LookupString248(), StringTable.LookupString250() }, 0);
+        AddComboBox(canvas, 82, 62, 160, new[] { language == DisplayLanguage.English ? StringTable.LookupString2159() : StringTable.LookupString2159(), StringTable.LookupString241(), StringTable.LookupString242(), StringTable.LookupString244(), StringTable.LookupString246(), StringTable.LookupString248(), StringTable.LookupString250() }, 0);
         // Column widths add up to 660, matching the text box width below. With the 28-unit header
         // and 9 rows of 32 units, the table runs from y 142 to 458, so the text box starts below it.
         AddTable(canvas, 20, 142, new[]
         {
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 58),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 58),
             new AxisLabel(StringTable.LookupString2160(), 60),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString2162() : StringTable.LookupString2161(), 72),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString591() : StringTable.LookupString591(), 144),
-            new AxisLabel(language == AppLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 326)
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString2162() : StringTable.LookupString2161(), 72),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString591() : StringTable.LookupString591(), 144),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 326)
         }, GetTopSpots(), 32, 9);
         AddTextBox(canvas, FormatSelectionSummary(), 20, 460, 660, 30);
-        AddActionButton(canvas, 500, 492, 80, language == AppLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), handler.RefreshAsync);
+        AddActionButton(canvas, 500, 492, 80, language == DisplayLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), handler.RefreshAsync);
         AddActionButton(canvas, 600, 492, 80, StringTable.LookupString686(), handler.CloseWindow);
         await handler.HostWindow.ShowDialog(this);
     }

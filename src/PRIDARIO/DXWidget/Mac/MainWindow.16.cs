@@ -38,8 +38,8 @@ public partial class MainWindow : Window
 
         // Only the part of the tile text before the first '/' is shown, trimmed. Text without a
         // slash is shown whole, so "A / B" shows "A".
-        AddInfoCard(canvas, 20d, 86d, 150d, language == DisplayMode.English ? StringTable.LookupString2248() : StringTable.LookupString2247(), tile.TileText.Split('/')[0].Trim());
-        AddInfoCard(canvas, 184d, 86d, 204d, language == DisplayMode.English ? StringTable.LookupString2250() : StringTable.LookupString2249(), tile.BandAdvice);
+        AddInfoCard(canvas, 20d, 86d, 150d, language == DisplayLanguage.English ? StringTable.LookupString2248() : StringTable.LookupString2247(), tile.TileText.Split('/')[0].Trim());
+        AddInfoCard(canvas, 184d, 86d, 204d, language == DisplayLanguage.English ? StringTable.LookupString2250() : StringTable.LookupString2249(), tile.BandAdvice);
         // Each value falls back in turn from the solar data (which may be null), to the text of
         // the matching main-window control, to a placeholder string, so the card never shows an
         // empty value.
@@ -53,9 +53,9 @@ public partial class MainWindow : Window
             {
                 new AxisLabel(StringTable.LookupString2254(), 130d),
                 new AxisLabel(StringTable.LookupString912(), 74d),
-                new AxisLabel(language == DisplayMode.English ? StringTable.LookupString721() : StringTable.LookupString720(), 170d),
-                new AxisLabel(language == DisplayMode.English ? StringTable.LookupString1788() : StringTable.LookupString1787(), 90d),
-                new AxisLabel(language == DisplayMode.English ? StringTable.LookupString606() : StringTable.LookupString605(), 168d)
+                new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString721() : StringTable.LookupString720(), 170d),
+                new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString1788() : StringTable.LookupString1787(), 90d),
+                new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 168d)
             },
             tile.Rows.Select(DelegateCache.Instance.BuildReportRow).ToArray(),
             32d,
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
 
         // The two buttons sit at the same top (452) and leave a 24-unit gap (456+80=536, next at
         // 560), right of the text box (20+420=440).
-        AddActionButton(canvas, 456d, 452d, 80d, language == DisplayMode.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), dialogData.LoadAsync);
+        AddActionButton(canvas, 456d, 452d, 80d, language == DisplayLanguage.English ? StringTable.LookupString1981() : StringTable.LookupString1980(), dialogData.LoadAsync);
         AddActionButton(canvas, 560d, 452d, 96d, StringTable.LookupString686(), dialogData.CloseWindow);
 
         // ShowDialog with this window as owner keeps the dashboard modal, and the task finishes
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     private async Task ShowContestsAsync()
     {
         var contestState = new ContestState();
-        contestState.HostWindow = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString2256() : StringTable.LookupString2255(), 680d, 500d, null);
+        contestState.HostWindow = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString2256() : StringTable.LookupString2255(), 680d, 500d, null);
 
         // The canvas gets the same fixed size as the window (680×500), so absolute positions line
         // up with the window edges.
@@ -92,8 +92,8 @@ public partial class MainWindow : Window
         };
         contestState.HostWindow.Content = canvas;
 
-        AddLabel2(canvas, language == DisplayMode.English ? StringTable.LookupString2258() : StringTable.LookupString2257(), 18d, 16d, 340d, 28d, StringTable.LookupString140(), 20d, FontWeight.Bold);
-        TextBlock summaryText = AddLabel(canvas, language == DisplayMode.English ? StringTable.LookupString2260() : StringTable.LookupString2259(), 20d, 52d, 630d, 34d, StringTable.LookupString119(), 10d, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2258() : StringTable.LookupString2257(), 18d, 16d, 340d, 28d, StringTable.LookupString140(), 20d, FontWeight.Bold);
+        TextBlock summaryText = AddLabel(canvas, language == DisplayLanguage.English ? StringTable.LookupString2260() : StringTable.LookupString2259(), 20d, 52d, 630d, 34d, StringTable.LookupString119(), 10d, FontWeight.Bold);
 
         contestState.ReportList = new ListBox
         {
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             Background = Brush.Parse(StringTable.LookupString181()),
             Foreground = Brush.Parse(StringTable.LookupString182()),
             BorderBrush = Brush.Parse(StringTable.LookupString2261()),
-            Text = language == DisplayMode.English ? StringTable.LookupString2263() : StringTable.LookupString2262()
+            Text = language == DisplayLanguage.English ? StringTable.LookupString2263() : StringTable.LookupString2262()
         };
         Canvas.SetLeft(contestState.FilterText, 20d);
         Canvas.SetTop(contestState.FilterText, 364d);
@@ -149,10 +149,10 @@ public partial class MainWindow : Window
         }
         else
         {
-            contestState.FilterText.Text = language == DisplayMode.English ? StringTable.LookupString2265() : StringTable.LookupString2264();
+            contestState.FilterText.Text = language == DisplayLanguage.English ? StringTable.LookupString2265() : StringTable.LookupString2264();
         }
 
-        AddActionButton(canvas, 374d, 452d, 84d, language == DisplayMode.English ? StringTable.LookupString2267() : StringTable.LookupString2266(), contestState.OpenRulesLink);
+        AddActionButton(canvas, 374d, 452d, 84d, language == DisplayLanguage.English ? StringTable.LookupString2267() : StringTable.LookupString2266(), contestState.OpenRulesLink);
         AddActionButton(canvas, 470d, 452d, 86d, StringTable.LookupString2268(), contestState.OpenSourceLink);
         AddActionButton(canvas, 572d, 452d, 84d, StringTable.LookupString686(), contestState.CloseWindow);
 
@@ -166,14 +166,14 @@ public partial class MainWindow : Window
     private async Task ShowStatusOverviewAsync()
     {
         var logWindow = new LogWindow();
-        logWindow.Window4 = CreateDialogWindow(language == DisplayMode.English ? StringTable.LookupString2270() : StringTable.LookupString2269(), 820d, 700d, null);
+        logWindow.Window4 = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.LookupString2270() : StringTable.LookupString2269(), 820d, 700d, null);
 
         var canvas = new Canvas();
         canvas.Background = Brush.Parse(StringTable.LookupString170());
         logWindow.Window4.Content = canvas;
 
-        AddLabel2(canvas, language == DisplayMode.English ? StringTable.LookupString2135() : StringTable.LookupString2134(), 24d, 18d, 740d, 32d, StringTable.LookupString140(), 23d, FontWeight.Bold);
-        AddLabel2(canvas, language == DisplayMode.English ? StringTable.LookupString2272() : StringTable.LookupString2271(), 26d, 52d, 760d, 24d, StringTable.LookupString119(), 11d, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2135() : StringTable.LookupString2134(), 24d, 18d, 740d, 32d, StringTable.LookupString140(), 23d, FontWeight.Bold);
+        AddLabel2(canvas, language == DisplayLanguage.English ? StringTable.LookupString2272() : StringTable.LookupString2271(), 26d, 52d, 760d, 24d, StringTable.LookupString119(), 11d, FontWeight.Bold);
 
         // Status row
         DrawHeaderBox(canvas, 26d, 86d, 152d, StringTable.LookupString132(),
@@ -183,10 +183,10 @@ public partial class MainWindow : Window
         // string.
         DrawHeaderBox(canvas, 190d, 86d, 152d, StringTable.LookupString1923(),
             EntryRepository.LoadLog().QsoCount > 0
-                ? (language == DisplayMode.English ? StringTable.LookupString2276() : StringTable.LookupString2275())
-                : (language == DisplayMode.English ? StringTable.LookupString2274() : StringTable.LookupString2273()),
+                ? (language == DisplayLanguage.English ? StringTable.LookupString2276() : StringTable.LookupString2275())
+                : (language == DisplayLanguage.English ? StringTable.LookupString2274() : StringTable.LookupString2273()),
             EntryRepository.LoadLog().QsoCount > 0 ? StringTable.LookupString140() : StringTable.LookupString77());
-        DrawHeaderBox(canvas, 354d, 86d, 152d, language == DisplayMode.English ? StringTable.LookupString2278() : StringTable.LookupString2277(),
+        DrawHeaderBox(canvas, 354d, 86d, 152d, language == DisplayLanguage.English ? StringTable.LookupString2278() : StringTable.LookupString2277(),
             ConfigFileStore.LoadFlag() ? StringTable.LookupString2280() : StringTable.LookupString2279(),
             ConfigFileStore.LoadFlag() ? StringTable.LookupString140() : StringTable.LookupString306());
 
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         scroll.Content = cards;
 
         // The language check is done once here and reused for every card below.
-        bool isEnglish = language == DisplayMode.English;
+        bool isEnglish = language == DisplayLanguage.English;
 
         // Cards form two columns at x = 0 and x = 392 (360 wide with a 32 gap). Rows are 132
         // apart, which is 112 of height plus a 20 gap.

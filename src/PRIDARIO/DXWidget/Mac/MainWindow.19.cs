@@ -20,7 +20,7 @@ namespace PRIDARIO.DXWidget.Mac
         /// </summary>
         private async void ShowNotice()
         {
-            await ShowMessageAsync((language == AppLanguage.German ? StringTable.gdo() : StringTable.gdn()), (language == AppLanguage.German ? StringTable.gsr() : StringTable.gsq()));
+            await ShowMessageAsync((language == DisplayLanguage.German ? StringTable.gdo() : StringTable.gdn()), (language == DisplayLanguage.German ? StringTable.gsr() : StringTable.gsq()));
         }
 
         private static async Task ShowNotificationAsync(string headline, string detail)
@@ -57,19 +57,19 @@ namespace PRIDARIO.DXWidget.Mac
             string status = WorkedStatusFor(EntryRepository.LoadLog(), handler.Entry);
             // The handler owns the dialog; the three buttons below close it through the handler,
             // each with its own close behaviour.
-            handler.Dialog = CreateDialogWindow((language == AppLanguage.German ? StringTable.gsy() : StringTable.gsx()), 430, 206, null);
+            handler.Dialog = CreateDialogWindow((language == DisplayLanguage.German ? StringTable.gsy() : StringTable.gsx()), 430, 206, null);
             Canvas n = new Canvas();
             n.Background = Avalonia.Media.Brush.Parse(StringTable.dhg());
             handler.Dialog.Content = n;
-            AddLabel2(n, (language == AppLanguage.German ? StringTable.gta() : StringTable.gsz()), 18, 14, 392, 26, StringTable.dff(), 17, FontWeight.Bold);
+            AddLabel2(n, (language == DisplayLanguage.German ? StringTable.gta() : StringTable.gsz()), 18, 14, 392, 26, StringTable.dff(), 17, FontWeight.Bold);
             // The callsign line is coloured by the worked status computed above, so the status
             // must be resolved before this label is added.
             AddLabel2(n, $"{handler.Entry.PriorityLabel}{StringTable.dgm()}{handler.Entry.Callsign}{StringTable.dgm()}{handler.Entry.Entity}", 20, 48, 390, 24, StatusDescription(status), 14, FontWeight.Bold);
             AddLabel2(n, $"{handler.Entry.Band}{StringTable.dgm()}{handler.Entry.FrequencyText}{StringTable.dgm()}{handler.Entry.Mode}{StringTable.dhk()}{handler.Entry.Utc.ToString(StringTable.LookupString379())}{StringTable.fwo()}{LocalizeStatus(status)}", 20, 76, 390, 20, StringTable.dil(), 11, FontWeight.Normal);
             AddLabel2(n, BuildSpotterLabel(handler.Entry, region), 20, 102, 390, 18, StringTable.dfh(), 10, FontWeight.Bold);
             AddLabel2(n, handler.Entry.Reason, 20, 122, 390, 20, StringTable.dfh(), 10, FontWeight.Normal);
-            AddActionButton(n, 18, 160, 126, (language == AppLanguage.German ? StringTable.gtc() : StringTable.gtb()), new Func<Task>(handler.CloseAndClearAsync));
-            AddActionButton(n, 228, 160, 80, (language == AppLanguage.German ? StringTable.gho() : StringTable.ghn()), new Func<Task>(handler.CloseAsync));
+            AddActionButton(n, 18, 160, 126, (language == DisplayLanguage.German ? StringTable.gtc() : StringTable.gtb()), new Func<Task>(handler.CloseAndClearAsync));
+            AddActionButton(n, 228, 160, 80, (language == DisplayLanguage.German ? StringTable.gho() : StringTable.ghn()), new Func<Task>(handler.CloseAsync));
             AddActionButton(n, 324, 160, 80, StringTable.LookupString686(), new Func<Task>(handler.CloseDialogAsync));
             await handler.Dialog.ShowDialog(this);
         }
@@ -121,7 +121,7 @@ namespace PRIDARIO.DXWidget.Mac
             if (!string.IsNullOrWhiteSpace(buttonLabel))
                 AddButton(v, 150, x, 80, buttonLabel, new Func<Task>(closer.Cancel));
             AddButton(v, 238, x, 80, StringTable.LookupString686(), new Func<Task>(closer.Confirm));
-            AddButton(v, 326, x, 86, (language == AppLanguage.German ? StringTable.fzz() : StringTable.fzy()), new Func<Task>(closer.Dismiss));
+            AddButton(v, 326, x, 86, (language == DisplayLanguage.German ? StringTable.fzz() : StringTable.fzy()), new Func<Task>(closer.Dismiss));
             await closer.window.ShowDialog(this);
             return closer.result;
         }

@@ -20,16 +20,16 @@ public partial class MainWindow
         // the candidate list is never empty.
         if (bands.Length == 0)
         {
-            bands = new[] { (LookupString352(), 35, language == DisplayMode.French ? LookupString354() : LookupString353(), language == DisplayMode.French ? LookupString356() : LookupString355()) };
+            bands = new[] { (LookupString352(), 35, language == DisplayLanguage.French ? LookupString354() : LookupString353(), language == DisplayLanguage.French ? LookupString356() : LookupString355()) };
         }
 
         builder.rules = new (string, string[], string, int)[]
         {
-            (LookupString357(), new[] { LookupString352(), LookupString358(), LookupString359(), LookupString360() }, language == DisplayMode.French ? LookupString362() : LookupString361(), 14),
-            (LookupString363(), new[] { LookupString255(), LookupString256(), LookupString352(), LookupString359(), LookupString360() }, language == DisplayMode.French ? LookupString365() : LookupString364(), 10),
-            (LookupString366(), new[] { LookupString352(), LookupString358(), LookupString359(), LookupString367(), LookupString360() }, language == DisplayMode.French ? LookupString369() : LookupString368(), 12),
-            (LookupString370(), new[] { LookupString255(), LookupString256(), LookupString352(), LookupString358(), LookupString359() }, language == DisplayMode.French ? LookupString372() : LookupString371(), 8),
-            (LookupString373(), new[] { LookupString252(), LookupString253(), LookupString254(), LookupString255() }, language == DisplayMode.French ? LookupString375() : LookupString374(), 6),
+            (LookupString357(), new[] { LookupString352(), LookupString358(), LookupString359(), LookupString360() }, language == DisplayLanguage.French ? LookupString362() : LookupString361(), 14),
+            (LookupString363(), new[] { LookupString255(), LookupString256(), LookupString352(), LookupString359(), LookupString360() }, language == DisplayLanguage.French ? LookupString365() : LookupString364(), 10),
+            (LookupString366(), new[] { LookupString352(), LookupString358(), LookupString359(), LookupString367(), LookupString360() }, language == DisplayLanguage.French ? LookupString369() : LookupString368(), 12),
+            (LookupString370(), new[] { LookupString255(), LookupString256(), LookupString352(), LookupString358(), LookupString359() }, language == DisplayLanguage.French ? LookupString372() : LookupString371(), 8),
+            (LookupString373(), new[] { LookupString252(), LookupString253(), LookupString254(), LookupString255() }, language == DisplayLanguage.French ? LookupString375() : LookupString374(), 6),
         };
 
         // At most 7 bands are expanded and at most 8 candidates are kept across all of them, so
@@ -51,10 +51,10 @@ public partial class MainWindow
         var bandList = bands.Length == 0 ? LookupString44() : string.Join(LookupString167(), bands);
         return new[]
         {
-            CreateRow(LookupString140(), new[] { LookupString376(), LookupString377(), bandList, LookupString378(), DateTime.UtcNow.ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString380(), LookupString381(), language == DisplayMode.French ? LookupString383() : LookupString382() }),
-            CreateRow(LookupString77(), new[] { LookupString384(), LookupString385(), bandList, LookupString386(), DateTime.UtcNow.AddMinutes(-7).ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString387(), LookupString388(), language == DisplayMode.French ? LookupString390() : LookupString389() }),
-            CreateRow(LookupString140(), new[] { LookupString391(), LookupString392(), bandList, LookupString393(), DateTime.UtcNow.AddMinutes(-13).ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString394(), LookupString395(), language == DisplayMode.French ? LookupString397() : LookupString396() }),
-            CreateRow(LookupString152(), new[] { LookupString398(), LookupString399(), bandList, LookupString400(), DateTime.UtcNow.AddMinutes(-24).ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString401(), LookupString402(), language == DisplayMode.French ? LookupString404() : LookupString403() }),
+            CreateRow(LookupString140(), new[] { LookupString376(), LookupString377(), bandList, LookupString378(), DateTime.UtcNow.ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString380(), LookupString381(), language == DisplayLanguage.French ? LookupString383() : LookupString382() }),
+            CreateRow(LookupString77(), new[] { LookupString384(), LookupString385(), bandList, LookupString386(), DateTime.UtcNow.AddMinutes(-7).ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString387(), LookupString388(), language == DisplayLanguage.French ? LookupString390() : LookupString389() }),
+            CreateRow(LookupString140(), new[] { LookupString391(), LookupString392(), bandList, LookupString393(), DateTime.UtcNow.AddMinutes(-13).ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString394(), LookupString395(), language == DisplayLanguage.French ? LookupString397() : LookupString396() }),
+            CreateRow(LookupString152(), new[] { LookupString398(), LookupString399(), bandList, LookupString400(), DateTime.UtcNow.AddMinutes(-24).ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString401(), LookupString402(), language == DisplayLanguage.French ? LookupString404() : LookupString403() }),
         };
     }
 
@@ -64,7 +64,7 @@ public partial class MainWindow
         // When no block qualifies, a single placeholder row is returned instead of an empty list.
         if (rows.Count == 0)
         {
-            rows.Add(CreateRow(LookupString140(), new[] { LookupString123(), LookupString123(), LookupString405(), LookupString405(), language == DisplayMode.French ? LookupString406() : LookupString100(), language == DisplayMode.French ? LookupString408() : LookupString407() }));
+            rows.Add(CreateRow(LookupString140(), new[] { LookupString123(), LookupString123(), LookupString405(), LookupString405(), language == DisplayLanguage.French ? LookupString406() : LookupString100(), language == DisplayLanguage.French ? LookupString408() : LookupString407() }));
         }
         return rows;
     }
@@ -75,11 +75,11 @@ public partial class MainWindow
         var options = new (string label, string note, double offset)[]
         {
             (LookupString207(), LookupString241(), -1),
-            (LookupString205(), language == DisplayMode.French ? LookupString409() : LookupString242(), 1.5),
-            (LookupString206(), language == DisplayMode.French ? LookupString410() : LookupString244(), 2.2),
-            (LookupString208(), language == DisplayMode.French ? LookupString247() : LookupString246(), 1),
-            (LookupString209(), language == DisplayMode.French ? LookupString249() : LookupString248(), 0.8),
-            (LookupString210(), language == DisplayMode.French ? LookupString411() : LookupString250(), -0.4),
+            (LookupString205(), language == DisplayLanguage.French ? LookupString409() : LookupString242(), 1.5),
+            (LookupString206(), language == DisplayLanguage.French ? LookupString410() : LookupString244(), 2.2),
+            (LookupString208(), language == DisplayLanguage.French ? LookupString247() : LookupString246(), 1),
+            (LookupString209(), language == DisplayLanguage.French ? LookupString249() : LookupString248(), 0.8),
+            (LookupString210(), language == DisplayLanguage.French ? LookupString411() : LookupString250(), -0.4),
         };
         // Hour is set after the options are built but before Select runs, so every entry sees the
         // same UTC hour.
@@ -111,17 +111,17 @@ public partial class MainWindow
         // detect the placeholder through its Item2 marker.
         return new[]
         {
-            (DateTime.UtcNow.ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString123(), language == DisplayMode.French ? LookupString413() : LookupString412(), LookupString123(), LookupString123(), LookupString123(), 0, LookupString123(), language == DisplayMode.French ? LookupString415() : LookupString414()),
+            (DateTime.UtcNow.ToString(LookupString379(), CultureInfo.InvariantCulture), LookupString123(), language == DisplayLanguage.French ? LookupString413() : LookupString412(), LookupString123(), LookupString123(), LookupString123(), 0, LookupString123(), language == DisplayLanguage.French ? LookupString415() : LookupString414()),
         };
     }
 
     private string DescribeNearestSpot(IReadOnlyList<(string, string, string, string, string, string, int, string, string)> rows, DxSpots.BandInfo band)
     {
-        if (rows.Count == 0) return language == DisplayMode.French ? LookupString417() : LookupString416();
+        if (rows.Count == 0) return language == DisplayLanguage.French ? LookupString417() : LookupString416();
         var top = rows.OrderByDescending(DelegateCache.Instance.GetBandText).First();
         // The placeholder row is recognised by its LookupString123 value in Item2.
-        if (top.Item2 == LookupString123()) return language == DisplayMode.French ? LookupString419() : LookupString418();
-        if (language != DisplayMode.French)
+        if (top.Item2 == LookupString123()) return language == DisplayLanguage.French ? LookupString419() : LookupString418();
+        if (language != DisplayLanguage.French)
         {
             return LookupString420() + top.Item2 + LookupString150() + top.Item3 + LookupString421() + top.Item4 + LookupString421() + top.Item5 + LookupString150() + top.Item6 + LookupString421() + top.Item1 + LookupString422() + LocalizeStatus(top.Item8) + LookupString423() + QsoSummary(band);
         }
@@ -233,20 +233,20 @@ public partial class MainWindow
 
     private string GetSiteNote(AntennaSetup setup, bool lowBand, string band, double heightLambda)
     {
-        if (setup.Antenna == LookupString427()) return language == DisplayMode.French ? LookupString458() : LookupString457();
-        if (setup.Antenna == LookupString428()) return language == DisplayMode.French ? LookupString460() : LookupString459();
+        if (setup.Antenna == LookupString427()) return language == DisplayLanguage.French ? LookupString458() : LookupString457();
+        if (setup.Antenna == LookupString428()) return language == DisplayLanguage.French ? LookupString460() : LookupString459();
         // A low antenna on a low band gets this note before any site-based note. It has no
         // language variant.
         if (lowBand && heightLambda < 0.2) return LookupString461();
         var site = setup.Site;
         if (site == LookupString433() || site == LookupString434() || site == LookupString435() || site == LookupString436())
         {
-            return language == DisplayMode.French ? LookupString463() : LookupString462();
+            return language == DisplayLanguage.French ? LookupString463() : LookupString462();
         }
-        if (lowBand) return language == DisplayMode.French ? LookupString465() : LookupString464();
+        if (lowBand) return language == DisplayLanguage.French ? LookupString465() : LookupString464();
         var upperBand = band == LookupString352() || band == LookupString358() || band == LookupString359();
-        if (upperBand) return language == DisplayMode.French ? LookupString469() : LookupString468();
-        return language == DisplayMode.French ? LookupString467() : LookupString466();
+        if (upperBand) return language == DisplayLanguage.French ? LookupString469() : LookupString468();
+        return language == DisplayLanguage.French ? LookupString467() : LookupString466();
     }
 
     private static string GetModeName(string mode, bool lowBand)
@@ -262,12 +262,12 @@ public partial class MainWindow
 
     private string DescribeRecommendation(IReadOnlyList<AntennaRecommendation> results, AntennaSetup setup)
     {
-        if (results.Count == 0) return language == DisplayMode.French ? LookupString480() : LookupString479();
+        if (results.Count == 0) return language == DisplayLanguage.French ? LookupString480() : LookupString479();
         // The first result is taken as the best one. The results are assumed to already be in
         // priority order.
         var best = results[0];
         var setupText = setup.Antenna + LookupString421() + setup.Height + LookupString421() + setup.Power + LookupString421() + setup.Mode + LookupString421() + setup.Site;
-        if (language != DisplayMode.French)
+        if (language != DisplayLanguage.French)
         {
             return LookupString481() + setupText + LookupString482() + best.Band + LookupString236() + best.Priority + LookupString483() + best.Score + LookupString484() + best.HeightLambda + LookupString485() + best.Efficiency + LookupString486() + best.EffectivePower + LookupString487() + best.Angle + LookupString488() + best.Reach + LookupString489() + best.Test + LookupString490();
         }

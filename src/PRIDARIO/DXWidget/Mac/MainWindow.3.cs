@@ -129,22 +129,22 @@ public partial class MainWindow : Window
         // test rejects.
         if (x.Callsign.Length is < 3 or > 20 || x.Callsign.Any(DelegateCache.Instance.IsSeparatorChar))
         {
-            return language == DisplayMode.de ? StringTable.LookupString704() : StringTable.LookupString705();
+            return language == DisplayLanguage.de ? StringTable.LookupString704() : StringTable.LookupString705();
         }
 
         if (x.Email.Length is < 6 or > 120 || !x.Email.Contains('@', StringComparison.Ordinal) || !x.Email.Contains('.', StringComparison.Ordinal))
         {
-            return language == DisplayMode.de ? StringTable.LookupString706() : StringTable.LookupString707();
+            return language == DisplayLanguage.de ? StringTable.LookupString706() : StringTable.LookupString707();
         }
 
         if (x.Message.Length < 10)
         {
-            return language == DisplayMode.de ? StringTable.LookupString708() : StringTable.LookupString709();
+            return language == DisplayLanguage.de ? StringTable.LookupString708() : StringTable.LookupString709();
         }
 
         if (x.Message.Length > 4000)
         {
-            return language == DisplayMode.de ? StringTable.LookupString710() : StringTable.LookupString711();
+            return language == DisplayLanguage.de ? StringTable.LookupString710() : StringTable.LookupString711();
         }
 
         return StringTable.LookupString35();
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     {
         var y = TakeMostFrequent(x.Worked.Values.SelectMany(DelegateCache.Instance.GetBands), 5);
         var @as = TakeMostFrequent(x.Worked.Values.SelectMany(DelegateCache.Instance.GetModes), 5);
-        return [(language == DisplayMode.de ? StringTable.LookupString712() : StringTable.LookupString713(), Path.GetFileName(x.Source), x.Source), (StringTable.LookupString714(), x.QsoCount.ToString(CultureInfo.InvariantCulture), language == DisplayMode.de ? StringTable.LookupString715() : StringTable.LookupString716()), (StringTable.LookupString717(), x.DxccCount.ToString(CultureInfo.InvariantCulture), language == DisplayMode.de ? StringTable.LookupString718() : StringTable.LookupString719()), (language == DisplayMode.de ? StringTable.LookupString720() : StringTable.LookupString721(), y.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), y), language == DisplayMode.de ? StringTable.LookupString722() : StringTable.LookupString723()), (StringTable.LookupString724(), @as.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), @as), language == DisplayMode.de ? StringTable.LookupString725() : StringTable.LookupString726()), (language == DisplayMode.de ? StringTable.LookupString727() : StringTable.LookupString728(), StringTable.LookupString729(), language == DisplayMode.de ? StringTable.LookupString730() : StringTable.LookupString731())];
+        return [(language == DisplayLanguage.de ? StringTable.LookupString712() : StringTable.LookupString713(), Path.GetFileName(x.Source), x.Source), (StringTable.LookupString714(), x.QsoCount.ToString(CultureInfo.InvariantCulture), language == DisplayLanguage.de ? StringTable.LookupString715() : StringTable.LookupString716()), (StringTable.LookupString717(), x.DxccCount.ToString(CultureInfo.InvariantCulture), language == DisplayLanguage.de ? StringTable.LookupString718() : StringTable.LookupString719()), (language == DisplayLanguage.de ? StringTable.LookupString720() : StringTable.LookupString721(), y.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), y), language == DisplayLanguage.de ? StringTable.LookupString722() : StringTable.LookupString723()), (StringTable.LookupString724(), @as.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), @as), language == DisplayLanguage.de ? StringTable.LookupString725() : StringTable.LookupString726()), (language == DisplayLanguage.de ? StringTable.LookupString727() : StringTable.LookupString728(), StringTable.LookupString729(), language == DisplayLanguage.de ? StringTable.LookupString730() : StringTable.LookupString731())];
     }
 
     /// <summary>

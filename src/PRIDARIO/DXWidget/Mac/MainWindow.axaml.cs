@@ -52,7 +52,7 @@ public partial class MainWindow : Window
     private double startWidth;
     private Spot primaryThemePanel;
     private Spot secondaryThemePanel;
-    private DisplayMode language;
+    private DisplayLanguage language;
     private DateTime lastClockUpdate = DateTime.MinValue;
     private DateTime startedAt = ExpiryDate;
     private DateTime lastRefreshedAt = DateTime.MinValue;
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         };
         // Only the mode list differs between the two languages; the other two lists use the same
         // entries in either language.
-        modeChoiceBox.ItemsSource = language == DisplayMode.German
+        modeChoiceBox.ItemsSource = language == DisplayLanguage.German
             ? new[] { StringTable.ddi(), StringTable.ddj(), StringTable.ddk(), StringTable.ddl(), StringTable.ddm(), StringTable.ddn() }
             : new[] { StringTable.ddc(), StringTable.ddd(), StringTable.dde(), StringTable.ddf(), StringTable.ddg(), StringTable.ddh() };
         // A negative index means nothing was selected yet, so first fill uses index 5 for both
@@ -306,7 +306,7 @@ public partial class MainWindow : Window
     {
         // Any value other than German switches to German, so the toggle only alternates between
         // the two modes.
-        language = language == DisplayMode.German ? DisplayMode.English : DisplayMode.German;
+        language = language == DisplayLanguage.German ? DisplayLanguage.English : DisplayLanguage.German;
         RefreshLabels();
         // The language choice is saved along with the layout, so it survives a restart.
         SaveLayout();
@@ -314,21 +314,21 @@ public partial class MainWindow : Window
 
     private void RefreshLabels()
     {
-        modeButton.Content = language == DisplayMode.German ? StringTable.ddt() : StringTable.dds();
-        modeText.Text = language == DisplayMode.German ? StringTable.ddv() : StringTable.ddu();
-        modeSubtitleText.Text = language == DisplayMode.German ? StringTable.ddx() : StringTable.ddw();
-        modeDetailText.Text = language == DisplayMode.German ? StringTable.ddz() : StringTable.ddy();
+        modeButton.Content = language == DisplayLanguage.German ? StringTable.ddt() : StringTable.dds();
+        modeText.Text = language == DisplayLanguage.German ? StringTable.ddv() : StringTable.ddu();
+        modeSubtitleText.Text = language == DisplayLanguage.German ? StringTable.ddx() : StringTable.ddw();
+        modeDetailText.Text = language == DisplayLanguage.German ? StringTable.ddz() : StringTable.ddy();
         // Choice lists are rebuilt here so their entries follow the new language, with the
         // selections kept.
         PopulateChoices();
         UpdateConnectionStatus();
-        groupStatusText.Text = language == DisplayMode.German ? StringTable.deb() : StringTable.dea();
-        cityStatusText.Text = language == DisplayMode.German ? StringTable.ded() : StringTable.dec();
-        cityNoteText.Text = language == DisplayMode.German ? StringTable.def() : StringTable.dee();
-        primaryActionButton.Content = language == DisplayMode.German ? StringTable.deh() : StringTable.deg();
-        secondaryActionButton.Content = language == DisplayMode.German ? StringTable.dej() : StringTable.dei();
-        muteButton.Content = language == DisplayMode.German ? StringTable.del() : StringTable.dek();
-        settingsButton.Content = language == DisplayMode.German ? StringTable.den() : StringTable.dem();
+        groupStatusText.Text = language == DisplayLanguage.German ? StringTable.deb() : StringTable.dea();
+        cityStatusText.Text = language == DisplayLanguage.German ? StringTable.ded() : StringTable.dec();
+        cityNoteText.Text = language == DisplayLanguage.German ? StringTable.def() : StringTable.dee();
+        primaryActionButton.Content = language == DisplayLanguage.German ? StringTable.deh() : StringTable.deg();
+        secondaryActionButton.Content = language == DisplayLanguage.German ? StringTable.dej() : StringTable.dei();
+        muteButton.Content = language == DisplayLanguage.German ? StringTable.del() : StringTable.dek();
+        settingsButton.Content = language == DisplayLanguage.German ? StringTable.den() : StringTable.dem();
         ApplyVisibilityTheme();
     }
 }

@@ -18,12 +18,12 @@ public partial class MainWindow : Window
         // Without a spotter call the label names only the regions.
         if (string.IsNullOrWhiteSpace(spot.Spotter))
         {
-            string result = StringTable.djq() + text2 + ((language != DisplayMode.German) ? (StringTable.djr() + text) : (StringTable.djs() + text));
+            string result = StringTable.djq() + text2 + ((language != DisplayLanguage.German) ? (StringTable.djr() + text) : (StringTable.djs() + text));
             return result;
         }
         // Same-region wording needs a non-blank home region, and the compare ignores case.
         bool sameRegion = !string.IsNullOrWhiteSpace(homeRegion) && spot.SpotterRegion.Equals(homeRegion, StringComparison.OrdinalIgnoreCase);
-        if (language != DisplayMode.German)
+        if (language != DisplayLanguage.German)
         {
             string result = ((!sameRegion) ? $"{StringTable.djx()}{spot.Spotter}{StringTable.dju()}{text}{StringTable.djv()}" : $"{StringTable.djy()}{spot.Spotter}{StringTable.dju()}{text}{StringTable.djv()}");
             return result;
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     {
         // Known region codes map to a German or English name, and a blank region maps to the
         // placeholder. Any other value is shown unchanged.
-        string text = ((!(region == StringTable.dir())) ? ((!(region == StringTable.dip())) ? ((!(region == StringTable.diq())) ? ((!(region == StringTable.dis())) ? ((!(region == StringTable.dit())) ? ((!(region == StringTable.diu())) ? (string.IsNullOrWhiteSpace(region) ? StringTable.dfl() : region) : ((language == DisplayMode.German) ? StringTable.dkj() : StringTable.dki())) : ((language == DisplayMode.German) ? StringTable.dkh() : StringTable.dkg())) : ((language == DisplayMode.German) ? StringTable.dkf() : StringTable.dke())) : ((language == DisplayMode.German) ? StringTable.dkd() : StringTable.dkc())) : ((language == DisplayMode.German) ? StringTable.dkb() : StringTable.dka())) : StringTable.djz());
+        string text = ((!(region == StringTable.dir())) ? ((!(region == StringTable.dip())) ? ((!(region == StringTable.diq())) ? ((!(region == StringTable.dis())) ? ((!(region == StringTable.dit())) ? ((!(region == StringTable.diu())) ? (string.IsNullOrWhiteSpace(region) ? StringTable.dfl() : region) : ((language == DisplayLanguage.German) ? StringTable.dkj() : StringTable.dki())) : ((language == DisplayLanguage.German) ? StringTable.dkh() : StringTable.dkg())) : ((language == DisplayLanguage.German) ? StringTable.dkf() : StringTable.dke())) : ((language == DisplayLanguage.German) ? StringTable.dkd() : StringTable.dkc())) : ((language == DisplayLanguage.German) ? StringTable.dkb() : StringTable.dka())) : StringTable.djz());
         return text;
     }
 
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
 
     private string LocalizeStatus(string status)
     {
-        string text = ((status == StringTable.dlu()) ? ((language == DisplayMode.German) ? StringTable.dma() : StringTable.dlz()) : ((status == StringTable.dlv()) ? ((language == DisplayMode.German) ? StringTable.dmc() : StringTable.dmb()) : ((status == StringTable.dlw()) ? ((language == DisplayMode.German) ? StringTable.dme() : StringTable.dmd()) : ((status == StringTable.dfl()) ? StringTable.dfl() : ((!(status == StringTable.dlx()) && !(status == StringTable.dly())) ? ((language == DisplayMode.German) ? StringTable.dmh() : StringTable.dmg()) : ((language == DisplayMode.German) ? StringTable.dlx() : StringTable.dmf()))))));
+        string text = ((status == StringTable.dlu()) ? ((language == DisplayLanguage.German) ? StringTable.dma() : StringTable.dlz()) : ((status == StringTable.dlv()) ? ((language == DisplayLanguage.German) ? StringTable.dmc() : StringTable.dmb()) : ((status == StringTable.dlw()) ? ((language == DisplayLanguage.German) ? StringTable.dme() : StringTable.dmd()) : ((status == StringTable.dfl()) ? StringTable.dfl() : ((!(status == StringTable.dlx()) && !(status == StringTable.dly())) ? ((language == DisplayLanguage.German) ? StringTable.dmh() : StringTable.dmg()) : ((language == DisplayLanguage.German) ? StringTable.dlx() : StringTable.dmf()))))));
         return text;
     }
 
@@ -255,11 +255,11 @@ public partial class MainWindow : Window
         // A zero or negative QSO count shows the empty-log text instead of the counts.
         if (profile.QsoCount <= 0)
         {
-            string result = ((language != DisplayMode.German) ? StringTable.dmo() : StringTable.dmp());
+            string result = ((language != DisplayLanguage.German) ? StringTable.dmo() : StringTable.dmp());
             return result;
         }
         string result2;
-        if (language != DisplayMode.German)
+        if (language != DisplayLanguage.German)
         {
             result2 = $"{StringTable.dmq()}{profile.QsoCount}{StringTable.dmr()}{profile.DxccCount}{StringTable.dms()}";
         }
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
         // language. Rank and description accept either language form.
         if (profile.QsoCount <= 0 || profile.Worked.Count == 0)
         {
-            string result = ((language != DisplayMode.German) ? StringTable.dly() : StringTable.dlx());
+            string result = ((language != DisplayLanguage.German) ? StringTable.dly() : StringTable.dlx());
             return result;
         }
         // Checks run from broad to narrow (entity, then band, then mode), so only the first gap
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
         {
             return StringTable.dlw();
         }
-        string result2 = ((language != DisplayMode.German) ? StringTable.dmv() : StringTable.dmw());
+        string result2 = ((language != DisplayLanguage.German) ? StringTable.dmv() : StringTable.dmw());
         return result2;
     }
 
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
             string stateCode = GetStateCode(state.GetValueOrDefault(BandState.Fair));
             // The countdown runs 10 down to 1 within a step. The call it names is the next row in
             // this band's rotation, one step ahead of the current target.
-            string ageText = ((language != DisplayMode.German) ? $"{10 - secondInStep}{StringTable.dni()}{GridSquareAt(step, i).Call}" : $"{10 - secondInStep}{StringTable.dnj()}{GridSquareAt(step, i).Call}");
+            string ageText = ((language != DisplayLanguage.German) ? $"{10 - secondInStep}{StringTable.dni()}{GridSquareAt(step, i).Call}" : $"{10 - secondInStep}{StringTable.dnj()}{GridSquareAt(step, i).Call}");
             // Rounding can reach 360, for example 359.6, so the modulo folds it back to 0. The
             // long path is always the opposite bearing.
             int shortPath = (int)Math.Round(bearing) % 360;
@@ -370,11 +370,11 @@ public partial class MainWindow : Window
         BandPathReport? best = reports.FirstOrDefault(DelegateCache.Instance.IsColorHighlight) ?? reports.FirstOrDefault();
         if (best == null)
         {
-            string result = ((language != DisplayMode.German) ? StringTable.dnk() : StringTable.dnl());
+            string result = ((language != DisplayLanguage.German) ? StringTable.dnk() : StringTable.dnl());
             return result;
         }
         string result2;
-        if (language != DisplayMode.German)
+        if (language != DisplayLanguage.German)
         {
             result2 = $"{StringTable.dnm()}{best.Band}{StringTable.dnn()}{best.ShortPath.ToString(StringTable.dno())}{StringTable.dnp()}{best.Call}{StringTable.dnq()}";
         }
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
     private string BuildPathReport(IReadOnlyList<BandPathReport> reports, GeoLocation home)
     {
         StringBuilder stringBuilder = new StringBuilder();
-        stringBuilder.AppendLine((language == DisplayMode.German) ? StringTable.dnv() : StringTable.dnu());
+        stringBuilder.AppendLine((language == DisplayLanguage.German) ? StringTable.dnv() : StringTable.dnu());
         // The timestamp is taken when the text is built, not from the time used to compute the
         // paths, so the two can differ.
         stringBuilder.AppendLine($"{StringTable.dnw()}{DateTime.UtcNow.ToString(StringTable.dex())}{StringTable.dnx()}{home.City}{StringTable.dgm()}{ToMaidenheadGrid(home.Latitude, home.Longitude)}");
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
         {
             stringBuilder.AppendLine($"{item.Band}{StringTable.dgm()}{item.Frequency}{StringTable.dny()}{item.Call}{StringTable.dgm()}{item.Entity}{StringTable.dnz()}{item.ShortPath.ToString(StringTable.dno())}{StringTable.doa()}{item.LongPath.ToString(StringTable.dno())}{StringTable.dob()}{item.DistanceKm.ToString(StringTable.doc())}{StringTable.dod()}");
         }
-        stringBuilder.AppendLine((language == DisplayMode.German) ? StringTable.dof() : StringTable.doe());
+        stringBuilder.AppendLine((language == DisplayLanguage.German) ? StringTable.dof() : StringTable.doe());
         return stringBuilder.ToString();
     }
 

@@ -4,7 +4,7 @@ namespace DxSpots;
 /// The display language. English is 0 and the toggle switches between English and German; the
 /// other names are those two values as some files name them. Compact is a mode of its own.
 /// </summary>
-internal enum DisplayMode
+internal enum DisplayLanguage
 {
     English = 0,
     German = 1,
