@@ -49,11 +49,11 @@ internal static class LicenseFlow
                 var raw = await response.Content.ReadAsStringAsync();
                 using var document = JsonDocument.Parse(raw);
                 var root = document.RootElement;
-                // A server time, when present, is passed to ClockGuard before any other field is
+                // A server time, when present, is passed to TrustedClock before any other field is
                 // used.
                 if (TryGetDate(root, "server_time_utc", out var serverTimeUtc))
                 {
-                    ClockGuard.SaveTrustedTime(serverTimeUtc);
+                    TrustedClock.SaveTrustedTime(serverTimeUtc);
                 }
 
                 var status = GetString(root, "status");

@@ -254,11 +254,11 @@ internal static class LicenseManager
             using var serverDocument = JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
             var server = serverDocument.RootElement;
 
-            // The server time is anchored before any other check, so that Clock-based expiry uses
+            // The server time is anchored before any other check, so that TrustedClock-based expiry uses
             // it even when the rest of the reply fails.
             if (server.TryGetProperty(StringTable.ServerTimeProperty(), out var serverTime) && DateTime.TryParse(serverTime.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedServerTime))
             {
-                Clock.SaveTrustedTime(parsedServerTime);
+                TrustedClock.SaveTrustedTime(parsedServerTime);
             }
 
             // Revocation is honoured even on a non-success status code, because it is checked
@@ -516,7 +516,7 @@ internal static class LicenseManager
 
         // An expiry that does not parse counts as expired. The licence stays valid through the
         // whole of its expiry day, because only a later date fails.
-        return !DateTime.TryParseExact(expirationText, StringTable.LicenseDateFormat(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var expirationDate) || Clock.UtcToday > expirationDate.Date;
+        return !DateTime.TryParseExact(expirationText, StringTable.LicenseDateFormat(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var expirationDate) || TrustedClock.UtcToday > expirationDate.Date;
     }
 
     private static bool VerifySignature(string payload, string signature)
