@@ -58,7 +58,7 @@ internal static class SupportReportSender {
     private static string BuildMessage(ContactRequest request) {
         // Licence status is read at send time, so the report shows the state when the user pressed
         // send.
-        var status = LicenseParser.ReadCurrentLicense();
+        var status = LicenseManager.ReadCurrentLicense();
         var lines = new System.Collections.Generic.List<string> {
             Constants.epe(),
             Constants.epf() + PlatformInfo.DisplayVersion,
