@@ -3,6 +3,7 @@
 // name to the one type that does the work.
 global using ActivationResult = App.Awards.ActivationResult;
 global using ApiHost = App.Awards.WebJson;
+global using AppConfig = DxSpots.AppConfig;
 global using AppOptions = App.Awards.AppOptions;
 global using BandCatalog = App.Awards.BandListStore;
 global using BandCondition = App.Awards.BandStatus;
@@ -30,7 +31,6 @@ global using ImageExport = App.Awards.FileSnapshot;
 global using LicenseManager = DxSpots.LicenseManager;
 global using LocationResolver = App.Awards.LocationResolver;
 global using OpacityStore = App.Awards.OpacityStore;
-global using PlatformInfo = DxSpots.AppConfig;
 global using PositionStore = App.Awards.PositionStore;
 global using SelfUpdater = App.Awards.SelfUpdater;
 global using SolarData = App.Awards.PropagationReport;

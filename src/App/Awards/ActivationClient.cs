@@ -89,7 +89,7 @@ internal static class ActivationClient
 				trialHardwareProofs = ClientIdentity.TrialHardwareProofs,
 				purchaseCode = Constants.fmy(),
 				device = Constants.fmz(),
-				appVersion = PlatformInfo.Version
+				appVersion = AppConfig.Version
 			}), Encoding.UTF8, Constants.fna());
 			using HttpResponseMessage response = WebJson.Http.PostAsync(Constants.fnb(), content).GetAwaiter().GetResult();
 			using JsonDocument document = JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());

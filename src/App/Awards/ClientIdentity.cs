@@ -56,7 +56,7 @@ internal static class ClientIdentity
 		{
 			string architecture = Environment.Is64BitOperatingSystem ? Constants.hcb() : Constants.hca();
 			string osText = Constants.hcc() + Environment.OSVersion.Version?.ToString();
-			string url = Constants.hcd() + Uri.EscapeDataString(ClientId) + Constants.gwc() + Uri.EscapeDataString(PlatformInfo.Version) + Constants.hce() + Uri.EscapeDataString(architecture) + Constants.hcf() + Uri.EscapeDataString(osText);
+			string url = Constants.hcd() + Uri.EscapeDataString(ClientId) + Constants.gwc() + Uri.EscapeDataString(AppConfig.Version) + Constants.hce() + Uri.EscapeDataString(architecture) + Constants.hcf() + Uri.EscapeDataString(osText);
 			using HttpResponseMessage _ = await WebJson.Http.GetAsync(url);
 		}
 		catch (Exception ex)

@@ -29,11 +29,11 @@ internal static class SelfUpdater
         _StartupUpdateRunning = true;
         try
         {
-            string latestVersion = (await WebJson.Http.GetStringAsync(PlatformInfo.VersionCheckUrl + Uri.EscapeDataString(ClientIdentity.ClientId))).Trim();
+            string latestVersion = (await WebJson.Http.GetStringAsync(AppConfig.VersionCheckUrl + Uri.EscapeDataString(ClientIdentity.ClientId))).Trim();
             // Only a strictly newer remote version continues. An equal or older one returns.
-            if (!CompareVersions(latestVersion, PlatformInfo.Version))
+            if (!CompareVersions(latestVersion, AppConfig.Version))
             {
-                if (force) { AppLog.AppendLog("Manual startup update check completed; no newer bundle update is pending. Current=" + PlatformInfo.Version + ", latest=" + latestVersion); }
+                if (force) { AppLog.AppendLog("Manual startup update check completed; no newer bundle update is pending. Current=" + AppConfig.Version + ", latest=" + latestVersion); }
                 return;
             }
 
@@ -48,7 +48,7 @@ internal static class SelfUpdater
             CleanupOldStagingDirectories(updateRoot, stagingPath);
 
             string zipPath = Path.Combine(stagingPath, "update.zip");
-            await DownloadFileAsync(PlatformInfo.UpdateZipUrl, zipPath);
+            await DownloadFileAsync(AppConfig.UpdateZipUrl, zipPath);
             // The checksum is checked before extraction. Any throw here ends the update in the
             // catch, leaving the installed app as it was.
             await VerifySha256Async(zipPath);
@@ -56,7 +56,7 @@ internal static class SelfUpdater
             ZipFile.ExtractToDirectory(zipPath, extractPath);
             string? newAppPath = FindAppBundle(extractPath);
             if (string.IsNullOrWhiteSpace(newAppPath)) { throw new FileNotFoundException("The update ZIP does not contain an application bundle."); }
-            string helperPath = CreateApplyHelper(stagingPath, newAppPath, appBundlePath, PlatformInfo.Version, latestVersion, ClientIdentity.ClientId);
+            string helperPath = CreateApplyHelper(stagingPath, newAppPath, appBundlePath, AppConfig.Version, latestVersion, ClientIdentity.ClientId);
             ProcessStartInfo startInfo = new() { FileName = "/bin/sh", UseShellExecute = false, CreateNoWindow = true };
             startInfo.ArgumentList.Add(helperPath);
             // The helper polls for up to 120 seconds until no process runs from the old bundle.
@@ -77,7 +77,7 @@ internal static class SelfUpdater
 
     private static async Task VerifySha256Async(string filePath)
     {
-        string checksumText = (await WebJson.Http.GetStringAsync(PlatformInfo.UpdateZipSha256Url)).Trim();
+        string checksumText = (await WebJson.Http.GetStringAsync(AppConfig.UpdateZipSha256Url)).Trim();
         // Only the first whitespace-separated token counts, so a "hash  filename" line works. An
         // empty file yields an empty string, which fails the pattern below.
         string expectedHash = checksumText.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;

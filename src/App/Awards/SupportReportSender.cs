@@ -12,7 +12,7 @@ internal static class SupportReportSender {
         // Disposing the form after the post also disposes every field content added to it.
         using var form = new System.Net.Http.MultipartFormDataContent();
         AddField(form, Constants.gwl(), Constants.fmz());
-        AddField(form, Constants.gwm(), PlatformInfo.DisplayVersion);
+        AddField(form, Constants.gwm(), AppConfig.DisplayVersion);
         AddField(form, Constants.fjz(), request.Language == DisplayLanguage.Japanese ? Constants.fgf() : Constants.fka());
         AddField(form, Constants.gwn(), request.Kind);
         AddField(form, Constants.fil(), request.Callsign);
@@ -61,7 +61,7 @@ internal static class SupportReportSender {
         var status = LicenseManager.ReadCurrentLicense();
         var lines = new System.Collections.Generic.List<string> {
             Constants.epe(),
-            Constants.epf() + PlatformInfo.DisplayVersion,
+            Constants.epf() + AppConfig.DisplayVersion,
             Constants.epg() + System.Runtime.InteropServices.RuntimeInformation.OSDescription,
             Constants.eph() + System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
             Constants.dgt() + ClientIdentity.ClientId,

@@ -31,7 +31,7 @@ internal static class SystemCheck
 
         results.Add(await ProbeAsync(
             urls[0],
-            AppResources.SystemCheckGithubOwnApp + " (" + Uri.EscapeDataString(clientId) + @"/latest) + " + Uri.EscapeDataString(PlatformInfo.Version),
+            AppResources.SystemCheckGithubOwnApp + " (" + Uri.EscapeDataString(clientId) + @"/latest) + " + Uri.EscapeDataString(AppConfig.Version),
             language));
         results.Add(await ProbeAsync(
             urls[1],
@@ -62,7 +62,7 @@ internal static class SystemCheck
 	/// </summary>
 	public static string[] BuildEndpoints(DisplayLanguage language) => new[]
     {
-        PlatformInfo.MacVersionUrl,
+        AppConfig.MacVersionUrl,
         WeatherUrl,
         SpaceWeatherUrl,
         language == DisplayLanguage.Fr
@@ -78,7 +78,7 @@ internal static class SystemCheck
         {
             // A fresh client per probe gives each request its own timeout and user agent.
             using var http = new HttpClient { Timeout = Timeout };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("DX-Emergency/" + PlatformInfo.Version);
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("DX-Emergency/" + AppConfig.Version);
             using HttpResponseMessage response = await http.GetAsync(url);
             // Any status from 200 up to 499 counts as reachable, since the server answered; 1xx
             // and 5xx report unavailable.
