@@ -48,7 +48,7 @@ internal static class AppState
         PreviewEnabled = false;
     }
 
-    private static void Apply(ConnectionState state)
+    private static void Apply(LicenseStatus state)
     {
         IsActive = state.IsActive;
         ExpiresAt = DateTime.TryParseExact(state.ExpirationText, StringTable.LicenseDateFormat(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var expires)

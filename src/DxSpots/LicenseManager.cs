@@ -58,12 +58,12 @@ internal static class LicenseManager
         }
     }
 
-    public static ConnectionState ReadCurrentLicense()
+    public static LicenseStatus ReadCurrentLicense()
     {
         return EvaluateLicenseText(LoadLicenseText());
     }
 
-    public static ConnectionState SaveLicense(string licenseText)
+    public static LicenseStatus SaveLicense(string licenseText)
     {
         // The local evaluation is computed first so that it can be returned whenever the server is
         // unreachable or answers without a success.
@@ -83,7 +83,7 @@ internal static class LicenseManager
                 // LoadLicenseText would pick up the old licence again.
                 if (File.Exists(LicenseFile)) File.Delete(LicenseFile);
                 if (File.Exists(LastLicenseFile)) File.Delete(LastLicenseFile);
-                return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseRemovedMessage());
+                return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseRemovedMessage());
             }
 
             if (result.IsActive)
@@ -100,7 +100,7 @@ internal static class LicenseManager
         catch (Exception exception)
         {
             ErrorLog.LogError(exception);
-            return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseSaveFailedMessage());
+            return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseSaveFailedMessage());
         }
 
         return result;
@@ -111,7 +111,7 @@ internal static class LicenseManager
         return GetLicenseStatusText(ReadCurrentLicense(), mode);
     }
 
-    public static string GetLicenseStatusText(ConnectionState status, DisplayLanguage mode)
+    public static string GetLicenseStatusText(LicenseStatus status, DisplayLanguage mode)
     {
         if (!status.IsActive)
         {
@@ -141,21 +141,21 @@ internal static class LicenseManager
     /// scope, expiry. The first failure decides the message. Any exception yields an inactive
     /// result rather than propagating.
     /// </summary>
-    internal static ConnectionState EvaluateLicenseText(string licenseText)
+    internal static LicenseStatus EvaluateLicenseText(string licenseText)
     {
         try
         {
             var license = CanonicalLicenseText(licenseText);
             if (string.IsNullOrWhiteSpace(license))
             {
-                return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseMissingMessage());
+                return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseMissingMessage());
             }
 
             // The revoked check runs before signature verification, so a revoked licence is
             // rejected even if its signature is valid.
             if (IsRevokedLicense(license))
             {
-                return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseRevokedMessage());
+                return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseRevokedMessage());
             }
 
             // LastIndexOf splits at the final separator, so the payload itself may contain the
@@ -163,7 +163,7 @@ internal static class LicenseManager
             var licensePayloadSeparator = license.LastIndexOf(StringTable.SignatureSeparator(), StringComparison.Ordinal);
             if (licensePayloadSeparator < 0)
             {
-                return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.InvalidFormatMessage());
+                return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.InvalidFormatMessage());
             }
 
             var payload = license.Substring(0, licensePayloadSeparator);
@@ -172,21 +172,21 @@ internal static class LicenseManager
 
             if (!data.TryGetValue(StringTable.PlanKey(), out var rawPlan))
             {
-                return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.MissingFieldMessage());
+                return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.MissingFieldMessage());
             }
 
             var readablePlan = rawPlan.ToUpperInvariant();
             var isKnownPlan = readablePlan == StringTable.StandardPlan() || readablePlan == StringTable.LifetimePlan();
             if (!isKnownPlan)
             {
-                return new ConnectionState(false, readablePlan, StringTable.MissingValue(), StringTable.UnknownPlanMessage());
+                return new LicenseStatus(false, readablePlan, StringTable.MissingValue(), StringTable.UnknownPlanMessage());
             }
 
             // The plan is checked before the signature so that an unknown plan is reported with
             // its plan name.
             if (!VerifySignature(payload, signature))
             {
-                return new ConnectionState(false, readablePlan, StringTable.MissingValue(), StringTable.InvalidSignatureMessage());
+                return new LicenseStatus(false, readablePlan, StringTable.MissingValue(), StringTable.InvalidSignatureMessage());
             }
 
             if (!VerifyIdentity(data))
@@ -199,27 +199,27 @@ internal static class LicenseManager
                     return bootstrap;
                 }
 
-                return new ConnectionState(false, readablePlan, StringTable.MissingValue(), StringTable.DeviceMismatchMessage());
+                return new LicenseStatus(false, readablePlan, StringTable.MissingValue(), StringTable.DeviceMismatchMessage());
             }
 
             if (!VerifyHardware(data))
             {
-                return new ConnectionState(false, readablePlan, StringTable.MissingValue(), StringTable.HardwareMismatchMessage());
+                return new LicenseStatus(false, readablePlan, StringTable.MissingValue(), StringTable.HardwareMismatchMessage());
             }
 
             // A missing expiry field means the licence never expires.
             var readableExpiration = data.TryGetValue(StringTable.ExpiresKey(), out var rawExpiration) ? rawExpiration.ToUpperInvariant() : StringTable.NoExpiration();
             if (LooksExpired(readableExpiration))
             {
-                return new ConnectionState(false, readablePlan, readableExpiration, StringTable.ExpiredMessage());
+                return new LicenseStatus(false, readablePlan, readableExpiration, StringTable.ExpiredMessage());
             }
 
-            return new ConnectionState(true, readablePlan, readableExpiration, StringTable.LicenseValidMessage());
+            return new LicenseStatus(true, readablePlan, readableExpiration, StringTable.LicenseValidMessage());
         }
         catch (Exception exception)
         {
             ErrorLog.LogError(exception);
-            return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseCheckFailedMessage());
+            return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseCheckFailedMessage());
         }
     }
 
@@ -227,7 +227,7 @@ internal static class LicenseManager
     /// Posts the licence and this device's identifiers to the activation server. Every failure path
     /// returns the local result passed in as cached, except a revocation.
     /// </summary>
-    private static ConnectionState ActivateLicenseWithServer(string licenseText, ConnectionState cached)
+    private static LicenseStatus ActivateLicenseWithServer(string licenseText, LicenseStatus cached)
     {
         try
         {
@@ -267,7 +267,7 @@ internal static class LicenseManager
             {
                 var message = server.TryGetProperty(StringTable.MessageProperty(), out var revokedMessage) ? revokedMessage.ToString() : StringTable.LicenseRevokedMessage();
                 SaveRevokedLicense(normalizedLicense, message);
-                return new ConnectionState(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseRevokedMessage());
+                return new LicenseStatus(false, StringTable.NoPlan(), StringTable.MissingValue(), StringTable.LicenseRevokedMessage());
             }
 
             if (!response.IsSuccessStatusCode)
@@ -288,7 +288,7 @@ internal static class LicenseManager
             ClearRevokedLicense(normalizedLicense);
             File.WriteAllText(BootstrapMarkerFile, fingerprint);
             // Blank plan or expiry values from the server default to lifetime with no expiration.
-            return new ConnectionState(true, string.IsNullOrWhiteSpace(serverPlan) ? StringTable.LifetimePlan() : serverPlan, string.IsNullOrWhiteSpace(serverExpiration) ? StringTable.NoExpiration() : serverExpiration, StringTable.LicenseActivatedMessage());
+            return new LicenseStatus(true, string.IsNullOrWhiteSpace(serverPlan) ? StringTable.LifetimePlan() : serverPlan, string.IsNullOrWhiteSpace(serverExpiration) ? StringTable.NoExpiration() : serverExpiration, StringTable.LicenseActivatedMessage());
         }
         catch (Exception exception)
         {
@@ -301,7 +301,7 @@ internal static class LicenseManager
     /// Runs the blocking file and network work off the calling thread. Without a stored licence,
     /// the server is not contacted.
     /// </summary>
-    public static Task<ConnectionState> LoadLicenseAsync()
+    public static Task<LicenseStatus> LoadLicenseAsync()
     {
         return Task.Run(() =>
         {
@@ -416,7 +416,7 @@ internal static class LicenseManager
     /// Returns null when no bypass applies, letting the caller report a device mismatch. Expiry is
     /// still enforced.
     /// </summary>
-    private static ConnectionState? BootstrapEvaluateIfCurrentUser(string license, string plan, IReadOnlyDictionary<string, string> data)
+    private static LicenseStatus? BootstrapEvaluateIfCurrentUser(string license, string plan, IReadOnlyDictionary<string, string> data)
     {
         try
         {
@@ -434,10 +434,10 @@ internal static class LicenseManager
             var expiration = data.TryGetValue(StringTable.ExpiresKey(), out var rawExpiration) ? rawExpiration.ToUpperInvariant() : StringTable.NoExpiration();
             if (LooksExpired(expiration))
             {
-                return new ConnectionState(false, plan, expiration, StringTable.ExpiredMessage());
+                return new LicenseStatus(false, plan, expiration, StringTable.ExpiredMessage());
             }
 
-            return new ConnectionState(true, plan, expiration, StringTable.LicenseActivatedMessage());
+            return new LicenseStatus(true, plan, expiration, StringTable.LicenseActivatedMessage());
         }
         catch
         {

@@ -106,7 +106,7 @@ internal static class ActivationClient
 			if (string.IsNullOrWhiteSpace(license)) return new ActivationResult(false, Constants.fnf());
 			// The license is verified locally before being stored, so one that doesn't verify
 			// never replaces the saved license.
-			SubscriptionStatus verification = LicenseManager.EvaluateLicenseText(license);
+			LicenseStatus verification = LicenseManager.EvaluateLicenseText(license);
 			if (!verification.IsActive) return new ActivationResult(false, Constants.fng() + verification.Message + Constants.fnh() + verification.Message);
 			LicenseManager.SaveLicense(license);
 			return new ActivationResult(true, Constants.fni());

@@ -472,7 +472,7 @@ public partial class MainWindow : Window
             }
             // The licence is saved even if the input is empty; a null text box value is replaced
             // with a fallback string.
-            ConnectionState state = LicenseManager.SaveLicense(InputBox.Text ?? StringTable.dcb());
+            LicenseStatus state = LicenseManager.SaveLicense(InputBox.Text ?? StringTable.dcb());
             Owner.UpdateConnectionStatus();
             string message = state.IsActive
                 ? ((int)Owner.language == 0 ? string.Concat(StringTable.hga(), Owner.GetConnectionText(state)) : string.Concat(StringTable.hfz(), Owner.GetConnectionText(state)))

@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 
     private void UpdateConnectionStatus() => statusText.Text = GetConnectionText(LicenseManager.ReadCurrentLicense());
 
-    private string GetConnectionText(ConnectionState state) => LicenseManager.GetLicenseStatusText(state, language);
+    private string GetConnectionText(LicenseStatus state) => LicenseManager.GetLicenseStatusText(state, language);
 
     /// <summary>
     /// The one-minute timer runs the spot announcer, so it runs exactly while alerts are on.

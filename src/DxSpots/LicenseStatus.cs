@@ -3,4 +3,4 @@ namespace DxSpots;
 /// <summary>
 /// The result of a licence check: whether it is active, its plan and expiry, and the message to show.
 /// </summary>
-internal sealed record ConnectionState(bool IsActive, string Plan, string ExpirationText, string Message);
+internal sealed record LicenseStatus(bool IsActive, string Plan, string ExpirationText, string Message);
