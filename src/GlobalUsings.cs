@@ -1,6 +1,6 @@
-// The program's code names several of its types under two names: the DxSpots, Core and window
-// files use one, the App.Awards files hold the type under another. These aliases join each caller's
-// name to the one type that does the work.
+// Makes App.Awards and DxSpots types reachable from every file. Where the two names differ, the
+// DxSpots, Core and window files call the type by the first, and App.Awards declares it under the
+// second.
 global using ActivationResult = App.Awards.ActivationResult;
 global using ApiHost = App.Awards.WebJson;
 global using AppConfig = DxSpots.AppConfig;
