@@ -278,7 +278,7 @@ public partial class MainWindow : Window
                 orderby DelegateCache.Instance.GetPrioritySort(g) descending, DelegateCache.Instance.GetMufMhz(g) descending
                 select g).ToArray();
     }
-    private IReadOnlyList<HfCondition> BuildHfConditions(string band, int baseScore, SolarData solar, Coordinates geo, string homeRegion)
+    private IReadOnlyList<HfCondition> BuildHfConditions(string band, int baseScore, SolarData solar, WeatherAlert geo, string homeRegion)
     {
         var context = new ConditionContext();
         context.BaseScore = baseScore;
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
     /// The check order sets the priority. The two storm levels win even when the solar data is
     /// null, then target bands, then low bands, then alternative bands.
     /// </summary>
-    private string GetOverallStatus(SolarData solar, Coordinates alert)
+    private string GetOverallStatus(SolarData solar, WeatherAlert alert)
     {
         if (alert != null && (alert.Level == StringTable.LookupString524() || alert.Level == StringTable.LookupString523()))
         {
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
         }
         return value;
     }
-    private (string, int, string, string, string) BuildReportText(SolarData solar, Coordinates alert)
+    private (string, int, string, string, string) BuildReportText(SolarData solar, WeatherAlert alert)
     {
         var now = DateTime.UtcNow;
         // Only the first summary row is used. With no rows, FirstOrDefault returns a default tuple
@@ -574,7 +574,7 @@ public partial class MainWindow : Window
         var sb = new StringBuilder();
         sb.AppendLine(StringTable.LookupString588());
         // The footer text is inserted on its own line after the report title line.
-        sb.AppendLine(StringTable.LookupString589() + FooterProvider.LoadIdentityOrDefault());
+        sb.AppendLine(StringTable.LookupString589() + IdentityStore.LoadIdentityOrDefault());
         sb.AppendLine(StringTable.LookupString590() + now.ToString(StringTable.LookupString379()));
         sb.AppendLine();
         sb.AppendLine(((language == default) ? StringTable.LookupString591() : StringTable.LookupString591()) + StringTable.LookupString592() + headline);

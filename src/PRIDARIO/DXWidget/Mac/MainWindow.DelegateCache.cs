@@ -421,7 +421,7 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal bool IsInvalid(ValidationResult x)
+        internal bool IsInvalid(FeedResult x)
         {
             return !x.Ok;
         }
@@ -580,7 +580,7 @@ public partial class MainWindow : Window
     {
         public MainWindow Owner;
 
-        public IncomingMessage Outcome;
+        public ActivationResult Outcome;
 
         /// <summary>
         /// async void, so an exception thrown after the first await is not returned to the caller.

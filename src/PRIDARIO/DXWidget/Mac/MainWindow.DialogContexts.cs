@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             {
                 StatusText.Text = (int)Owner.language == 0 ? StringTable.hex() : StringTable.hew();
                 StatusText.Foreground = Brush.Parse(StringTable.dgd());
-                await AppState.cxr(input, ToggleCheckBox.IsChecked.GetValueOrDefault());
+                await AppState.ActivateAsync(input, ToggleCheckBox.IsChecked.GetValueOrDefault());
                 // The keep-alive interval follows the preview flag set during activation: 4
                 // seconds with preview on, 15 seconds otherwise.
                 Owner.keepAliveTimer.Interval = TimeSpan.FromSeconds(AppState.PreviewEnabled ? 4 : 15);
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                await AppState.cxr();
+                await AppState.RefreshAsync();
                 // Starting always resets the keep-alive interval to 15 seconds, whatever the
                 // preview flag was, and unlocks the checkbox.
                 Owner.keepAliveTimer.Interval = TimeSpan.FromSeconds(15);
@@ -132,12 +132,12 @@ public partial class MainWindow : Window
                 line.Foreground = Brush.Parse(StringTable.dil());
                 line.Text = StringTable.dfl();
             }
-            List<ValidationResult> results = await ProfileStore.FetchAllAsync(Owner.language);
+            List<FeedResult> results = await SystemCheck.FetchAllAsync(Owner.language);
             // Pairs results with lines by index up to the shorter list; extra results are dropped
             // and extra lines keep the placeholder.
             for (int i = 0; i < ResultTexts.Count && i < results.Count; i++)
             {
-                ValidationResult result = results[i];
+                FeedResult result = results[i];
                 ResultTexts[i].Foreground = Brush.Parse(result.Ok ? StringTable.dgc() : StringTable.dgo());
                 ResultTexts[i].Text = $"{(result.Ok ? StringTable.LookupString686() : StringTable.hfo())}{StringTable.fqf()}{result.Name}{StringTable.LookupString592()}{result.Message}";
             }
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
             ErrorText.Text = (int)Owner.language == 0 ? StringTable.hfw() : StringTable.hfv();
             try
             {
-                await ApiClient.SendReportAsync(form);
+                await SupportReportSender.SendReportAsync(form);
                 // Succeeded is set before Close so that code reacting to the close can read it.
                 Succeeded = true;
                 Dialog.Close();
@@ -305,9 +305,9 @@ public partial class MainWindow : Window
                 ErrorLog.LogError(ex);
                 SubmitButton.IsEnabled = true;
                 ErrorText.Foreground = Brush.Parse(StringTable.dgo());
-                // The server message is mapped to localized text by ApiClient rather than shown
+                // The server message is mapped to localized text by SupportReportSender rather than shown
                 // raw.
-                ErrorText.Text = ApiClient.PickSubjectText(ex.Message, Owner.language);
+                ErrorText.Text = SupportReportSender.PickSubjectText(ex.Message, Owner.language);
             }
         }
     }
@@ -346,9 +346,9 @@ public partial class MainWindow : Window
         {
             // The level is stored first and the opacity then read back from the settings, so the
             // window shows the value the settings hold.
-            AlertSettings.SaveZoomPercent(Level);
-            Parent.Owner.Opacity = AlertSettings.LoadZoomFactor();
-            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{AlertSettings.LoadZoomPercent()}{StringTable.djj()}";
+            OpacityStore.SaveZoomPercent(Level);
+            Parent.Owner.Opacity = OpacityStore.LoadZoomFactor();
+            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{OpacityStore.LoadZoomPercent()}{StringTable.djj()}";
             return Task.CompletedTask;
         }
     }
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
 
         internal void RefreshHighlight()
         {
-            string current = Counter.LoadTheme();
+            string current = ThemeStore.LoadTheme();
             foreach ((string value, Button button) in Buttons)
             {
                 // The current value is compared ignoring case, so exactly the matching button is
@@ -437,10 +437,10 @@ public partial class MainWindow : Window
         {
             // The value is stored before resizing and saving so that both use the new selection;
             // the highlight is refreshed last.
-            Counter.SaveTheme(Label);
+            ThemeStore.SaveTheme(Label);
             Parent.Owner.ApplyScaledSize();
             Parent.Owner.SaveLayout();
-            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), Counter.GetThemeLabel(Parent.Owner.language));
+            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), ThemeStore.GetThemeLabel(Parent.Owner.language));
             Parent.RefreshHighlight();
             return Task.CompletedTask;
         }
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
             string languageCode = (int)Owner.language == 0 ? StringTable.fez() : StringTable.fie();
             // Both the client id and the footer value are URI-escaped before being placed in the
             // query string.
-            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(FooterProvider.LoadIdentity()) + StringTable.fty() + languageCode);
+            OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(IdentityStore.LoadIdentity()) + StringTable.fty() + languageCode);
             return Task.CompletedTask;
         }
 
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
             }
             // The licence is saved even if the input is empty; a null text box value is replaced
             // with a fallback string.
-            ConnectionState state = LicenseManager.SaveLicense(InputBox.Text ?? StringTable.dcb());
+            LicenseStatus state = LicenseManager.SaveLicense(InputBox.Text ?? StringTable.dcb());
             Owner.UpdateConnectionStatus();
             string message = state.IsActive
                 ? ((int)Owner.language == 0 ? string.Concat(StringTable.hga(), Owner.GetConnectionText(state)) : string.Concat(StringTable.hfz(), Owner.GetConnectionText(state)))

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         AsyncCommands commands = new AsyncCommands();
         commands.Owner = this;
         SolarData solar = BuildCurrentInfo();
-        Coordinates selection = BuildSelectedSpot();
+        WeatherAlert selection = BuildSelectedSpot();
         // The dialog is not created until the location lookup finishes, because the band report
         // needs the location.
         GeoLocation location = await FetchLocationAsync();
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(item2, 88.0);
         item2.Child = new TextBlock
         {
-            Text = FooterProvider.LoadIdentityOrDefault(),
+            Text = IdentityStore.LoadIdentityOrDefault(),
             Width = 210.0,
             Height = 64.0,
             Foreground = Brush.Parse(StringTable.LookupString141()),

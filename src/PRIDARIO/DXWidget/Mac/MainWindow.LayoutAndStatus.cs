@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ApplyScaledSize()
     {
-        var scale = Math.Clamp(Counter.LoadThemeScale(), MinScale, MaxScale);
+        var scale = Math.Clamp(ThemeStore.LoadThemeScale(), MinScale, MaxScale);
         Width = Math.Round(BaseSize * scale);
         Height = Math.Round(BaseSize * scale);
         SyncWindowScale();
@@ -73,8 +73,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            ShowSolarReport(ErrorLog.LoadSolarConditions() ?? SolarData.CreateDefault(language));
-            var weather = ErrorLog.LoadWeatherSummary();
+            ShowSolarReport(ConditionsCache.LoadSolarConditions() ?? SolarData.CreateDefault(language));
+            var weather = ConditionsCache.LoadWeatherSummary();
             if (weather is not null)
                 ShowWeather(weather);
         }
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
             if (report.Source != SolarData.CreateDefault(language).Source)
             {
                 ShowSolarReport(report);
-                ErrorLog.SaveSolarConditions(report);
+                ConditionsCache.SaveSolarConditions(report);
             }
         }
         catch (Exception ex)
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
                 : App.Awards.UnitSystem.Metric;
             var weather = await App.Awards.WeatherClient.GetWeatherAsync(units);
             ShowWeather(weather);
-            ErrorLog.SaveWeatherSummary(weather);
+            ConditionsCache.SaveWeatherSummary(weather);
         }
         catch (Exception ex)
         {
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
 
     private void UpdateConnectionStatus() => statusText.Text = GetConnectionText(LicenseManager.ReadCurrentLicense());
 
-    private string GetConnectionText(ConnectionState state) => LicenseManager.GetLicenseStatusText(state, language);
+    private string GetConnectionText(LicenseStatus state) => LicenseManager.GetLicenseStatusText(state, language);
 
     /// <summary>
     /// The one-minute timer runs the spot announcer, so it runs exactly while alerts are on.

@@ -513,7 +513,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Awaits AppSettings.CheckForUpdateAsync(false) first and only then LoadRemoteStatusAsync. If the first call
+	/// Awaits SelfUpdater.CheckForUpdateAsync(false) first and only then LoadRemoteStatusAsync. If the first call
 	/// faults, the second is never started.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
 				{
 					if (num != 0)
 					{
-						waiter = AppSettings.CheckForUpdateAsync(false).GetAwaiter();
+						waiter = SelfUpdater.CheckForUpdateAsync(false).GetAwaiter();
 						if (!waiter.IsCompleted)
 						{
 							State = 0;
@@ -940,7 +940,7 @@ public partial class MainWindow : Window
 
 		public static Func<Task> CacheTaskFactory3;
 
-		public static Func<ValidationResult, bool> CacheRecordPredicate1;
+		public static Func<FeedResult, bool> CacheRecordPredicate1;
 
 		public static Func<char, bool> CacheCharPredicate2;
 
@@ -983,20 +983,20 @@ public partial class MainWindow : Window
 		public static Func<Task> CacheTaskFactory5;
 
 		/// <summary>
-		/// Async void handler, so an exception from StartupPrompt.cxt cannot be observed by the
+		/// Async void handler, so an exception from StartupPrompt.CheckLicenseAsync cannot be observed by the
 		/// event raiser. It surfaces on the synchronization context instead.
 		/// </summary>
 		internal async void RunFirstAsyncHandler(object sender, EventArgs e)
 		{
-			await StartupPrompt.cxt();
+			await StartupPrompt.CheckLicenseAsync();
 		}
 
 		/// <summary>
-		/// Same as the handler above, but awaiting StartupPrompt.dja.
+		/// Same as the handler above, but awaiting StartupPrompt.ReportUsageAsync.
 		/// </summary>
 		internal async void RunSecondAsyncHandler(object sender, EventArgs e)
 		{
-			await StartupPrompt.dja();
+			await StartupPrompt.ReportUsageAsync();
 		}
 
 		/// <summary>

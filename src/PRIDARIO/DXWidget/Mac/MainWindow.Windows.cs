@@ -129,22 +129,22 @@ public partial class MainWindow : Window
         // test rejects.
         if (form.Callsign.Length is < 3 or > 20 || form.Callsign.Any(DelegateCache.Instance.IsSeparatorChar))
         {
-            return language == DisplayMode.de ? StringTable.LookupString704() : StringTable.LookupString705();
+            return language == DisplayLanguage.de ? StringTable.LookupString704() : StringTable.LookupString705();
         }
 
         if (form.Email.Length is < 6 or > 120 || !form.Email.Contains('@', StringComparison.Ordinal) || !form.Email.Contains('.', StringComparison.Ordinal))
         {
-            return language == DisplayMode.de ? StringTable.LookupString706() : StringTable.LookupString707();
+            return language == DisplayLanguage.de ? StringTable.LookupString706() : StringTable.LookupString707();
         }
 
         if (form.Message.Length < 10)
         {
-            return language == DisplayMode.de ? StringTable.LookupString708() : StringTable.LookupString709();
+            return language == DisplayLanguage.de ? StringTable.LookupString708() : StringTable.LookupString709();
         }
 
         if (form.Message.Length > 4000)
         {
-            return language == DisplayMode.de ? StringTable.LookupString710() : StringTable.LookupString711();
+            return language == DisplayLanguage.de ? StringTable.LookupString710() : StringTable.LookupString711();
         }
 
         return StringTable.LookupString35();
@@ -154,8 +154,8 @@ public partial class MainWindow : Window
     {
         // Saves the value and then reads it back, so the main window shows what the settings
         // actually kept.
-        AlertSettings.SaveZoomPercent(percent);
-        Opacity = AlertSettings.LoadZoomFactor();
+        OpacityStore.SaveZoomPercent(percent);
+        Opacity = OpacityStore.LoadZoomFactor();
         window.Close();
         return Task.CompletedTask;
     }
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     {
         var bands = TakeMostFrequent(profile.Worked.Values.SelectMany(DelegateCache.Instance.GetBands), 5);
         var modes = TakeMostFrequent(profile.Worked.Values.SelectMany(DelegateCache.Instance.GetModes), 5);
-        return [(language == DisplayMode.de ? StringTable.LookupString712() : StringTable.LookupString713(), Path.GetFileName(profile.Source), profile.Source), (StringTable.LookupString714(), profile.QsoCount.ToString(CultureInfo.InvariantCulture), language == DisplayMode.de ? StringTable.LookupString715() : StringTable.LookupString716()), (StringTable.LookupString717(), profile.DxccCount.ToString(CultureInfo.InvariantCulture), language == DisplayMode.de ? StringTable.LookupString718() : StringTable.LookupString719()), (language == DisplayMode.de ? StringTable.LookupString720() : StringTable.LookupString721(), bands.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), bands), language == DisplayMode.de ? StringTable.LookupString722() : StringTable.LookupString723()), (StringTable.LookupString724(), modes.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), modes), language == DisplayMode.de ? StringTable.LookupString725() : StringTable.LookupString726()), (language == DisplayMode.de ? StringTable.LookupString727() : StringTable.LookupString728(), StringTable.LookupString729(), language == DisplayMode.de ? StringTable.LookupString730() : StringTable.LookupString731())];
+        return [(language == DisplayLanguage.de ? StringTable.LookupString712() : StringTable.LookupString713(), Path.GetFileName(profile.Source), profile.Source), (StringTable.LookupString714(), profile.QsoCount.ToString(CultureInfo.InvariantCulture), language == DisplayLanguage.de ? StringTable.LookupString715() : StringTable.LookupString716()), (StringTable.LookupString717(), profile.DxccCount.ToString(CultureInfo.InvariantCulture), language == DisplayLanguage.de ? StringTable.LookupString718() : StringTable.LookupString719()), (language == DisplayLanguage.de ? StringTable.LookupString720() : StringTable.LookupString721(), bands.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), bands), language == DisplayLanguage.de ? StringTable.LookupString722() : StringTable.LookupString723()), (StringTable.LookupString724(), modes.Length == 0 ? StringTable.LookupString123() : string.Join(StringTable.LookupString150(), modes), language == DisplayLanguage.de ? StringTable.LookupString725() : StringTable.LookupString726()), (language == DisplayLanguage.de ? StringTable.LookupString727() : StringTable.LookupString728(), StringTable.LookupString729(), language == DisplayLanguage.de ? StringTable.LookupString730() : StringTable.LookupString731())];
     }
 
     /// <summary>
