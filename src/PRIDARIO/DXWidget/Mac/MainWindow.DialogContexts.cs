@@ -30,10 +30,10 @@ public partial class MainWindow : Window
                 return;
             }
             string input = await Owner.ShowPromptAsync(
-                (int)Owner.language == 0 ? StringTable.hes() : StringTable.her(),
-                (int)Owner.language == 0 ? StringTable.heu() : StringTable.het(),
+                Owner.language == DisplayLanguage.English ? StringTable.hes() : StringTable.her(),
+                Owner.language == DisplayLanguage.English ? StringTable.heu() : StringTable.het(),
                 string.Empty,
-                (int)Owner.language == 0 ? StringTable.hev() : StringTable.LookupString438(),
+                Owner.language == DisplayLanguage.English ? StringTable.hev() : StringTable.LookupString438(),
                 220.0,
                 54.0);
             // A null result means the prompt was dismissed, so nothing is attempted and the status
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             }
             try
             {
-                StatusText.Text = (int)Owner.language == 0 ? StringTable.hex() : StringTable.hew();
+                StatusText.Text = Owner.language == DisplayLanguage.English ? StringTable.hex() : StringTable.hew();
                 StatusText.Foreground = Brush.Parse(StringTable.dgd());
                 await AppState.ActivateAsync(input, ToggleCheckBox.IsChecked.GetValueOrDefault());
                 // The keep-alive interval follows the preview flag set during activation: 4
@@ -65,23 +65,23 @@ public partial class MainWindow : Window
                 // message falls through to the generic text in the last branch.
                 if (message == StringTable.haw())
                 {
-                    text = (int)Owner.language == 0 ? StringTable.hfc() : StringTable.hfb();
+                    text = Owner.language == DisplayLanguage.English ? StringTable.hfc() : StringTable.hfb();
                 }
                 else if (message == StringTable.hey())
                 {
-                    text = (int)Owner.language == 0 ? StringTable.hfe() : StringTable.hfd();
+                    text = Owner.language == DisplayLanguage.English ? StringTable.hfe() : StringTable.hfd();
                 }
                 else if (message == StringTable.hez())
                 {
-                    text = (int)Owner.language == 0 ? StringTable.hfg() : StringTable.hff();
+                    text = Owner.language == DisplayLanguage.English ? StringTable.hfg() : StringTable.hff();
                 }
                 else if (message == StringTable.hfa())
                 {
-                    text = (int)Owner.language == 0 ? StringTable.hfi() : StringTable.hfh();
+                    text = Owner.language == DisplayLanguage.English ? StringTable.hfi() : StringTable.hfh();
                 }
                 else
                 {
-                    text = (int)Owner.language == 0 ? StringTable.hfk() : StringTable.hfj();
+                    text = Owner.language == DisplayLanguage.English ? StringTable.hfk() : StringTable.hfj();
                 }
                 StatusText.Text = text;
                 StatusText.Foreground = Brush.Parse(StringTable.hfl());
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             catch (Exception ex)
             {
                 ErrorLog.LogError(ex);
-                StatusText.Text = (int)Owner.language == 0 ? StringTable.hfn() : StringTable.hfm();
+                StatusText.Text = Owner.language == DisplayLanguage.English ? StringTable.hfn() : StringTable.hfm();
                 StatusText.Foreground = Brush.Parse(StringTable.dgd());
             }
         }
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             // Every result line is reset before the checks run, so lines with no matching result
             // keep the placeholder text instead of old output.
             StatusText.Foreground = Brush.Parse(StringTable.ggy());
-            StatusText.Text = (int)Owner.language == 0 ? StringTable.gpp() : StringTable.gpo();
+            StatusText.Text = Owner.language == DisplayLanguage.English ? StringTable.gpp() : StringTable.gpo();
             foreach (TextBlock line in ResultTexts)
             {
                 line.Foreground = Brush.Parse(StringTable.dil());
@@ -148,13 +148,13 @@ public partial class MainWindow : Window
             string statusText;
             if (failed != 0)
             {
-                statusText = (int)Owner.language != 0
+                statusText = Owner.language != DisplayLanguage.English
                     ? $"{failed}{StringTable.hfp()}"
                     : $"{failed}{StringTable.hfq()}";
             }
             else
             {
-                statusText = (int)Owner.language == 0 ? StringTable.hfs() : StringTable.hfr();
+                statusText = Owner.language == DisplayLanguage.English ? StringTable.hfs() : StringTable.hfr();
             }
             StatusText.Text = statusText;
         }
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
             if (!includeFirst && !includeSecond)
             {
                 ResultText.Foreground = Brush.Parse(StringTable.dgo());
-                ResultText.Text = (int)Owner.language == 0 ? StringTable.ftj() : StringTable.fti();
+                ResultText.Text = Owner.language == DisplayLanguage.English ? StringTable.ftj() : StringTable.fti();
                 return;
             }
             try
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
                 Result = Owner.CaptureImageExport(Dialog, includeFirst, includeSecond);
                 ResultText.Foreground = Brush.Parse(StringTable.dgc());
                 string text;
-                if ((int)Owner.language != 0)
+                if (Owner.language != DisplayLanguage.English)
                 {
                     // The plural suffix is added only when more than one window was captured, for
                     // example 2 windows takes the suffix and 1 takes the empty string.
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
                 // Result is cleared on failure so a later submit cannot send an earlier capture.
                 Result = null;
                 ResultText.Foreground = Brush.Parse(StringTable.dgo());
-                ResultText.Text = (int)Owner.language == 0 ? StringTable.ftq() : StringTable.ftp();
+                ResultText.Text = Owner.language == DisplayLanguage.English ? StringTable.ftq() : StringTable.ftp();
             }
         }
 
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         {
             Result = null;
             ResultText.Foreground = Brush.Parse(StringTable.dgp());
-            ResultText.Text = (int)Owner.language == 0 ? StringTable.fts() : StringTable.ftr();
+            ResultText.Text = Owner.language == DisplayLanguage.English ? StringTable.fts() : StringTable.ftr();
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
             // enabled again only on failure.
             SubmitButton.IsEnabled = false;
             ErrorText.Foreground = Brush.Parse(StringTable.ggy());
-            ErrorText.Text = (int)Owner.language == 0 ? StringTable.hfw() : StringTable.hfv();
+            ErrorText.Text = Owner.language == DisplayLanguage.English ? StringTable.hfw() : StringTable.hfv();
             try
             {
                 await SupportReportSender.SendReportAsync(form);
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
             // window shows the value the settings hold.
             OpacityStore.SaveZoomPercent(Level);
             Parent.Owner.Opacity = OpacityStore.LoadZoomFactor();
-            Parent.StatusText.Text = $"{((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{OpacityStore.LoadZoomPercent()}{StringTable.djj()}";
+            Parent.StatusText.Text = $"{(Parent.Owner.language == DisplayLanguage.English ? StringTable.ftu() : StringTable.ftt())}{StringTable.LookupString592()}{OpacityStore.LoadZoomPercent()}{StringTable.djj()}";
             return Task.CompletedTask;
         }
     }
@@ -440,7 +440,7 @@ public partial class MainWindow : Window
             ThemeStore.SaveTheme(Label);
             Parent.Owner.ApplyScaledSize();
             Parent.Owner.SaveLayout();
-            Parent.StatusText.Text = string.Concat((int)Parent.Owner.language == 0 ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), ThemeStore.GetThemeLabel(Parent.Owner.language));
+            Parent.StatusText.Text = string.Concat(Parent.Owner.language == DisplayLanguage.English ? StringTable.ftu() : StringTable.ftt(), StringTable.LookupString592(), ThemeStore.GetThemeLabel(Parent.Owner.language));
             Parent.RefreshHighlight();
             return Task.CompletedTask;
         }
@@ -456,7 +456,7 @@ public partial class MainWindow : Window
 
         internal Task OpenAuthorizeUrl()
         {
-            string languageCode = (int)Owner.language == 0 ? StringTable.fez() : StringTable.fie();
+            string languageCode = Owner.language == DisplayLanguage.English ? StringTable.fez() : StringTable.fie();
             // Both the client id and the footer value are URI-escaped before being placed in the
             // query string.
             OpenUrl(StringTable.ftw() + Uri.EscapeDataString(ClientInfo.ClientId) + StringTable.ftx() + Uri.EscapeDataString(IdentityStore.LoadIdentity()) + StringTable.fty() + languageCode);
@@ -475,8 +475,8 @@ public partial class MainWindow : Window
             LicenseStatus state = LicenseManager.SaveLicense(InputBox.Text ?? StringTable.dcb());
             Owner.UpdateConnectionStatus();
             string message = state.IsActive
-                ? ((int)Owner.language == 0 ? string.Concat(StringTable.hga(), Owner.GetConnectionText(state)) : string.Concat(StringTable.hfz(), Owner.GetConnectionText(state)))
-                : ((int)Owner.language == 0 ? string.Concat(StringTable.hfy(), state.Message) : string.Concat(StringTable.hfx(), state.Message));
+                ? (Owner.language == DisplayLanguage.English ? string.Concat(StringTable.hga(), Owner.GetConnectionText(state)) : string.Concat(StringTable.hfz(), Owner.GetConnectionText(state)))
+                : (Owner.language == DisplayLanguage.English ? string.Concat(StringTable.hfy(), state.Message) : string.Concat(StringTable.hfx(), state.Message));
             await Owner.ShowMessageAsync(Target, message);
             // The window closes only after the message has been dismissed, and only on success, so
             // a failed entry can be corrected and retried.

@@ -76,7 +76,7 @@ public partial class MainWindow : Window
                 // A callsign missing from the cache still gets a full entry: a worked count of
                 // zero, plus placeholder QTH and grid text in the current language. Callers
                 // therefore never receive a null tuple.
-                return (callsign, 0, (int)this.Owner.language == 0 ? StringTable.LookupString1769() : StringTable.LookupString1768(), (int)this.Owner.language == 0 ? StringTable.LookupString1771() : StringTable.LookupString1770());
+                return (callsign, 0, this.Owner.language == DisplayLanguage.English ? StringTable.LookupString1769() : StringTable.LookupString1768(), this.Owner.language == DisplayLanguage.English ? StringTable.LookupString1771() : StringTable.LookupString1770());
             }
 
             return entry;
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadAsync()
         {
-            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2766() : StringTable.LookupString2765(), (int)this.Owner.language == 0 ? StringTable.LookupString2768() : StringTable.LookupString2767(), this.Owner.GetCaptionTwo());
+            await this.Owner.ShowDetailDialogAsync(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2766() : StringTable.LookupString2765(), this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2768() : StringTable.LookupString2767(), this.Owner.GetCaptionTwo());
         }
 
         internal Task CloseWindow()
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                message = (int)this.Owner.language == 0 ? StringTable.LookupString2770() : StringTable.LookupString2769();
+                message = this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2770() : StringTable.LookupString2769();
             }
 
             await this.Owner.ShowMessageAsync(StringTable.LookupString2346(), message);
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 
         internal async Task ReloadAsync()
         {
-            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2772() : StringTable.LookupString2771(), (int)this.Owner.language == 0 ? StringTable.LookupString2774() : StringTable.LookupString2773(), this.Owner.GetCaptionFour());
+            await this.Owner.ShowDetailDialogAsync(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2772() : StringTable.LookupString2771(), this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2774() : StringTable.LookupString2773(), this.Owner.GetCaptionFour());
         }
 
         internal Task CloseWindow()
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
 
         internal async Task RefreshAsync()
         {
-            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2776() : StringTable.LookupString2775(), (int)this.Owner.language == 0 ? StringTable.LookupString2778() : StringTable.LookupString2777(), this.Owner.GetCaptionFive());
+            await this.Owner.ShowDetailDialogAsync(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2776() : StringTable.LookupString2775(), this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2778() : StringTable.LookupString2777(), this.Owner.GetCaptionFive());
         }
 
         internal Task CloseWindow()
@@ -351,14 +351,14 @@ public partial class MainWindow : Window
             // for each BandCard.
             MainWindow.AddTable(this.Chart, 0d, 0d, new MainWindow.AxisLabel[8]
             {
-                new MainWindow.AxisLabel((int)this.Owner.language == 0 ? StringTable.LookupString594() : StringTable.LookupString593(), 58d),
+                new MainWindow.AxisLabel(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 58d),
                 new MainWindow.AxisLabel(StringTable.LookupString1772(), 68d),
-                new MainWindow.AxisLabel((int)this.Owner.language == 0 ? StringTable.LookupString1774() : StringTable.LookupString1773(), 92d),
+                new MainWindow.AxisLabel(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString1774() : StringTable.LookupString1773(), 92d),
                 new MainWindow.AxisLabel(StringTable.LookupString717(), 118d),
-                new MainWindow.AxisLabel((int)this.Owner.language == 0 ? StringTable.LookupString1776() : StringTable.LookupString1775(), 78d),
+                new MainWindow.AxisLabel(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString1776() : StringTable.LookupString1775(), 78d),
                 new MainWindow.AxisLabel(StringTable.LookupString1777(), 58d),
-                new MainWindow.AxisLabel((int)this.Owner.language == 0 ? StringTable.LookupString1778() : StringTable.LookupString1778(), 86d),
-                new MainWindow.AxisLabel((int)this.Owner.language == 0 ? StringTable.LookupString602() : StringTable.LookupString601(), 164d)
+                new MainWindow.AxisLabel(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString1778() : StringTable.LookupString1778(), 86d),
+                new MainWindow.AxisLabel(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString602() : StringTable.LookupString601(), 164d)
             }, reports.Select(DelegateCache.Instance.BuildRow).ToArray<MainWindow.BandCard>(), 32d, 5);
             // Both text outputs are built from the same reports snapshot as the table, and that
             // snapshot is computed once for the current UTC time.
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadAsync()
         {
-            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2780() : StringTable.LookupString2779(), (int)this.Owner.language == 0 ? StringTable.LookupString2782() : StringTable.LookupString2781(), this.Owner.GetCaptionSix());
+            await this.Owner.ShowDetailDialogAsync(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2780() : StringTable.LookupString2779(), this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2782() : StringTable.LookupString2781(), this.Owner.GetCaptionSix());
         }
 
         internal Task CloseWindow()
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
 
         internal async Task RefreshAsync()
         {
-            await this.Owner.ShowDetailDialogAsync((int)this.Owner.language == 0 ? StringTable.LookupString2784() : StringTable.LookupString2783(), (int)this.Owner.language == 0 ? StringTable.LookupString2786() : StringTable.LookupString2785(), this.Owner.GetCaptionSeven());
+            await this.Owner.ShowDetailDialogAsync(this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2784() : StringTable.LookupString2783(), this.Owner.language == DisplayLanguage.English ? StringTable.LookupString2786() : StringTable.LookupString2785(), this.Owner.GetCaptionSeven());
         }
 
         internal Task CloseWindow()

@@ -294,18 +294,18 @@ public partial class MainWindow : Window
         // language 0 picks one text variant and any other value picks the second. BandState 2 uses
         // LookupString686 for both languages.
         string note = isSpecial
-            ? ((int)language == 0 ? StringTable.eib() : StringTable.LookupString586())
+            ? (language == DisplayLanguage.English ? StringTable.eib() : StringTable.LookupString586())
             : band.Item2 == (BandState)2
                 ? StringTable.LookupString686()
-                : ((int)language == 0 ? StringTable.eia() : StringTable.ehz());
+                : (language == DisplayLanguage.English ? StringTable.eia() : StringTable.ehz());
         string detail = isSpecial
-            ? ((int)language == 0 ? StringTable.eih() : StringTable.eig())
+            ? (language == DisplayLanguage.English ? StringTable.eih() : StringTable.eig())
             : band.Item2 == (BandState)2
-                ? ((int)language == 0 ? StringTable.eif() : StringTable.eie())
-                : ((int)language == 0 ? StringTable.eid() : StringTable.eic());
+                ? (language == DisplayLanguage.English ? StringTable.eif() : StringTable.eie())
+                : (language == DisplayLanguage.English ? StringTable.eid() : StringTable.eic());
         string hint = isSpecial
-            ? ((int)language == 0 ? StringTable.eil() : StringTable.eik())
-            : ((int)language == 0 ? StringTable.eij() : StringTable.eii());
+            ? (language == DisplayLanguage.English ? StringTable.eil() : StringTable.eik())
+            : (language == DisplayLanguage.English ? StringTable.eij() : StringTable.eii());
         // The order of the five row texts (name, status, note, detail, hint) is positional, and
         // CreateRow relies on it.
         return CreateRow(isSpecial ? StringTable.ddr() : GetStateCode(band.Item2), new string[] { EnsureSuffix(band.Item1), status, note, detail, hint });
@@ -319,11 +319,11 @@ public partial class MainWindow : Window
     {
         string status = band.Item2 == (BandState)1 ? StringTable.ein() : StringTable.eim();
         string note = band.Item2 == (BandState)1
-            ? ((int)language == 0 ? StringTable.eiq() : StringTable.eip())
-            : ((int)language == 0 ? StringTable.eio() : StringTable.ddg());
+            ? (language == DisplayLanguage.English ? StringTable.eiq() : StringTable.eip())
+            : (language == DisplayLanguage.English ? StringTable.eio() : StringTable.ddg());
         string detail = band.Item2 == (BandState)1
-            ? ((int)language == 0 ? StringTable.eiu() : StringTable.eit())
-            : ((int)language == 0 ? StringTable.eis() : StringTable.eir());
+            ? (language == DisplayLanguage.English ? StringTable.eiu() : StringTable.eit())
+            : (language == DisplayLanguage.English ? StringTable.eis() : StringTable.eir());
         // This row has six texts, not five. The third one depends on BandState 1, and the status
         // text is the second text passed.
         return CreateRow(GetStateCode(band.Item2), new string[] { EnsureSuffix(band.Item1), GetStateText(band.Item2), band.Item2 == (BandState)1 ? StringTable.dov() : StringTable.eiv(), status, note, detail });

@@ -20,15 +20,15 @@ public partial class MainWindow : Window
         // The exit context owns the dialog window so its CloseAsync handler can close it from the
         // Close button.
         ExitContext exit = new ExitContext();
-        exit.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gpc() : StringTable.gpb(), 540.0, 342.0, null);
+        exit.Dialog = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.gpc() : StringTable.gpb(), 540.0, 342.0, null);
         Canvas val2 = new Canvas
         {
             Background = Brush.Parse(StringTable.dhy())
         };
         exit.Dialog.Content = val2;
 
-        AddLabel(val2, (int)language == 0 ? StringTable.gpe() : StringTable.gpd(), 18.0, 14.0, 320.0, 28.0, StringTable.dgc(), 19.0, FontWeight.Bold);
-        AddLabel(val2, (int)language == 0 ? StringTable.gpg() : StringTable.gpf(), 20.0, 48.0, 500.0, 22.0, StringTable.dfh(), 11.0, FontWeight.Normal);
+        AddLabel(val2, language == DisplayLanguage.English ? StringTable.gpe() : StringTable.gpd(), 18.0, 14.0, 320.0, 28.0, StringTable.dgc(), 19.0, FontWeight.Bold);
+        AddLabel(val2, language == DisplayLanguage.English ? StringTable.gpg() : StringTable.gpf(), 20.0, 48.0, 500.0, 22.0, StringTable.dfh(), 11.0, FontWeight.Normal);
 
         double ecA = 84.0;
         // One row per summary entry, stepping 36 down from y 84; five rows end near 84 + 4 × 36 +
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             ecA += 36.0;
         }
 
-        Button cmpBtn = AddActionButton(val2, 20.0, 300.0, 116.0, (int)language == 0 ? StringTable.gpi() : StringTable.gph(), DelegateCache.Instance.ShowExitAsync);
+        Button cmpBtn = AddActionButton(val2, 20.0, 300.0, 116.0, language == DisplayLanguage.English ? StringTable.gpi() : StringTable.gph(), DelegateCache.Instance.ShowExitAsync);
         cmpBtn.Background = Brush.Parse(StringTable.gmw());
         cmpBtn.Foreground = Brush.Parse(StringTable.gmx());
         cmpBtn.BorderBrush = Brush.Parse(StringTable.ght());
@@ -59,15 +59,15 @@ public partial class MainWindow : Window
     {
         LoadResultsContext results = new LoadResultsContext();
         results.Owner = this;
-        results.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gpk() : StringTable.gpj(), 560.0, 430.0, null);
+        results.Dialog = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.gpk() : StringTable.gpj(), 560.0, 430.0, null);
         Canvas canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
         results.Dialog.Content = canvas;
-        AddLabel(canvas, (int)language == 0 ? StringTable.gpm() : StringTable.gpl(), 18.0, 16.0, 380.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
+        AddLabel(canvas, language == DisplayLanguage.English ? StringTable.gpm() : StringTable.gpl(), 18.0, 16.0, 380.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
         AddLabel(canvas, StringTable.dcd() + AppConfig.DisplayVersion + StringTable.gpn() + ClientInfo.ShortClientId, 20.0, 46.0, 520.0, 20.0, StringTable.dgp(), 11.0, FontWeight.Bold);
-        results.StatusText = AddLabel(canvas, (int)language == 0 ? StringTable.gpp() : StringTable.gpo(), 20.0, 78.0, 520.0, 22.0, StringTable.ggy(), 12.0, FontWeight.Bold);
+        results.StatusText = AddLabel(canvas, language == DisplayLanguage.English ? StringTable.gpp() : StringTable.gpo(), 20.0, 78.0, 520.0, 22.0, StringTable.ggy(), 12.0, FontWeight.Bold);
         // The row labels are kept in the same order as the profiles array so the loader can update
         // the entry for each profile by index.
         results.ResultTexts = new List<TextBlock>();
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
             results.ResultTexts.Add(row);
         }
 
-        AddButton(canvas, 254.0, 374.0, 96.0, (int)language == 0 ? StringTable.LookupString565() : StringTable.LookupString564(), results.StartAsync);
+        AddButton(canvas, 254.0, 374.0, 96.0, language == DisplayLanguage.English ? StringTable.LookupString565() : StringTable.LookupString564(), results.StartAsync);
         AddButton(canvas, 358.0, 374.0, 72.0, StringTable.gpr(), results.CloseAndPost);
         AddButton(canvas, 438.0, 374.0, 72.0, StringTable.LookupString686(), results.CloseWindowAsync);
         // Loading is posted to the UI dispatcher rather than run inline, so it starts only after
@@ -95,14 +95,14 @@ public partial class MainWindow : Window
         // state and close the dialog.
         SettingsDialog settings = new SettingsDialog();
         settings.Owner = this;
-        settings.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gpt() : StringTable.gps(), 430.0, 470.0, null);
+        settings.Dialog = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.gpt() : StringTable.gps(), 430.0, 470.0, null);
         Canvas contentCanvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
         settings.Dialog.Content = contentCanvas;
 
-        AddLabel(contentCanvas, (int)language == 0 ? StringTable.gpv() : StringTable.gpu(), 18.0, 16.0, 390.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
+        AddLabel(contentCanvas, language == DisplayLanguage.English ? StringTable.gpv() : StringTable.gpu(), 18.0, 16.0, 390.0, 24.0, StringTable.dgc(), 17.0, FontWeight.Bold);
 
         settings.FirstCheckBox = new CheckBox
         {
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         settings.FirstCheckBox.IsCheckedChanged += settings.OnFirstCheckToggled;
 
         CheckBox checkBox2 = new CheckBox();
-        checkBox2.Content = (int)language == 0 ? StringTable.gpy() : StringTable.gpx();
+        checkBox2.Content = language == DisplayLanguage.English ? StringTable.gpy() : StringTable.gpx();
         checkBox2.IsChecked = ConfigFileStore.LoadFlag();
         checkBox2.Foreground = Brush.Parse(StringTable.dff());
         checkBox2.Background = Brush.Parse(StringTable.dhg());
@@ -132,17 +132,17 @@ public partial class MainWindow : Window
         // Wired after the initial value is loaded for the same reason as the first check box.
         settings.SecondCheckBox.IsCheckedChanged += settings.OnSecondCheckToggled;
 
-        AddLabel(contentCanvas, (int)language == 0 ? StringTable.gqa() : StringTable.gpz(), 20.0, 94.0, 390.0, 20.0, StringTable.dil(), 11.0, FontWeight.Bold);
-        AddButton(contentCanvas, 20.0, 122.0, 185.0, (int)language == 0 ? StringTable.fvx() : StringTable.fvw(), settings.ApplyFirstOptionAsync);
-        AddButton(contentCanvas, 225.0, 122.0, 185.0, (int)language == 0 ? StringTable.fvt() : StringTable.fvs(), settings.ApplySecondOptionAsync);
-        AddButton(contentCanvas, 20.0, 162.0, 185.0, (int)language == 0 ? StringTable.fwi() : StringTable.fwh(), settings.ApplyThirdOptionAsync);
-        AddButton(contentCanvas, 225.0, 162.0, 185.0, (int)language == 0 ? StringTable.emp() : StringTable.emo(), settings.ApplyFourthOptionAsync);
-        AddButton(contentCanvas, 20.0, 202.0, 185.0, (int)language == 0 ? StringTable.gqc() : StringTable.gqb(), settings.ApplyFifthOptionAsync);
+        AddLabel(contentCanvas, language == DisplayLanguage.English ? StringTable.gqa() : StringTable.gpz(), 20.0, 94.0, 390.0, 20.0, StringTable.dil(), 11.0, FontWeight.Bold);
+        AddButton(contentCanvas, 20.0, 122.0, 185.0, language == DisplayLanguage.English ? StringTable.fvx() : StringTable.fvw(), settings.ApplyFirstOptionAsync);
+        AddButton(contentCanvas, 225.0, 122.0, 185.0, language == DisplayLanguage.English ? StringTable.fvt() : StringTable.fvs(), settings.ApplySecondOptionAsync);
+        AddButton(contentCanvas, 20.0, 162.0, 185.0, language == DisplayLanguage.English ? StringTable.fwi() : StringTable.fwh(), settings.ApplyThirdOptionAsync);
+        AddButton(contentCanvas, 225.0, 162.0, 185.0, language == DisplayLanguage.English ? StringTable.emp() : StringTable.emo(), settings.ApplyFourthOptionAsync);
+        AddButton(contentCanvas, 20.0, 202.0, 185.0, language == DisplayLanguage.English ? StringTable.gqc() : StringTable.gqb(), settings.ApplyFifthOptionAsync);
         AddButton(contentCanvas, 225.0, 202.0, 185.0, StringTable.gpr(), settings.CloseAndRefresh);
-        AddButton(contentCanvas, 20.0, 242.0, 185.0, (int)language == 0 ? StringTable.gpm() : StringTable.gpl(), settings.ApplySixthOptionAsync);
-        AddButton(contentCanvas, 225.0, 242.0, 185.0, (int)language == 0 ? StringTable.giy() : StringTable.gix(), settings.ApplySeventhOptionAsync);
-        AddButton(contentCanvas, 20.0, 286.0, 390.0, (int)language == 0 ? StringTable.ghi() : StringTable.ghh(), settings.ApplyEighthOptionAsync);
-        AddButton(contentCanvas, 20.0, 326.0, 390.0, (int)language == 0 ? StringTable.gqe() : StringTable.gqd(), DelegateCache.Instance.ShowWarningAsync);
+        AddButton(contentCanvas, 20.0, 242.0, 185.0, language == DisplayLanguage.English ? StringTable.gpm() : StringTable.gpl(), settings.ApplySixthOptionAsync);
+        AddButton(contentCanvas, 225.0, 242.0, 185.0, language == DisplayLanguage.English ? StringTable.giy() : StringTable.gix(), settings.ApplySeventhOptionAsync);
+        AddButton(contentCanvas, 20.0, 286.0, 390.0, language == DisplayLanguage.English ? StringTable.ghi() : StringTable.ghh(), settings.ApplyEighthOptionAsync);
+        AddButton(contentCanvas, 20.0, 326.0, 390.0, language == DisplayLanguage.English ? StringTable.gqe() : StringTable.gqd(), DelegateCache.Instance.ShowWarningAsync);
         AddButton(contentCanvas, 338.0, 426.0, 72.0, StringTable.LookupString686(), settings.CloseDialog);
         await settings.Dialog.ShowDialog(this);
     }
@@ -151,28 +151,28 @@ public partial class MainWindow : Window
     {
         ReloadHandler reload = new ReloadHandler();
         reload.owner = this;
-        reload.window = CreateDialogWindow((int)language == 0 ? StringTable.gqg() : StringTable.gqf(), 620.0, 420.0, null);
+        reload.window = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.gqg() : StringTable.gqf(), 620.0, 420.0, null);
         Canvas canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhy())
         };
         reload.window.Content = canvas;
-        AddHeader(canvas, (int)language == 0 ? StringTable.gqi() : StringTable.gqh(), (int)language == 0 ? StringTable.gqk() : StringTable.gqj());
-        AddLabel(canvas, (int)language == 0 ? StringTable.gqm() : StringTable.gql(), 20.0, 58.0, 580.0, 20.0, StringTable.dgd(), 10.0, FontWeight.Bold);
+        AddHeader(canvas, language == DisplayLanguage.English ? StringTable.gqi() : StringTable.gqh(), language == DisplayLanguage.English ? StringTable.gqk() : StringTable.gqj());
+        AddLabel(canvas, language == DisplayLanguage.English ? StringTable.gqm() : StringTable.gql(), 20.0, 58.0, 580.0, 20.0, StringTable.dgd(), 10.0, FontWeight.Bold);
         // Column widths add up to 580, matching the width of the label above and the text box
         // below at x 20.
         AddTable(canvas, 20.0, 90.0, new AxisLabel[]
         {
-            new AxisLabel((int)language == 0 ? StringTable.LookupString594() : StringTable.LookupString593(), 60.0),
-            new AxisLabel((int)language == 0 ? StringTable.gqn() : StringTable.fac(), 78.0),
-            new AxisLabel((int)language == 0 ? StringTable.gqp() : StringTable.gqo(), 74.0),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString594() : StringTable.LookupString593(), 60.0),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.gqn() : StringTable.fac(), 78.0),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.gqp() : StringTable.gqo(), 74.0),
             new AxisLabel(StringTable.frn(), 48.0),
-            new AxisLabel((int)language == 0 ? StringTable.gqr() : StringTable.gqq(), 110.0),
-            new AxisLabel((int)language == 0 ? StringTable.LookupString606() : StringTable.LookupString605(), 210.0)
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.gqr() : StringTable.gqq(), 110.0),
+            new AxisLabel(language == DisplayLanguage.English ? StringTable.LookupString606() : StringTable.LookupString605(), 210.0)
         }, GetFallbackBands(), 32.0, 6);
         AddTextBox(canvas, GetStatusHint(), 20.0, 320.0, 580.0, 36.0);
-        AddActionButton(canvas, 20.0, 390.0, 92.0, (int)language == 0 ? StringTable.LookupString565() : StringTable.LookupString564(), reload.RefreshAsync);
-        AddActionButton(canvas, 420.0, 390.0, 80.0, (int)language == 0 ? StringTable.fyx() : StringTable.fyw(), reload.RefreshDetailsAsync);
+        AddActionButton(canvas, 20.0, 390.0, 92.0, language == DisplayLanguage.English ? StringTable.LookupString565() : StringTable.LookupString564(), reload.RefreshAsync);
+        AddActionButton(canvas, 420.0, 390.0, 80.0, language == DisplayLanguage.English ? StringTable.fyx() : StringTable.fyw(), reload.RefreshDetailsAsync);
         AddActionButton(canvas, 520.0, 390.0, 80.0, StringTable.LookupString686(), reload.CloseWindow);
         await reload.window.ShowDialog(this);
     }
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         };
         closer.window.Content = cv;
         AddLabel(cv, title, 20.0, 18.0, 640.0, 32.0, StringTable.dgc(), 20.0, FontWeight.Bold);
-        AddLabel(cv, (int)language == 0 ? StringTable.gqt() : StringTable.gqs(), 22.0, 50.0, 640.0, 24.0, StringTable.dfh(), 11.0, FontWeight.Bold);
+        AddLabel(cv, language == DisplayLanguage.English ? StringTable.gqt() : StringTable.gqs(), 22.0, 50.0, 640.0, 24.0, StringTable.dfh(), 11.0, FontWeight.Bold);
         ScrollViewer scroll = new ScrollViewer
         {
             Width = 646.0,
@@ -208,11 +208,11 @@ public partial class MainWindow : Window
             Height = 330.0
         };
         scroll.Content = helpCanvas;
-        DrawDetailCard(helpCanvas, 0.0, 0.0, 626.0, 250.0, (int)language == 0 ? StringTable.gqv() : StringTable.gqu(), body, StringTable.dgc());
+        DrawDetailCard(helpCanvas, 0.0, 0.0, 626.0, 250.0, language == DisplayLanguage.English ? StringTable.gqv() : StringTable.gqu(), body, StringTable.dgc());
         // The two lower cards start at 266, 16 below the 250-high main card, and split the width
         // as 306 + 14 + 306 = 626.
-        DrawDetailCard(helpCanvas, 0.0, 266.0, 306.0, 62.0, (int)language == 0 ? StringTable.gqx() : StringTable.gqw(), (int)language == 0 ? StringTable.gqz() : StringTable.gqy(), StringTable.ddr());
-        DrawDetailCard(helpCanvas, 320.0, 266.0, 306.0, 62.0, (int)language == 0 ? StringTable.gra() : StringTable.frl(), (int)language == 0 ? StringTable.grc() : StringTable.grb(), StringTable.dgo());
+        DrawDetailCard(helpCanvas, 0.0, 266.0, 306.0, 62.0, language == DisplayLanguage.English ? StringTable.gqx() : StringTable.gqw(), language == DisplayLanguage.English ? StringTable.gqz() : StringTable.gqy(), StringTable.ddr());
+        DrawDetailCard(helpCanvas, 320.0, 266.0, 306.0, 62.0, language == DisplayLanguage.English ? StringTable.gra() : StringTable.frl(), language == DisplayLanguage.English ? StringTable.grc() : StringTable.grb(), StringTable.dgo());
         cv.Children.Add(scroll);
         AddActionButton(cv, 572.0, 456.0, 96.0, StringTable.LookupString686(), closer.CloseWindow);
         await closer.window.ShowDialog(this);
@@ -235,14 +235,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        panel.Dialog = CreateDialogWindow((int)language == 0 ? StringTable.gqc() : StringTable.gqb(), 430.0, 214.0, null);
+        panel.Dialog = CreateDialogWindow(language == DisplayLanguage.English ? StringTable.gqc() : StringTable.gqb(), 430.0, 214.0, null);
         Canvas canvas = new Canvas
         {
             Background = Brush.Parse(StringTable.dhg())
         };
         panel.Dialog.Content = canvas;
-        AddLabel(canvas, (int)language == 0 ? StringTable.gre() : StringTable.grd(), 18.0, 18.0, 392.0, 44.0, StringTable.dil(), 12.0, FontWeight.Normal);
-        panel.StatusText = AddLabel(canvas, ((int)language == 0 ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + OpacityStore.LoadZoomPercent() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
+        AddLabel(canvas, language == DisplayLanguage.English ? StringTable.gre() : StringTable.grd(), 18.0, 18.0, 392.0, 44.0, StringTable.dil(), 12.0, FontWeight.Normal);
+        panel.StatusText = AddLabel(canvas, (language == DisplayLanguage.English ? StringTable.ftu() : StringTable.ftt()) + StringTable.LookupString592() + OpacityStore.LoadZoomPercent() + StringTable.djj(), 18.0, 72.0, 392.0, 22.0, StringTable.dgc(), 12.0, FontWeight.Bold);
         double x = 18.0;
         // Five fixed levels in descending order, each button 78 apart starting at x 18, so the
         // last one sits at 18 + 4 × 78 = 330 and ends at 398, inside the 430-wide dialog.
