@@ -151,11 +151,12 @@ public class AccountTests
         Screen.Click(form, StringTable.deh());
         Screen.WaitUntil(() => Directory.GetDirectories(StandIns.Received).Length > before.Length);
         var received = Directory.GetDirectories(StandIns.Received).Except(before).Single();
-        Screen.WaitUntil(() => File.Exists(Path.Combine(received, "fields.txt")));
+        // The stand-in writes its files while the test polls, so each wait reads a file until it is complete.
+        Screen.WaitUntil(() => File.Exists(Path.Combine(received, "fields.txt")) && File.ReadAllText(Path.Combine(received, "fields.txt")).Contains("The spot list stays empty."));
         var fields = File.ReadAllText(Path.Combine(received, "fields.txt"));
         Assert.Contains("support report test line", fields);
         Assert.Contains("The spot list stays empty.", fields);
-        Screen.WaitUntil(() => Directory.GetFiles(received).Any(file => File.ReadAllBytes(file).AsSpan(1, 3).SequenceEqual("PNG"u8)));
+        Screen.WaitUntil(() => Directory.GetFiles(received).Any(file => File.ReadAllBytes(file) is { Length: >= 4 } bytes && bytes.AsSpan(1, 3).SequenceEqual("PNG"u8)));
         Screen.WaitUntil(() => !form.IsVisible);
         form.Close();
         window.Close();
